@@ -1,0 +1,8 @@
+using System;
+using System.Collections.Generic;
+namespace NmsLiveTrainer { public sealed class ContentKitItem { public string Id { get; internal set; } public string Name { get; internal set; } public string Category { get; internal set; } public override string ToString() { return Name + " [" + Id + "]"; } } }
+namespace NmsLiveTrainer { public sealed class ContentKitInventory { public string Key { get; internal set; } public string Label { get; internal set; } public int FreeSlots { get; internal set; } public override string ToString() { return Label + " · " + FreeSlots + " vacant slots"; } } }
+namespace NmsLiveTrainer { public sealed class ContentKitCharacter { public string Token { get; internal set; } public string Label { get; internal set; } public string BlockedReason { get; internal set; } public IList<ContentKitInventory> Inventories { get; internal set; } public override string ToString() { return Label + (BlockedReason == null ? "" : " · unavailable"); } } }
+namespace NmsLiveTrainer { public sealed class ContentKitPreview { public string Token { get; internal set; } public string Summary { get; internal set; } public int ItemCount { get; internal set; } public string ActionLabel { get; internal set; } } }
+namespace NmsLiveTrainer { public sealed class ContentKitResult { public ContentKitOutcome Outcome { get; internal set; } public string Message { get; internal set; } public string Backup { get; internal set; } } }
+namespace NmsLiveTrainer { public sealed class ContentToolTemplate { public int Index { get; internal set; } public string Name { get; internal set; } public override string ToString() { return "Slot " + (Index + 1) + " · " + (string.IsNullOrEmpty(Name) ? "Unnamed Multi-Tool" : Name); } } }

@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace PrefabPlacement
+{
+    internal static class SaveGateRegistry
+    {
+        private static readonly object sync = new object();
+        private static readonly Dictionary<string, SaveGate> gates = new Dictionary<string, SaveGate>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Return the one process-local saved-byte gate for an app root.</summary>
+        internal static SaveGate GetGate(string h)
+        {
+            // Trimming the trailing separator and ignoring case make different spellings of one
+            // root share one gate, and so one lock.
+            string k = Path.GetFullPath(h).TrimEnd(Path.DirectorySeparatorChar);
+            lock (sync)
+            {
+                SaveGate value;
+                if (!gates.TryGetValue(k, out value))
+                {
+                    value = new SaveGate(k);
+                    gates.Add(k, value);
+                }
+                return value;
+            }
+        }
+    }
+}
