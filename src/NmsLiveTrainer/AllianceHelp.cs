@@ -27,6 +27,8 @@ namespace NmsLiveTrainer
         readonly ToolTip statusTip = new ToolTip();
         readonly Font bodyFont = new Font("Segoe UI", 10.5f);
         readonly Font titleFont = new Font("Segoe UI", 18f, FontStyle.Bold);
+        readonly Font headingFont;
+        readonly Font addressFont = new Font("Consolas", 11f, FontStyle.Bold);
 
         public AllianceHelp()
             : this(null)
@@ -45,6 +47,7 @@ namespace NmsLiveTrainer
 
         AllianceHelp(Func<string> statusReader, Func<AllianceReadResult> memberCheck, string initialStatus, bool openTrainerOnMatch, Action showNotices)
         {
+            headingFont = new Font(bodyFont, FontStyle.Bold);
             this.statusReader = statusReader;
             this.memberCheck = memberCheck;
             this.openTrainerOnMatch = openTrainerOnMatch;
@@ -143,8 +146,8 @@ namespace NmsLiveTrainer
 
         void Write(RichTextBox target)
         {
-            using (var heading = new Font(bodyFont, FontStyle.Bold))
-            using (var address = new Font("Consolas", 11f, FontStyle.Bold))
+            // The RichTextBox keeps using these fonts, so they live as long as the form.
+            Font heading = headingFont, address = addressFont;
             {
                 AppendText(target, "Before you check\n", heading, Accent);
                 AppendText(target, "Go online in No Man’s Sky with the account you intend to use and load the intended save. Open My Alliances and confirm you are currently a member of Eldarel Legion. calrafen Sky checks the running game for your local online membership. member controls stay locked.\n\n", bodyFont, TextColor);
@@ -265,6 +268,8 @@ namespace NmsLiveTrainer
             base.Dispose(disposing);
             if (disposing) {
                 titleFont.Dispose();
+                headingFont.Dispose();
+                addressFont.Dispose();
                 bodyFont.Dispose();
             }
         }

@@ -1,0 +1,10 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace NmsLiveTrainer
+{
+    public interface IGameContentRefreshService
+    {
+        Task<GameContentCatalogue> RefreshAsync(CancellationToken cancellationToken);
+    }
+}
