@@ -100,22 +100,34 @@ namespace NmsLiveTrainer.Tests
         }
 
         [Fact]
-        public void CompanionEditorOpensOnlyForMembersAndClosesOnLock()
+        public void CompanionEditorOpensOnlyForMembersReadsTheCompanionsAndClosesOnLock()
         {
+            StandInGameMemory memory = new StandInGameMemory();
+            memory.Map(ModuleBase + CompanionEditorEngine.DataRva, BitConverter.GetBytes(Data));
+            memory.Map(Data + CompanionEditorEngine.SpawnedOffset, new byte[] { 1 });
+            memory.Map(ModuleBase + CompanionEditorEngine.MutationCapRva, BitConverter.GetBytes(10));
+            byte[] pets = new byte[30 * CompanionEditorEngine.PetStride];
+            System.Text.Encoding.UTF8.GetBytes("Rex").CopyTo(pets, 0x1D00);
+            System.Text.Encoding.UTF8.GetBytes("Quad").CopyTo(pets, 0x2310);
+            memory.Map(Data + CompanionEditorEngine.PetArrayOffset, pets);
             using (TrainerEngine engine = NewEngine())
             using (TrainerForm form = Open(engine, delegate
             {
-                return new CompanionEditorEngine(profile, Path.Combine(folder, "companion-backups"), p => { });
+                CompanionEditorEngine editor = new CompanionEditorEngine(profile, Path.Combine(folder, "companion-backups"), p => { });
+                editor.AttachTestSession(memory, ModuleBase);
+                return editor;
             }))
             {
                 Button entry = Find<Button>(form, "CompanionEditor");
                 Assert.False(entry.Enabled);
                 form.EnableCompanionMembership();
                 entry.PerformClick();
-                Form editor = Assert.IsType<CompanionEditorForm>(form.OwnedForms.Single());
+                Form editorForm = Assert.IsType<CompanionEditorForm>(form.OwnedForms.Single());
+                Find<Button>(editorForm, "ReloadCompanions").PerformClick();
+                Assert.Equal("1 · Rex", Find<ListBox>(editorForm, "CompanionList").Items.Cast<object>().Single().ToString());
 
                 form.LockMembership("Membership was lost.");
-                Assert.True(editor.IsDisposed);
+                Assert.True(editorForm.IsDisposed);
                 Assert.False(entry.Enabled);
             }
         }
