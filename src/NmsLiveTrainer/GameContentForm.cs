@@ -30,7 +30,7 @@ namespace NmsLiveTrainer {
   /// </summary>
   public GameContentEntry SelectedEntry{get{int r=grid.CurrentCell==null?-1:grid.CurrentCell.RowIndex;return r<0||r>=filtered.Count?null:filtered[r];}}
   public GameContentForm(string storedCataloguePath):this(storedCataloguePath,null){}
-  public GameContentForm(string storedCataloguePath,IGameContentRefreshService service):this(GameContentCatalogue.Load(storedCataloguePath),service,Clipboard.SetText){}
+  public GameContentForm(string storedCataloguePath,IGameContentRefreshService service):this(GameContentCatalogue.Load(storedCataloguePath),service,ClipboardSetText){}
   internal GameContentForm(GameContentCatalogue initial,IGameContentRefreshService service,Action<string> clipboard){if(initial==null||clipboard==null)throw new ArgumentNullException("initial");catalogue=initial;copyText=clipboard;refreshService=service;Text="calrafen Sky - Game content";Name="GameContentBrowser";Font=new Font("Segoe UI",9);BackColor=Canvas;ForeColor=Ink;AutoScaleMode=AutoScaleMode.Dpi;ClientSize=new Size(1120,780);MinimumSize=new Size(960,680);StartPosition=FormStartPosition.CenterParent;
    // Row heights are, from the top: title 52, three-line banner 84, filter bar 50, grid fills the
    // rest, status 27, and details/copy footer 200.

@@ -18,7 +18,7 @@ namespace NmsLiveTrainer.Tests
             feed = Path.Combine(temp, "feed");
             cache = Path.Combine(temp, "cache");
             Directory.CreateDirectory(feed);
-            foreach (string file in Directory.GetFiles(StandInFeed()))
+            foreach (string file in Directory.GetFiles(StubFolder.Find("update-feed")))
                 File.Copy(file, Path.Combine(feed, Path.GetFileName(file)));
         }
 
@@ -71,17 +71,6 @@ namespace NmsLiveTrainer.Tests
         public void NoFeedSettingGivesNull()
         {
             Assert.Null(UpdateClient.CheckAndStage(Installed, cache));
-        }
-
-        private static string StandInFeed()
-        {
-            for (DirectoryInfo folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                folder != null; folder = folder.Parent)
-            {
-                string candidate = Path.Combine(folder.FullName, "stubs", "update-feed");
-                if (Directory.Exists(candidate)) return candidate;
-            }
-            throw new DirectoryNotFoundException("stubs/update-feed was not found above the test folder.");
         }
     }
 }
