@@ -290,7 +290,7 @@ namespace NmsLiveTrainer
             VerifyTargetAndSnapshot(target);
             // The lease covers the accounts root, the parent of the account folder, so the
             // post-check can confirm that only the target pair changed.
-            FolderLease complete = SaveScanner.Capture(Path.GetDirectoryName(target.LiveDirectory));
+            FolderLease complete = SaveScanner.Inspect(Path.GetDirectoryName(target.LiveDirectory));
             try
             {
                 // The delegates repeat the outer checks inside the gate, stage and install, then
@@ -302,7 +302,7 @@ namespace NmsLiveTrainer
                         EnsureGameClosed();
                         outcomes.VerifyNoPendingMarker();
                         VerifyTargetAndSnapshot(target);
-                        SaveScanner.EnsureUnchanged(complete, SaveScanner.Capture(complete.Root));
+                        SaveScanner.RequireSameSnapshot(complete, SaveScanner.Inspect(complete.Root));
                     },
                     delegate
                     {
@@ -312,7 +312,7 @@ namespace NmsLiveTrainer
                     {
                         EnsureGameClosed();
                         outcomes.VerifyNoPendingMarker();
-                        SaveScanner.EnsureOnlyTargetChanged(complete, SaveScanner.Capture(complete.Root), target.LiveDirectory, target.DataFileName);
+                        SaveScanner.RequireExpectedAfterTransaction(complete, SaveScanner.Inspect(complete.Root), target.LiveDirectory, target.DataFileName);
                         VerifyInstalledOutcome(target, result.DesiredDataHash, result.DesiredMetadataHash);
                     },
                     delegate
@@ -320,7 +320,7 @@ namespace NmsLiveTrainer
                         EnsureGameClosed();
                         outcomes.VerifyNoPendingMarker();
                         VerifyTargetAndSnapshot(target);
-                        SaveScanner.EnsureUnchanged(complete, SaveScanner.Capture(complete.Root));
+                        SaveScanner.RequireSameSnapshot(complete, SaveScanner.Inspect(complete.Root));
                     });
                 return installed;
             }

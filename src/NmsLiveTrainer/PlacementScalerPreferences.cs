@@ -59,9 +59,12 @@ namespace NmsLiveTrainer
                 names.Add(name);
             }
             Keys key;
+            // A typed number names a digit key ("1" is D1), never the Keys value with that number.
+            string keyName = parts[parts.Length - 1].Trim();
+            if (keyName.Length > 0 && keyName.All(char.IsDigit)) keyName = "D" + keyName;
             // The key must be one named Keys value with no modifier bits. A modifier key cannot be
             // the final key, so "Ctrl+Shift" is rejected.
-            if (!Enum.TryParse(parts[parts.Length - 1].Trim(), true, out key) || !Enum.IsDefined(typeof(Keys), key) || (key & Keys.Modifiers) != Keys.None || key == Keys.None || key == Keys.ControlKey || key == Keys.ShiftKey || key == Keys.Menu || key == Keys.LWin || key == Keys.RWin) throw new ArgumentException("Choose a single shortcut key, such as Ctrl+Alt+P or F10.");
+            if (!Enum.TryParse(keyName, true, out key) || !Enum.IsDefined(typeof(Keys), key) || (key & Keys.Modifiers) != Keys.None || key == Keys.None || key == Keys.ControlKey || key == Keys.ShiftKey || key == Keys.Menu || key == Keys.LWin || key == Keys.RWin) throw new ArgumentException("Choose a single shortcut key, such as Ctrl+Alt+P or F10.");
             names.Add(key.ToString());
             return string.Join("+", names.ToArray());
         }

@@ -36,7 +36,13 @@ namespace NmsLiveTrainer
         private readonly Timer refreshTimer = new Timer { Interval = 1000 };
         private readonly Label connection, status;
         private readonly Button connectButton, disconnectButton, companionButton, contentButton;
+        private readonly Button starshipButton, scalerButton, generatorButton;
+        // One generator for the session, so imported companion files stay listed when the
+        // generator window is opened again.
+        private readonly CompanionGenerator generator = new CompanionGenerator();
         private Func<GameContentForm> gameContentFactory;
+        private PlacementScalerSessionHost scalerHost;
+        private PlacementScalerForm scalerForm;
         private bool companionMembership;
         private bool locked;
         private bool refreshing;
@@ -93,6 +99,13 @@ namespace NmsLiveTrainer
             companionButton.Click += delegate { OpenTool(delegate { return new CompanionEditorForm(companionEditorFactory()); }); };
             contentButton = AddButton(toolRow, "Game content", "GameContent", false);
             contentButton.Click += delegate { OpenTool(gameContentFactory); };
+            generatorButton = AddButton(toolRow, "Companion generator", "CompanionGenerator", false);
+            generatorButton.Click += delegate { OpenTool(delegate { return new CompanionGeneratorForm(generator, new CompanionSaveInstaller(AppDomain.CurrentDomain.BaseDirectory)); }); };
+            starshipButton = AddButton(toolRow, "Starship editor", "StarshipEditor", false);
+            starshipButton.Visible = starshipEditorFactory != null;
+            starshipButton.Click += delegate { OpenTool(delegate { return new StarshipEditorForm(starshipEditorFactory()); }); };
+            scalerButton = AddButton(toolRow, "Placement scaler", "PlacementScaler", false);
+            scalerButton.Click += delegate { if (scalerForm != null) scalerForm.Activate(); else OpenTool(OpenScaler); };
             Button membership = AddButton(toolRow, "Membership", "Membership", false);
             membership.Click += delegate { if (OpenMembership != null) OpenMembership(); };
             CheckBox sounds = new CheckBox { Name = "Sounds", Text = "Sounds", Checked = audio.Enabled, AutoSize = true, ForeColor = PrimaryText, Margin = new Padding(8, 9, 0, 0) };
@@ -116,6 +129,7 @@ namespace NmsLiveTrainer
             RefreshState(true);
             KeyDown += OnHotkey;
             refreshTimer.Tick += delegate { RefreshState(false); };
+            refreshTimer.Tick += delegate { RefreshScaler(); };
             Shown += delegate { audio.MainWindowShown(); refreshTimer.Start(); };
             // The engine is disposed by its owner after the window; the closing sound comes last.
             FormClosed += delegate { refreshTimer.Stop(); CloseTools(); audio.MainWindowClosedAfterCleanup(); };
@@ -293,6 +307,9 @@ namespace NmsLiveTrainer
                 disconnectButton.Enabled = !locked && connected;
                 companionButton.Enabled = !locked && companionMembership && companionEditorFactory != null;
                 contentButton.Enabled = !locked && gameContentFactory != null;
+                starshipButton.Enabled = !locked && starshipEditorFactory != null;
+                scalerButton.Enabled = !locked;
+                generatorButton.Enabled = !locked;
                 foreach (FeatureRow row in rows)
                 {
                     TrainerFeature feature = row.Feature;
@@ -327,6 +344,12 @@ namespace NmsLiveTrainer
             string pressed = PressedHotkey(e.KeyData);
             FeatureRow row = pressed == null ? null : rows.FirstOrDefault(r =>
                 !String.IsNullOrEmpty(r.Feature.Hotkey) && Canonical(r.Feature.Hotkey) == pressed);
+            if (row == null && IsScalerShortcut(pressed))
+            {
+                e.Handled = e.SuppressKeyPress = true;
+                scalerForm.ApplyFromHostShortcut();
+                return;
+            }
             if (row == null) return;
             e.Handled = e.SuppressKeyPress = true;
             if (row.Feature.IsAction) Execute(row.Feature);
@@ -360,6 +383,46 @@ namespace NmsLiveTrainer
             string[] parts = hotkey.Split('+');
             string[] modifiers = parts.Take(parts.Length - 1).ToArray();
             return String.Join("+", ModifierOrder.Where(modifiers.Contains).Concat(new[] { parts[parts.Length - 1] }).ToArray());
+        }
+
+        /// <summary>
+        /// The scaler's host lives as long as its window: closing the window, or LockMembership
+        /// closing it, disposes the host, which restores a preview it still owns.
+        /// </summary>
+        private Form OpenScaler()
+        {
+            scalerHost = new PlacementScalerSessionHost(placementPilotFactory, new PlacementScalerJsonPreferencesStore(AppDomain.CurrentDomain.BaseDirectory));
+            RefreshScaler();
+            scalerForm = new PlacementScalerForm(scalerHost.Controller, scalerHost.ConfirmFreshSolarPreview, scalerHost.Controller.SetHotkey, PlacementWritesAllowed);
+            scalerForm.FormClosed += delegate
+            {
+                PlacementScalerSessionHost host = scalerHost;
+                scalerHost = null; scalerForm = null;
+                Run(host.Dispose);
+            };
+            return scalerForm;
+        }
+
+        private void RefreshScaler()
+        {
+            if (scalerHost == null) return;
+            Run(delegate { scalerHost.Refresh(engine.IsConnected, PlacementWritesAllowed()); });
+            if (scalerForm != null) scalerForm.RefreshView();
+        }
+
+        /// <summary>
+        /// Placement writes wait while another write action runs; the tools that run such actions
+        /// add their condition here.
+        /// </summary>
+        private bool PlacementWritesAllowed()
+        {
+            return !locked;
+        }
+
+        private bool IsScalerShortcut(string pressed)
+        {
+            string hotkey = scalerForm == null ? null : scalerHost.Controller.Preferences.Hotkey;
+            return pressed != null && !String.IsNullOrEmpty(hotkey) && Canonical(hotkey) == pressed;
         }
 
         private void Execute(TrainerFeature feature)
