@@ -79,8 +79,9 @@ namespace NmsLiveTrainer {
             worker.RunWorkerCompleted += delegate(object sender, System.ComponentModel.RunWorkerCompletedEventArgs args) { if (args.Error != null) controller.ReadFailed(args.Error.Message); RefreshView(); };
             FormClosing += new FormClosingEventHandler(HandleFormClosing);
             // The library is loaded only for a fresh controller. Reopening the form over a
-            // controller that already has layouts or a character keeps those selections.
-            if (controller.Layouts.Count == 0 && controller.CharacterToken == null && !controller.RecoveryRequired) controller.LoadLibrary();
+            // controller that already has layouts or a character keeps those selections. A library
+            // that cannot be read still opens the window, with the reason as its status.
+            if (controller.Layouts.Count == 0 && controller.CharacterToken == null && !controller.RecoveryRequired) { try { controller.LoadLibrary(); } catch (Exception error) { controller.ReadFailed(error.Message); } }
             // With exactly one saved layout, that layout is preselected so placement needs one
             // less choice.
             if (!controller.RecoveryRequired && controller.Layouts.Count == 1 && controller.LayoutToken == null) controller.SelectLayout(controller.Layouts[0].Token);

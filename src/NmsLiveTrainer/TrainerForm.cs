@@ -36,7 +36,7 @@ namespace NmsLiveTrainer
         private readonly Timer refreshTimer = new Timer { Interval = 1000 };
         private readonly Label connection, status;
         private readonly Button connectButton, disconnectButton, companionButton, contentButton;
-        private readonly Button starshipButton, scalerButton, generatorButton;
+        private readonly Button starshipButton, scalerButton, generatorButton, themeButton, prefabButton;
         // One generator for the session, so imported companion files stay listed when the
         // generator window is opened again.
         private readonly CompanionGenerator generator = new CompanionGenerator();
@@ -106,6 +106,10 @@ namespace NmsLiveTrainer
             starshipButton.Click += delegate { OpenTool(delegate { return new StarshipEditorForm(starshipEditorFactory()); }); };
             scalerButton = AddButton(toolRow, "Placement scaler", "PlacementScaler", false);
             scalerButton.Click += delegate { if (scalerForm != null) scalerForm.Activate(); else OpenTool(OpenScaler); };
+            themeButton = AddButton(toolRow, "Theme my bases", "ThemeMyBases", false);
+            themeButton.Click += delegate { OpenTool(delegate { return new BaseThemeForm(new BaseThemeController(AccountUnlockTransactions.ThemeServiceFactory.CreateService(AppDomain.CurrentDomain.BaseDirectory, engine.GamePath))); }); };
+            prefabButton = AddButton(toolRow, "Prefab library", "PrefabLibrary", false);
+            prefabButton.Click += delegate { OpenTool(delegate { return new PrefabLibraryForm(new PrefabLibraryController(AccountUnlockTransactions.PrefabPlacementBuilder.CreatePrefabLibraryService(AppDomain.CurrentDomain.BaseDirectory, engine.GamePath)), PlacementWritesAllowed); }); };
             Button membership = AddButton(toolRow, "Membership", "Membership", false);
             membership.Click += delegate { if (OpenMembership != null) OpenMembership(); };
             CheckBox sounds = new CheckBox { Name = "Sounds", Text = "Sounds", Checked = audio.Enabled, AutoSize = true, ForeColor = PrimaryText, Margin = new Padding(8, 9, 0, 0) };
@@ -309,7 +313,7 @@ namespace NmsLiveTrainer
                 contentButton.Enabled = !locked && gameContentFactory != null;
                 starshipButton.Enabled = !locked && starshipEditorFactory != null;
                 scalerButton.Enabled = !locked;
-                generatorButton.Enabled = !locked;
+                generatorButton.Enabled = themeButton.Enabled = prefabButton.Enabled = !locked;
                 foreach (FeatureRow row in rows)
                 {
                     TrainerFeature feature = row.Feature;
@@ -411,12 +415,12 @@ namespace NmsLiveTrainer
         }
 
         /// <summary>
-        /// Placement writes wait while another write action runs; the tools that run such actions
-        /// add their condition here.
+        /// Placement writes wait while another write action runs: a base theme or a prefab
+        /// placement in progress.
         /// </summary>
         private bool PlacementWritesAllowed()
         {
-            return !locked;
+            return !locked && !tools.Any(tool => (tool is BaseThemeForm && ((BaseThemeForm)tool).IsBusy) || (tool is PrefabLibraryForm && ((PrefabLibraryForm)tool).IsBusy));
         }
 
         private bool IsScalerShortcut(string pressed)

@@ -83,7 +83,7 @@ namespace PrefabPlacement {
             lock (sync) {
                 RequireAvailable();
                 requireClosed();
-                transaction.RequireResolved();
+                transaction.RequireIdle();
                 // State is cleared before scanning. If a later step fails, no discovery token
                 // exists and RequireCurrentSelection refuses every Preview and Apply until a full
                 // inspection succeeds.
@@ -91,7 +91,7 @@ namespace PrefabPlacement {
                 previews.Clear();
                 discoveryToken = null;
                 owner = identity.GetIdentity();
-                raw = SaveScanner.Scan(saveRoot);
+                raw = SaveScanner.Inspect(saveRoot);
                 foreach (SaveEntry existing in raw.Saves) {
                     // Only supported names with both the save file and its "mf_" metadata partner
                     // are read and copied.
@@ -136,7 +136,7 @@ namespace PrefabPlacement {
                     SaveEntry selected = null;
                     string blocked = null;
                     try {
-                        selected = SaveScanner.SelectNewest(group);
+                        selected = SaveScanner.Newest(group);
                     }
                     catch (InvalidOperationException inspectionFailure) {
                         blocked = inspectionFailure.Message;
@@ -174,12 +174,12 @@ namespace PrefabPlacement {
         public NmsLiveTrainer.BaseThemePreview Preview(string expectedDiscovery, string characterToken, string semanticPalette) {
             lock (sync) {
                 RequireAvailable();
-                transaction.RequireResolved();
+                transaction.RequireIdle();
                 RequireCurrentSelection(expectedDiscovery, characterToken, semanticPalette);
                 VerifyClosedAndUnchanged();
                 // The newest save is selected again from the stored group. This can still throw if
                 // the group no longer gives a single newest entry.
-                SaveEntry target = SaveScanner.SelectNewest(characters[characterToken]);
+                SaveEntry target = SaveScanner.Newest(characters[characterToken]);
                 VerifyTarget(target);
                 string directory = CreateRequestDirectory("preview");
                 // CopyOriginal checks the live pair before and after copying. The check after
@@ -218,7 +218,7 @@ namespace PrefabPlacement {
         public NmsLiveTrainer.BaseThemeResult Apply(NmsLiveTrainer.BaseThemeRequest request) {
             lock (sync) {
                 RequireAvailable();
-                transaction.RequireResolved();
+                transaction.RequireIdle();
                 // The request id must be exactly 32 lowercase hex characters, the shape
                 // Guid.ToString("N") produces.
                 if (request == null || !Regex.IsMatch(request.RequestId ?? "", "^[a-f0-9]{32}$")) {
@@ -272,7 +272,7 @@ namespace PrefabPlacement {
                         // Set only after the staged files match the receipt. The gated result
                         // check compares the live files only with a staged pair verified this way.
                         prepared = installation;
-                        ThemeRunResult transactionResult = transaction.Install(
+                        ThemeRunResult transactionResult = transaction.Commit(
                             installation,
                             delegate () { VerifyTarget(lease.Target); },
                             delegate () { VerifyInstallTarget(lease.Target); });
@@ -290,11 +290,11 @@ namespace PrefabPlacement {
                         request.RequestId,
                         delegate() {
                             VerifyTarget(lease.Target);
-                            transaction.RequireResolved();
+                            transaction.RequireIdle();
                         },
                         apply,
                         delegate (NmsLiveTrainer.BaseThemeResult result) {
-                            transaction.RequireResolved();
+                            transaction.RequireIdle();
                             // Each outcome is accepted only together with its matching verified
                             // flag. Any other combination throws.
                             if (result.Outcome == NmsLiveTrainer.BaseThemeOutcome.ColorOnlyChanged && result.PairedOutcomeAndColorOnlyDiffVerified && prepared != null) {
@@ -315,7 +315,7 @@ namespace PrefabPlacement {
                             }
                         },
                         delegate() {
-                            transaction.RequireResolved();
+                            transaction.RequireIdle();
                             VerifyTarget(lease.Target);
                         });
                 }
@@ -374,7 +374,7 @@ namespace PrefabPlacement {
             identity.SetIdentity(owner);
             // Any difference from the inspection scan anywhere under the save root fails the
             // check.
-            SaveScanner.RequireUnchanged(raw, SaveScanner.Scan(saveRoot));
+            SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot));
         }
 
         private void VerifyTarget(SaveEntry target) {
@@ -399,7 +399,7 @@ namespace PrefabPlacement {
                 throw new IOException("Steam's author routing changed during installation.");
             }
 
-            SaveScanner.RequireUnchanged(raw, SaveScanner.Scan(saveRoot), target.Directory, target.Name);
+            SaveScanner.RequireExpectedAfterTransaction(raw, SaveScanner.Inspect(saveRoot), target.Directory, target.Name);
         }
 
         private string CopyOriginal(SaveEntry target, string directory) {

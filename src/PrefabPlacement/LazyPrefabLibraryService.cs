@@ -18,7 +18,7 @@ namespace PrefabPlacement {
         /// This only reads the captured layout and never builds the destination, so no game or pin
         /// check runs. Any failure reads as unavailable.
         /// </summary>
-        public bool Available { get { try { BuildLayout(); return true; } catch { return false; } } }
+        public bool Available { get { return UnavailableReason() == null; } }
         public bool SupportsLibraryCapture { get { return false; } }
         /// <summary>
         /// Both stay false until a placement call has built the destination, and reading them never
@@ -26,11 +26,15 @@ namespace PrefabPlacement {
         /// </summary>
         public bool SupportsGuardedPlacement { get { return destination != null && destination.SupportsGuardedPlacement; } }
         public bool RecoveryRequired { get { return destination != null && destination.RecoveryRequired; } }
-        public string AvailabilityStatus { get { if (destination != null) return destination.AvailabilityStatus; return "Prefab One is saved with its complete layout and original wire spans. Save and close No Man's Sky and NomNom, then check your newest character and choose an owned destination for the first test."; } }
+        public string AvailabilityStatus { get { if (destination != null) return destination.AvailabilityStatus; return UnavailableReason() ?? "Prefab One is saved with its complete layout and original wire spans. Save and close No Man's Sky and NomNom, then check your newest character and choose an owned destination for the first test."; } }
         /// <summary>
         /// Before the destination exists, the list holds only the one captured layout.
         /// </summary>
         public IList<PrefabLayoutInfo> ListLayouts() { if (destination != null) return destination.ListLayouts(); return new[] { BuildLayout() }; }
+        /// <summary>
+        /// Why the captured layout cannot be read, or null when it can.
+        /// </summary>
+        private string UnavailableReason() { try { BuildLayout(); return null; } catch (Exception error) { return error.Message; } }
         private PrefabLayoutInfo BuildLayout() {
             PrefabLayoutInfo layout = source.BuildLayoutInfo(); VerificationRecord counts;
             // Without a probe or a record for this token, the reader's counts stand. Otherwise the

@@ -77,7 +77,7 @@ namespace PrefabPlacement
                 // Reset drops every downstream selection, so tokens from a previous discovery no
                 // longer resolve.
                 Ensure(); Guard(); characters.Clear(); Reset();
-                owner = identity.GetIdentity(); raw = SaveScanner.A(saveRoot);
+                owner = identity.GetIdentity(); raw = SaveScanner.Inspect(saveRoot);
                 foreach (SaveEntry save in raw.Saves)
                     if (save.SupportedName && save.CompletePair)
                     {
@@ -91,10 +91,10 @@ namespace PrefabPlacement
                 // Guard, identity and folder state are re-checked after every save has been
                 // inspected, and again once the tokens are issued.
                 Verify(); var result = new List<BaseThemeCharacter>();
-                foreach (IList<SaveEntry> pair in SaveScanner.A(raw))
+                foreach (IList<SaveEntry> pair in SaveScanner.GroupCharacters(raw))
                 {
                     string token = Id(); characters.Add(token, pair); SaveEntry full = null; string reason = null;
-                    try { full = SaveScanner.A(pair); } catch (InvalidOperationException exception) { reason = exception.Message; }
+                    try { full = SaveScanner.Newest(pair); } catch (InvalidOperationException exception) { reason = exception.Message; }
                     // When no complete pair can be formed, the newest entry is still shown for its
                     // labels, and the exception text becomes the blocked reason.
                     SaveEntry target = full ?? pair.OrderByDescending(SavedAt).First();
@@ -121,7 +121,7 @@ namespace PrefabPlacement
         {
             lock (sync)
             {
-                Ensure(); RequireCharacter(discovery, character); Verify(); target = SaveScanner.A(characters[character]);
+                Ensure(); RequireCharacter(discovery, character); Verify(); target = SaveScanner.Newest(characters[character]);
                 Latest(); string inspect = Work("bases"); string original = Original(target, inspect, true);
                 copied = backend.BeginSession(inspect, original, target.Name, target.Data, target.Metadata);
                 // The copied session must agree on slot and context with the newest target picked
@@ -435,7 +435,7 @@ namespace PrefabPlacement
             RejectLive(saveRoot); RejectLive(requestRoot); RejectLive(libraryRoot);
         }
         private void Guard() { requireClosedAndCurrentGameAndTable(); }
-        private void Verify() { Guard(); identity.SetIdentity(owner); SaveScanner.A(raw, SaveScanner.A(saveRoot)); }
+        private void Verify() { Guard(); identity.SetIdentity(owner); SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot)); }
         private void Latest()
         {
             Verify(); if (target == null || !SteamThemeIdentityProvider.A(owner, target.Directory)) throw new InvalidDataException("Newest target not routed to attested Steam identity.");
@@ -471,7 +471,7 @@ namespace PrefabPlacement
         {
             // The name must not be blank, must have no leading or trailing whitespace and no
             // control characters, and must be at most 80 characters.
-            if (string.IsNullOrWhiteSpace(value) || value != value.Trim() || value.Length > 80 || value.Any(char.IsControl)) throw new InvalidDataException("Layout name must contain1–80 visible characters.");
+            if (string.IsNullOrWhiteSpace(value) || value != value.Trim() || value.Length > 80 || value.Any(char.IsControl)) throw new InvalidDataException("Layout name must contain 1–80 visible characters.");
             return value;
         }
         private static string Id() { return Guid.NewGuid().ToString("N"); }

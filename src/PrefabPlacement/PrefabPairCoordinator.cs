@@ -154,7 +154,7 @@ namespace PrefabPlacement
                 else if (!approvedGuards.Contains("ExactWiredAppendPair|RecoverySemanticValidation|" + expectedAccount)) throw new InvalidDataException("Applied recovery lacks approved account semantic check.");
             }
         }
-        private Dictionary<string, object> ValidateRequest(AppendPlan h)
+        internal Dictionary<string, object> ValidateRequest(AppendPlan h)
         {
             // Ids must be 32 lowercase hex characters and the spec hash 64. Null is treated as
             // empty and fails.

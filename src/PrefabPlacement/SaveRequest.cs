@@ -11,14 +11,14 @@ namespace PrefabPlacement
             SchemaVersion = version;
             Operation = operation;
             RequestId = requestId;
-            Root = root;
+            PairRequestRoot = root;
             Nonce = nonce;
         }
 
         public TVersion SchemaVersion { get; private set; }
         public TOperation Operation { get; private set; }
         public TRequestId RequestId { get; private set; }
-        public TRoot Root { get; private set; }
+        public TRoot PairRequestRoot { get; private set; }
         public TNonce Nonce { get; private set; }
     }
 }
