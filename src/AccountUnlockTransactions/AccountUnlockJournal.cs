@@ -5,6 +5,8 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using NmsLiveTrainer;
 using PrefabPlacement;
+using UnlockRequest = AccountUnlockTransactions.PairTransactionPlan;
+using UnlockResult = AccountUnlockTransactions.PairTransactionResult;
 
 namespace AccountUnlockTransactions
 {
@@ -65,7 +67,7 @@ namespace AccountUnlockTransactions
         internal void ThrowIfRecoveryRequired()
         {
             if (RecoveryRequired) throw new IOException(
-                "A account-unlock request has an unresolved outcome. Review its request/backup; do not send another edit.");
+                "An account-unlock request has an unresolved outcome. Review its request/backup; do not send another edit.");
         }
 
         internal UnlockResult CommitAccountUnlock(UnlockRequest plan,

@@ -133,7 +133,7 @@ namespace AccountUnlockTransactions {
 
   private void Validate(PairTransactionPlan plan) {
    // RequestId must be exactly 32 lowercase hex characters, the length of a Guid in "N" format.
-   if (plan == null || !Regex.IsMatch(plan.RequestId ?? "", "^[a-f0-9]{32}$") || !SaveScanner.B(plan.Name)) throw new System.IO.InvalidDataException("Invalid bound pair transaction.");
+   if (plan == null || !Regex.IsMatch(plan.RequestId ?? "", "^[a-f0-9]{32}$") || !SaveScanner.SupportedName(plan.Name)) throw new System.IO.InvalidDataException("Invalid bound pair transaction.");
    FileSnapshotReader.A(plan.LiveDirectory, liveRoot); FileSnapshotReader.A(plan.BackupDirectory, requestRoot); FileSnapshotReader.A(plan.StagedDirectory, requestRoot);
    if (Path.GetDirectoryName(plan.BackupDirectory) != Path.GetDirectoryName(plan.StagedDirectory) || Path.GetFileName(plan.BackupDirectory) != "original" || Path.GetFileName(plan.StagedDirectory) != "staged") throw new System.IO.InvalidDataException("Backup/stage transaction paths do not match.");
    if (plan.OriginalData == null || plan.OriginalMetadata == null || plan.DesiredData == null || plan.DesiredMetadata == null) throw new System.IO.InvalidDataException("Missing exact pair bytes.");

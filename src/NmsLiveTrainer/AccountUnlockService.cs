@@ -8,6 +8,8 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using AccountUnlockTransactions;
 using PrefabPlacement;
+using UnlockRequest = AccountUnlockTransactions.PairTransactionPlan;
+using UnlockResult = AccountUnlockTransactions.PairTransactionResult;
 namespace NmsLiveTrainer
 {
     /// <summary>
@@ -36,7 +38,7 @@ namespace NmsLiveTrainer
             // Recover runs before any state is reset, so an unresolved earlier transaction blocks
             // even inspection. directory stays null until a folder is chosen, so a failed Inspect
             // leaves nothing Validate will accept.
-            lock (sync) { Recover(); DiscardPreview(); directory = null; data = null; metadata = null; owner = identity.GetIdentity(); characters = SaveScanner.Scan(saveRoot);
+            lock (sync) { Recover(); DiscardPreview(); directory = null; data = null; metadata = null; owner = identity.GetIdentity(); characters = SaveScanner.Inspect(saveRoot);
                 // Zero folders and several folders for the verified account are both refused.
                 string[] live = characters.Accounts.Where(e => OwnsFolder(e)).ToArray(); if (live.Length != 1) throw new InvalidOperationException("Exactly one save folder for Steam's verified active account is required."); directory = live[0];
                 // Only the 432-byte metadata layout is accepted, and any other length stops before
@@ -126,7 +128,7 @@ namespace NmsLiveTrainer
         /// A rescan must match Inspect's scan, and the chosen folder must still belong to the
         /// verified owner.
         /// </summary>
-        void Validate() { ContentKitService.EnsureGameNotRunning(); if (owner == null || characters == null || directory == null) throw new InvalidOperationException("Inspect the active Steam account first."); identity.SetIdentity(owner); Validator(); SaveScanner.EnsureUnchanged(characters, SaveScanner.Scan(saveRoot)); if (!SteamThemeIdentityProvider.OwnsSaveFolder(owner, directory)) throw new IOException("The Steam account routing changed."); }
+        void Validate() { ContentKitService.EnsureGameNotRunning(); if (owner == null || characters == null || directory == null) throw new InvalidOperationException("Inspect the active Steam account first."); identity.SetIdentity(owner); Validator(); SaveScanner.RequireSameSnapshot(characters, SaveScanner.Inspect(saveRoot)); if (!SteamThemeIdentityProvider.OwnsSaveFolder(owner, directory)) throw new IOException("The Steam account routing changed."); }
         void Live() {
             Validate();
             // Any drift from the Inspect snapshots throws here.

@@ -111,7 +111,7 @@ namespace NmsLiveTrainer
                 // changed while the helpers ran aborts the whole inspection.
                 guard(false);
                 List<ContentKitCharacter> result = new List<ContentKitCharacter>();
-                foreach (IList<SaveEntry> account in SaveScanner.Accounts(raw))
+                foreach (IList<SaveEntry> account in SaveScanner.GroupCharacters(raw))
                 {
                     SaveEntry newest = null; string invalid = null;
                     try { newest = SaveScanner.Newest(account); } catch (InvalidOperationException exception) { invalid = exception.Message; }
@@ -313,13 +313,13 @@ namespace NmsLiveTrainer
         /// </summary>
         private void guard(bool afterWrite)
         {
-            EnsureGameNotRunning(); identity.SetIdentity(owner); VerifyInstalledPackage(); if (!afterWrite) SaveScanner.Verify(raw, SaveScanner.Inspect(saveRoot));
+            EnsureGameNotRunning(); identity.SetIdentity(owner); VerifyInstalledPackage(); if (!afterWrite) SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot));
         }
         /// <summary>
         /// The size caps match those used when the snapshots were first read.
         /// </summary>
         private void Verify(SaveEntry selected) { guard(false); if (!SteamThemeIdentityProvider.Matches(owner, selected.Directory)) throw new IOException("Steam account routing changed."); FileSnapshotReader.VerifyFile(selected.Data, FileSnapshotReader.ReadFile(Path.Combine(selected.Directory, selected.Name), 16 * 1024 * 1024)); FileSnapshotReader.VerifyFile(selected.Metadata, FileSnapshotReader.ReadFile(Path.Combine(selected.Directory, "mf_" + selected.Name), 1024 * 1024)); }
-        private void VerifyWritten(SaveEntry selected) { guard(true); if (!SteamThemeIdentityProvider.Matches(owner, selected.Directory)) throw new IOException("Steam account routing changed."); SaveScanner.VerifyUnchangedExcept(raw, SaveScanner.Inspect(saveRoot), selected.Directory, selected.Name); }
+        private void VerifyWritten(SaveEntry selected) { guard(true); if (!SteamThemeIdentityProvider.Matches(owner, selected.Directory)) throw new IOException("Steam account routing changed."); SaveScanner.RequireExpectedAfterTransaction(raw, SaveScanner.Inspect(saveRoot), selected.Directory, selected.Name); }
         /// <summary>
         /// The installed pair must hash to the staged bytes and keep the original creation and
         /// write times of both files, so the commit has to preserve timestamps as well as content.

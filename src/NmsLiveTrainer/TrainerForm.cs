@@ -36,7 +36,7 @@ namespace NmsLiveTrainer
         private readonly Timer refreshTimer = new Timer { Interval = 1000 };
         private readonly Label connection, status;
         private readonly Button connectButton, disconnectButton, companionButton, contentButton;
-        private readonly Button starshipButton, scalerButton, generatorButton, themeButton, prefabButton;
+        private readonly Button starshipButton, scalerButton, generatorButton, themeButton, prefabButton, itemsButton, unlocksButton;
         // One generator for the session, so imported companion files stay listed when the
         // generator window is opened again.
         private readonly CompanionGenerator generator = new CompanionGenerator();
@@ -71,7 +71,7 @@ namespace NmsLiveTrainer
             KeyPreview = true;
 
             TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(24, 18, 24, 12), ColumnCount = 1, RowCount = 5 };
-            foreach (float height in new[] { 78f, 50f, 50f, 0f, 40f })
+            foreach (float height in new[] { 78f, 50f, 94f, 0f, 40f })
                 root.RowStyles.Add(height == 0f ? new RowStyle(SizeType.Percent, 100f) : new RowStyle(SizeType.Absolute, height));
             Controls.Add(root);
             Panel header = new Panel { Dock = DockStyle.Fill };
@@ -110,6 +110,10 @@ namespace NmsLiveTrainer
             themeButton.Click += delegate { OpenTool(delegate { return new BaseThemeForm(new BaseThemeController(AccountUnlockTransactions.ThemeServiceFactory.CreateService(AppDomain.CurrentDomain.BaseDirectory, engine.GamePath))); }); };
             prefabButton = AddButton(toolRow, "Prefab library", "PrefabLibrary", false);
             prefabButton.Click += delegate { OpenTool(delegate { return new PrefabLibraryForm(new PrefabLibraryController(AccountUnlockTransactions.PrefabPlacementBuilder.CreatePrefabLibraryService(AppDomain.CurrentDomain.BaseDirectory, engine.GamePath)), PlacementWritesAllowed); }); };
+            itemsButton = AddButton(toolRow, "Add items", "AddItems", false);
+            itemsButton.Click += delegate { OpenTool(delegate { return new ContentKitForm(UnavailableContentKitService.Open(AppDomain.CurrentDomain.BaseDirectory)); }); };
+            unlocksButton = AddButton(toolRow, "Title && appearance", "TitleAndAppearance", false);
+            unlocksButton.Click += delegate { OpenTool(delegate { return new AccountUnlockForm(new AccountUnlockService(AppDomain.CurrentDomain.BaseDirectory)); }); };
             Button membership = AddButton(toolRow, "Membership", "Membership", false);
             membership.Click += delegate { if (OpenMembership != null) OpenMembership(); };
             CheckBox sounds = new CheckBox { Name = "Sounds", Text = "Sounds", Checked = audio.Enabled, AutoSize = true, ForeColor = PrimaryText, Margin = new Padding(8, 9, 0, 0) };
@@ -313,7 +317,7 @@ namespace NmsLiveTrainer
                 contentButton.Enabled = !locked && gameContentFactory != null;
                 starshipButton.Enabled = !locked && starshipEditorFactory != null;
                 scalerButton.Enabled = !locked;
-                generatorButton.Enabled = themeButton.Enabled = prefabButton.Enabled = !locked;
+                generatorButton.Enabled = themeButton.Enabled = prefabButton.Enabled = itemsButton.Enabled = unlocksButton.Enabled = !locked;
                 foreach (FeatureRow row in rows)
                 {
                     TrainerFeature feature = row.Feature;
