@@ -6,17 +6,21 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using AccountUnlockTransactions;
+using NmsLiveTrainer.TravelCandidate;
 
 namespace NmsLiveTrainer
 {
     /// <summary>
     /// Applies the profile's feature bindings to a running game whose executable matches the
     /// profile. Every write is checked before, paused, read back and rolled back on failure, and
-    /// every applied feature is restored before the engine detaches.
+    /// every applied feature is restored before the engine detaches. While travel runs the engine
+    /// is suspended: the applied features are restored and every write is refused until a verified
+    /// arrival resumes the remembered features.
     /// </summary>
-    internal sealed class TrainerEngine : IDisposable
+    internal sealed class TrainerEngine : IDisposable, ITravelMutationSuspension, ITravelSuspensionRecovery
     {
         private const string Disconnected = "Connect to a loaded save.";
+        private const string SuspendedForTravel = "Trainer edits are suspended while travel runs.";
 
         private readonly GameProfile profile;
         private readonly string logPath;
@@ -34,6 +38,8 @@ namespace NmsLiveTrainer
         private string gamePath = String.Empty;
         private string status = "Start No Man's Sky, load your save, then connect.";
         private string lockReason;
+        private string travelRequestId;
+        private string resumedRequestId;
         private StreamWriter log;
 
         internal TrainerEngine(GameProfile profile, string logPath, Action<Process> requireMemberAccess)
@@ -83,6 +89,8 @@ namespace NmsLiveTrainer
         public string GamePath { get { return gamePath; } }
 
         public bool IsLocked { get { return lockReason != null; } }
+
+        public bool SupportsGuardedSuspension { get { return true; } }
 
         public void Connect()
         {
@@ -170,6 +178,11 @@ namespace NmsLiveTrainer
             int available = Features.Count(feature => feature.Available);
             status = "Connected: " + available + " of " + Features.Count + " features available.";
             Log("connect: " + (game == null ? "test session" : gamePath) + "; " + available + " of " + Features.Count + " features available");
+            ApplyRemembered();
+        }
+
+        private void ApplyRemembered()
+        {
             foreach (TrainerFeature feature in Features)
             {
                 if (!feature.Enabled || !feature.Available || feature.IsAction) continue;
@@ -284,6 +297,61 @@ namespace NmsLiveTrainer
             status = errors.Count == 0 ? lockReason : lockReason + " " + status;
         }
 
+        /// <summary>
+        /// Restores every applied feature before the trip is reserved. A restore that fails puts
+        /// the remembered features back and refuses the trip. The same request may suspend again.
+        /// </summary>
+        public TravelSuspensionLease SuspendBeforeReserve(TravelRequest request)
+        {
+            if (request == null || !TravelValidation.HexToken(request.RequestId, 32)) throw new ArgumentException("The travel request has no valid id.", "request");
+            if (travelRequestId != request.RequestId)
+            {
+                RefuseWhenLocked();
+                travelRequestId = request.RequestId;
+                resumedRequestId = null;
+                foreach (TrainerFeature feature in Features.Where(item => applied.ContainsKey(item.Id)).ToList())
+                {
+                    try
+                    {
+                        Restore(feature);
+                    }
+                    catch (Exception error)
+                    {
+                        travelRequestId = null;
+                        Refuse(feature, error);
+                        ApplyRemembered();
+                        throw new InvalidOperationException("Trainer edits could not be suspended, so travel was not requested. " + error.Message, error);
+                    }
+                }
+                foreach (TrainerFeature feature in Features) feature.Status = SuspendedForTravel;
+                Log("suspend for travel " + request.RequestId);
+            }
+            return new TravelSuspensionLease { Suspended = true, RequestId = request.RequestId };
+        }
+
+        /// <summary>
+        /// The arrival's session is read again and the remembered features are applied to it
+        /// before the lease is released; if that fails the engine stays suspended.
+        /// </summary>
+        public void ResumeAfterVerifiedLoadedState(TravelSuspensionLease lease, TravelResumeProof proof)
+        {
+            if (lease == null || !lease.Suspended || travelRequestId == null || lease.RequestId != travelRequestId)
+                throw new InvalidOperationException("This travel lease does not hold the trainer's suspension.");
+            if (proof == null || !proof.FreshStableLoadedState || !proof.NativeLoadedSystemVerified)
+                throw new InvalidOperationException("Trainer edits resume only after a verified loaded state.");
+            if (IsConnected) Attach();
+            else foreach (TrainerFeature feature in Features) feature.Status = lockReason ?? Disconnected;
+            resumedRequestId = travelRequestId;
+            travelRequestId = null;
+            lease.Suspended = false;
+            Log("resume after travel " + resumedRequestId);
+        }
+
+        public bool IsResumeRecorded(TravelRequest request)
+        {
+            return request != null && resumedRequestId != null && request.RequestId == resumedRequestId;
+        }
+
         public void Dispose()
         {
             Shutdown();
@@ -300,9 +368,10 @@ namespace NmsLiveTrainer
 
         private void RefuseWhenLocked()
         {
-            if (lockReason == null) return;
-            Log("refused (locked): " + lockReason);
-            throw new InvalidOperationException(lockReason);
+            if (lockReason == null && travelRequestId == null) return;
+            string reason = lockReason ?? SuspendedForTravel;
+            Log("refused (locked): " + reason);
+            throw new InvalidOperationException(reason);
         }
 
         private void Refuse(TrainerFeature feature, Exception error)

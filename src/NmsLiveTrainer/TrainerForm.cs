@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using NmsLiveTrainer.TravelCandidate;
 
 namespace NmsLiveTrainer
 {
@@ -36,7 +37,7 @@ namespace NmsLiveTrainer
         private readonly Timer refreshTimer = new Timer { Interval = 1000 };
         private readonly Label connection, status;
         private readonly Button connectButton, disconnectButton, companionButton, contentButton;
-        private readonly Button starshipButton, scalerButton, generatorButton, themeButton, prefabButton, itemsButton, unlocksButton;
+        private readonly Button starshipButton, scalerButton, generatorButton, themeButton, prefabButton, itemsButton, unlocksButton, travelButton;
         // One generator for the session, so imported companion files stay listed when the
         // generator window is opened again.
         private readonly CompanionGenerator generator = new CompanionGenerator();
@@ -114,6 +115,8 @@ namespace NmsLiveTrainer
             itemsButton.Click += delegate { OpenTool(delegate { return new ContentKitForm(UnavailableContentKitService.Open(AppDomain.CurrentDomain.BaseDirectory)); }); };
             unlocksButton = AddButton(toolRow, "Title && appearance", "TitleAndAppearance", false);
             unlocksButton.Click += delegate { OpenTool(delegate { return new AccountUnlockForm(new AccountUnlockService(AppDomain.CurrentDomain.BaseDirectory)); }); };
+            travelButton = AddButton(toolRow, "Travel", "Travel", false);
+            travelButton.Click += delegate { OpenTravel(); };
             Button membership = AddButton(toolRow, "Membership", "Membership", false);
             membership.Click += delegate { if (OpenMembership != null) OpenMembership(); };
             CheckBox sounds = new CheckBox { Name = "Sounds", Text = "Sounds", Checked = audio.Enabled, AutoSize = true, ForeColor = PrimaryText, Margin = new Padding(8, 9, 0, 0) };
@@ -311,17 +314,18 @@ namespace NmsLiveTrainer
                 connection.Text = (connected ? "● CONNECTED · " : "○ DISCONNECTED · ") + engine.ConnectionStatus;
                 connection.ForeColor = connected ? Accent : MutedText;
                 toolTip.SetToolTip(connection, engine.GamePath);
-                connectButton.Enabled = !locked && !connected;
+                bool travelling = TravelBlocksWrites();
+                connectButton.Enabled = !locked && !travelling && !connected;
                 disconnectButton.Enabled = !locked && connected;
                 companionButton.Enabled = !locked && companionMembership && companionEditorFactory != null;
                 contentButton.Enabled = !locked && gameContentFactory != null;
                 starshipButton.Enabled = !locked && starshipEditorFactory != null;
                 scalerButton.Enabled = !locked;
-                generatorButton.Enabled = themeButton.Enabled = prefabButton.Enabled = itemsButton.Enabled = unlocksButton.Enabled = !locked;
+                generatorButton.Enabled = themeButton.Enabled = prefabButton.Enabled = itemsButton.Enabled = unlocksButton.Enabled = travelButton.Enabled = !locked;
                 foreach (FeatureRow row in rows)
                 {
                     TrainerFeature feature = row.Feature;
-                    bool usable = !locked && (!connected || feature.Available);
+                    bool usable = !locked && !travelling && (!connected || feature.Available);
                     row.Status.Text = String.IsNullOrEmpty(feature.Status) ? feature.Description : feature.Description + Environment.NewLine + feature.Status;
                     toolTip.SetToolTip(row.Status, row.Status.Text);
                     row.Hotkey.Enabled = row.SetHotkey.Enabled = !locked;
@@ -348,7 +352,7 @@ namespace NmsLiveTrainer
         private void OnHotkey(object sender, KeyEventArgs e)
         {
             // Typing into a text field never triggers a feature.
-            if (locked || ActiveControl is TextBoxBase || ActiveControl is NumericUpDown) return;
+            if (locked || TravelBlocksWrites() || ActiveControl is TextBoxBase || ActiveControl is NumericUpDown) return;
             string pressed = PressedHotkey(e.KeyData);
             FeatureRow row = pressed == null ? null : rows.FirstOrDefault(r =>
                 !String.IsNullOrEmpty(r.Feature.Hotkey) && Canonical(r.Feature.Hotkey) == pressed);
@@ -424,7 +428,37 @@ namespace NmsLiveTrainer
         /// </summary>
         private bool PlacementWritesAllowed()
         {
-            return !locked && !tools.Any(tool => (tool is BaseThemeForm && ((BaseThemeForm)tool).IsBusy) || (tool is PrefabLibraryForm && ((PrefabLibraryForm)tool).IsBusy));
+            return !locked && !TravelBlocksWrites() && !tools.Any(tool => (tool is BaseThemeForm && ((BaseThemeForm)tool).IsBusy) || (tool is PrefabLibraryForm && ((PrefabLibraryForm)tool).IsBusy));
+        }
+
+        /// <summary>
+        /// One travel window at a time, over the bridge to the resident runtime, with the trainer
+        /// as its suspension and the release the bridge pins.
+        /// </summary>
+        private void OpenTravel()
+        {
+            TravelForm open = tools.OfType<TravelForm>().FirstOrDefault();
+            if (open != null)
+            {
+                open.Activate();
+                return;
+            }
+            OpenTool(delegate
+            {
+                string app = AppDomain.CurrentDomain.BaseDirectory;
+                return new TravelForm(new BridgeTravelClient(app),
+                    new TravelBookmarkStore(Path.Combine(Path.GetDirectoryName(settingsPath), "travel-bookmarks.json")),
+                    engine, new PrefabPlacement.ShipBridgeClient(app).ManifestHash);
+            });
+        }
+
+        /// <summary>
+        /// While travel works, holds an unresolved trip or keeps the trainer suspended, the
+        /// window's write actions are off.
+        /// </summary>
+        private bool TravelBlocksWrites()
+        {
+            return tools.OfType<TravelForm>().Any(travel => travel.IsBusy || travel.HasPendingTravel || travel.MutationsSuspended);
         }
 
         private bool IsScalerShortcut(string pressed)

@@ -278,7 +278,7 @@ namespace NmsLiveTrainer.TravelCandidate
                 }
                 else if (pending == null)
                 {
-                    statusText = observed.Status ?? "Current location read. Choose a destination, then click Travel.";
+                    statusText = String.IsNullOrEmpty(observed.Status) ? "Current location read. Choose a destination, then click Travel." : observed.Status;
                 }
                 if (observed.Current != null)
                 {
