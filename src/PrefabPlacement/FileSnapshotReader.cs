@@ -28,6 +28,9 @@ namespace PrefabPlacement
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 before = new FileInfo(path);
+                // FileInfo reads the file's data lazily, on first use; without this the "before"
+                // stamps would be taken after the read, together with "after".
+                before.Refresh();
                 if (stream.Length < 1 || stream.Length > maximum)
                     throw new InvalidDataException("A file is empty or larger than its size bound: " + Path.GetFileName(path));
                 bytes = new byte[stream.Length];
