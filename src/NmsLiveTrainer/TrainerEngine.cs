@@ -185,7 +185,7 @@ namespace NmsLiveTrainer
         {
             foreach (TrainerFeature feature in Features)
             {
-                if (!feature.Enabled || !feature.Available || feature.IsAction) continue;
+                if (!feature.Enabled || !feature.Available || feature.IsAction || applied.ContainsKey(feature.Id)) continue;
                 try
                 {
                     Apply(feature);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using NmsLiveTrainer.Stubs;
+using NmsLiveTrainer.TravelCandidate;
 using Xunit;
 
 namespace NmsLiveTrainer.Tests
@@ -150,6 +151,28 @@ namespace NmsLiveTrainer.Tests
                 Assert.Equal(7, Number(memory));
                 Assert.Equal(error.Message, Feature(engine, value.Id).Status);
                 Assert.False(Feature(engine, value.Id).Enabled);
+            }
+        }
+
+        [Fact]
+        public void AFailedTravelSuspensionLeavesTheFeaturesItDidNotReachApplied()
+        {
+            GameProfile toggles = GameProfile.Parse("{\"Version\":\"185034\",\"Sha256\":\"" + profile.Sha256 + "\",\"PartialCompatibility\":true,\"SessionGuard\":{\"DataRva\":\"0x6F6C288\",\"SpawnedOffset\":\"0x72FF40\"},\"Bindings\":["
+                + "{\"Id\":\"a\",\"Name\":\"A\",\"Category\":\"C\",\"Kind\":\"Toggle\",\"Rva\":\"0x1000\",\"Expected\":\"74 05\",\"Patch\":\"EB 05\"},"
+                + "{\"Id\":\"b\",\"Name\":\"B\",\"Category\":\"C\",\"Kind\":\"Toggle\",\"Rva\":\"0x1010\",\"Expected\":\"75 05\",\"Patch\":\"EB 05\"}]}");
+            StandInGameMemory memory = LayOut(toggles);
+            using (TrainerEngine engine = Engine(toggles))
+            {
+                engine.AttachTestSession(memory, Base);
+                engine.SetEnabled("a", true);
+                engine.SetEnabled("b", true);
+                memory.FailNextPause = true;
+                Assert.Throws<InvalidOperationException>(() => engine.SuspendBeforeReserve(new TravelRequest { RequestId = new string('a', 32) }));
+                Assert.False(Feature(engine, "a").Enabled);
+                Assert.True(Feature(engine, "b").Enabled);
+                Assert.Equal(new byte[] { 0xEB, 0x05 }, memory.Read(Base + 0x1010, 2));
+                engine.SetEnabled("b", false);
+                Assert.Equal(new byte[] { 0x75, 0x05 }, memory.Read(Base + 0x1010, 2));
             }
         }
 
