@@ -6,6 +6,7 @@ using System.Linq;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
+using static NmsLiveTrainer.Tests.FormControls;
 
 namespace NmsLiveTrainer.Tests
 {
@@ -204,11 +205,6 @@ namespace NmsLiveTrainer.Tests
         private Dictionary<string, object> Read(string path)
         {
             return (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(path));
-        }
-
-        private static T Find<T>(Form form, string name) where T : Control
-        {
-            return (T)form.Controls.Find(name, true).Single();
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static NmsLiveTrainer.Tests.FormControls;
 
 namespace NmsLiveTrainer.Tests
 {
@@ -115,11 +116,6 @@ namespace NmsLiveTrainer.Tests
         private static string Catalogue(string rows)
         {
             return "{\"schemaVersion\":1,\"snapshotKind\":\"installed-baseline\",\"installedBuildId\":\"25732212\",\"targetBuildId\":\"26540391\",\"verifiedUpdateAdditions\":false,\"createsItems\":false,\"saveWriteAuthorized\":false,\"entries\":[" + rows + "]}";
-        }
-
-        private static T Find<T>(Control form, string name) where T : Control
-        {
-            return (T)form.Controls.Find(name, true).Single();
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using AccountUnlockTransactions;
 using PrefabPlacement;
 using Xunit;
+using static NmsLiveTrainer.Tests.FormControls;
 
 namespace NmsLiveTrainer.Tests
 {
@@ -191,11 +192,6 @@ namespace NmsLiveTrainer.Tests
         private static string Id()
         {
             return Guid.NewGuid().ToString("N");
-        }
-
-        private static T Find<T>(Form form, string name) where T : Control
-        {
-            return (T)form.Controls.Find(name, true).Single();
         }
 
         /// <summary>

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using AccountUnlockTransactions;
 using NmsLiveTrainer.Stubs;
 using Xunit;
+using static NmsLiveTrainer.Tests.FormControls;
 
 namespace NmsLiveTrainer.Tests
 {
@@ -224,7 +225,5 @@ namespace NmsLiveTrainer.Tests
             form.Show();
             return form;
         }
-
-        private static T Find<T>(Form form, string name) where T : Control { return (T)form.Controls.Find(name, true).Single(); }
     }
 }

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using NmsLiveTrainer.Stubs;
 using Xunit;
+using static NmsLiveTrainer.Tests.FormControls;
 
 namespace NmsLiveTrainer.Tests
 {
@@ -142,11 +143,6 @@ namespace NmsLiveTrainer.Tests
             TrainerForm form = new TrainerForm(engine, companions, null, null, Path.Combine(folder, "trainer-settings.json"));
             form.Show();
             return form;
-        }
-
-        private static T Find<T>(Form form, string name) where T : Control
-        {
-            return (T)form.Controls.Find(name, true).Single();
         }
     }
 }

@@ -11,6 +11,7 @@ using NmsLiveTrainer.Stubs;
 using NmsLiveTrainer.TravelCandidate;
 using NmsLiveTrainer.WorkshopCandidate;
 using Xunit;
+using static NmsLiveTrainer.Tests.FormControls;
 
 namespace NmsLiveTrainer.Tests
 {
@@ -193,8 +194,6 @@ namespace NmsLiveTrainer.Tests
             public readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
             public override void Post(SendOrPostCallback callback, object state) { Work.Add(() => callback(state)); }
         }
-
-        private static T Find<T>(Form form, string name) where T : Control { return (T)form.Controls.Find(name, true).Single(); }
 
         private static TravelRequest NewRequest() =>
             Request(TravelResponseParser.ParseSnapshot(Snapshot(), Release, out Dictionary<string, TravelEvaluation> choices), choices["2205D058AC1D:0"]);

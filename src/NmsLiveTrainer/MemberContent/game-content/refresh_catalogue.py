@@ -109,7 +109,7 @@ def previous_baseline(state):
     return baseline, identities, previous.get("targetBuildId")
 
 
-def scan(request_id, game, state, job):
+def scan(game, state, job):
     game_root = os.path.dirname(os.path.dirname(game))
     build = installed_build(game_root)
     table_folder = os.path.join(game_root, *TABLES.split("/"))
@@ -204,7 +204,7 @@ def main():
     request_id = ""
     try:
         request_id, game = read_request(arguments.request)
-        reply = scan(request_id, game, arguments.state, os.path.dirname(os.path.abspath(arguments.request)))
+        reply = scan(game, arguments.state, os.path.dirname(os.path.abspath(arguments.request)))
         reply.update({"schemaVersion": 1, "requestId": request_id, "ok": True})
         code = 0
     except (ScanError, OSError, ValueError, ElementTree.ParseError, subprocess.SubprocessError) as error:
