@@ -58,6 +58,7 @@ namespace NmsLiveTrainer
             root.Controls.Add(header, 0, 0);
 
             TableLayoutPanel actions = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3 };
+            actions.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 132f));
             actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 166f));
@@ -102,6 +103,7 @@ namespace NmsLiveTrainer
             root.Controls.Add(content, 0, 2);
 
             TableLayoutPanel footer = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
+            footer.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             footer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             footer.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 185f));
             footer.Controls.Add(Line("Save in-game to keep applied changes.", 9f, TrainerForm.MutedText), 0, 0);

@@ -44,6 +44,7 @@ namespace NmsLiveTrainer
         private Func<GameContentForm> gameContentFactory;
         private PlacementScalerSessionHost scalerHost;
         private PlacementScalerForm scalerForm;
+        private bool scalerWritesAllowed;
         private bool companionMembership;
         private bool locked;
         private bool refreshing;
@@ -157,12 +158,14 @@ namespace NmsLiveTrainer
             };
         }
 
+        /// <summary>
+        /// The callers size the button themselves; under Mono its caption needs a height of 24.
+        /// </summary>
         public static Button CreateButton(string text, bool accent)
         {
             return new Button
             {
-                Text = text, AutoSize = true, MinimumSize = new Size(65, 35), Padding = new Padding(7, 1, 7, 1),
-                Margin = new Padding(0, 0, 8, 0), FlatStyle = FlatStyle.Flat,
+                Text = text, MinimumSize = new Size(0, 24), Margin = new Padding(0, 0, 8, 0), FlatStyle = FlatStyle.Flat,
                 FlatAppearance = { BorderColor = accent ? Accent : Color.FromArgb(64, 78, 98) },
                 BackColor = accent ? Accent : Surface, ForeColor = accent ? Canvas : PrimaryText, UseVisualStyleBackColor = false,
             };
@@ -297,6 +300,10 @@ namespace NmsLiveTrainer
             {
                 button.Dock = DockStyle.Fill; button.Margin = new Padding(8, 7, 0, 7);
             }
+            else
+            {
+                button.AutoSize = true; button.MinimumSize = new Size(65, 35); button.Padding = new Padding(7, 1, 7, 1);
+            }
             parent.Controls.Add(button);
             return button;
         }
@@ -415,11 +422,20 @@ namespace NmsLiveTrainer
             return scalerForm;
         }
 
+        /// <summary>
+        /// The scaler's view is refreshed only when the host's refresh or the write gate changed
+        /// what it shows, so a refusal the window shows stays until the user's next action.
+        /// </summary>
         private void RefreshScaler()
         {
             if (scalerHost == null) return;
-            Run(delegate { scalerHost.Refresh(engine.IsConnected, PlacementWritesAllowed()); });
-            if (scalerForm != null) scalerForm.RefreshView();
+            PlacementScalerController controller = scalerHost.Controller;
+            Func<string> view = delegate { return controller.Status + controller.StatusText + controller.CanApply + controller.CanRestore + controller.Preferences.Armed; };
+            string before = view();
+            bool allowed = PlacementWritesAllowed();
+            Run(delegate { scalerHost.Refresh(engine.IsConnected, allowed); });
+            if (scalerForm != null && (view() != before || allowed != scalerWritesAllowed)) scalerForm.RefreshView();
+            scalerWritesAllowed = allowed;
         }
 
         /// <summary>

@@ -117,6 +117,11 @@ namespace NmsLiveTrainer.Tests
                 Assert.Equal("Ctrl+Alt+P", Find<TextBox>(scaler, "PlacementScalerShortcut").Text);
                 Find<Button>(scaler, "ConfirmFreshSolarPreview").PerformClick();
                 Assert.Equal("Connect to a loaded save for the experimental Solar preview pilot.", Find<Label>(scaler, "PlacementScalerStatus").Text);
+                Find<TextBox>(scaler, "PlacementScalerShortcut").Text = "Ctrl+Ctrl+P";
+                Find<Button>(scaler, "SavePlacementScalerShortcut").PerformClick();
+                // The main window's one-second refresh leaves the refusal in place.
+                typeof(TrainerForm).GetMethod("RefreshScaler", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                Assert.Equal("Use Ctrl, Alt, Shift or Win once, followed by one key.", Find<Label>(scaler, "PlacementScalerStatus").Text);
             }
         }
 
