@@ -15,7 +15,7 @@ namespace NmsLiveTrainer
     /// profile. Every write is checked before, paused, read back and rolled back on failure, and
     /// every applied feature is restored before the engine detaches. While travel runs the engine
     /// is suspended: the applied features are restored and every write is refused until a verified
-    /// arrival resumes the remembered features.
+    /// arrival resumes the remembered features. The travel client's origin checks guard both steps.
     /// </summary>
     internal sealed class TrainerEngine : IDisposable, ITravelMutationSuspension, ITravelSuspensionRecovery
     {
@@ -40,6 +40,7 @@ namespace NmsLiveTrainer
         private string lockReason;
         private string travelRequestId;
         private string resumedRequestId;
+        private TravelSuspensionRecord travelRecord;
         private StreamWriter log;
 
         internal TrainerEngine(GameProfile profile, string logPath, Action<Process> requireMemberAccess)
@@ -90,7 +91,15 @@ namespace NmsLiveTrainer
 
         public bool IsLocked { get { return lockReason != null; } }
 
-        public bool SupportsGuardedSuspension { get { return true; } }
+        /// <summary>
+        /// The travel client's checks of the trip's origin, given by the main window with the
+        /// client it opens travel with. Without them no trip is suspended.
+        /// </summary>
+        public ITravelOriginVerifier OriginVerifier { get; set; }
+
+        public bool SupportsGuardedSuspension { get { return OriginVerifier != null; } }
+
+        public bool IsSuspendedForTravel { get { return travelRequestId != null; } }
 
         public void Connect()
         {
@@ -298,8 +307,11 @@ namespace NmsLiveTrainer
         }
 
         /// <summary>
-        /// Restores every applied feature before the trip is reserved. A restore that fails puts
-        /// the remembered features back and refuses the trip. The same request may suspend again.
+        /// Checks the trip's origin against the live state, restores every applied feature, then
+        /// checks the origin again before the trip is reserved. An origin that changed before the
+        /// restore refuses the trip with nothing restored; a restore or a later check that fails
+        /// puts the remembered features back and refuses the trip. The same request may suspend
+        /// again.
         /// </summary>
         public TravelSuspensionLease SuspendBeforeReserve(TravelRequest request)
         {
@@ -307,22 +319,36 @@ namespace NmsLiveTrainer
             if (travelRequestId != request.RequestId)
             {
                 RefuseWhenLocked();
+                if (OriginVerifier == null) throw new InvalidOperationException("Trainer edits cannot be suspended without the travel client's origin checks, so travel was not requested.");
+                OriginVerifier.ValidateBeforeRestoration(request);
                 travelRequestId = request.RequestId;
                 resumedRequestId = null;
-                foreach (TrainerFeature feature in Features.Where(item => applied.ContainsKey(item.Id)).ToList())
+                TrainerFeature restoring = null;
+                try
                 {
-                    try
+                    foreach (TrainerFeature feature in Features.Where(item => applied.ContainsKey(item.Id)).ToList())
                     {
+                        restoring = feature;
                         Restore(feature);
                     }
-                    catch (Exception error)
-                    {
-                        travelRequestId = null;
-                        Refuse(feature, error);
-                        ApplyRemembered();
-                        throw new InvalidOperationException("Trainer edits could not be suspended, so travel was not requested. " + error.Message, error);
-                    }
+                    restoring = null;
+                    OriginVerifier.ValidateAfterDisconnect(request);
                 }
+                catch (Exception error)
+                {
+                    travelRequestId = null;
+                    if (restoring != null) Refuse(restoring, error);
+                    ApplyRemembered();
+                    throw new InvalidOperationException("Trainer edits could not be suspended, so travel was not requested. " + error.Message, error);
+                }
+                // The session and scene tokens are kept only as digests.
+                travelRecord = new TravelSuspensionRecord
+                {
+                    RequestId = request.RequestId, ProcessId = request.ProcessId, ProcessCreationTime = request.ProcessCreationTime,
+                    GalaxyIndex = request.GalaxyIndex, OriginHex = request.Origin.PortalHex,
+                    SessionDigest = PrefabPlacement.SaveGate.ComputeSha256(Encoding.UTF8.GetBytes(request.SessionToken)),
+                    SceneDigest = PrefabPlacement.SaveGate.ComputeSha256(Encoding.UTF8.GetBytes(request.SceneToken)),
+                };
                 foreach (TrainerFeature feature in Features) feature.Status = SuspendedForTravel;
                 Log("suspend for travel " + request.RequestId);
             }
@@ -330,8 +356,10 @@ namespace NmsLiveTrainer
         }
 
         /// <summary>
-        /// The arrival's session is read again and the remembered features are applied to it
-        /// before the lease is released; if that fails the engine stays suspended.
+        /// A trip rejected before invocation must have left the recorded origin unchanged; any
+        /// other proof must match the live loaded system. Then the arrival's session is read again
+        /// and the remembered features are applied to it before the lease is released; if any of
+        /// that fails the engine stays suspended.
         /// </summary>
         public void ResumeAfterVerifiedLoadedState(TravelSuspensionLease lease, TravelResumeProof proof)
         {
@@ -339,6 +367,8 @@ namespace NmsLiveTrainer
                 throw new InvalidOperationException("This travel lease does not hold the trainer's suspension.");
             if (proof == null || !proof.FreshStableLoadedState || !proof.NativeLoadedSystemVerified)
                 throw new InvalidOperationException("Trainer edits resume only after a verified loaded state.");
+            if (proof.NativeInvocationNotConsumed) OriginVerifier.VerifyUnchangedOriginWithoutInvocation(travelRecord);
+            else OriginVerifier.ValidateResumeProof(proof);
             if (IsConnected) Attach();
             else foreach (TrainerFeature feature in Features) feature.Status = lockReason ?? Disconnected;
             resumedRequestId = travelRequestId;

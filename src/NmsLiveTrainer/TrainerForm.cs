@@ -462,7 +462,10 @@ namespace NmsLiveTrainer
             OpenTool(delegate
             {
                 string app = AppDomain.CurrentDomain.BaseDirectory;
-                return new TravelForm(new BridgeTravelClient(app),
+                // The engine's suspension checks the trip's origin through the same client.
+                BridgeTravelClient client = new BridgeTravelClient(app);
+                engine.OriginVerifier = client;
+                return new TravelForm(client,
                     new TravelBookmarkStore(Path.Combine(Path.GetDirectoryName(settingsPath), "travel-bookmarks.json")),
                     engine, new PrefabPlacement.ShipBridgeClient(app).ManifestHash);
             });
@@ -470,11 +473,11 @@ namespace NmsLiveTrainer
 
         /// <summary>
         /// While travel works, holds an unresolved trip or keeps the trainer suspended, the
-        /// window's write actions are off.
+        /// window's write actions are off, also after the travel window has closed.
         /// </summary>
         private bool TravelBlocksWrites()
         {
-            return tools.OfType<TravelForm>().Any(travel => travel.IsBusy || travel.HasPendingTravel || travel.MutationsSuspended);
+            return engine.IsSuspendedForTravel || tools.OfType<TravelForm>().Any(travel => travel.IsBusy || travel.HasPendingTravel || travel.MutationsSuspended);
         }
 
         private bool IsScalerShortcut(string pressed)

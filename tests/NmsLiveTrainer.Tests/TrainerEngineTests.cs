@@ -166,8 +166,9 @@ namespace NmsLiveTrainer.Tests
                 engine.AttachTestSession(memory, Base);
                 engine.SetEnabled("a", true);
                 engine.SetEnabled("b", true);
+                engine.OriginVerifier = new BridgeTravelClient(new TravelTests.Wire(), Path.Combine(folder, "travel-request.json"));
                 memory.FailNextPause = true;
-                Assert.Throws<InvalidOperationException>(() => engine.SuspendBeforeReserve(new TravelRequest { RequestId = new string('a', 32) }));
+                Assert.Throws<InvalidOperationException>(() => engine.SuspendBeforeReserve(TravelTests.NewRequest()));
                 Assert.False(Feature(engine, "a").Enabled);
                 Assert.True(Feature(engine, "b").Enabled);
                 Assert.Equal(new byte[] { 0xEB, 0x05 }, memory.Read(Base + 0x1010, 2));

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -22,6 +23,7 @@ namespace NmsLiveTrainer.Tests
         private const long Base = 0x140000000L, Data = 0x2A0000000L;
         private const double Created = 1700000871.2556829;
         private static readonly string Session = new string('a', 64), Scene = new string('b', 64), Capability = new string('c', 64);
+        private static readonly object[] Home = { 0, 1, -1, 0, 5 }, Away = { 0, -995, -48, 1418, 517 };
         private readonly string folder = Path.Combine(Path.GetTempPath(), "travel-" + Guid.NewGuid().ToString("N"));
         private static readonly string Release = new PrefabPlacement.ShipBridgeClient(AppDomain.CurrentDomain.BaseDirectory).ManifestHash;
         private readonly GameProfile profile = MemberProgram.LoadProfile();
@@ -86,7 +88,12 @@ namespace NmsLiveTrainer.Tests
                 Assert.Equal(request.RequestId, form.ActiveRequestId);
                 Assert.True(form.HasPendingTravel && form.MutationsSuspended && !form.CanTravel);
                 Assert.Equal("A previous travel request is unresolved. Check status only; it will not be resent.", Find<Label>(form, "TravelStatus").Text);
-                wire.Arrived = true;
+                // The arrival proof must match the live loaded system before the trainer resumes.
+                wire.Result = Arrival(request.RequestId);
+                Run(form.ReadResultAsync);
+                Assert.True(form.HasPendingTravel && form.MutationsSuspended);
+                Assert.EndsWith("The arrival proof no longer matches the loaded native system.", Find<Label>(form, "TravelStatus").Text);
+                wire.Live["nativeCurrentSystemKey"] = Away; wire.Live["sceneToken"] = new string('e', 64);
                 Run(form.ReadResultAsync);
                 Assert.False(form.HasPendingTravel || form.MutationsSuspended);
                 Assert.True(engine.IsResumeRecorded(request));
@@ -151,11 +158,24 @@ namespace NmsLiveTrainer.Tests
             foreach (GameBinding binding in profile.Bindings) memory.Map(Base + binding.Rva, binding.Expected);
             memory.Map(Base + profile.SessionGuard.DataRva, BitConverter.GetBytes(Data));
             memory.Map(Data + profile.SessionGuard.SpawnedOffset, new byte[] { 1 }); memory.Map(Data + value.Offset, BitConverter.GetBytes(7));
-            TravelRequest request = NewRequest();
+            TravelRequest request = NewRequest(); Wire wire = new Wire();
             using (TrainerEngine engine = Engine())
             {
                 engine.AttachTestSession(memory, Base);
                 engine.SetEnabled(toggle.Id, true); engine.SetEnabled(value.Id, true);
+                // Without the travel client's origin checks nothing is suspended.
+                Assert.Throws<InvalidOperationException>(() => engine.SuspendBeforeReserve(request));
+                engine.OriginVerifier = new BridgeTravelClient(wire, Path.Combine(folder, "travel-request.json"));
+                // An origin that changed before restoration refuses the trip and restores nothing.
+                wire.Live["nativeCurrentSystemKey"] = Away; int pauses = memory.Pauses;
+                Assert.Equal("The loaded origin or native travel eligibility changed.", Assert.Throws<InvalidOperationException>(() => engine.SuspendBeforeReserve(request)).Message);
+                Assert.Equal(pauses, memory.Pauses);
+                // An origin that changes while the features are restored refuses the trip and applies them again.
+                wire.Live = Snapshot(); wire.Next = Snapshot(); wire.Next["nativeCurrentSystemKey"] = Away;
+                Assert.StartsWith("Trainer edits could not be suspended, so travel was not requested.", Assert.Throws<InvalidOperationException>(() => engine.SuspendBeforeReserve(request)).Message);
+                Assert.Equal(toggle.Patch, memory.Read(Base + toggle.Rva, 2));
+                Assert.False(engine.IsSuspendedForTravel);
+                wire.Live = Snapshot();
                 TravelSuspensionLease lease = engine.SuspendBeforeReserve(request);
                 Assert.Equal(toggle.Expected, memory.Read(Base + toggle.Rva, 2));
                 Assert.Equal(7, BitConverter.ToInt32(memory.Read(Data + value.Offset, 4), 0));
@@ -164,17 +184,47 @@ namespace NmsLiveTrainer.Tests
                     Assert.Equal("Trainer edits are suspended while travel runs.", Assert.Throws<InvalidOperationException>(write).Message);
                 Assert.Throws<InvalidOperationException>(() => engine.ResumeAfterVerifiedLoadedState(lease, new TravelResumeProof()));
                 Assert.True(lease.Suspended);
-                engine.ResumeAfterVerifiedLoadedState(lease, new TravelResumeProof { FreshStableLoadedState = true, NativeLoadedSystemVerified = true });
+                // A rejected trip whose origin no longer matches the record stays suspended.
+                TravelResumeProof rejected = TravelResponseParser.ParseResumeProof(Outcome(request.RequestId, false, Home, Scene)["resumeProof"]);
+                wire.Result = Outcome(request.RequestId, false, Away, Scene);
+                Assert.Equal("The never-invoked proof no longer matches the saved origin.", Assert.Throws<InvalidOperationException>(() => engine.ResumeAfterVerifiedLoadedState(lease, rejected)).Message);
+                Assert.True(lease.Suspended && engine.IsSuspendedForTravel);
+                wire.Result = Outcome(request.RequestId, false, Home, Scene);
+                engine.ResumeAfterVerifiedLoadedState(lease, rejected);
                 Assert.False(lease.Suspended);
                 Assert.Equal(toggle.Patch, memory.Read(Base + toggle.Rva, 2));
                 Assert.Equal(100, BitConverter.ToInt32(memory.Read(Data + value.Offset, 4), 0));
             }
         }
 
+        [Fact]
+        public void TheMainWindowGivesTravelItsOriginChecksAndKeepsFeaturesOffWhileTheTrainerIsSuspended()
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "app-audio-settings.json"), "{\"SchemaVersion\":1,\"Enabled\":false}");
+            using (TrainerEngine engine = Engine())
+            using (TrainerForm form = new TrainerForm(engine, null, null, null, Path.Combine(folder, "trainer-settings.json")))
+            {
+                form.Show();
+                Find<Button>(form, "Travel").PerformClick();
+                Assert.IsType<BridgeTravelClient>(engine.OriginVerifier);
+                // A trip suspended the trainer (here through the test bridge), then the travel window closes.
+                engine.OriginVerifier = new BridgeTravelClient(new Wire(), Path.Combine(folder, "travel-request.json"));
+                engine.SuspendBeforeReserve(NewRequest());
+                form.OwnedForms.Single().Close();
+                typeof(TrainerForm).GetMethod("RefreshState", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { false });
+                Assert.False(Find<CheckBox>(form, "Feature.placeholder-toggle.Enabled").Enabled);
+            }
+        }
+
         private TrainerEngine Engine() { return new TrainerEngine(profile, Path.Combine(folder, "trainer.log"), process => { }); }
 
-        private static TravelForm Open(ITravelClient client, string bookmarks, TrainerEngine engine)
+        /// <summary>
+        /// As the main window does, the engine checks the trip's origin through the window's client.
+        /// </summary>
+        private static TravelForm Open(BridgeTravelClient client, string bookmarks, TrainerEngine engine)
         {
+            engine.OriginVerifier = client;
             TravelForm form = new TravelForm(client, new TravelBookmarkStore(bookmarks), engine, Release); form.Show(); return form;
         }
 
@@ -195,7 +245,7 @@ namespace NmsLiveTrainer.Tests
             public override void Post(SendOrPostCallback callback, object state) { Work.Add(() => callback(state)); }
         }
 
-        private static TravelRequest NewRequest() =>
+        internal static TravelRequest NewRequest() =>
             Request(TravelResponseParser.ParseSnapshot(Snapshot(), Release, out Dictionary<string, TravelEvaluation> choices), choices["2205D058AC1D:0"]);
 
         private static TravelRequest Request(TravelSnapshot snapshot, TravelEvaluation evaluation) => new TravelRequest
@@ -213,27 +263,35 @@ namespace NmsLiveTrainer.Tests
             { "nativeTravelVerified", true }, { "suspendMutations", false }, { "actualScene", "APPVIEW" }, { "pendingScene", null }, { "activeRequestId", null },
             { "sceneReady", true }, { "processId", 4242 }, { "processCreationTime", Created }, { "session", Session }, { "sceneToken", Scene },
             { "multiplayerActive", false }, { "disabledReason", "" }, { "canTravel", true },
-            { "nativeCurrentSystemKey", new object[] { 0, 1, -1, 0, 5 } }, { "currentSystemLabel", "Home" }, { "currentGalaxyIndex", 0 },
+            { "nativeCurrentSystemKey", Home }, { "currentSystemLabel", "Home" }, { "currentGalaxyIndex", 0 },
             { "destinations", new object[] { new Dictionary<string, object> { { "portalHex", "2205D058AC1D" }, { "galaxyIndex", 0 }, { "requestedPlanetIndex", 2 },
                 { "effectivePlanetIndex", 0 }, { "arrivalMode", "system" }, { "canTravel", true }, { "destinationExistenceVerified", true }, { "token", Capability } } } }
         };
 
-        private static Dictionary<string, object> Arrival(string requestId) => new Dictionary<string, object>
+        private static Dictionary<string, object> Arrival(string requestId) => Outcome(requestId, true, Away, new string('e', 64));
+
+        /// <summary>
+        /// A terminal result: an arrival, or a rejection before invocation, with its proof of the loaded system.
+        /// </summary>
+        private static Dictionary<string, object> Outcome(string requestId, bool arrived, object[] loaded, string scene) => new Dictionary<string, object>
         {
-            { "id", requestId }, { "status", "arrived" }, { "invoked", true }, { "detail", "" }, { "suspendMutations", false },
+            { "id", requestId }, { "status", arrived ? "arrived" : "rejected" }, { "invoked", arrived }, { "detail", "" }, { "suspendMutations", false },
             { "resumeProof", new Dictionary<string, object> { { "processId", 4242 }, { "processCreationTime", Created }, { "sessionToken", Session },
-                { "sceneToken", new string('e', 64) }, { "freshStableLoadedState", true }, { "nativeLoadedSystemVerified", true }, { "transitionObserved", true },
-                { "nativeInvocationNotConsumed", false }, { "loadedSystemKey", new object[] { 0, -995, -48, 1418, 517 } }, { "loadedSystemLabel", "Arrival" } } }
+                { "sceneToken", scene }, { "freshStableLoadedState", true }, { "nativeLoadedSystemVerified", true }, { "transitionObserved", arrived },
+                { "nativeInvocationNotConsumed", !arrived }, { "loadedSystemKey", loaded }, { "loadedSystemLabel", "Arrival" } } }
         };
 
-        private sealed class Wire : IManifestDocument
+        /// <summary>
+        /// The runtime's live state: Live is read, and Next, when set, replaces it after the next read.
+        /// </summary>
+        internal sealed class Wire : IManifestDocument
         {
-            public bool Arrived { get; set; }
+            public Dictionary<string, object> Live = Snapshot(), Next, Result;
             public int Posts { get; private set; }
             public string ManifestHash { get { return Release; } }
-            public Dictionary<string, object> GetManifest() { return Snapshot(); }
+            public Dictionary<string, object> GetManifest() { Dictionary<string, object> read = Live; if (Next != null) { Live = Next; Next = null; } return read; }
             public Dictionary<string, object> SetManifest(Dictionary<string, object> body) { Posts++; throw new InvalidOperationException("The travel reply was not received. Check status; do not resend."); }
-            public Dictionary<string, object> LoadManifest(string requestId) { if (!Arrived) throw new InvalidOperationException("No result yet."); return Arrival(requestId); }
+            public Dictionary<string, object> LoadManifest(string requestId) { if (Result == null) throw new InvalidOperationException("No result yet."); return Result; }
         }
 
         private sealed class Workshop : IShipWorkshopClient
