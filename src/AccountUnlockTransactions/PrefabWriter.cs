@@ -72,7 +72,7 @@ namespace PrefabPlacement {
   }
   public PrefabBaseSnapshot InspectBases(string discovery, string character){
    lock(sync){
-    Reader(); if(discovery!=discoveryToken || !characters.ContainsKey(character??"")) throw new InvalidDataException("Choose a current verified character."); ClosedAgain(); target=SaveScanner.Newest(characters[character]); characterToken=character; ClosedTarget();
+    Reader(); if(discovery!=discoveryToken || !characters.ContainsKey(character??"")) throw new InvalidDataException("Choose a current verified character."); ClosedAgain(); ClearCandidates(); target=SaveScanner.Newest(characters[character]); characterToken=character; ClosedTarget();
     string manifest=Stage("bases"), root=WriteOriginal(target,manifest,true);
     // The copied session must match the slot and context just resolved from the newest pair.
     copied=((IThemeKitService)backend).BeginSession(manifest,root,target.Name,target.Data,target.Metadata); if(copied==null || !copied.Compatible || string.IsNullOrEmpty(copied.RootJson) || copied.SaveSlot!=target.SaveSlot || copied.ContextName!=target.ContextName) throw new InvalidDataException("Copied character/context differs from newest target.");

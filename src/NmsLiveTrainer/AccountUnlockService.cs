@@ -36,9 +36,9 @@ namespace NmsLiveTrainer
         public AccountUnlockInspection Inspect()
         {
             // Recover runs before any state is reset, so an unresolved earlier transaction blocks
-            // even inspection. directory stays null until a folder is chosen, so a failed Inspect
+            // even inspection. A failed Inspect clears the folder and its snapshots again, so it
             // leaves nothing Validate will accept.
-            lock (sync) { Recover(); DiscardPreview(); directory = null; data = null; metadata = null; owner = identity.GetIdentity(); characters = SaveScanner.Inspect(saveRoot);
+            lock (sync) { Recover(); DiscardPreview(); directory = null; data = null; metadata = null; try { owner = identity.GetIdentity(); characters = SaveScanner.Inspect(saveRoot);
                 // Zero folders and several folders for the verified account are both refused.
                 string[] live = characters.Accounts.Where(e => OwnsFolder(e)).ToArray(); if (live.Length != 1) throw new InvalidOperationException("Exactly one save folder for Steam's verified active account is required."); directory = live[0];
                 // Only the 432-byte metadata layout is accepted, and any other length stops before
@@ -50,6 +50,7 @@ namespace NmsLiveTrainer
                 Dictionary<string, object> result = Run(transactionDirectory, Request("account-inspect", snapshot));
                 Check(result); Live(); var counts = ContentKitService.AsDocument(result["ExistingCounts"]);
                 return new AccountUnlockInspection { Label = "Steam's verified active account", TitleCount = ContentKitService.ReadIntField(counts, "UserSettingsData.UnlockedTitles"), AppearanceCount = ContentKitService.ReadIntField(counts, "UserSettingsData.UnlockedSpecials") };
+                } catch { directory = null; data = null; metadata = null; throw; }
             }
         }
         public AccountUnlockPreview Preview(IList<string> selectedIds)

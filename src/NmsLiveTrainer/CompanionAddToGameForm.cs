@@ -237,7 +237,7 @@ namespace NmsLiveTrainer
             // and Add stays disabled.
             if (saves.Items.Count > 0)
                 saves.SelectedIndex = 0;
-            status.Text = "The newest save is selected. Check the save name before adding your companion.";
+            status.Text = saves.Items.Count > 0 ? "The newest save is selected. Check the save name before adding your companion." : "No save was found.";
             SetBusy(false);
         }
 

@@ -192,7 +192,7 @@ namespace NmsLiveTrainer {
             busy = true;
             try {
                 if (engine.IsConnected) {
-                    engine.Disconnect(); Invalidate();
+                    engine.Disconnect(); previouslyConnected = false; Invalidate();
                     SetStatus("Disconnected. Unapplied previews were cleared.", false);
                 } else {
                     engine.Connect();

@@ -60,8 +60,8 @@ public sealed class ContentKitForm : Form {
         inspect.Click += async delegate { await Work(delegate { return service.InspectCharacters(); }, delegate(object value) {
             characters.Items.Clear();
             foreach (ContentKitCharacter c in (IList<ContentKitCharacter>)value) characters.Items.Add(c);
-            if (characters.Items.Count == 1) characters.SelectedIndex = 0;
             status.Text = "Select the character and cargo destination. Only its newest save version is eligible.";
+            if (characters.Items.Count == 1) characters.SelectedIndex = 0;
         }); };
         check.Click += async delegate {
             ContentKitCharacter character = characters.SelectedItem as ContentKitCharacter; ContentKitInventory inventory = cargo.SelectedItem as ContentKitInventory;

@@ -23,7 +23,7 @@ namespace NmsLiveTrainer
 
         public ContentWeaponForm(IContentWeaponService service, ContentKitCharacter character)
         {
-            if (service == null || character == null) { throw new ArgumentNullException("service"); }
+            if (service == null || character == null) { throw new ArgumentNullException(service == null ? "service" : "character"); }
             this.service = service;
             this.character = character;
             this.Text = "calrafen Sky · Larva Cannon clone";

@@ -316,7 +316,7 @@ namespace NmsLiveTrainer
         {
             Guard(); layout = null; placement = null; placementConsumed = false; ExperimentalPilotAcknowledged = false;
             foreach (PrefabLayoutInfo item in layouts) if (item.Token == token) { layout = item; break; }
-            if (layout == null || !layout.PayloadAndSourceProvenanceVerified) throw new InvalidOperationException("Choose a verified saved layout. Its archived source authority must be reviewed.");
+            if (layout == null || !layout.PayloadAndSourceProvenanceVerified) { layout = null; throw new InvalidOperationException("Choose a verified saved layout. Its archived source authority must be reviewed."); }
             // Recorded only after the layout passes.
             requestedLayoutIdentity = layout.Token;
         }

@@ -169,14 +169,14 @@ namespace NmsLiveTrainer
 
         public PlacementScalerSessionHost(System.Func<IPlacementScalerPilotClient> factory, IPlacementScalerPreferencesStore store)
         {
-            // factory is assigned only after the controller is built. If that throws, factory
-            // stays null, Refresh never creates a client, and saves fail with the blocked reason.
+            // If building the controller with the store throws, the controller keeps session
+            // settings, saves fail with the blocked reason, and Refresh still creates the client.
             try { Controller = new PlacementScalerController(proxy, store); this.factory = factory; }
             catch (Exception ex)
             {
                 proxy.BlockedReason = "Placement preferences need repair: " + ex.Message;
                 Controller = new PlacementScalerController(proxy, new BlockedPreferencesStore(proxy.BlockedReason));
-                this.factory = null;
+                this.factory = factory;
             }
         }
 

@@ -121,7 +121,7 @@ namespace PrefabPlacement
         {
             lock (sync)
             {
-                Ensure(); RequireCharacter(discovery, character); Verify(); target = SaveScanner.Newest(characters[character]);
+                Ensure(); RequireCharacter(discovery, character); Verify(); Reset(); target = SaveScanner.Newest(characters[character]);
                 Latest(); string inspect = Work("bases"); string original = Original(target, inspect, true);
                 copied = backend.BeginSession(inspect, original, target.Name, target.Data, target.Metadata);
                 // The copied session must agree on slot and context with the newest target picked

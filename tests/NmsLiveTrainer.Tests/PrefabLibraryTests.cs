@@ -88,6 +88,11 @@ namespace NmsLiveTrainer.Tests
             Assert.Equal(new[] { "Default base position", "Marker 1" }, home.Anchors.Select(a => a.Label).ToArray());
             Assert.Equal(PrefabAnchorKind.Base, home.Anchors[0].Kind);
             Assert.All(home.Anchors, a => Assert.Equal(home.Token, a.BaseToken));
+            // A later inspection whose copied session fails leaves no earlier snapshot to place into.
+            parts.Compatible = false;
+            Assert.Throws<InvalidDataException>(() => service.InspectBases(discovery.Token, character.Token));
+            Assert.Equal("Fresh owned base snapshot required.",
+                Assert.Throws<InvalidDataException>(() => service.PreviewPlacement(snapshot.Token, PrefabLibraryReader.ArchiveSha256, home.Token, home.Anchors[0].Token)).Message);
         }
 
         [Fact]
@@ -183,9 +188,10 @@ namespace NmsLiveTrainer.Tests
             Assert.StartsWith("Exact request", Assert.Throws<InvalidDataException>(() => coordinator.ValidateRequest(plan)).Message);
         }
 
+        private readonly PinnedParts parts = new PinnedParts();
+
         private PrefabLibraryService2 NewService(Func<bool> gateHeld)
         {
-            PinnedParts parts = new PinnedParts();
             return new PrefabLibraryService2(saves, Path.Combine(app, "prefab-helper", "helper", "requests"), () => { }, parts, parts, new PrefabLibraryReader(app), null, parts, gateHeld, 10000, true);
         }
 
@@ -201,6 +207,7 @@ namespace NmsLiveTrainer.Tests
         private sealed class PinnedParts : IThemeIdentityStore, IThemeKitService, IThemeKitBridge, IPrefabPlacementBackend
         {
             private readonly SteamThemeIdentity owner = new SteamThemeIdentity(Owner, "ST", Guid.NewGuid().ToString("N"));
+            public bool Compatible = true;
             public bool Available { get { return true; } }
             public bool RecoveryRequired { get { return false; } }
             public string AvailabilityStatus { get { return "Ready."; } }
@@ -209,7 +216,7 @@ namespace NmsLiveTrainer.Tests
             public SaveInspection2 BeginSession(string work, string copied, string name, FileSnapshot data, FileSnapshot metadata)
             {
                 Assert.Equal("stand-in save data", File.ReadAllText(Path.Combine(copied, name)));
-                return new SaveInspection2 { SaveSlot = 1, Compatible = true, SaveName = "Explorer", SaveKind = "Manual", ContextName = "Main", RootJson = "{}" };
+                return new SaveInspection2 { SaveSlot = 1, Compatible = Compatible, SaveName = "Explorer", SaveKind = "Manual", ContextName = "Main", RootJson = "{}" };
             }
             public Dictionary<string, object> BuildPayload(string command, SaveInspection2 inspection, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, string token, int budget, Dictionary<string, object> options)
             {

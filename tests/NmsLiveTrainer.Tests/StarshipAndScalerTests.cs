@@ -141,12 +141,15 @@ namespace NmsLiveTrainer.Tests
         }
 
         [Fact]
-        public void ABrokenPreferencesFileFallsBackToSessionSettings()
+        public void ABrokenPreferencesFileFallsBackToSessionSettingsAndKeepsThePilot()
         {
             string path = Path.Combine(folder, "placement-scaler-settings.json");
             File.WriteAllText(path, "{\"SchemaVersion\":1,\"Scale\":");
-            using (PlacementScalerSessionHost host = new PlacementScalerSessionHost(null, new PlacementScalerJsonPreferencesStore(folder)))
+            StandInGameMemory memory = SolarMemory(1f);
+            using (PlacementScalerSessionHost host = new PlacementScalerSessionHost(delegate { return Pilot(memory); }, new PlacementScalerJsonPreferencesStore(folder)))
             {
+                host.Refresh(true, true);
+                Assert.True(host.HasClient);
                 Assert.Equal(1m, host.Controller.Preferences.Scale);
                 Assert.StartsWith("Placement preferences need repair: ",
                     Assert.Throws<InvalidOperationException>(() => host.Controller.SetScale(2m)).Message);

@@ -43,6 +43,8 @@ namespace NmsLiveTrainer.Tests
                     Assert.Equal("Current location read. Choose a destination, then click Travel.", Find<Label>(form, "TravelStatus").Text);
                     Find<Button>(form, "TravelBookmark").PerformClick();
                 }
+                // A stored bookmark that fails validation is left out; the others stay listed.
+                File.WriteAllText(bookmarks, File.ReadAllText(bookmarks).Replace("[{", "[{\"Name\":\"\"},{"));
                 // The real bridge over this machine, where the resident runtime is not installed.
                 using (TravelForm form = Open(new BridgeTravelClient(AppDomain.CurrentDomain.BaseDirectory), bookmarks, engine))
                 {

@@ -262,9 +262,9 @@ namespace NmsLiveTrainer.TravelCandidate
                     pending = observed.PendingRequest;
                     unresolved = true;
                     ITravelSuspensionRecovery recovery = suspension as ITravelSuspensionRecovery;
-                    // If the suspension already recorded a resume for this request, no new lease
-                    // is needed. Only the completion record remains.
-                    resumeRecorded = recovery != null && recovery.IsResumeRecorded(pending);
+                    // If this panel or the suspension already recorded a resume for this request, no
+                    // new lease is needed. Only the completion record remains.
+                    resumeRecorded = resumeRecorded || (recovery != null && recovery.IsResumeRecorded(pending));
                     if (!resumeRecorded)
                     {
                         // An existing lease is reused, so a repeated reload does not suspend twice
@@ -539,7 +539,8 @@ namespace NmsLiveTrainer.TravelCandidate
                 HashSet<string> seen = new HashSet<string>();
                 foreach (TravelDestination destination in all)
                 {
-                    TravelValidation.Destination(destination);
+                    // An entry that fails validation is left out of the list.
+                    try { TravelValidation.Destination(destination); } catch (System.IO.InvalidDataException) { continue; }
                     // Entries are deduplicated by galaxy index and portal hex, and the first one
                     // seen is kept. Order is verified favourites, then bookmarks, then snapshot
                     // destinations. For example, a bookmark for "3:0123456789AB" hides a later
