@@ -171,12 +171,12 @@ namespace NmsLiveTrainer
         {
             // If building the controller with the store throws, the controller keeps session
             // settings, saves fail with the blocked reason, and Refresh still creates the client.
-            try { Controller = new PlacementScalerController(proxy, store); this.factory = factory; }
+            this.factory = factory;
+            try { Controller = new PlacementScalerController(proxy, store); }
             catch (Exception ex)
             {
                 proxy.BlockedReason = "Placement preferences need repair: " + ex.Message;
                 Controller = new PlacementScalerController(proxy, new BlockedPreferencesStore(proxy.BlockedReason));
-                this.factory = factory;
             }
         }
 
