@@ -125,7 +125,7 @@ namespace NmsLiveTrainer
             if (!string.Equals(executablePath, Path.GetFullPath(@"C:\Program Files (x86)\Steam\steamapps\common\No Man's Sky\Binaries\NMS.exe"), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("The exact verified NMS executable is required.");
             var executable = File.ReadAllBytes(executablePath);
-            if (Sha256(executable) != "13d5060d4efb9d2a6a6b1b349bc4257231056cc2a055df4bb15d816262cc3499")
+            if (Sha256(executable) != PatchTable.ExeSha)
                 throw new InvalidOperationException("This NMS executable differs from the reviewed Solar pilot build.");
             // e_lfanew at 60, then checks for the "PE\0\0" signature, AMD64 machine type and PE32+
             // magic. pe+136 keeps the optional-header fields read below within the file.
@@ -148,7 +148,7 @@ namespace NmsLiveTrainer
             memory = new RemoteMemory(selectedProcess); ownsMemory = true;
             try {
                 rawHeaders = ReconstructPeHeaders(Slice(executable, 0, fileHeaders), ReadBounded(moduleBase, fileHeaders), moduleBase);
-                dataAddress = ReadInt64(ReadBounded(moduleBase + 0x6E8D708, 8), 0);
+                dataAddress = ReadInt64(ReadBounded(moduleBase + PatchTable.DataRva, 8), 0);
                 sessionToken = System.Guid.NewGuid().ToString("N");
                 pauseRanges = PatchTable.GetMemoryRanges(moduleBase);
                 ValidateBase(); ValidateGuards(); status = "Select a fresh NEW Solar Panel preview, then confirm this selection. Experimental scale 1–20.";
@@ -161,7 +161,7 @@ namespace NmsLiveTrainer
                 throw new InvalidOperationException("Bounded exact PE headers are required.");
             int pe = BitConverter.ToInt32(expectedFile, 60);
             // pe+84 is SizeOfHeaders and must equal the header length exactly.
-            if (pe < 64 || pe > expectedFile.Length - 136 || ReadUInt32(expectedFile, pe) != 0x00004550U || BitConverter.ToUInt16(expectedFile, pe + 4) != 0x8664 || BitConverter.ToUInt16(expectedFile, pe + 24) != 0x20B || (long)ReadUInt32(expectedFile, pe + 84) != expectedFile.Length)
+            if (pe < 64 || pe > expectedFile.Length - 136 || ReadUInt32(expectedFile, pe) != 0x00004550U || BitConverter.ToUInt16(expectedFile, pe + 4) != 0x8664 || BitConverter.ToUInt16(expectedFile, pe + 24) != 0x20B || ReadUInt32(expectedFile, pe + 84) != expectedFile.Length)
                 throw new InvalidOperationException("Pinned PE64 header layout is invalid.");
             var normalized = (byte[])observed.Clone();
             // Offset pe+48 is the PE32+ ImageBase field (optional header at pe+24, field at +24).
@@ -190,7 +190,7 @@ namespace NmsLiveTrainer
             if (!enabled || disposed || memory == null || !memory.IsAlive || HeldLocked()) throw new InvalidOperationException(AvailabilityStatus);
             // The range length 0x72F821 covers the one-byte read at +0x72F820. The pointer must
             // still equal the value captured at Connect.
-            if (!InRange(dataAddress,0x72F821) || ReadInt64(ReadBounded(moduleBase+0x6E8D708,8),0)!=dataAddress || ReadBounded(dataAddress+0x72F820,1)[0]!=1)
+            if (!InRange(dataAddress,0x72F821) || ReadInt64(ReadBounded(moduleBase+PatchTable.DataRva,8),0)!=dataAddress || ReadBounded(dataAddress+PatchTable.SpawnedOffset,1)[0]!=1)
                 throw new InvalidOperationException("The loaded Solar preview session changed.");
             // In synthetic mode there are no process or header bytes, so only the pointer, flag
             // and guard checks apply.
@@ -198,21 +198,21 @@ namespace NmsLiveTrainer
         }
         private void ValidateGuards()
         {
-            foreach (PatchTable.PatchRecord g in PatchTable.Guards)
-                if(!HexCodec.BytesEqual(ReadBounded(moduleBase+g.Rva,g.Bytes.Length),g.Bytes))throw new InvalidOperationException("A verified placement instruction changed.");
+            foreach (PatchTable.PatchRecord guard in PatchTable.Guards)
+                if(!HexCodec.BytesEqual(ReadBounded(moduleBase+guard.Rva,guard.Bytes.Length),guard.Bytes))throw new InvalidOperationException("A verified placement instruction changed.");
         }
-        private static void Capture(byte[] r)
+        private static void ValidateRecord(byte[] record)
         {
-            Capture(r, true);
+            ValidateRecord(record, true);
         }
-        private static void Capture(byte[] r, bool fresh)
+        private static void ValidateRecord(byte[] record, bool fresh)
         {
-            if(ReadUInt32(r,128)!=2||!HexCodec.BytesEqual(Slice(r,144,16),SolarId))throw new InvalidOperationException("Only the local NEW Solar ghost route is supported; leave inactive, move, copy and existing-part modes.");
-            if(BitConverter.ToInt32(r,0x440)!=-1)throw new InvalidOperationException("This pilot requires the local owner-index sentinel -1; peer actor-context routes are unsupported.");
-            for(int i=96;i<112;i++)if(r[i]!=0)throw new InvalidOperationException("An existing-part captured source is present.");
-            if(ReadUInt32(r,164)!=0)throw new InvalidOperationException("Existing-derived copy/move operation state is unsupported; select a fresh NEW Solar preview.");
-            if(!IsValidHandle(ReadUInt32(r,224))||IsValidHandle(ReadUInt32(r,0x448))||r[1352]!=0||r[1355]!=0||r[1354]>1||r[1376]>1)throw new InvalidOperationException("Existing-part handle, preserve state or unknown preview policy failed.");
-            var scale=BitConverter.ToSingle(r,432);
+            if(ReadUInt32(record,128)!=2||!HexCodec.BytesEqual(Slice(record,144,16),SolarId))throw new InvalidOperationException("Only the local NEW Solar ghost route is supported; leave inactive, move, copy and existing-part modes.");
+            if(BitConverter.ToInt32(record,0x440)!=-1)throw new InvalidOperationException("This pilot requires the local owner-index sentinel -1; peer actor-context routes are unsupported.");
+            for(int i=96;i<112;i++)if(record[i]!=0)throw new InvalidOperationException("An existing-part captured source is present.");
+            if(ReadUInt32(record,164)!=0)throw new InvalidOperationException("Existing-derived copy/move operation state is unsupported; select a fresh NEW Solar preview.");
+            if(!IsValidHandle(ReadUInt32(record,224))||IsValidHandle(ReadUInt32(record,0x448))||record[1352]!=0||record[1355]!=0||record[1354]>1||record[1376]>1)throw new InvalidOperationException("Existing-part handle, preserve state or unknown preview policy failed.");
+            var scale=BitConverter.ToSingle(record,432);
             // Applied only for new selections. Submit separately limits desired values to 1–20.
             if(fresh&&(!IsFinite(scale)||scale<.25f||scale>20f))throw new InvalidOperationException("The selected preview scalar is outside the bounded pilot range.");
         }
@@ -223,53 +223,53 @@ namespace NmsLiveTrainer
         private SolarSelection ReadContext()
         {
             ValidateBase(); ValidateGuards();
-            var x=new SolarSelection();
-            x.Raw=ReadBounded(moduleBase+0x6E99770,1424);Capture(x.Raw);
-            x.Wrapper=ReadInt64(x.Raw,168);
-            x.Definition=ReadInt64(ReadBounded(x.Wrapper,8),0);x.DefinitionId=ReadBounded(x.Definition+456,16);
-            if(!HexCodec.BytesEqual(x.DefinitionId,SolarId))throw new InvalidOperationException("Selected Solar definition identity differs.");
-            ValidateDefn(x.Wrapper,x.Definition,x.DefinitionId);
-            var array=ReadBounded(moduleBase+0x6E993F0+484,12);
-            x.Count=checked((int)ReadUInt32(array,0));x.Array=ReadInt64(array,4);
+            var selection=new SolarSelection();
+            selection.Raw=ReadBounded(moduleBase+PatchTable.InstanceRva,1424);ValidateRecord(selection.Raw);
+            selection.Wrapper=ReadInt64(selection.Raw,168);
+            selection.Definition=ReadInt64(ReadBounded(selection.Wrapper,8),0);selection.DefinitionId=ReadBounded(selection.Definition+456,16);
+            if(!HexCodec.BytesEqual(selection.DefinitionId,SolarId))throw new InvalidOperationException("Selected Solar definition identity differs.");
+            ValidateDefn(selection.Wrapper,selection.Definition,selection.DefinitionId);
+            var array=ReadBounded(moduleBase+PatchTable.ManagerRva+484,12);
+            selection.Count=checked((int)ReadUInt32(array,0));selection.Array=ReadInt64(array,4);
             // Capping Count at 8192 keeps Count×320 at 2,621,440 or less, so the int product
             // cannot overflow.
-            if(x.Count<1||x.Count>ArrayCap||!InRange(x.Array,x.Count*320))throw new InvalidOperationException("Native ghost array exceeds the diagnostic work bound.");
+            if(selection.Count<1||selection.Count>ArrayCap||!InRange(selection.Array,selection.Count*320))throw new InvalidOperationException("Native ghost array exceeds the diagnostic work bound.");
             // Elements are 320 bytes apart. Exactly one element's handle at +288 must equal the
             // record's handle at 224.
-            int matches=0;for(int i=0;i<x.Count;i++)if(ReadUInt32(ReadBounded(x.Array+(long)i*320+288,4),0)==ReadUInt32(x.Raw,224)){x.Index=i;matches++;}
+            int matches=0;for(int i=0;i<selection.Count;i++)if(ReadUInt32(ReadBounded(selection.Array+(long)i*320+288,4),0)==ReadUInt32(selection.Raw,224)){selection.Index=i;matches++;}
             if(matches!=1)throw new InvalidOperationException("The local Solar ghost has no unique native array membership.");
-            x.Ghost=x.Array+(long)x.Index*320;x.GhostWrapper=ReadInt64(ReadBounded(x.Ghost+80,8),0);
-            x.GhostDefinition=ReadInt64(ReadBounded(x.GhostWrapper,8),0);x.GhostId=ReadBounded(x.GhostDefinition+456,16);
-            if(x.GhostDefinition!=x.Definition||!HexCodec.BytesEqual(x.GhostId,SolarId))throw new InvalidOperationException("Solar ghost and selected definition are not the same native definition.");
-            x.Scalar=Slice(x.Raw,432,4);
+            selection.Ghost=selection.Array+(long)selection.Index*320;selection.GhostWrapper=ReadInt64(ReadBounded(selection.Ghost+80,8),0);
+            selection.GhostDefinition=ReadInt64(ReadBounded(selection.GhostWrapper,8),0);selection.GhostId=ReadBounded(selection.GhostDefinition+456,16);
+            if(selection.GhostDefinition!=selection.Definition||!HexCodec.BytesEqual(selection.GhostId,SolarId))throw new InvalidOperationException("Solar ghost and selected definition are not the same native definition.");
+            selection.Scalar=Slice(selection.Raw,432,4);
             using(var stream=new MemoryStream()){using(var writer=new BinaryWriter(stream)){
-                foreach(var range in KeyRanges)writer.Write(Slice(x.Raw,range[0],range[1]));
-                writer.Write(x.Wrapper);writer.Write(x.Definition);writer.Write(x.Array);writer.Write(x.Count);writer.Write(x.Index);writer.Write(x.Ghost);
-                writer.Write(x.GhostWrapper);writer.Write(x.GhostDefinition);writer.Write(x.DefinitionId);writer.Write(x.GhostId);writer.Flush();
+                foreach(var range in KeyRanges)writer.Write(Slice(selection.Raw,range[0],range[1]));
+                writer.Write(selection.Wrapper);writer.Write(selection.Definition);writer.Write(selection.Array);writer.Write(selection.Count);writer.Write(selection.Index);writer.Write(selection.Ghost);
+                writer.Write(selection.GhostWrapper);writer.Write(selection.GhostDefinition);writer.Write(selection.DefinitionId);writer.Write(selection.GhostId);writer.Flush();
                 // Hashed input size: 92 range bytes, plus 6 longs (48), 2 ints (8) and two 16-byte
                 // ids, which gives 180 bytes.
-                x.Key=Sha256(stream.ToArray());
+                selection.Key=Sha256(stream.ToArray());
             }}
             // Verification pass with the scalar just read. It catches a selection that changed
             // while the key was being built.
-            WriteScalar(x,x.Scalar);ValidateGuards();ValidateBase();
-            return x;
+            VerifySelection(selection,selection.Scalar);ValidateGuards();ValidateBase();
+            return selection;
         }
-        private void WriteScalar(SolarSelection x, byte[] expected)
+        private void VerifySelection(SolarSelection selection, byte[] expected)
         {
-            WriteScalar(x, expected, true);
+            VerifySelection(selection, expected, true);
         }
         /// <summary>
         /// Writes nothing. It re-reads the record and throws if any KeyRanges byte, the scalar, the
         /// array membership or either definition differs. It also re-checks the base before and
         /// after.
         /// </summary>
-        private void WriteScalar(SolarSelection x, byte[] expected, bool fresh)
+        private void VerifySelection(SolarSelection selection, byte[] expected, bool fresh)
         {
-            ValidateBase();var r=ReadBounded(moduleBase+0x6E99770,1424);Capture(r,fresh);foreach(var range in KeyRanges)for(int i=0;i<range[1];i++)if(r[range[0]+i]!=x.Raw[range[0]+i])throw new InvalidOperationException("The full Solar selection changed.");
-            if(!HexCodec.BytesEqual(Slice(r,432,4),expected))throw new InvalidOperationException("The Solar scalar changed before this action.");
-            var array=ReadBounded(moduleBase+0x6E993F0+484,12);if((int)ReadUInt32(array,0)!=x.Count||ReadInt64(array,4)!=x.Array||x.Index<0||x.Index>=x.Count||x.Ghost!=x.Array+(long)x.Index*320||ReadUInt32(ReadBounded(x.Ghost+288,4),0)!=ReadUInt32(x.Raw,224)||ReadInt64(ReadBounded(x.Ghost+80,8),0)!=x.GhostWrapper)throw new InvalidOperationException("Solar ghost membership/generation changed.");
-            ValidateDefn(x.Wrapper,x.Definition,x.DefinitionId);ValidateDefn(x.GhostWrapper,x.GhostDefinition,x.GhostId);ValidateBase();
+            ValidateBase();var record=ReadBounded(moduleBase+PatchTable.InstanceRva,1424);ValidateRecord(record,fresh);foreach(var range in KeyRanges)for(int i=0;i<range[1];i++)if(record[range[0]+i]!=selection.Raw[range[0]+i])throw new InvalidOperationException("The full Solar selection changed.");
+            if(!HexCodec.BytesEqual(Slice(record,432,4),expected))throw new InvalidOperationException("The Solar scalar changed before this action.");
+            var array=ReadBounded(moduleBase+PatchTable.ManagerRva+484,12);if((int)ReadUInt32(array,0)!=selection.Count||ReadInt64(array,4)!=selection.Array||selection.Index<0||selection.Index>=selection.Count||selection.Ghost!=selection.Array+(long)selection.Index*320||ReadUInt32(ReadBounded(selection.Ghost+288,4),0)!=ReadUInt32(selection.Raw,224)||ReadInt64(ReadBounded(selection.Ghost+80,8),0)!=selection.GhostWrapper)throw new InvalidOperationException("Solar ghost membership/generation changed.");
+            ValidateDefn(selection.Wrapper,selection.Definition,selection.DefinitionId);ValidateDefn(selection.GhostWrapper,selection.GhostDefinition,selection.GhostId);ValidateBase();
         }
         /// <summary>
         /// A new preview token makes any request built on the previous preview stale.
@@ -287,10 +287,10 @@ namespace NmsLiveTrainer
             if(observed==null||observed.Key!=second.Key||(lastWritten!=null&&!HexCodec.BytesEqual(lastWritten,second.Scalar)))ClearPreview();
             observed=second;if(previewToken==null)previewToken=Guid.NewGuid().ToString("N");return second;
         }
-        private PlacementPreview Preview(SolarSelection x)
+        private PlacementPreview Preview(SolarSelection selection)
         {
-            var confirmed=confirmedKey==x.Key;
-            return new PlacementPreview{SessionToken=sessionToken,PreviewToken=previewToken,PartName="Solar Panel",Scale=x.Scale,
+            var confirmed=confirmedKey==selection.Key;
+            return new PlacementPreview{SessionToken=sessionToken,PreviewToken=previewToken,PartName="Solar Panel",Scale=selection.Scale,
                 Disposition=PlacementPreviewDisposition.EligibleNewPreview,
                 NativeIdentityAndModeVerified=confirmed,WriterLeaseVerified=confirmed,
                 Status=confirmed?"Experimental Solar preview ready. Apply once, then place using normal game controls.":"Confirm that this is a freshly selected NEW Solar Panel preview. No move/copy or existing-part edit."
@@ -309,11 +309,11 @@ namespace NmsLiveTrainer
             var selected=ReadStable();if(!HexCodec.BytesEqual(selected.Scalar,BitConverter.GetBytes(1f)))throw new InvalidOperationException("Fresh Solar confirmation requires exact original scale 1. Select a new panel first.");
             confirmedKey=selected.Key;owned=selected;lastWritten=null;result=Preview(selected);}return result;
         }
-        private PlacementScaleReceipt Receipt(PlacementScaleRequest r,PlacementWriteOutcome outcome,bool proven,float before,float after,string msg)
+        private PlacementScaleReceipt Receipt(PlacementScaleRequest request,PlacementWriteOutcome outcome,bool proven,float before,float after,string message)
         {
-            return new PlacementScaleReceipt{RequestId=r.RequestId,SessionToken=r.SessionToken,PreviewToken=r.PreviewToken,Outcome=outcome,
+            return new PlacementScaleReceipt{RequestId=request.RequestId,SessionToken=request.SessionToken,PreviewToken=request.PreviewToken,Outcome=outcome,
                 ExactSingleFloatOperationVerified=proven,NoWriteAttemptedVerified=outcome==PlacementWriteOutcome.RejectedWithoutWrite,
-                ExpectedBeforeRestoredVerified=outcome==PlacementWriteOutcome.RolledBackToExpectedBefore,Before=before,After=after,Message=msg
+                ExpectedBeforeRestoredVerified=outcome==PlacementWriteOutcome.RolledBackToExpectedBefore,Before=before,After=after,Message=message
             };
         }
         public PlacementScaleReceipt Submit(PlacementScaleRequest r)
@@ -334,22 +334,22 @@ namespace NmsLiveTrainer
             // ExpectedBefore is compared bit for bit, so 0 and -0 differ. A restore must target
             // the captured original and find the last value this client wrote. A first apply
             // requires that the original is still in place.
-            SolarSelection x;try{x=ReadStable();if(r.SessionToken!=sessionToken||r.PreviewToken!=previewToken||confirmedKey!=x.Key||owned==null||owned.Key!=x.Key||!HexCodec.BytesEqual(x.Scalar,BitConverter.GetBytes(r.ExpectedBefore)))throw new InvalidOperationException("The confirmed preview or expected scalar is stale.");if(r.RestoreCapturedOriginal&&(lastWritten==null||!HexCodec.BytesEqual(x.Scalar,lastWritten)||!HexCodec.BytesEqual(BitConverter.GetBytes(r.DesiredScale),owned.Scalar)))throw new InvalidOperationException("This client does not own the requested original restoration.");if(!r.RestoreCapturedOriginal&&lastWritten==null&&!HexCodec.BytesEqual(x.Scalar,owned.Scalar))throw new InvalidOperationException("The captured fresh original was overwritten.");}catch(Exception ex){return Receipt(r,PlacementWriteOutcome.RejectedWithoutWrite,false,r.ExpectedBefore,r.ExpectedBefore,ex.Message);}
+            SolarSelection selection;try{selection=ReadStable();if(r.SessionToken!=sessionToken||r.PreviewToken!=previewToken||confirmedKey!=selection.Key||owned==null||owned.Key!=selection.Key||!HexCodec.BytesEqual(selection.Scalar,BitConverter.GetBytes(r.ExpectedBefore)))throw new InvalidOperationException("The confirmed preview or expected scalar is stale.");if(r.RestoreCapturedOriginal&&(lastWritten==null||!HexCodec.BytesEqual(selection.Scalar,lastWritten)||!HexCodec.BytesEqual(BitConverter.GetBytes(r.DesiredScale),owned.Scalar)))throw new InvalidOperationException("This client does not own the requested original restoration.");if(!r.RestoreCapturedOriginal&&lastWritten==null&&!HexCodec.BytesEqual(selection.Scalar,owned.Scalar))throw new InvalidOperationException("The captured fresh original was overwritten.");}catch(Exception ex){return Receipt(r,PlacementWriteOutcome.RejectedWithoutWrite,false,r.ExpectedBefore,r.ExpectedBefore,ex.Message);}
             // Transaction flags: covered means a write was attempted, written means the new value
             // was read back and verified, and rolled means the old bytes were restored. If the
             // lease, the write or the read-back throws, these flags decide whether the outcome is
             // rejected, rolled back or uncertain.
-            var before=(byte[])x.Scalar.Clone();var target=BitConverter.GetBytes(r.DesiredScale);bool covered=false,written=false,rolled=false;Exception captured=null,cleanup=null;IDisposable paused=null;
+            var before=(byte[])selection.Scalar.Clone();var target=BitConverter.GetBytes(r.DesiredScale);bool covered=false,written=false,rolled=false;Exception captured=null,cleanup=null;IDisposable paused=null;
             try{paused=memory.PauseForCodeWrite(pauseRanges);if(paused==null)throw new InvalidOperationException("A verified paused thread lease was not acquired.");
-                ValidateGuards();WriteScalar(x,before);
+                ValidateGuards();VerifySelection(selection,before);
                 // covered is set before the write call so that a write which throws partway still
                 // leads to rollback. When the new value equals the old one, nothing is written and
                 // a failure is reported as rejected without a write.
-                if(!HexCodec.BytesEqual(before,target)){covered=true;memory.Write(moduleBase+0x6E99770+432,target,false);}
-                WriteScalar(x,target);ValidateGuards();
+                if(!HexCodec.BytesEqual(before,target)){covered=true;memory.Write(moduleBase+PatchTable.ScaleRva,target,false);}
+                VerifySelection(selection,target);ValidateGuards();
                 written=true;
-            }catch(Exception ex){captured=ex;if(covered&&paused!=null){try{ValidateGuards();var now=ReadBounded(moduleBase+0x6E99770+432,4);for(int b=0;b<4;b++)if(now[b]!=before[b]&&now[b]!=target[b])throw new InvalidOperationException("Unknown scalar byte conflict; rollback refused.");WriteScalar(x,now,false);memory.Write(moduleBase+0x6E99770+432,before,false);WriteScalar(x,before);ValidateGuards();rolled=true;}catch(Exception rollbackEx){captured=new AggregateException(ex,rollbackEx);}}}
-            finally{if(paused!=null)try{paused.Dispose();}catch(Exception resumeEx){cleanup=resumeEx;}} if(cleanup!=null||(covered&&!written&&!rolled)||(captured!=null&&Bad(captured))){HoldLocked("Solar transaction outcome or thread resume is uncertain. Restart BOTH NMS and calrafen Sky before using placement scaling again.");return Receipt(r,PlacementWriteOutcome.Uncertain,false,r.ExpectedBefore,r.DesiredScale,status);}if(captured!=null){return Receipt(r,rolled?PlacementWriteOutcome.RolledBackToExpectedBefore:PlacementWriteOutcome.RejectedWithoutWrite,false,r.ExpectedBefore,r.ExpectedBefore,rolled?"The preview action failed and its original scalar was restored.":captured.Message);}
+            }catch(Exception ex){captured=ex;if(covered&&paused!=null){try{ValidateGuards();var now=ReadBounded(moduleBase+PatchTable.ScaleRva,4);for(int b=0;b<4;b++)if(now[b]!=before[b]&&now[b]!=target[b])throw new InvalidOperationException("Unknown scalar byte conflict; rollback refused.");VerifySelection(selection,now,false);memory.Write(moduleBase+PatchTable.ScaleRva,before,false);VerifySelection(selection,before);ValidateGuards();rolled=true;}catch(Exception rollbackEx){captured=new AggregateException(ex,rollbackEx);}}}
+            finally{if(paused!=null)try{paused.Dispose();}catch(Exception resumeEx){cleanup=resumeEx;}} if(cleanup!=null||(covered&&!written&&!rolled)||(captured!=null&&RollbackFailed(captured))){HoldLocked("Solar transaction outcome or thread resume is uncertain. Restart BOTH NMS and calrafen Sky before using placement scaling again.");return Receipt(r,PlacementWriteOutcome.Uncertain,false,r.ExpectedBefore,r.DesiredScale,status);}if(captured!=null){return Receipt(r,rolled?PlacementWriteOutcome.RolledBackToExpectedBefore:PlacementWriteOutcome.RejectedWithoutWrite,false,r.ExpectedBefore,r.ExpectedBefore,rolled?"The preview action failed and its original scalar was restored.":captured.Message);}
             if(!written){HoldLocked("Solar transaction verification is uncertain. Restart BOTH NMS and calrafen Sky before retrying.");return Receipt(r,PlacementWriteOutcome.Uncertain,false,r.ExpectedBefore,r.DesiredScale,status);}
             // A restore ends ownership, so a new confirmation is needed before the next apply.
             lastWritten=(byte[])target.Clone();if(r.RestoreCapturedOriginal){owned=null;lastWritten=null;confirmedKey=null;}status=r.RestoreCapturedOriginal?"Original preview scale restored.":"Applied only to the local Solar preview. Place normally; saved size still needs the disposable reload test.";return Receipt(r,PlacementWriteOutcome.Applied,true,r.ExpectedBefore,r.DesiredScale,status);}
@@ -358,11 +358,10 @@ namespace NmsLiveTrainer
         /// An AggregateException is only created here when rollback itself fails, so finding one
         /// anywhere in the inner chain marks the outcome as uncertain.
         /// </summary>
-        private static bool Bad(Exception ex)
+        private static bool RollbackFailed(Exception ex)
         {
-            var agg = ex as AggregateException;
-            if (agg != null) return true;
-            return ex.InnerException != null && Bad(ex.InnerException);
+            if (ex is AggregateException) return true;
+            return ex.InnerException != null && RollbackFailed(ex.InnerException);
         }
 
         private void Disconnect()
