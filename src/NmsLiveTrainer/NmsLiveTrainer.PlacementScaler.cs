@@ -527,7 +527,7 @@ namespace NmsLiveTrainer
             // Suppresses the change handlers while the controls are loaded from preferences.
             // NumericUpDown throws if the stored scale lies outside 1–20.
             loading = true;
-            scale.Value = (decimal)scaler.Preferences.Scale;
+            scale.Value = scaler.Preferences.Scale;
             shortcut.Text = scaler.Preferences.Hotkey;
             armed.Checked = scaler.Preferences.Armed;
             loading = false;

@@ -425,9 +425,9 @@ namespace NmsLiveTrainer
             }
             string recordPath = Path.Combine(directory, "starship-edit.json");
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string written = DateTime.UtcNow.ToString("o"), executableHash = SupportedHash;
+            string written = DateTime.UtcNow.ToString("o");
             var records = entries.Select(entry => new { entry.Snapshot.SlotIndex, entry.Snapshot.Identity, Address = entry.Address.ToString("X"), Before = HexCodec.FormatHex(entry.Before), After = HexCodec.FormatHex(entry.After) }).ToArray();
-            File.WriteAllText(recordPath, serializer.Serialize(new { WrittenUtc = written, ExecutableSha256 = executableHash, Entries = records, Saves = saveDirectories, Note = "Private original ship field records; addresses apply only to this process session. Restore backed-up save pairs only with the game closed. Native cache invalidation flags are ephemeral, captured within the paused transaction." }), Encoding.UTF8);
+            File.WriteAllText(recordPath, serializer.Serialize(new { WrittenUtc = written, ExecutableSha256 = SupportedHash, Entries = records, Saves = saveDirectories, Note = "Private original ship field records; addresses apply only to this process session. Restore backed-up save pairs only with the game closed. Native cache invalidation flags are ephemeral, captured within the paused transaction." }), Encoding.UTF8);
             return recordPath;
         }
 
