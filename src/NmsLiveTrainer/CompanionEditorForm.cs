@@ -130,10 +130,10 @@ namespace NmsLiveTrainer {
             actionGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
             actionGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
             maximumSelected = CreateActionButton("Max selected · preview", "MaximumSelected", false);
-            maximumSelected.Click += delegate { MaximumAll(false); };
+            maximumSelected.Click += delegate { StageMaximum(false); };
             actionGrid.Controls.Add(maximumSelected, 0, 0);
             maximumAll = CreateActionButton("Max all · preview", "MaximumAll", false);
-            maximumAll.Click += delegate { MaximumAll(true); };
+            maximumAll.Click += delegate { StageMaximum(true); };
             actionGrid.Controls.Add(maximumAll, 1, 0); form.Controls.Add(actionGrid, 0, 4);
             pendingCount = TrainerForm.CreateLabel("PENDING CHANGES · 0 COMPANIONS", 8f, TrainerForm.Accent, FontStyle.Bold);
             pendingCount.Name = "PendingCount"; pendingCount.Dock = DockStyle.Fill; form.Controls.Add(pendingCount, 0, 5);
@@ -192,27 +192,27 @@ namespace NmsLiveTrainer {
             busy = true;
             try {
                 if (engine.IsConnected) {
-                    engine.Disconnect(); previouslyConnected = false; Invalidate();
+                    engine.Disconnect(); previouslyConnected = false; ClearCompanions();
                     SetStatus("Disconnected. Unapplied previews were cleared.", false);
                 } else {
                     engine.Connect();
                     if (!engine.IsConnected) throw new InvalidOperationException(engine.ConnectionStatus ?? "Could not connect to the game.");
-                    Load();
+                    LoadCompanions();
                 }
-            } catch (Exception exception) { Invalidate(); SetStatus("Could not load companions: " + exception.Message, true); }
+            } catch (Exception exception) { ClearCompanions(); SetStatus("Could not load companions: " + exception.Message, true); }
             finally { busy = false; RefreshAvailability(); }
         }
 
         private void Reload() {
             if (busy || !engine.IsConnected) return;
             busy = true;
-            try { Load(); }
-            catch (Exception exception) { Invalidate(); SetStatus("Could not reload companions: " + exception.Message, true); }
+            try { LoadCompanions(); }
+            catch (Exception exception) { ClearCompanions(); SetStatus("Could not reload companions: " + exception.Message, true); }
             finally { busy = false; RefreshAvailability(); }
         }
 
-        private void Load() {
-            var loaded = engine.ReadCompanions(); Invalidate();
+        private void LoadCompanions() {
+            var loaded = engine.ReadCompanions(); ClearCompanions();
             if (loaded == null) throw new InvalidOperationException("The companion reader returned no result.");
             var seenSlots = new HashSet<int>();
             foreach (var item in loaded) {
@@ -237,7 +237,7 @@ namespace NmsLiveTrainer {
             }
         }
 
-        private void Invalidate() { companions.Clear(); pending.Clear(); loading = true; try { companionList.Items.Clear(); } finally { loading = false; } LoadSelected(); RefreshPreview(); }
+        private void ClearCompanions() { companions.Clear(); pending.Clear(); loading = true; try { companionList.Items.Clear(); } finally { loading = false; } LoadSelected(); RefreshPreview(); }
         private CompanionSnapshot SelectedCompanion {
             get { return companionList.SelectedIndex < 0 || companionList.SelectedIndex >= companions.Count ? null : companions[companionList.SelectedIndex]; }
         }
@@ -285,7 +285,7 @@ namespace NmsLiveTrainer {
             };
         }
 
-        private void MaximumAll(bool all) {
+        private void StageMaximum(bool all) {
             if (busy || !engine.IsConnected || companions.Count == 0) return;
             CompanionSnapshot selected = SelectedCompanion;
             foreach (CompanionSnapshot snapshot in companions) {
@@ -343,25 +343,25 @@ namespace NmsLiveTrainer {
             busy = true; UpdateControlStates(); int count = pending.Count;
             try {
                 var ordered = new List<CompanionEdit>(); foreach (CompanionSnapshot snapshot in companions) { CompanionEdit edit; if (pending.TryGetValue(snapshot.SlotIndex, out edit)) ordered.Add(edit); }
-                engine.Apply(ordered); Invalidate();
-                try { Load(); SetStatus("Applied and re-read " + count.ToString(global::System.Globalization.CultureInfo.InvariantCulture) + " companion" + (count == 1 ? "." : "s.") + " Save in-game to retain your changes.", false); }
-                catch (Exception exception) { Invalidate(); SetStatus("Changes were applied, but reload failed: " + exception.Message + ". Reload before making more edits.", true); }
+                engine.Apply(ordered); ClearCompanions();
+                try { LoadCompanions(); SetStatus("Applied and re-read " + count.ToString(global::System.Globalization.CultureInfo.InvariantCulture) + " companion" + (count == 1 ? "." : "s.") + " Save in-game to retain your changes.", false); }
+                catch (Exception exception) { ClearCompanions(); SetStatus("Changes were applied, but reload failed: " + exception.Message + ". Reload before making more edits.", true); }
             } catch (Exception exception) { SetStatus("Companion edit stopped: " + exception.Message + ". Reload if you changed saves or companions.", true); }
             finally { busy = false; RefreshAvailability(); }
         }
 
         private void RefreshAvailability() {
-            if (disposedEngine) return; try { bool connected = engine.IsConnected; if (previouslyConnected && !connected) { Invalidate(); SetStatus("The game connection ended. Load your save, then connect again.", true); } previouslyConnected = connected; connection.Text = (connected ? "● CONNECTED · " : "○ DISCONNECTED · ") + (engine.ConnectionStatus ?? string.Empty); connection.ForeColor = connected ? TrainerForm.Accent : TrainerForm.MutedText; toolTip.SetToolTip(connection, connection.Text + (string.IsNullOrEmpty(engine.GamePath) ? string.Empty : Environment.NewLine + engine.GamePath)); connectButton.Text = connected ? "Disconnect" : "Connect & load"; UpdateControlStates(); }
+            if (disposedEngine) return; try { bool connected = engine.IsConnected; if (previouslyConnected && !connected) { ClearCompanions(); SetStatus("The game connection ended. Load your save, then connect again.", true); } previouslyConnected = connected; connection.Text = (connected ? "● CONNECTED · " : "○ DISCONNECTED · ") + (engine.ConnectionStatus ?? string.Empty); connection.ForeColor = connected ? TrainerForm.Accent : TrainerForm.MutedText; toolTip.SetToolTip(connection, connection.Text + (string.IsNullOrEmpty(engine.GamePath) ? string.Empty : Environment.NewLine + engine.GamePath)); connectButton.Text = connected ? "Disconnect" : "Connect & load"; UpdateControlStates(); }
             catch (Exception exception) { SetStatus("Could not refresh connection: " + exception.Message, true); }
         }
 
         private void UpdateControlStates() {
-            bool connected2 = !disposedEngine && engine.IsConnected && !busy; bool hasSelection = connected2 && SelectedCompanion != null;
-            connectButton.Enabled = !busy; reloadButton.Enabled = connected2; companionList.Enabled = connected2 && companions.Count > 0;
+            bool ready = !disposedEngine && engine.IsConnected && !busy; bool hasSelection = ready && SelectedCompanion != null;
+            connectButton.Enabled = !busy; reloadButton.Enabled = ready; companionList.Enabled = ready && companions.Count > 0;
             classOverrides.Enabled = hasSelection; for (int i = 0; i < 3; i++) { classInputs[i].Enabled = hasSelection && classOverrides.Checked; mutationInputs[i].Enabled = hasSelection; }
-            maximumSelected.Enabled = hasSelection; maximumAll.Enabled = connected2 && companions.Count > 0;
+            maximumSelected.Enabled = hasSelection; maximumAll.Enabled = ready && companions.Count > 0;
             clearButton.Enabled = !busy && pending.Count > 0;
-            applyButton.Enabled = connected2 && pending.Count > 0;
+            applyButton.Enabled = ready && pending.Count > 0;
         }
 
         private void SetStatus(string message, bool isError) { status.Text = message ?? string.Empty; status.ForeColor = isError ? TrainerForm.ErrorColor : TrainerForm.MutedText; toolTip.SetToolTip(status, status.Text); }
