@@ -280,18 +280,18 @@ namespace NmsLiveTrainer
         private PreparedEdit Prepare(CompanionEdit edit)
         {
             if (edit == null || edit.Original == null) throw new ArgumentException("A companion selection is missing.");
-            CompanionSnapshot o = edit.Original;
+            CompanionSnapshot snapshot = edit.Original;
             // The snapshot must belong to the current session and address. Its stored record must
             // re-hash to its identity, so a snapshot from an earlier session or with an altered
             // record is refused.
-            if (o.SlotIndex < 0 || o.SlotIndex >= 30 || o.SessionAddress != dataAddress ||
-                o.RecordAddress != dataAddress + PetArrayOffset + o.SlotIndex * PetStride ||
-                o.OriginalRecord == null || o.OriginalRecord.Length != PetStride ||
-                o.Identity != ComputeRecordHash(o.OriginalRecord) || !IsOccupiedRecord(o.OriginalRecord))
+            if (snapshot.SlotIndex < 0 || snapshot.SlotIndex >= 30 || snapshot.SessionAddress != dataAddress ||
+                snapshot.RecordAddress != dataAddress + PetArrayOffset + snapshot.SlotIndex * PetStride ||
+                snapshot.OriginalRecord == null || snapshot.OriginalRecord.Length != PetStride ||
+                snapshot.Identity != ComputeRecordHash(snapshot.OriginalRecord) || !IsOccupiedRecord(snapshot.OriginalRecord))
                 throw new InvalidOperationException("This companion selection is stale or invalid. Reload companions.");
             if (edit.CoreClasses == null || edit.CoreClasses.Length != 3 || edit.Mutations == null || edit.Mutations.Length != 3)
                 throw new ArgumentException("Provide all three class and mutation values.");
-            byte[] before = CopyBytes(o.OriginalRecord, EditOffset, EditLength);
+            byte[] before = CopyBytes(snapshot.OriginalRecord, EditOffset, EditLength);
             // Starts from the original bytes so bytes 1–3 of the window keep their values.
             byte[] after = (byte[])before.Clone();
             after[0] = (byte)(edit.UseClassOverrides ? 1 : 0);
@@ -304,8 +304,8 @@ namespace NmsLiveTrainer
             }
             return new PreparedEdit
             {
-                Snapshot = o,
-                Address = o.RecordAddress + EditOffset,
+                Snapshot = snapshot,
+                Address = snapshot.RecordAddress + EditOffset,
                 Before = before,
                 After = after,
             };
