@@ -248,11 +248,11 @@ public sealed class CompanionGeneratorForm : Form {
 	/// </summary>
 	private void SaveWorkerDoWork(object? sender, System.ComponentModel.DoWorkEventArgs e) {
 		// AddClicked only starts the worker when the installer supports automatic saving.
-		ICompanionAutomaticSaveInstaller save = (ICompanionAutomaticSaveInstaller)installer!;
-		SaveRequest item = (SaveRequest)e.Argument;
+		ICompanionAutomaticSaveInstaller automaticInstaller = (ICompanionAutomaticSaveInstaller)installer!;
+		SaveRequest request = (SaveRequest)e.Argument;
 		// A null Target means the first attempt, which looks up the newest save itself.
-		CompanionSaveTarget target = item.Target ?? save.FindLatestSave();
-		e.Result = save.Add(target, item.Companion!);
+		CompanionSaveTarget target = request.Target ?? automaticInstaller.FindLatestSave();
+		e.Result = automaticInstaller.Add(target, request.Companion!);
 	}
 	private void SaveCompleted(object? sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
 		// A selection exception means the newest save could not be picked without the player. This
