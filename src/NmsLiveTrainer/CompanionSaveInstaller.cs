@@ -218,13 +218,13 @@ namespace NmsLiveTrainer
             {
                 // True when the saves span more than one account directory. Only then is the
                 // account folder name shown with each choice.
-                bool character = inspected.Select(s => s.Directory).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1;
+                bool multipleAccounts = inspected.Select(s => s.Directory).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1;
                 foreach (CompanionSaveTarget target in requirement.Choices)
                 {
                     // Each choice carries the snapshot, so a later Add re-checks the whole save
                     // tree and not just the chosen pair.
                     target.AutomaticSnapshot = rawSnapshot;
-                    if (character) target.AutomaticAccountLabel = Path.GetFileName(target.LiveDirectory);
+                    if (multipleAccounts) target.AutomaticAccountLabel = Path.GetFileName(target.LiveDirectory);
                 }
                 EnsureGameClosed();
                 // Re-checks before handing out choices, so they never come from a tree that
@@ -290,19 +290,19 @@ namespace NmsLiveTrainer
             VerifyTargetAndSnapshot(target);
             // The lease covers the accounts root, the parent of the account folder, so the
             // post-check can confirm that only the target pair changed.
-            FolderLease complete = SaveScanner.Inspect(Path.GetDirectoryName(target.LiveDirectory));
+            FolderLease treeSnapshot = SaveScanner.Inspect(Path.GetDirectoryName(target.LiveDirectory));
             try
             {
                 // The delegates repeat the outer checks inside the gate, stage and install, then
                 // verify that only the target pair changed and holds the desired hashes. The last
                 // delegate expects the tree to be completely unchanged.
-                CompanionInstallResult installed = SaveOperations.RunGated<CompanionInstallResult>(sharedGate, "companion-add", Guid.NewGuid().ToString("N"),
+                return SaveOperations.RunGated<CompanionInstallResult>(sharedGate, "companion-add", Guid.NewGuid().ToString("N"),
                     delegate
                     {
                         EnsureGameClosed();
                         outcomes.VerifyNoPendingMarker();
                         VerifyTargetAndSnapshot(target);
-                        SaveScanner.RequireSameSnapshot(complete, SaveScanner.Inspect(complete.Root));
+                        SaveScanner.RequireSameSnapshot(treeSnapshot, SaveScanner.Inspect(treeSnapshot.Root));
                     },
                     delegate
                     {
@@ -312,7 +312,7 @@ namespace NmsLiveTrainer
                     {
                         EnsureGameClosed();
                         outcomes.VerifyNoPendingMarker();
-                        SaveScanner.RequireExpectedAfterTransaction(complete, SaveScanner.Inspect(complete.Root), target.LiveDirectory, target.DataFileName);
+                        SaveScanner.RequireExpectedAfterTransaction(treeSnapshot, SaveScanner.Inspect(treeSnapshot.Root), target.LiveDirectory, target.DataFileName);
                         VerifyInstalledOutcome(target, result.DesiredDataHash, result.DesiredMetadataHash);
                     },
                     delegate
@@ -320,9 +320,8 @@ namespace NmsLiveTrainer
                         EnsureGameClosed();
                         outcomes.VerifyNoPendingMarker();
                         VerifyTargetAndSnapshot(target);
-                        SaveScanner.RequireSameSnapshot(complete, SaveScanner.Inspect(complete.Root));
+                        SaveScanner.RequireSameSnapshot(treeSnapshot, SaveScanner.Inspect(treeSnapshot.Root));
                     });
-                return installed;
             }
             catch (Exception exception)
             {
@@ -580,8 +579,7 @@ namespace NmsLiveTrainer
         /// </summary>
         private Dictionary<string, object> RunHelper(string work, Dictionary<string, object> request)
         {
-            Guid id = Guid.NewGuid();
-            string requestId = id.ToString("N");
+            string requestId = Guid.NewGuid().ToString("N");
             request["RequestId"] = requestId;
             request["RequestDirectory"] = work;
             string requestFile = Path.Combine(work, "request-" + requestId + ".json");
@@ -686,9 +684,9 @@ namespace NmsLiveTrainer
         {
             EnsureSupportedFile(path); using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
         }
-        private static void RestoreTimestamps(string path, DateTime created, DateTime write)
+        private static void RestoreTimestamps(string path, DateTime created, DateTime written)
         {
-            File.SetCreationTimeUtc(path, created); File.SetLastWriteTimeUtc(path, write);
+            File.SetCreationTimeUtc(path, created); File.SetLastWriteTimeUtc(path, written);
         }
         /// <summary>
         /// Opens the file for writing, so it needs write access. Flush(true) also flushes the
