@@ -28,7 +28,7 @@ namespace NmsLiveTrainer {
   /// The row index is checked against filtered because the grid's current cell can briefly point
   /// past a list that was just shortened.
   /// </summary>
-  public GameContentEntry SelectedEntry{get{int r=grid.CurrentCell==null?-1:grid.CurrentCell.RowIndex;return r<0||r>=filtered.Count?null:filtered[r];}}
+  public GameContentEntry SelectedEntry{get{int row=grid.CurrentCell==null?-1:grid.CurrentCell.RowIndex;return row<0||row>=filtered.Count?null:filtered[row];}}
   public GameContentForm(string storedCataloguePath):this(storedCataloguePath,null){}
   public GameContentForm(string storedCataloguePath,IGameContentRefreshService service):this(GameContentCatalogue.Load(storedCataloguePath),service,ClipboardSetText){}
   internal GameContentForm(GameContentCatalogue initial,IGameContentRefreshService service,Action<string> clipboard){if(initial==null||clipboard==null)throw new ArgumentNullException("initial");catalogue=initial;copyText=clipboard;refreshService=service;Text="calrafen Sky - Game content";Name="GameContentBrowser";Font=new Font("Segoe UI",9);BackColor=Canvas;ForeColor=Ink;AutoScaleMode=AutoScaleMode.Dpi;ClientSize=new Size(1120,780);MinimumSize=new Size(960,680);StartPosition=FormStartPosition.CenterParent;
@@ -46,7 +46,7 @@ namespace NmsLiveTrainer {
    // In virtual mode the grid stores no data, and values come from filtered by row. Column indexes
    // 0 to 4 follow the order in which the columns were added above, and any index past 3 shows
    // Availability.
-   grid.CellValueNeeded+=delegate(object s,DataGridViewCellValueEventArgs e){if(e.RowIndex<0||e.RowIndex>=filtered.Count)return;var x=filtered[e.RowIndex];e.Value=e.ColumnIndex==0?x.Name:e.ColumnIndex==1?x.CatalogueId:e.ColumnIndex==2?x.ContentKind:e.ColumnIndex==3?x.CategoryLabel:x.Availability;};grid.SelectionChanged+=delegate{ShowDetails();};main.Controls.Add(grid,0,3);status=new Label{Name="GameContentStatus",Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft,ForeColor=Muted};main.Controls.Add(status,0,4);
+   grid.CellValueNeeded+=delegate(object s,DataGridViewCellValueEventArgs e){if(e.RowIndex<0||e.RowIndex>=filtered.Count)return;var entry=filtered[e.RowIndex];e.Value=e.ColumnIndex==0?entry.Name:e.ColumnIndex==1?entry.CatalogueId:e.ColumnIndex==2?entry.ContentKind:e.ColumnIndex==3?entry.CategoryLabel:entry.Availability;};grid.SelectionChanged+=delegate{ShowDetails();};main.Controls.Add(grid,0,3);status=new Label{Name="GameContentStatus",Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft,ForeColor=Muted};main.Controls.Add(status,0,4);
    // With a bottom margin of 157 in the 200-pixel footer row, the Copy ID button is 43 pixels tall
    // and sits at the top. The clipboard throws ExternalException when another process holds it, so
    // the user is asked to retry.
@@ -79,8 +79,8 @@ namespace NmsLiveTrainer {
   /// This returns early until details and copy exist, because SelectionChanged can fire while the
   /// grid is still being built. Copy ID is enabled only while an entry is selected.
   /// </summary>
-  private void ShowDetails(){if(details==null||copy==null)return;var e=SelectedEntry;copy.Enabled=e!=null;if(e==null){details.Text="Select an entry to inspect its source facts. Added labels are relative to the calrafen baseline and do not claim Forsaken-only attribution.";return;}StringBuilder b=new StringBuilder();b.AppendLine(e.Name).AppendLine(e.ContentKind+" | "+e.CatalogueId+" | "+e.Availability);b.AppendLine("Snapshot indexed: "+catalogue.SnapshotDateLabel+"; source build "+catalogue.InstalledBuildId);if(e.IsNew)b.AppendLine("Added since the calrafen baseline; release-specific attribution has not been established.");if(!e.NameResolved)b.AppendLine("No unambiguous English name was resolved. The exact game ID is shown.");b.AppendLine(e.Description).AppendLine();b.AppendLine("Corvette category: "+(e.CorvettePartCategory.Length==0?"None":e.CorvettePartCategory));b.AppendLine("Structural placement: "+e.BuildableInShipStructural+" | Decorative placement: "+e.BuildableInShipDecorative);b.AppendLine("Icon resource: "+(e.IconResource.Length==0?"Not recorded":e.IconResource));b.AppendLine("Placement scene: "+(e.PlacementScene.Length==0?"Not recorded":e.PlacementScene));b.AppendLine("Name key: "+(e.NameLocalizationKey.Length==0?"Not recorded":e.NameLocalizationKey));b.AppendLine("Source tables: "+string.Join(", ",new List<string>(e.SourceTables).ToArray()));b.AppendLine("Resource paths are references only; this browser does not load models or decode game icons.");details.Text=b.ToString();}
-  internal bool CopySelectedId(){var e=SelectedEntry;if(e==null)return false;copyText(e.CatalogueId);status.Text="Copied ID: "+e.CatalogueId+" ("+e.ContentKind+"). No item was created.";return true;}
+  private void ShowDetails(){if(details==null||copy==null)return;var entry=SelectedEntry;copy.Enabled=entry!=null;if(entry==null){details.Text="Select an entry to inspect its source facts. Added labels are relative to the calrafen baseline and do not claim Forsaken-only attribution.";return;}StringBuilder b=new StringBuilder();b.AppendLine(entry.Name).AppendLine(entry.ContentKind+" | "+entry.CatalogueId+" | "+entry.Availability);b.AppendLine("Snapshot indexed: "+catalogue.SnapshotDateLabel+"; source build "+catalogue.InstalledBuildId);if(entry.IsNew)b.AppendLine("Added since the calrafen baseline; release-specific attribution has not been established.");if(!entry.NameResolved)b.AppendLine("No unambiguous English name was resolved. The exact game ID is shown.");b.AppendLine(entry.Description).AppendLine();b.AppendLine("Corvette category: "+(entry.CorvettePartCategory.Length==0?"None":entry.CorvettePartCategory));b.AppendLine("Structural placement: "+entry.BuildableInShipStructural+" | Decorative placement: "+entry.BuildableInShipDecorative);b.AppendLine("Icon resource: "+(entry.IconResource.Length==0?"Not recorded":entry.IconResource));b.AppendLine("Placement scene: "+(entry.PlacementScene.Length==0?"Not recorded":entry.PlacementScene));b.AppendLine("Name key: "+(entry.NameLocalizationKey.Length==0?"Not recorded":entry.NameLocalizationKey));b.AppendLine("Source tables: "+string.Join(", ",new List<string>(entry.SourceTables).ToArray()));b.AppendLine("Resource paths are references only; this browser does not load models or decode game icons.");details.Text=b.ToString();}
+  internal bool CopySelectedId(){var entry=SelectedEntry;if(entry==null)return false;copyText(entry.CatalogueId);status.Text="Copied ID: "+entry.CatalogueId+" ("+entry.ContentKind+"). No item was created.";return true;}
   internal async Task RunScanAsync(){
    // Re-entry is refused while a scan runs, so at most one token source exists at a time.
    if(refreshService==null||ScanInProgress||IsDisposed)return;
@@ -169,7 +169,6 @@ namespace NmsLiveTrainer {
   /// delegate runs. Until then it stays in pendingDispatches so that disposal can cancel it.
   /// </summary>
   private Task DispatchUiAction(Action action){
-   Action work=action;
    if(IsDisposed||Disposing){
     var canceled=new TaskCompletionSource<bool>();
     canceled.SetCanceled();
@@ -178,7 +177,7 @@ namespace NmsLiveTrainer {
    // On the UI thread the action runs inline, and any exception it throws propagates directly to
    // the caller.
    if(!InvokeRequired){
-    work();
+    action();
     return Task.FromResult(true);
    }
    var completion=new TaskCompletionSource<bool>();
@@ -190,7 +189,7 @@ namespace NmsLiveTrainer {
       if(IsDisposed||Disposing)
        completion.TrySetCanceled();
       else{
-       work();
+       action();
        completion.TrySetResult(true);
       }
      }catch(Exception dispatchException){
