@@ -414,12 +414,12 @@ namespace NmsLiveTrainer
             {
                 throw new InvalidDataException("Invalid catalogue text length: " + name);
             }
-            foreach (char value0 in result)
+            foreach (char character in result)
             {
                 // Control characters are refused everywhere. Only free-text fields may carry
                 // newline, carriage return and tab.
-                if (char.IsControl(value0) &&
-                    !(allowText && (value0 == '\n' || value0 == '\r' || value0 == '\t')))
+                if (char.IsControl(character) &&
+                    !(allowText && (character == '\n' || character == '\r' || character == '\t')))
                 {
                     throw new InvalidDataException("Invalid catalogue control character: " + name);
                 }
