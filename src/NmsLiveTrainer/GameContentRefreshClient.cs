@@ -264,7 +264,7 @@ namespace NmsLiveTrainer
             object[] entries = (object[])raw;
             // Between 1 and 20000 entries are accepted, and the count must match the reply's
             // entryCount.
-            if (entries.Length < 1 || entries.Length > 20000 || Number(value, "entryCount") != entries.Length)
+            if (entries.Length < 1 || entries.Length > GameContentCatalogue.MaximumEntries || Number(value, "entryCount") != entries.Length)
             {
                 throw new InvalidDataException("The metadata snapshot count is inconsistent.");
             }
