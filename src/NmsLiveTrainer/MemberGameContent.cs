@@ -56,7 +56,7 @@ namespace NmsLiveTrainer
             catch (UnauthorizedAccessException)
             {
             }
-            return new GameContentForm(catalogue, client, CopyUtf8);
+            return new GameContentForm(catalogue, client, CopyToClipboard);
         }
 
         private static string LoadRuntime(string root, out List<Entry> inventory)
@@ -74,26 +74,26 @@ namespace NmsLiveTrainer
                     package = memory.ToArray();
                 }
             }
-            string lookup = Path.Combine(root, "bundles");
-            string digest;
+            string bundlesFolder = Path.Combine(root, "bundles");
+            string digestFolder;
             using (SHA256 sha256 = SHA256.Create())
             {
                 // The folder name is the first 32 of the 64 hex digits of the bundle's SHA-256. A
                 // different bundle extracts to a new folder, and a matching folder that already
                 // exists is reused.
-                digest = Path.Combine(lookup, Hex(sha256.ComputeHash(package)).Substring(0, 32));
+                digestFolder = Path.Combine(bundlesFolder, Hex(sha256.ComputeHash(package)).Substring(0, 32));
             }
-            VerifyAbsentReparseTarget(digest);
-            Directory.CreateDirectory(lookup);
+            VerifyAbsentReparseTarget(digestFolder);
+            Directory.CreateDirectory(bundlesFolder);
             using (ZipArchive archive = new ZipArchive(
                 new MemoryStream(package, false), ZipArchiveMode.Read))
             {
                 inventory = ReadInventory(archive);
-                if (!Directory.Exists(digest))
+                if (!Directory.Exists(digestFolder))
                 {
                     // Files are extracted into a random staging folder and verified before being
                     // moved into place. The digest folder therefore never shows up half written.
-                    string temporary = Path.Combine(lookup, "new-" + Guid.NewGuid().ToString("N"));
+                    string temporary = Path.Combine(bundlesFolder, "new-" + Guid.NewGuid().ToString("N"));
                     Directory.CreateDirectory(temporary);
                     try
                     {
@@ -109,18 +109,18 @@ namespace NmsLiveTrainer
                         VerifyRuntime(temporary, inventory);
                         // Directory.Move throws if the digest folder has appeared in the meantime.
                         // The finally block then removes the staging folder.
-                        Directory.Move(temporary, digest);
+                        Directory.Move(temporary, digestFolder);
                     }
                     finally
                     {
-                        if (Directory.Exists(temporary)) DeleteCreated(temporary, lookup);
+                        if (Directory.Exists(temporary)) DeleteCreated(temporary, bundlesFolder);
                     }
                 }
             }
             // This check runs even when the folder already existed, because its files may have
             // changed since extraction.
-            VerifyRuntime(digest, inventory);
-            return digest;
+            VerifyRuntime(digestFolder, inventory);
+            return digestFolder;
         }
 
         private static List<Entry> ReadInventory(ZipArchive archive)
@@ -173,8 +173,7 @@ namespace NmsLiveTrainer
             HashSet<string> expected = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (Entry entry in inventory)
             {
-                string path = PathInside(root, entry.path);
-                expected.Add(path);
+                expected.Add(PathInside(root, entry.path));
             }
             // The whole tree is walked. Every file must be listed in the inventory and no entry
             // may be a reparse point. Empty folders are tolerated.
@@ -277,7 +276,7 @@ namespace NmsLiveTrainer
             return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
         }
 
-        private static void CopyUtf8(string message) { Clipboard.SetText(message); }
+        private static void CopyToClipboard(string text) { Clipboard.SetText(text); }
 
         private sealed class Entry
         {
