@@ -96,7 +96,7 @@ namespace NmsLiveTrainer
             actions.Controls.Add(locate, 1, 0);
             add = CreateButton("Add companion", "InstallGeneratedCompanion");
             add.Enabled = false;
-            add.Click += delegate { Install(); };
+            add.Click += delegate { StartInstall(); };
             actions.Controls.Add(add, 2, 0);
             layout.Controls.Add(actions, 0, 5);
             openBackup = CreateButton("Open backup folder", "OpenCompanionSaveBackup");
@@ -160,12 +160,12 @@ namespace NmsLiveTrainer
             e.Result = installer.FindSaves();
         }
 
-        private void BeginInstall(object sender, DoWorkEventArgs e)
+        private void InstallCompanion(object sender, DoWorkEventArgs e)
         {
             e.Result = installer.Add((CompanionSaveTarget)e.Argument, companion);
         }
 
-        private void Install()
+        private void StartInstall()
         {
             if (worker.IsBusy || CompanionAdded)
                 return;
@@ -177,7 +177,7 @@ namespace NmsLiveTrainer
             SetBusy(true);
             status.ForeColor = TrainerForm.PrimaryText;
             status.Text = "Backing up your save, adding the companion, and checking the result…";
-            worker.DoWork += BeginInstall;
+            worker.DoWork += InstallCompanion;
             worker.RunWorkerAsync(target);
         }
 
@@ -186,7 +186,7 @@ namespace NmsLiveTrainer
             // Both handlers are removed whichever ran. Removing one that was not attached does
             // nothing.
             worker.DoWork -= LoadSaves;
-            worker.DoWork -= BeginInstall;
+            worker.DoWork -= InstallCompanion;
 
             if (e.Error != null)
             {
