@@ -52,29 +52,29 @@ namespace AccountUnlockTransactions {
     return new OutcomeMarker{Path=MarkerPath,Bytes=bytes,
      Digest=BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-","")};
   }
-  internal void WriteMarkerFile(OutcomeMarker owned){
+  internal void WriteMarkerFile(OutcomeMarker marker){
    VerifyNoPendingMarker();
    // CreateNew fails if the file already exists, so a marker created after the check above still
    // blocks this write.
-   using(FileStream f=new FileStream(owned.Path,FileMode.CreateNew,FileAccess.Write,FileShare.None)){
+   using(FileStream f=new FileStream(marker.Path,FileMode.CreateNew,FileAccess.Write,FileShare.None)){
     // Ownership is set as soon as the file exists, so a marker whose write fails is still
     // recognized as this request's.
-    owned.Owned=true;
-    f.Write(owned.Bytes,0,owned.Bytes.Length);
+    marker.Owned=true;
+    f.Write(marker.Bytes,0,marker.Bytes.Length);
     // Flushing to disk keeps the marker across a crash.
     f.Flush(true);
    }
   }
-  internal void ReleaseMarker(OutcomeMarker owned,Action write){
-   if(!owned.Owned)throw new IOException("This request never owned the outcome marker.");
+  internal void ReleaseMarker(OutcomeMarker marker,Action write){
+   if(!marker.Owned)throw new IOException("This request never owned the outcome marker.");
    // The marker is deleted only after write returns, so a failed write leaves the outcome pending.
    write();
-   if(!String.Equals(owned.Path,MarkerPath,StringComparison.OrdinalIgnoreCase))throw new IOException("Outcome owner changed.");
-   if((File.GetAttributes(owned.Path)&FileAttributes.ReparsePoint)!=0)throw new IOException("Outcome marker is linked.");
-   using(FileStream f=new FileStream(owned.Path,FileMode.Open,FileAccess.Read,FileShare.Read))
+   if(!String.Equals(marker.Path,MarkerPath,StringComparison.OrdinalIgnoreCase))throw new IOException("Outcome owner changed.");
+   if((File.GetAttributes(marker.Path)&FileAttributes.ReparsePoint)!=0)throw new IOException("Outcome marker is linked.");
+   using(FileStream f=new FileStream(marker.Path,FileMode.Open,FileAccess.Read,FileShare.Read))
    using(System.Security.Cryptography.SHA256 sha=System.Security.Cryptography.SHA256.Create())
-    if(BitConverter.ToString(sha.ComputeHash(f)).Replace("-","")!=owned.Digest)throw new IOException("Outcome marker changed; recovery must be reviewed.");
-   File.Delete(owned.Path);
+    if(BitConverter.ToString(sha.ComputeHash(f)).Replace("-","")!=marker.Digest)throw new IOException("Outcome marker changed; recovery must be reviewed.");
+   File.Delete(marker.Path);
   }
   internal sealed class OutcomeMarker{internal string Path,Digest;internal byte[] Bytes;internal bool Owned;}
  }
