@@ -36,7 +36,7 @@ namespace AccountUnlockTransactions {
                 string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HelloGames", "NMS");
                 // PreApplyGuard is passed as a delegate so the process check and the build check
                 // run again at apply time, not only when the service is created.
-                return new BaseThemeService(appData, Path.Combine(helper, "requests"), delegate { PreApplyGuard(exactGamePath); }, SteamThemeIdentityProvider.a(), runtime, SaveGateRegistry.GetGate(root));
+                return new BaseThemeService(appData, Path.Combine(helper, "requests"), delegate { PreApplyGuard(exactGamePath); }, SteamThemeIdentityProvider.ReadFromSteamConfiguration(), runtime, SaveGateRegistry.GetGate(root));
             } catch (Exception ex) { return new UnavailableThemeService("Theme my bases needs the complete helper, .NET10 and the matching local NomNom install. " + ex.Message); }
         }
         /// <summary>

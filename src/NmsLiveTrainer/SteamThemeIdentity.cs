@@ -39,7 +39,6 @@ namespace NmsLiveTrainer
             bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
             return new SteamConfigurationIdentityStore(windows ? null : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".steam", "registry.vdf"));
         }
-        internal static IThemeIdentityStore a() { return ReadFromSteamConfiguration(); }
         internal static IThemeIdentityStore Create() { return ReadFromSteamConfiguration(); }
         internal static IThemeIdentityStore CreateStore() { return ReadFromSteamConfiguration(); }
 
@@ -54,7 +53,6 @@ namespace NmsLiveTrainer
             string name = Path.GetFileName(Path.GetFullPath(saveDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             return String.Equals(name, "st_" + owner.Uid, StringComparison.Ordinal);
         }
-        internal static bool A(SteamThemeIdentity owner, string saveDirectory) { return IsActiveAccountSave(owner, saveDirectory); }
         internal static bool BelongsTo(SteamThemeIdentity owner, string saveDirectory) { return IsActiveAccountSave(owner, saveDirectory); }
         internal static bool Matches(SteamThemeIdentity owner, string saveDirectory) { return IsActiveAccountSave(owner, saveDirectory); }
         internal static bool OwnsSaveFolder(SteamThemeIdentity owner, string saveDirectory) { return IsActiveAccountSave(owner, saveDirectory); }

@@ -99,10 +99,10 @@ namespace PrefabPlacement
                     // labels, and the exception text becomes the blocked reason.
                     SaveEntry target = full ?? pair.OrderByDescending(SavedAt).First();
                     // A mismatched account overrides any earlier reason.
-                    if (!SteamThemeIdentityProvider.A(owner, target.Directory)) reason = "Different attested Steam account.";
+                    if (!SteamThemeIdentityProvider.IsActiveAccountSave(owner, target.Directory)) reason = "Different attested Steam account.";
                     result.Add(new BaseThemeCharacter
                     {
-                        Token = token, AccountLabel = SteamThemeIdentityProvider.A(owner, target.Directory) ? "Active Steam account" : "Other Steam account", SaveSlot = target.SaveSlot,
+                        Token = token, AccountLabel = SteamThemeIdentityProvider.IsActiveAccountSave(owner, target.Directory) ? "Active Steam account" : "Other Steam account", SaveSlot = target.SaveSlot,
                         Name = target.SaveName ?? "Unnamed save",
                         LatestVersionLabel = target.SaveKind + " · " + target.SavedUtc.ToLocalTime().ToString("g", CultureInfo.CurrentCulture),
                         SupportedLatestVersion = reason == null, BlockedReason = reason
@@ -438,7 +438,7 @@ namespace PrefabPlacement
         private void Verify() { Guard(); identity.SetIdentity(owner); SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot)); }
         private void Latest()
         {
-            Verify(); if (target == null || !SteamThemeIdentityProvider.A(owner, target.Directory)) throw new InvalidDataException("Newest target not routed to attested Steam identity.");
+            Verify(); if (target == null || !SteamThemeIdentityProvider.IsActiveAccountSave(owner, target.Directory)) throw new InvalidDataException("Newest target not routed to attested Steam identity.");
             // The data file is bounded at 64 MiB (67108864) and the metadata at 1 MiB (1048576).
             FileSnapshotReader.A(target.Data, FileSnapshotReader.A(Path.Combine(target.Directory, target.Name), 67108864));
             FileSnapshotReader.A(target.Metadata, FileSnapshotReader.A(Path.Combine(target.Directory, "mf_" + target.Name), 1048576));
