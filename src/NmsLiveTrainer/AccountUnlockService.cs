@@ -30,41 +30,41 @@ namespace NmsLiveTrainer
         /// Set by Inspect and cleared after a finished Apply, so each commit needs a fresh Inspect.
         /// The preview fields are valid only until the next Inspect, Preview or Apply.
         /// </summary>
-        FolderLease characters; SteamThemeIdentity owner; string directory; FileSnapshot data, metadata; string previewToken, planHash;
+        FolderLease scan; SteamThemeIdentity owner; string directory; FileSnapshot data, metadata; string previewToken, planHash;
         string[] selected;
         public AccountUnlockService(string appDirectory) { app = Path.GetFullPath(appDirectory); helper = Path.Combine(app, "account-unlock-helper"); requests = Path.Combine(helper, "requests"); saveRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HelloGames", "NMS"); gate = SaveGateRegistry.GetGate(app); identity = SteamThemeIdentityProvider.CreateStore(); transaction = new AccountUnlockJournal(saveRoot, requests, ContentKitService.EnsureGameNotRunning, true, null); }
         public AccountUnlockInspection Inspect()
         {
-            // Recover runs before any state is reset, so an unresolved earlier transaction blocks
+            // EnsureIdle runs before any state is reset, so an unresolved earlier transaction blocks
             // even inspection. A failed Inspect clears the folder and its snapshots again, so it
             // leaves nothing Validate will accept.
-            lock (sync) { Recover(); DiscardPreview(); directory = null; data = null; metadata = null; try { owner = identity.GetIdentity(); characters = SaveScanner.Inspect(saveRoot);
+            lock (sync) { EnsureIdle(); DiscardPreview(); directory = null; data = null; metadata = null; try { owner = identity.GetIdentity(); scan = SaveScanner.Inspect(saveRoot);
                 // Zero folders and several folders for the verified account are both refused.
-                string[] live = characters.Accounts.Where(e => OwnsFolder(e)).ToArray(); if (live.Length != 1) throw new InvalidOperationException("Exactly one save folder for Steam's verified active account is required."); directory = live[0];
+                string[] live = scan.Accounts.Where(e => OwnsFolder(e)).ToArray(); if (live.Length != 1) throw new InvalidOperationException("Exactly one save folder for Steam's verified active account is required."); directory = live[0];
                 // Only the 432-byte metadata layout is accepted, and any other length stops before
                 // the helper runs.
                 data = FileSnapshotReader.Read(Path.Combine(directory, Name), 4L * 1024L * 1024L); metadata = FileSnapshotReader.Read(Path.Combine(directory, Metadata), 432L); if (metadata.Length != 432) throw new InvalidDataException("This account's metadata format needs separate verification.");
                 // The helper inspects a verified copy in a fresh request folder, never the live
                 // directory.
-                string transactionDirectory = Transaction("inspect"), snapshot = Snapshot(transactionDirectory);
+                string transactionDirectory = NewRequestFolder("inspect"), snapshot = Snapshot(transactionDirectory);
                 Dictionary<string, object> result = Run(transactionDirectory, Request("account-inspect", snapshot));
-                Check(result); Live(); var counts = ContentKitService.AsDocument(result["ExistingCounts"]);
+                Check(result); VerifyLivePair(); var counts = ContentKitService.AsDocument(result["ExistingCounts"]);
                 return new AccountUnlockInspection { Label = "Steam's verified active account", TitleCount = ContentKitService.ReadIntField(counts, "UserSettingsData.UnlockedTitles"), AppearanceCount = ContentKitService.ReadIntField(counts, "UserSettingsData.UnlockedSpecials") };
                 } catch { directory = null; data = null; metadata = null; throw; }
             }
         }
         public AccountUnlockPreview Preview(IList<string> selectedIds)
         {
-            lock (sync) { Recover(); Live(); DiscardPreview(); string[] ids = selectedIds == null ? new string[0] : selectedIds.ToArray();
+            lock (sync) { EnsureIdle(); VerifyLivePair(); DiscardPreview(); string[] ids = selectedIds == null ? new string[0] : selectedIds.ToArray();
                 // One or two distinct ids from the two allowed. The order is kept because the
                 // helper's echo is compared by position.
                 if (ids.Length < 1 || ids.Length > 2 || ids.Distinct(StringComparer.Ordinal).Count() != ids.Length || ids.Any(e => e != "T_SPOOKPACKAGE" && e != "GRUB_HAT")) throw new InvalidOperationException("Choose Mind Harvester, Larva Tank, or both.");
-                string transactionDirectory = Transaction("preview"), snapshot = Snapshot(transactionDirectory);
+                string transactionDirectory = NewRequestFolder("preview"), snapshot = Snapshot(transactionDirectory);
                 var input = Request("account-preview", snapshot); input["SelectedIds"] = ids;
                 Dictionary<string, object> result = Run(transactionDirectory, input);
                 // AppendCount must lie in 0..ids.Length. For two ids where one is already present,
                 // it is 1.
-                Check(result); Live(); Check(result, ids); int count = ContentKitService.ReadIntField(result, "AppendCount"); if (count < 0 || count > ids.Length) throw new InvalidDataException("Invalid account unlock count.");
+                Check(result); VerifyLivePair(); Check(result, ids); int count = ContentKitService.ReadIntField(result, "AppendCount"); if (count < 0 || count > ids.Length) throw new InvalidDataException("Invalid account unlock count.");
                 // A token is issued only when a write is needed. With a count of 0 it stays null,
                 // and Apply refuses.
                 if (count > 0) { previewToken = Guid.NewGuid().ToString("N"); planHash = Digest(result, "PlanSha256"); selected = ids; }
@@ -77,7 +77,7 @@ namespace NmsLiveTrainer
         {
             lock (sync)
             {
-                Recover(); Live();
+                EnsureIdle(); VerifyLivePair();
                 // The token must match the most recent preview.
                 if (preview == null || preview.MissingCount < 1 || String.IsNullOrEmpty(previewToken) || preview.Token != previewToken) throw new InvalidOperationException("Check the selected account unlocks again before applying.");
                 // The preview is consumed before any work, so a failed Apply needs a new Preview
@@ -88,7 +88,7 @@ namespace NmsLiveTrainer
                     ContentKitResult done = SaveOperations.RunGated<ContentKitResult>(gate, "account-unlocks", requestId, Precheck, delegate() {
                         // This third copy is both the helper's input and the BackupDirectory
                         // handed to the commit.
-                        string request = Transaction("apply"), backup = Snapshot(request);
+                        string request = NewRequestFolder("apply"), backup = Snapshot(request);
                         Dictionary<string, object> input = Request("account-stage", backup); input["SelectedIds"] = ids; input["ExpectedPlanSha256"] = expectedPlan;
                         Dictionary<string, object> result = Run(request, input); Check(result); Check(result, ids);
                         foreach (var flag in new[] { "VerifiedExactChanges", "WholeRootRoundtripPassed", "UntouchedUtf8BytesPreserved", "FormatAndVersionPreserved", "MetadataLengthPreserved", "MetadataHeaderAndDescriptorPreserved", "MetadataHashAndSizeRegeneratedByCodec", "SourceSnapshotUnchanged" }) if (!ContentKitService.ReadBoolField(result, flag)) throw new InvalidDataException("The copied account failed " + flag + ".");
@@ -96,21 +96,21 @@ namespace NmsLiveTrainer
                         // The plan must equal the reviewed preview plan, and the staged folder
                         // must be exactly request\staged.
                         if (reviewedPlan != expectedPlan || !String.Equals(Path.GetFullPath(staged), Path.Combine(request, "staged"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Account stage differs from its preview.");
-                        // Live runs again before the staged files are read, proving the live pair
+                        // VerifyLivePair runs again before the staged files are read, proving the live pair
                         // did not change while the helper ran.
-                        Live(); FileSnapshot stagedData = FileSnapshotReader.Read(Path.Combine(request, "staged", Name), 4L * 1024L * 1024L), stagedMetadata = FileSnapshotReader.Read(Path.Combine(request, "staged", Metadata), 432L);
+                        VerifyLivePair(); FileSnapshot stagedData = FileSnapshotReader.Read(Path.Combine(request, "staged", Name), 4L * 1024L * 1024L), stagedMetadata = FileSnapshotReader.Read(Path.Combine(request, "staged", Metadata), 432L);
                         // The staged files are re-hashed here, so the commit installs exactly the
                         // bytes the helper's receipt describes.
                         if (stagedMetadata.Length != 432 || stagedData.Hash != Digest(result, "StagedDataSha256") || stagedMetadata.Hash != Digest(result, "StagedMetadataSha256")) throw new InvalidDataException("The staged account pair differs from its receipt.");
                         prepared = new UnlockRequest { RequestId = requestId, PreviewToken = token, LiveDirectory = directory, Name = Name, BackupDirectory = backup, StagedDirectory = Path.Combine(request, "staged"), OriginalData = data, OriginalMetadata = metadata, DesiredData = stagedData, DesiredMetadata = stagedMetadata };
-                        UnlockResult transactionResult = transaction.CommitAccountUnlock(prepared, Live, Validate);
+                        UnlockResult transactionResult = transaction.CommitAccountUnlock(prepared, VerifyLivePair, Validate);
                         return new ContentKitResult { Outcome = transactionResult.Outcome, Message = transactionResult.Message, Backup = transactionResult.Backup };
                     }, delegate(ContentKitResult outcome) {
                         transaction.ThrowIfRecoveryRequired();
                         // After a commit, the installed pair must hash to the staged pair while
                         // keeping the original pair's created and written times.
                         if (outcome.Outcome == ContentKitOutcome.Committed && prepared != null) { Validate(); Verify(prepared); }
-                        else if (outcome.Outcome == ContentKitOutcome.OriginalPairRestored || outcome.Outcome == ContentKitOutcome.RejectedWithoutWrite) Live();
+                        else if (outcome.Outcome == ContentKitOutcome.OriginalPairRestored || outcome.Outcome == ContentKitOutcome.RejectedWithoutWrite) VerifyLivePair();
                         else throw new IOException("Account unlock outcome is unresolved. Do not resend.");
                     }, Recheck);
                     // The pair snapshots are stale after a commit, so a new Inspect is required.
@@ -119,25 +119,25 @@ namespace NmsLiveTrainer
             }
         }
         void DiscardPreview() { previewToken = null; planHash = null; selected = null; }
-        void Recover() {
+        void EnsureIdle() {
             // This needs the game closed, no held or unresolved gate, a resolved journal, and
             // unchanged pinned files.
             ContentKitService.EnsureGameNotRunning(); if (gate.HeldOrRecoveryRequired) throw new IOException("A save operation is active or unresolved. Review that request before another edit.");
-            transaction.ThrowIfRecoveryRequired(); Validator();
+            transaction.ThrowIfRecoveryRequired(); VerifyInstalledPackage();
         }
         /// <summary>
         /// A rescan must match Inspect's scan, and the chosen folder must still belong to the
         /// verified owner.
         /// </summary>
-        void Validate() { ContentKitService.EnsureGameNotRunning(); if (owner == null || characters == null || directory == null) throw new InvalidOperationException("Inspect the active Steam account first."); identity.SetIdentity(owner); Validator(); SaveScanner.RequireSameSnapshot(characters, SaveScanner.Inspect(saveRoot)); if (!SteamThemeIdentityProvider.OwnsSaveFolder(owner, directory)) throw new IOException("The Steam account routing changed."); }
-        void Live() {
+        void Validate() { ContentKitService.EnsureGameNotRunning(); if (owner == null || scan == null || directory == null) throw new InvalidOperationException("Inspect the active Steam account first."); identity.SetIdentity(owner); VerifyInstalledPackage(); SaveScanner.RequireSameSnapshot(scan, SaveScanner.Inspect(saveRoot)); if (!SteamThemeIdentityProvider.OwnsSaveFolder(owner, directory)) throw new IOException("The Steam account routing changed."); }
+        void VerifyLivePair() {
             Validate();
             // Any drift from the Inspect snapshots throws here.
             FileSnapshotReader.EnsureUnchanged(data, FileSnapshotReader.Read(Path.Combine(directory, Name), 4L * 1024L * 1024L));
             FileSnapshotReader.EnsureUnchanged(metadata, FileSnapshotReader.Read(Path.Combine(directory, Metadata), 432L));
         }
-        void Precheck() { Live(); transaction.ThrowIfRecoveryRequired(); }
-        void Recheck() { transaction.ThrowIfRecoveryRequired(); Live(); }
+        void Precheck() { VerifyLivePair(); transaction.ThrowIfRecoveryRequired(); }
+        void Recheck() { transaction.ThrowIfRecoveryRequired(); VerifyLivePair(); }
         static void Verify(UnlockRequest prepared) {
             FileSnapshot liveData = FileSnapshotReader.Read(Path.Combine(prepared.LiveDirectory, Name), 4L * 1024L * 1024L), liveMetadata = FileSnapshotReader.Read(Path.Combine(prepared.LiveDirectory, Metadata), 432L);
             // A timestamp that differs from the original fails the check even when the hashes
@@ -147,20 +147,20 @@ namespace NmsLiveTrainer
         /// <summary>
         /// Each action gets its own GUID folder, resolved so it stays inside requests.
         /// </summary>
-        string Transaction(string action) { FileSnapshotReader.EnsureSafeDirectory(requests); Directory.CreateDirectory(requests); string transaction = FileSnapshotReader.ResolveInside(Path.Combine(requests, action + "-" + Guid.NewGuid().ToString("N")), requests); Directory.CreateDirectory(transaction); return transaction; }
+        string NewRequestFolder(string action) { FileSnapshotReader.EnsureSafeDirectory(requests); Directory.CreateDirectory(requests); string folder = FileSnapshotReader.ResolveInside(Path.Combine(requests, action + "-" + Guid.NewGuid().ToString("N")), requests); Directory.CreateDirectory(folder); return folder; }
         /// <summary>
         /// The copy must match the snapshot taken at Inspect.
         /// </summary>
-        string Snapshot(string transaction) { string original = Path.Combine(transaction, "original"); Directory.CreateDirectory(original); FileSnapshotReader.CopyVerified(Path.Combine(directory, Name), Path.Combine(original, Name), data, 4L * 1024L * 1024L); FileSnapshotReader.CopyVerified(Path.Combine(directory, Metadata), Path.Combine(original, Metadata), metadata, 432L); return original; }
+        string Snapshot(string requestFolder) { string original = Path.Combine(requestFolder, "original"); Directory.CreateDirectory(original); FileSnapshotReader.CopyVerified(Path.Combine(directory, Name), Path.Combine(original, Name), data, 4L * 1024L * 1024L); FileSnapshotReader.CopyVerified(Path.Combine(directory, Metadata), Path.Combine(original, Metadata), metadata, 432L); return original; }
         Dictionary<string, object> Request(string command, string saveDirectory)
         {
             // The expected hashes let the helper reject a copy that differs from the inspected
             // pair.
-            return new Dictionary<string, object> { { "SchemaVersion", 1 }, { "Command", command }, { "NomNomAppPath", Nom() }, { "SaveDirectory", saveDirectory }, { "DataFileName", Name }, { "ExpectedDataSha256", data.Hash }, { "ExpectedMetadataSha256", metadata.Hash } };
+            return new Dictionary<string, object> { { "SchemaVersion", 1 }, { "Command", command }, { "NomNomAppPath", NomNomApp() }, { "SaveDirectory", saveDirectory }, { "DataFileName", Name }, { "ExpectedDataSha256", data.Hash }, { "ExpectedMetadataSha256", metadata.Hash } };
         }
         Dictionary<string, object> Run(string request, Dictionary<string, object> input)
         {
-            Validator();
+            VerifyInstalledPackage();
             // A fresh RequestId per run means a leftover result.json from another run is rejected.
             string requestId = Guid.NewGuid().ToString("N"); input["RequestId"] = requestId; input["RequestDirectory"] = request;
             string requestFile = Path.Combine(request, "request.json"), resultFile = Path.Combine(request, "result.json");
@@ -175,11 +175,11 @@ namespace NmsLiveTrainer
                 Dictionary<string, object> result = ContentKitService.AsDocument(json.DeserializeObject(new UTF8Encoding(false, true).GetString(FileSnapshotReader.Read(resultFile, 8L * 1024L * 1024L).Bytes)));
                 if (ContentKitService.ReadTextField(result, "RequestId") != requestId) throw new InvalidDataException("Account helper request identity differs.");
                 // Success is read before the exit code so the helper's own error message surfaces.
-                // Validator runs again to prove the pinned files did not change during the run.
-                if (!ContentKitService.ReadBoolField(result, "Success")) throw new InvalidOperationException(ContentKitService.ReadTextField(result, "Error")); if (process.ExitCode != 0) throw new IOException("The account helper exited unexpectedly."); Validator(); return result;
+                // VerifyInstalledPackage runs again to prove the pinned files did not change during the run.
+                if (!ContentKitService.ReadBoolField(result, "Success")) throw new InvalidOperationException(ContentKitService.ReadTextField(result, "Error")); if (process.ExitCode != 0) throw new IOException("The account helper exited unexpectedly."); VerifyInstalledPackage(); return result;
             }
         }
-        void Validator() {
+        void VerifyInstalledPackage() {
             // The helper, its runtime config, the unlock facts, the game executable and one pak
             // are pinned by SHA-256, and any change stops the edit.
             FileSnapshot dll = FileSnapshotReader.Read(Path.Combine(helper, "calrafen.AccountUnlockSaveHelper.dll"), 4L * 1024L * 1024L), config = FileSnapshotReader.Read(Path.Combine(helper, "calrafen.AccountUnlockSaveHelper.runtimeconfig.json"), 4096L);
@@ -190,7 +190,7 @@ namespace NmsLiveTrainer
             var profile = ContentKitService.AsDocument(json.DeserializeObject(new UTF8Encoding(false, true).GetString(FileSnapshotReader.Read(Path.Combine(app, "game-profile.json"), 4L * 1024L * 1024L).Bytes))); string executable = Path.GetFullPath(ContentKitService.ReadTextField(profile, "Executable")), game = Path.GetDirectoryName(Path.GetDirectoryName(executable));
             if (FileSnapshotReader.Read(executable, 128L * 1024L * 1024L).Hash != "d1c7155764271eff0733c37d1849e685a11da3d54a41d685d7898fc0aad83a87" || FileSnapshotReader.Read(Path.Combine(game, "GAMEDATA", "PCBANKS", "NMSARC.Precache.pak"), 64L * 1024L * 1024L).Hash != "873bd4c070e46b930a729c826acf3fdddccb94e99ba84f4d98116c692f7e3105") throw new InvalidOperationException("Account unlocks require the separately reviewed Forsaken executable and stock unlock tables.");
         }
-        string Nom() {
+        string NomNomApp() {
             string[] candidates = {
                 Path.GetFullPath(Path.Combine(app, "..", "NomNom-Repaired", "app")),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NomNom", "current"),
@@ -203,7 +203,7 @@ namespace NmsLiveTrainer
         }
         static void Check(Dictionary<string, object> result)
         {
-            // The native source hash must equal the pinned native-unlocks.json hash that Validator
+            // The native source hash must equal the pinned native-unlocks.json hash that VerifyInstalledPackage
             // checks.
             if (ContentKitService.ReadTextField(result, "DataFileName") != Name || !ContentKitService.ReadBoolField(result, "AccountWide") || !ContentKitService.ReadBoolField(result, "Compatible") || !ContentKitService.ReadBoolField(result, "SourceSnapshotUnchanged") || Digest(result, "NativeSourceDataSha256") != "5f7550a23422ad5f4a966d2dc3131aa85d1c1812c40f68880f96b9bf4cabc217") throw new InvalidDataException("The copied account result is incompatible or changed.");
         }
@@ -211,11 +211,11 @@ namespace NmsLiveTrainer
         /// The echo must match position by position, not just as a set.
         /// </summary>
         static void Check(Dictionary<string, object> result, string[] ids) { object[] received = ContentKitService.ReadArrayField(result, "SelectedIds"); if (received.Length != ids.Length || received.Where((value, i) => !(value is string) || (string)value != ids[i]).Any()) throw new InvalidDataException("The account unlock selection differs."); }
-        bool OwnsFolder(string e) { return SteamThemeIdentityProvider.OwnsSaveFolder(owner, e); }
+        bool OwnsFolder(string folder) { return SteamThemeIdentityProvider.OwnsSaveFolder(owner, folder); }
         /// <summary>
         /// Only 64 lowercase hex characters are accepted, so uppercase digests are rejected.
         /// </summary>
-        static string Digest(Dictionary<string, object> e, string f) { string v = ContentKitService.ReadTextField(e, f); if (!Regex.IsMatch(v, "^[a-f0-9]{64}$")) throw new InvalidDataException("Invalid account result digest."); return v; }
+        static string Digest(Dictionary<string, object> result, string field) { string value = ContentKitService.ReadTextField(result, field); if (!Regex.IsMatch(value, "^[a-f0-9]{64}$")) throw new InvalidDataException("Invalid account result digest."); return value; }
         /// <summary>
         /// Arguments are wrapped in quotes without escaping, so a path containing a quote is
         /// refused.
