@@ -38,7 +38,7 @@ namespace NmsLiveTrainer
         /// </summary>
         private readonly Dictionary<string, PreviewLease> previews = new Dictionary<string, PreviewLease>();
         private readonly List<ContentKitItem> items = new List<ContentKitItem>();
-        private FolderLease raw;
+        private FolderLease scan;
         private SteamThemeIdentity owner;
 
         /// <summary>
@@ -92,8 +92,8 @@ namespace NmsLiveTrainer
                 // tokens are fresh GUIDs per inspection.
                 targets.Clear(); inventories.Clear(); inspected.Clear(); weaponTemplates.Clear(); weaponDestinations.Clear(); previews.Clear();
                 owner = identity.GetIdentity();
-                raw = SaveScanner.Inspect(saveRoot);
-                foreach (SaveEntry candidate in raw.Saves.Where(s => s.CompletePair && s.SupportedName))
+                scan = SaveScanner.Inspect(saveRoot);
+                foreach (SaveEntry candidate in scan.Saves.Where(s => s.CompletePair && s.SupportedName))
                 {
                     // These snapshots become the baseline that every later Verify, Backup and the
                     // commit compare against.
@@ -109,9 +109,9 @@ namespace NmsLiveTrainer
                 }
                 // Compares the folder with the scan from the start of inspection, so a save that
                 // changed while the helpers ran aborts the whole inspection.
-                guard(false);
+                Guard(false);
                 List<ContentKitCharacter> result = new List<ContentKitCharacter>();
-                foreach (IList<SaveEntry> account in SaveScanner.GroupCharacters(raw))
+                foreach (IList<SaveEntry> account in SaveScanner.GroupCharacters(scan))
                 {
                     SaveEntry newest = null; string invalid = null;
                     try { newest = SaveScanner.Newest(account); } catch (InvalidOperationException exception) { invalid = exception.Message; }
@@ -145,7 +145,7 @@ namespace NmsLiveTrainer
                         }
                     }
                 }
-                guard(false);
+                Guard(false);
                 return result.AsReadOnly();
             }
         }
@@ -283,16 +283,16 @@ namespace NmsLiveTrainer
                     if (ReadTextField(staged, "PlanSha256") != lease.PlanHash || !string.Equals(Path.GetFullPath(ReadTextField(staged, "StagedDirectory")), Path.Combine(requestFolder, "staged"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Staged content request differs from its preview.");
                     // Confirms the live pair did not change while staging ran.
                     Verify(lease.Save);
-                    FileSnapshot staticData = FileSnapshotReader.ReadFile(Path.Combine(requestFolder, "staged", lease.Save.Name), 16 * 1024 * 1024), staticMetadata = FileSnapshotReader.ReadFile(Path.Combine(requestFolder, "staged", "mf_" + lease.Save.Name), 1024 * 1024);
+                    FileSnapshot stagedData = FileSnapshotReader.ReadFile(Path.Combine(requestFolder, "staged", lease.Save.Name), 16 * 1024 * 1024), stagedMetadata = FileSnapshotReader.ReadFile(Path.Combine(requestFolder, "staged", "mf_" + lease.Save.Name), 1024 * 1024);
                     // The staged files are read again here and must match the hashes the helper
                     // reported, so the commit installs exactly the bytes the helper checked.
-                    if (staticData.Hash != ReadTextField(staged, "StagedDataSha256") || staticMetadata.Hash != ReadTextField(staged, "StagedMetadataSha256")) throw new InvalidDataException("Staged pair differs from the copied helper receipt.");
+                    if (stagedData.Hash != ReadTextField(staged, "StagedDataSha256") || stagedMetadata.Hash != ReadTextField(staged, "StagedMetadataSha256")) throw new InvalidDataException("Staged pair differs from the copied helper receipt.");
                     // Original* come from the inspection snapshots and Desired* from the staged
                     // files just hashed.
-                    prepared = new PairTransactionPlan { RequestId = requestId, PreviewToken = preview.Token, LiveDirectory = lease.Save.Directory, Name = lease.Save.Name, BackupDirectory = workingDirectory, StagedDirectory = Path.Combine(requestFolder, "staged"), OriginalData = lease.Save.Data, OriginalMetadata = lease.Save.Metadata, DesiredData = staticData, DesiredMetadata = staticMetadata };
+                    prepared = new PairTransactionPlan { RequestId = requestId, PreviewToken = preview.Token, LiveDirectory = lease.Save.Directory, Name = lease.Save.Name, BackupDirectory = workingDirectory, StagedDirectory = Path.Combine(requestFolder, "staged"), OriginalData = lease.Save.Data, OriginalMetadata = lease.Save.Metadata, DesiredData = stagedData, DesiredMetadata = stagedMetadata };
                     PairTransactionResult writeResult = transaction.Commit(prepared, delegate { Verify(lease.Save); }, delegate { VerifyWritten(lease.Save); });
                     return new ContentKitResult { Outcome = writeResult.Outcome, Message = writeResult.Message, Backup = writeResult.Backup };
-                }, delegate(ContentKitResult done) { transaction.EnsureNoUnresolvedOutcome(); if (done.Outcome == ContentKitOutcome.WrittenReadBackVerified && prepared != null) { VerifyWritten(lease.Save); Installed(prepared); } else if (done.Outcome == ContentKitOutcome.OriginalPairRestored || done.Outcome == ContentKitOutcome.RejectedWithoutWrite) Verify(lease.Save); else throw new IOException("The item request is unresolved; the save lock is retained. Do not resend."); }, delegate { transaction.EnsureNoUnresolvedOutcome(); Verify(lease.Save); });
+                }, delegate(ContentKitResult done) { transaction.EnsureNoUnresolvedOutcome(); if (done.Outcome == ContentKitOutcome.WrittenReadBackVerified && prepared != null) { VerifyWritten(lease.Save); VerifyInstalled(prepared); } else if (done.Outcome == ContentKitOutcome.OriginalPairRestored || done.Outcome == ContentKitOutcome.RejectedWithoutWrite) Verify(lease.Save); else throw new IOException("The item request is unresolved; the save lock is retained. Do not resend."); }, delegate { transaction.EnsureNoUnresolvedOutcome(); Verify(lease.Save); });
                     // After any apply the cached snapshots are stale, so the character must be
                     // inspected again.
                     targets.Clear(); inventories.Clear(); return outcome; }
@@ -311,20 +311,20 @@ namespace NmsLiveTrainer
         /// After a write the selected pair has changed, so the whole-folder comparison is skipped;
         /// VerifyWritten checks every other file instead.
         /// </summary>
-        private void guard(bool afterWrite)
+        private void Guard(bool afterWrite)
         {
-            EnsureGameNotRunning(); identity.SetIdentity(owner); VerifyInstalledPackage(); if (!afterWrite) SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot));
+            EnsureGameNotRunning(); identity.SetIdentity(owner); VerifyInstalledPackage(); if (!afterWrite) SaveScanner.RequireSameSnapshot(scan, SaveScanner.Inspect(saveRoot));
         }
         /// <summary>
         /// The size caps match those used when the snapshots were first read.
         /// </summary>
-        private void Verify(SaveEntry selected) { guard(false); if (!SteamThemeIdentityProvider.Matches(owner, selected.Directory)) throw new IOException("Steam account routing changed."); FileSnapshotReader.VerifyFile(selected.Data, FileSnapshotReader.ReadFile(Path.Combine(selected.Directory, selected.Name), 16 * 1024 * 1024)); FileSnapshotReader.VerifyFile(selected.Metadata, FileSnapshotReader.ReadFile(Path.Combine(selected.Directory, "mf_" + selected.Name), 1024 * 1024)); }
-        private void VerifyWritten(SaveEntry selected) { guard(true); if (!SteamThemeIdentityProvider.Matches(owner, selected.Directory)) throw new IOException("Steam account routing changed."); SaveScanner.RequireExpectedAfterTransaction(raw, SaveScanner.Inspect(saveRoot), selected.Directory, selected.Name); }
+        private void Verify(SaveEntry selected) { Guard(false); if (!SteamThemeIdentityProvider.Matches(owner, selected.Directory)) throw new IOException("Steam account routing changed."); FileSnapshotReader.VerifyFile(selected.Data, FileSnapshotReader.ReadFile(Path.Combine(selected.Directory, selected.Name), 16 * 1024 * 1024)); FileSnapshotReader.VerifyFile(selected.Metadata, FileSnapshotReader.ReadFile(Path.Combine(selected.Directory, "mf_" + selected.Name), 1024 * 1024)); }
+        private void VerifyWritten(SaveEntry selected) { Guard(true); if (!SteamThemeIdentityProvider.Matches(owner, selected.Directory)) throw new IOException("Steam account routing changed."); SaveScanner.RequireExpectedAfterTransaction(scan, SaveScanner.Inspect(saveRoot), selected.Directory, selected.Name); }
         /// <summary>
         /// The installed pair must hash to the staged bytes and keep the original creation and
         /// write times of both files, so the commit has to preserve timestamps as well as content.
         /// </summary>
-        private static void Installed(PairTransactionPlan prepared) { FileSnapshot data = FileSnapshotReader.ReadFile(Path.Combine(prepared.LiveDirectory, prepared.Name), 16 * 1024 * 1024), metadata = FileSnapshotReader.ReadFile(Path.Combine(prepared.LiveDirectory, "mf_" + prepared.Name), 1024 * 1024); if (data.Hash != prepared.DesiredData.Hash || metadata.Hash != prepared.DesiredMetadata.Hash || data.CreatedUtc != prepared.OriginalData.CreatedUtc || data.WrittenUtc != prepared.OriginalData.WrittenUtc || metadata.CreatedUtc != prepared.OriginalMetadata.CreatedUtc || metadata.WrittenUtc != prepared.OriginalMetadata.WrittenUtc) throw new IOException("Installed content pair/timestamps differ."); }
+        private static void VerifyInstalled(PairTransactionPlan prepared) { FileSnapshot data = FileSnapshotReader.ReadFile(Path.Combine(prepared.LiveDirectory, prepared.Name), 16 * 1024 * 1024), metadata = FileSnapshotReader.ReadFile(Path.Combine(prepared.LiveDirectory, "mf_" + prepared.Name), 1024 * 1024); if (data.Hash != prepared.DesiredData.Hash || metadata.Hash != prepared.DesiredMetadata.Hash || data.CreatedUtc != prepared.OriginalData.CreatedUtc || data.WrittenUtc != prepared.OriginalData.WrittenUtc || metadata.CreatedUtc != prepared.OriginalMetadata.CreatedUtc || metadata.WrittenUtc != prepared.OriginalMetadata.WrittenUtc) throw new IOException("Installed content pair/timestamps differ."); }
         /// <summary>
         /// The helper only ever receives this `original` copy as its save directory. Each request
         /// folder has a new GUID name, so the no-overwrite copies never meet an existing file.
