@@ -18,7 +18,7 @@ public sealed class ContentKitForm : Form {
     private ContentKitPreview preview;
     private bool busy, binding;
 
-    public ContentKitForm(string appDirectory) : this((IContentKitService)new ContentKitService(appDirectory)) {}
+    public ContentKitForm(string appDirectory) : this(new ContentKitService(appDirectory)) {}
     public ContentKitForm(IContentKitService service) {
         if (service == null) throw new ArgumentNullException("service");
         this.service = service;
@@ -45,10 +45,10 @@ public sealed class ContentKitForm : Form {
         target.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 235)); target.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         target.Controls.Add(new Label { Text = "Cargo destination", Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }, 0, 0);
         cargo.Dock = DockStyle.Fill; cargo.DropDownStyle = ComboBoxStyle.DropDownList; target.Controls.Add(cargo, 1, 0); root.Controls.Add(target, 0, 2);
-        TableLayoutPanel search_row = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
-        search_row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 80)); search_row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        search_row.Controls.Add(new Label { Text = "Search", Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }, 0, 0);
-        search.Dock = DockStyle.Fill; search_row.Controls.Add(search, 1, 0); root.Controls.Add(search_row, 0, 3);
+        TableLayoutPanel searchRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
+        searchRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 80)); searchRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        searchRow.Controls.Add(new Label { Text = "Search", Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }, 0, 0);
+        search.Dock = DockStyle.Fill; searchRow.Controls.Add(search, 1, 0); root.Controls.Add(searchRow, 0, 3);
         products.Dock = DockStyle.Fill; products.CheckOnClick = true; products.HorizontalScrollbar = true; products.BackColor = Color.FromArgb(21, 29, 43); products.ForeColor = Color.Gainsboro; root.Controls.Add(products, 0, 4);
         counts.Dock = DockStyle.Fill; root.Controls.Add(counts, 0, 5);
         FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
@@ -124,7 +124,7 @@ public sealed class ContentKitForm : Form {
     /// e.Index is negative when drawing the closed box, so the selected item is drawn instead. The
     /// index is range-checked before use.
     /// </summary>
-    internal static void StyleComboBox(ComboBox c) { ComboBox combo = c; combo.DrawMode = DrawMode.OwnerDrawFixed; combo.FlatStyle = FlatStyle.Flat; combo.BackColor = Color.FromArgb(21, 29, 43); combo.ForeColor = Color.Gainsboro; combo.DrawItem += delegate(object sender, DrawItemEventArgs e) { using (SolidBrush back = new SolidBrush(Color.FromArgb(21, 29, 43))) e.Graphics.FillRectangle(back, e.Bounds); int index = e.Index < 0 ? combo.SelectedIndex : e.Index; if (index >= 0 && index < combo.Items.Count) TextRenderer.DrawText(e.Graphics, Convert.ToString(combo.Items[index]), combo.Font, e.Bounds, Color.Gainsboro, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding); e.DrawFocusRectangle(); }; }
+    internal static void StyleComboBox(ComboBox combo) { combo.DrawMode = DrawMode.OwnerDrawFixed; combo.FlatStyle = FlatStyle.Flat; combo.BackColor = Color.FromArgb(21, 29, 43); combo.ForeColor = Color.Gainsboro; combo.DrawItem += delegate(object sender, DrawItemEventArgs e) { using (SolidBrush back = new SolidBrush(Color.FromArgb(21, 29, 43))) e.Graphics.FillRectangle(back, e.Bounds); int index = e.Index < 0 ? combo.SelectedIndex : e.Index; if (index >= 0 && index < combo.Items.Count) TextRenderer.DrawText(e.Graphics, Convert.ToString(combo.Items[index]), combo.Font, e.Bounds, Color.Gainsboro, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding); e.DrawFocusRectangle(); }; }
     /// <summary>
     /// Also refreshes the buttons, because the vacant slot count decides whether Check is enabled.
     /// </summary>

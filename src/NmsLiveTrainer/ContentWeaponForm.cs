@@ -124,12 +124,11 @@ namespace NmsLiveTrainer
         /// </summary>
         private Task RunOnUiAsync(Action action)
         {
-            Action invoked = action;
             var done = new TaskCompletionSource<bool>();
             if (IsDisposed || Disposing) { done.SetResult(false); return done.Task; }
             MethodInvoker target = delegate
             {
-                try { if (!IsDisposed && !Disposing) { invoked(); } done.TrySetResult(true); }
+                try { if (!IsDisposed && !Disposing) { action(); } done.TrySetResult(true); }
                 catch (Exception ex) { done.TrySetException(ex); }
             };
             // BeginInvoke throws InvalidOperationException when the window handle is gone, which
