@@ -116,95 +116,95 @@ namespace NmsLiveTrainer
         /// <summary>
         /// A token is non-blank and at most 256 characters.
         /// </summary>
-        private static bool Token(string v) { return !string.IsNullOrWhiteSpace(v) && v.Length <= 256; }
+        private static bool ValidToken(string value) { return !string.IsNullOrWhiteSpace(value) && value.Length <= 256; }
         /// <summary>
         /// Counts are limited to 0–100000, so any two of them add without int overflow.
         /// </summary>
-        private static bool Count(int v) { return v >= 0 && v <= 100000; }
+        private static bool ValidCount(int value) { return value >= 0 && value <= 100000; }
         /// <summary>
         /// The recovery check comes first, so an unresolved outcome is reported even when the
         /// service is also unavailable.
         /// </summary>
         private void Guard() { if (RecoveryRequired) throw new InvalidOperationException("An unresolved prefab outcome must be reviewed before another request."); if (!Available) throw new InvalidOperationException(service.AvailabilityStatus); }
         #region Contract validation and snapshots
-        private static BaseThemeCharacter Copy(BaseThemeCharacter v)
+        private static BaseThemeCharacter Copy(BaseThemeCharacter value)
         {
             // Copies keep callers from changing controller state through returned objects. This
             // one has no null check, and its callers pass only entries already checked non-null.
-            return new BaseThemeCharacter { Token = v.Token, AccountLabel = v.AccountLabel, SaveSlot = v.SaveSlot, Name = v.Name,
-                LatestVersionLabel = v.LatestVersionLabel, SupportedLatestVersion = v.SupportedLatestVersion, BlockedReason = v.BlockedReason };
+            return new BaseThemeCharacter { Token = value.Token, AccountLabel = value.AccountLabel, SaveSlot = value.SaveSlot, Name = value.Name,
+                LatestVersionLabel = value.LatestVersionLabel, SupportedLatestVersion = value.SupportedLatestVersion, BlockedReason = value.BlockedReason };
         }
-        private static PrefabLayoutInfo Copy(PrefabLayoutInfo v)
+        private static PrefabLayoutInfo Copy(PrefabLayoutInfo value)
         {
-            return v == null ? null : new PrefabLayoutInfo { Token = v.Token, Name = v.Name, SourceLabel = v.SourceLabel, ContextLabel = v.ContextLabel,
-                IncludedObjects = v.IncludedObjects, ExcludedObjects = v.ExcludedObjects, SourceObjects = v.SourceObjects, ProposedPlacementObjects = v.ProposedPlacementObjects,
-                PreservedElectricalConnections = v.PreservedElectricalConnections, DeployableElectricalConnections = v.DeployableElectricalConnections,
-                CompleteWiredAssemblyPreparedVerified = v.CompleteWiredAssemblyPreparedVerified, NativeLoaderPoseAuthorityVerified = v.NativeLoaderPoseAuthorityVerified,
-                NativeSocketGraphVerified = v.NativeSocketGraphVerified, NativeReloadVerified = v.NativeReloadVerified, PoweredGameplayVerified = v.PoweredGameplayVerified,
-                PayloadAndSourceProvenanceVerified = v.PayloadAndSourceProvenanceVerified };
+            return value == null ? null : new PrefabLayoutInfo { Token = value.Token, Name = value.Name, SourceLabel = value.SourceLabel, ContextLabel = value.ContextLabel,
+                IncludedObjects = value.IncludedObjects, ExcludedObjects = value.ExcludedObjects, SourceObjects = value.SourceObjects, ProposedPlacementObjects = value.ProposedPlacementObjects,
+                PreservedElectricalConnections = value.PreservedElectricalConnections, DeployableElectricalConnections = value.DeployableElectricalConnections,
+                CompleteWiredAssemblyPreparedVerified = value.CompleteWiredAssemblyPreparedVerified, NativeLoaderPoseAuthorityVerified = value.NativeLoaderPoseAuthorityVerified,
+                NativeSocketGraphVerified = value.NativeSocketGraphVerified, NativeReloadVerified = value.NativeReloadVerified, PoweredGameplayVerified = value.PoweredGameplayVerified,
+                PayloadAndSourceProvenanceVerified = value.PayloadAndSourceProvenanceVerified };
         }
-        private static PrefabAnchorChoice Copy(PrefabAnchorChoice v)
+        private static PrefabAnchorChoice Copy(PrefabAnchorChoice value)
         {
-            return new PrefabAnchorChoice { Token = v.Token, BaseToken = v.BaseToken, Label = v.Label, Kind = v.Kind, SavedPoseAndRevisionVerified = v.SavedPoseAndRevisionVerified };
+            return new PrefabAnchorChoice { Token = value.Token, BaseToken = value.BaseToken, Label = value.Label, Kind = value.Kind, SavedPoseAndRevisionVerified = value.SavedPoseAndRevisionVerified };
         }
         /// <summary>
         /// Anchors are copied too; a null anchor list becomes an empty one.
         /// </summary>
-        private static PrefabBaseChoice Copy(PrefabBaseChoice v)
+        private static PrefabBaseChoice Copy(PrefabBaseChoice value)
         {
             List<PrefabAnchorChoice> anchors = new List<PrefabAnchorChoice>();
-            if (v.Anchors != null) foreach (PrefabAnchorChoice anchor in v.Anchors) anchors.Add(Copy(anchor));
-            return new PrefabBaseChoice { Token = v.Token, Name = v.Name, ContextLabel = v.ContextLabel, LocationLabel = v.LocationLabel,
-                OwnedCurrentPlanetaryScopeVerified = v.OwnedCurrentPlanetaryScopeVerified, Anchors = anchors };
+            if (value.Anchors != null) foreach (PrefabAnchorChoice anchor in value.Anchors) anchors.Add(Copy(anchor));
+            return new PrefabBaseChoice { Token = value.Token, Name = value.Name, ContextLabel = value.ContextLabel, LocationLabel = value.LocationLabel,
+                OwnedCurrentPlanetaryScopeVerified = value.OwnedCurrentPlanetaryScopeVerified, Anchors = anchors };
         }
-        private static PrefabCapturePreview Copy(PrefabCapturePreview v)
+        private static PrefabCapturePreview Copy(PrefabCapturePreview value)
         {
-            if (v == null) return null;
+            if (value == null) return null;
             List<PrefabExclusion> exclusions = new List<PrefabExclusion>();
-            if (v.Exclusions != null) foreach (PrefabExclusion exclusion in v.Exclusions) exclusions.Add(new PrefabExclusion { Reason = exclusion.Reason, Objects = exclusion.Objects });
-            return new PrefabCapturePreview { Token = v.Token, SnapshotToken = v.SnapshotToken, SourceBaseToken = v.SourceBaseToken, SourceObjects = v.SourceObjects, IncludedObjects = v.IncludedObjects,
-                ExcludedObjects = v.ExcludedObjects, Exclusions = exclusions, WholeEligibleBaseMembershipVerified = v.WholeEligibleBaseMembershipVerified,
-                FreshSourceOwnerContextAndClosedGuardVerified = v.FreshSourceOwnerContextAndClosedGuardVerified };
+            if (value.Exclusions != null) foreach (PrefabExclusion exclusion in value.Exclusions) exclusions.Add(new PrefabExclusion { Reason = exclusion.Reason, Objects = exclusion.Objects });
+            return new PrefabCapturePreview { Token = value.Token, SnapshotToken = value.SnapshotToken, SourceBaseToken = value.SourceBaseToken, SourceObjects = value.SourceObjects, IncludedObjects = value.IncludedObjects,
+                ExcludedObjects = value.ExcludedObjects, Exclusions = exclusions, WholeEligibleBaseMembershipVerified = value.WholeEligibleBaseMembershipVerified,
+                FreshSourceOwnerContextAndClosedGuardVerified = value.FreshSourceOwnerContextAndClosedGuardVerified };
         }
-        private static PrefabPlacementPreview Copy(PrefabPlacementPreview v)
+        private static PrefabPlacementPreview Copy(PrefabPlacementPreview value)
         {
-            return v == null ? null : new PrefabPlacementPreview { Token = v.Token, SnapshotToken = v.SnapshotToken, LayoutToken = v.LayoutToken, DestinationBaseToken = v.DestinationBaseToken,
-                AnchorToken = v.AnchorToken, ExistingObjects = v.ExistingObjects, AppendedObjects = v.AppendedObjects, ExpectedTotalObjects = v.ExpectedTotalObjects,
-                StoredLayoutPayloadAndProvenanceVerified = v.StoredLayoutPayloadAndProvenanceVerified, DestinationAnchorOwnerContextAndRevisionVerified = v.DestinationAnchorOwnerContextAndRevisionVerified,
-                FreshNewestPairAndClosedGuardVerified = v.FreshNewestPairAndClosedGuardVerified, ReviewedAppendOnlyBudgetVerified = v.ReviewedAppendOnlyBudgetVerified,
-                CompleteWiredAssemblyPreparedVerified = v.CompleteWiredAssemblyPreparedVerified,
-                NativeLoaderPoseAuthorityVerified = v.NativeLoaderPoseAuthorityVerified, NativeSocketGraphVerified = v.NativeSocketGraphVerified,
-                NativeReloadVerified = v.NativeReloadVerified, PoweredGameplayVerified = v.PoweredGameplayVerified, AppendedElectricalConnections = v.AppendedElectricalConnections };
+            return value == null ? null : new PrefabPlacementPreview { Token = value.Token, SnapshotToken = value.SnapshotToken, LayoutToken = value.LayoutToken, DestinationBaseToken = value.DestinationBaseToken,
+                AnchorToken = value.AnchorToken, ExistingObjects = value.ExistingObjects, AppendedObjects = value.AppendedObjects, ExpectedTotalObjects = value.ExpectedTotalObjects,
+                StoredLayoutPayloadAndProvenanceVerified = value.StoredLayoutPayloadAndProvenanceVerified, DestinationAnchorOwnerContextAndRevisionVerified = value.DestinationAnchorOwnerContextAndRevisionVerified,
+                FreshNewestPairAndClosedGuardVerified = value.FreshNewestPairAndClosedGuardVerified, ReviewedAppendOnlyBudgetVerified = value.ReviewedAppendOnlyBudgetVerified,
+                CompleteWiredAssemblyPreparedVerified = value.CompleteWiredAssemblyPreparedVerified,
+                NativeLoaderPoseAuthorityVerified = value.NativeLoaderPoseAuthorityVerified, NativeSocketGraphVerified = value.NativeSocketGraphVerified,
+                NativeReloadVerified = value.NativeReloadVerified, PoweredGameplayVerified = value.PoweredGameplayVerified, AppendedElectricalConnections = value.AppendedElectricalConnections };
         }
-        private bool ValidCapture(PrefabCapturePreview v)
+        private bool ValidCapture(PrefabCapturePreview value)
         {
             // Counts must balance exactly. For example, 120 source objects = 100 included + 20
             // excluded, and the exclusion entries, each with a reason, must also sum to 20. At
             // least one object must be included. Sums are taken in long after each count is
             // range-checked.
-            if (v == null || snapshot == null || source == null || !Token(v.Token) || v.SnapshotToken != snapshot.Token ||
-                v.SourceBaseToken != source.Token || !v.WholeEligibleBaseMembershipVerified ||
-                !v.FreshSourceOwnerContextAndClosedGuardVerified || !Count(v.SourceObjects) || !Count(v.IncludedObjects) || v.IncludedObjects == 0 ||
-                !Count(v.ExcludedObjects) || (long)v.IncludedObjects + v.ExcludedObjects != v.SourceObjects || v.Exclusions == null) return false;
+            if (value == null || snapshot == null || source == null || !ValidToken(value.Token) || value.SnapshotToken != snapshot.Token ||
+                value.SourceBaseToken != source.Token || !value.WholeEligibleBaseMembershipVerified ||
+                !value.FreshSourceOwnerContextAndClosedGuardVerified || !ValidCount(value.SourceObjects) || !ValidCount(value.IncludedObjects) || value.IncludedObjects == 0 ||
+                !ValidCount(value.ExcludedObjects) || (long)value.IncludedObjects + value.ExcludedObjects != value.SourceObjects || value.Exclusions == null) return false;
             long excluded = 0;
-            foreach (PrefabExclusion exclusion in v.Exclusions)
+            foreach (PrefabExclusion exclusion in value.Exclusions)
             {
-                if (exclusion == null || string.IsNullOrWhiteSpace(exclusion.Reason) || !Count(exclusion.Objects)) return false;
+                if (exclusion == null || string.IsNullOrWhiteSpace(exclusion.Reason) || !ValidCount(exclusion.Objects)) return false;
                 excluded += exclusion.Objects;
             }
-            return excluded == v.ExcludedObjects;
+            return excluded == value.ExcludedObjects;
         }
-        private bool ValidPlacement(PrefabPlacementPreview v)
+        private bool ValidPlacement(PrefabPlacementPreview value)
         {
             // The preview must echo every selected token and append exactly the layout's included
             // objects. For example, 300 existing + 100 appended = 400 expected, with at most 100
             // appended connections. Socket graph, reload and powered gameplay must still be
             // unverified; a preview claiming any of them is refused.
-            return v != null && snapshot != null && layout != null && destination != null && anchor != null &&
-                Token(v.Token) && v.SnapshotToken == snapshot.Token && v.LayoutToken == layout.Token && v.DestinationBaseToken == destination.Token && v.AnchorToken == anchor.Token &&
-                v.StoredLayoutPayloadAndProvenanceVerified && v.DestinationAnchorOwnerContextAndRevisionVerified && v.FreshNewestPairAndClosedGuardVerified && v.ReviewedAppendOnlyBudgetVerified &&
-                Count(v.ExistingObjects) && Count(v.AppendedObjects) && v.AppendedObjects == layout.IncludedObjects && v.AppendedObjects > 0 && Count(v.ExpectedTotalObjects) && Count(v.AppendedElectricalConnections) && v.AppendedElectricalConnections <= v.AppendedObjects &&
-                !v.NativeSocketGraphVerified && !v.NativeReloadVerified && !v.PoweredGameplayVerified && (long)v.ExistingObjects + v.AppendedObjects == v.ExpectedTotalObjects;
+            return value != null && snapshot != null && layout != null && destination != null && anchor != null &&
+                ValidToken(value.Token) && value.SnapshotToken == snapshot.Token && value.LayoutToken == layout.Token && value.DestinationBaseToken == destination.Token && value.AnchorToken == anchor.Token &&
+                value.StoredLayoutPayloadAndProvenanceVerified && value.DestinationAnchorOwnerContextAndRevisionVerified && value.FreshNewestPairAndClosedGuardVerified && value.ReviewedAppendOnlyBudgetVerified &&
+                ValidCount(value.ExistingObjects) && ValidCount(value.AppendedObjects) && value.AppendedObjects == layout.IncludedObjects && value.AppendedObjects > 0 && ValidCount(value.ExpectedTotalObjects) && ValidCount(value.AppendedElectricalConnections) && value.AppendedElectricalConnections <= value.AppendedObjects &&
+                !value.NativeSocketGraphVerified && !value.NativeReloadVerified && !value.PoweredGameplayVerified && (long)value.ExistingObjects + value.AppendedObjects == value.ExpectedTotalObjects;
         }
         #endregion
         public void LoadLibrary()
@@ -220,10 +220,10 @@ namespace NmsLiveTrainer
                 // excluded, and deployable connections may not exceed preserved connections or
                 // included objects. A fully prepared layout must propose exactly its included
                 // objects and deploy all preserved connections.
-                if (item == null || !Token(item.Token) || !identities.Add(item.Token) || string.IsNullOrWhiteSpace(item.Name) || item.Name.Length > 64 ||
-                    !Count(item.IncludedObjects) || item.IncludedObjects == 0 || !Count(item.ExcludedObjects) ||
-                    !Count(item.SourceObjects) || item.SourceObjects != item.IncludedObjects + item.ExcludedObjects ||
-                    !Count(item.ProposedPlacementObjects) || !Count(item.PreservedElectricalConnections) || !Count(item.DeployableElectricalConnections) ||
+                if (item == null || !ValidToken(item.Token) || !identities.Add(item.Token) || string.IsNullOrWhiteSpace(item.Name) || item.Name.Length > 64 ||
+                    !ValidCount(item.IncludedObjects) || item.IncludedObjects == 0 || !ValidCount(item.ExcludedObjects) ||
+                    !ValidCount(item.SourceObjects) || item.SourceObjects != item.IncludedObjects + item.ExcludedObjects ||
+                    !ValidCount(item.ProposedPlacementObjects) || !ValidCount(item.PreservedElectricalConnections) || !ValidCount(item.DeployableElectricalConnections) ||
                     item.DeployableElectricalConnections > item.PreservedElectricalConnections || item.DeployableElectricalConnections > item.IncludedObjects ||
                     (item.CompleteWiredAssemblyPreparedVerified && (item.ProposedPlacementObjects != item.IncludedObjects || item.DeployableElectricalConnections != item.PreservedElectricalConnections)) ||
                     item.NativeSocketGraphVerified || item.NativeReloadVerified || item.PoweredGameplayVerified)
@@ -251,18 +251,18 @@ namespace NmsLiveTrainer
             // All state, including the library, is cleared before the service is asked, so a
             // failed inspection leaves nothing selected.
             Guard(); discovery = null; character = null; snapshot = null; source = null; destination = null; anchor = null; capture = null; placement = null; layout = null; layouts.Clear(); captureConsumed = placementConsumed = false; ExperimentalPilotAcknowledged = false;
-            PrefabDiscovery v = service.InspectCharacters();
+            PrefabDiscovery incoming = service.InspectCharacters();
             // A missing or incomplete discovery is an error; no older save is used in its place.
-            if (v == null || !Token(v.Token) || !v.CompleteRawFamiliesVerified || !v.ClosedGuardVerified || v.Characters == null || v.Characters.Count == 0) throw new InvalidOperationException("The complete newest closed-game save families were not verified. No older save is substituted.");
+            if (incoming == null || !ValidToken(incoming.Token) || !incoming.CompleteRawFamiliesVerified || !incoming.ClosedGuardVerified || incoming.Characters == null || incoming.Characters.Count == 0) throw new InvalidOperationException("The complete newest closed-game save families were not verified. No older save is substituted.");
             List<BaseThemeCharacter> characters = new List<BaseThemeCharacter>(); HashSet<string> identities = new HashSet<string>();
-            foreach (BaseThemeCharacter item in v.Characters)
+            foreach (BaseThemeCharacter item in incoming.Characters)
             {
                 // Character tokens must be unique and save slots lie in 1–30.
-                if (item == null || !Token(item.Token) || !identities.Add(item.Token) || item.SaveSlot < 1 || item.SaveSlot > 30)
+                if (item == null || !ValidToken(item.Token) || !identities.Add(item.Token) || item.SaveSlot < 1 || item.SaveSlot > 30)
                     throw new InvalidOperationException("Character identity is incomplete or duplicated.");
                 characters.Add(Copy(item));
             }
-            discovery = new PrefabDiscovery { Token = v.Token, CompleteRawFamiliesVerified = true, ClosedGuardVerified = true, Characters = characters };
+            discovery = new PrefabDiscovery { Token = incoming.Token, CompleteRawFamiliesVerified = true, ClosedGuardVerified = true, Characters = characters };
             // A single character is chosen at once; with several, the user must choose.
             if (characters.Count == 1) SelectCharacter(characters[0].Token); else Status = "Choose the character. Its newest autosave or restore-point pair will be used.";
         }
@@ -276,18 +276,18 @@ namespace NmsLiveTrainer
             if (!character.SupportedLatestVersion) throw new InvalidOperationException(character.BlockedReason ?? "The newest save version is unsupported. No older save is substituted.");
             PrefabBaseSnapshot incoming = service.InspectBases(discovery.Token, character.Token);
             // The snapshot must name the same discovery and character it was requested for.
-            if (incoming == null || !Token(incoming.Token) || !Token(incoming.LatestVersionToken) || incoming.DiscoveryToken != discovery.Token || incoming.CharacterToken != character.Token || !incoming.FreshNewestPairClosedAndOwnerVerified || incoming.Bases == null || !Count(incoming.SkippedForeignOrUnsupportedBases))
+            if (incoming == null || !ValidToken(incoming.Token) || !ValidToken(incoming.LatestVersionToken) || incoming.DiscoveryToken != discovery.Token || incoming.CharacterToken != character.Token || !incoming.FreshNewestPairClosedAndOwnerVerified || incoming.Bases == null || !ValidCount(incoming.SkippedForeignOrUnsupportedBases))
                 throw new InvalidOperationException("Newest owned planetary bases were not verified.");
             List<PrefabBaseChoice> bases = new List<PrefabBaseChoice>(); HashSet<string> identities = new HashSet<string>();
             foreach (PrefabBaseChoice item in incoming.Bases)
             {
-                if (item == null || !Token(item.Token) || !identities.Add(item.Token) || !item.OwnedCurrentPlanetaryScopeVerified || string.IsNullOrWhiteSpace(item.Name) || item.Anchors == null) throw new InvalidOperationException("A base's ownership, format or revision was not verified.");
+                if (item == null || !ValidToken(item.Token) || !identities.Add(item.Token) || !item.OwnedCurrentPlanetaryScopeVerified || string.IsNullOrWhiteSpace(item.Name) || item.Anchors == null) throw new InvalidOperationException("A base's ownership, format or revision was not verified.");
                 HashSet<string> anchorIdentities = new HashSet<string>();
                 foreach (PrefabAnchorChoice marker in item.Anchors)
                 {
                     // Each anchor must belong to its own base, have a unique token and a label,
                     // and use a defined PrefabAnchorKind value.
-                    if (marker == null || !Token(marker.Token) || !anchorIdentities.Add(marker.Token) || marker.BaseToken != item.Token || !marker.SavedPoseAndRevisionVerified || !Enum.IsDefined(typeof(PrefabAnchorKind), marker.Kind) || string.IsNullOrWhiteSpace(marker.Label))
+                    if (marker == null || !ValidToken(marker.Token) || !anchorIdentities.Add(marker.Token) || marker.BaseToken != item.Token || !marker.SavedPoseAndRevisionVerified || !Enum.IsDefined(typeof(PrefabAnchorKind), marker.Kind) || string.IsNullOrWhiteSpace(marker.Label))
                         throw new InvalidOperationException("An origin/stock-marker anchor was not verified.");
                 }
                 bases.Add(Copy(item));
@@ -373,7 +373,7 @@ namespace NmsLiveTrainer
             // Same rule as in Place: a rejection is settled only with verified no-write.
             // captureConsumed stays true, so another save needs SelectSource again.
             if (outcome.Outcome == PrefabCaptureOutcome.RejectedWithoutWrite && outcome.NoWriteVerified) { capture = null; Status = outcome.Message + " Check a fresh source before retrying."; return; }
-            if (outcome.Outcome != PrefabCaptureOutcome.SavedToLibrary || !outcome.CompleteLibraryPayloadAndProvenanceVerified || outcome.Layout == null || !Token(outcome.Layout.Token) || !outcome.Layout.PayloadAndSourceProvenanceVerified || outcome.Layout.Name != name || outcome.Layout.IncludedObjects != expectedIncluded || outcome.Layout.ExcludedObjects != expectedExcluded)
+            if (outcome.Outcome != PrefabCaptureOutcome.SavedToLibrary || !outcome.CompleteLibraryPayloadAndProvenanceVerified || outcome.Layout == null || !ValidToken(outcome.Layout.Token) || !outcome.Layout.PayloadAndSourceProvenanceVerified || outcome.Layout.Name != name || outcome.Layout.IncludedObjects != expectedIncluded || outcome.Layout.ExcludedObjects != expectedExcluded)
             { Unknown("The complete library payload, source authority or counts were not verified."); return; }
             // A reply token equal to an existing layout's is unknown, because adding it would
             // leave two library entries sharing one identity.
