@@ -42,30 +42,28 @@ namespace NmsLiveTrainer {
             characterLabel = AddLabel(this, "Character: check the newest save first.", 245, 158, 548, 34, 9F, System.Drawing.FontStyle.Regular);
             character.SelectedIndexChanged += delegate { if (!loading && character.SelectedItem != null) StartOperation("character", ((BaseThemeCharacter)character.SelectedItem).Token); };
             tabs = new TabControl { Location = new System.Drawing.Point(26, 208), Size = new System.Drawing.Size(766, 354) }; Controls.Add(tabs);
-            // These locals share their names with the place and capture button fields. Inside the
-            // constructor the buttons are reached only through "this."; the bare names mean the
-            // tab pages.
-            TabPage place = CreateTab("Place a saved layout"), capture = CreateTab("Save a building");
-            tabs.TabPages.Add(place); tabs.TabPages.Add(capture);
-            AddLabel(place, "Saved layout", 14, 15, 128, 24, 9F, System.Drawing.FontStyle.Bold); layout = CreateCombo("PrefabLayout", 148, 12, 584); place.Controls.Add(layout);
-            AddLabel(place, "Owned destination", 14, 60, 128, 24, 9F, System.Drawing.FontStyle.Bold); destination = CreateCombo("PrefabDestination", 148, 57, 584); place.Controls.Add(destination);
-            AddLabel(place, "Place at", 14, 105, 128, 24, 9F, System.Drawing.FontStyle.Bold); anchor = CreateCombo("PrefabAnchor", 148, 102, 584); place.Controls.Add(anchor);
-            pilot = new CheckBox { Name = "PrefabExperimentalPilot", Text = "I understand that wire connections and power need checking after reload.", ForeColor = TrainerForm.MutedText }; pilot.SetBounds(14, 185, 718, 24); place.Controls.Add(pilot);
+            // The place and capture buttons go on these two tab pages.
+            TabPage placeTab = CreateTab("Place a saved layout"), captureTab = CreateTab("Save a building");
+            tabs.TabPages.Add(placeTab); tabs.TabPages.Add(captureTab);
+            AddLabel(placeTab, "Saved layout", 14, 15, 128, 24, 9F, System.Drawing.FontStyle.Bold); layout = CreateCombo("PrefabLayout", 148, 12, 584); placeTab.Controls.Add(layout);
+            AddLabel(placeTab, "Owned destination", 14, 60, 128, 24, 9F, System.Drawing.FontStyle.Bold); destination = CreateCombo("PrefabDestination", 148, 57, 584); placeTab.Controls.Add(destination);
+            AddLabel(placeTab, "Place at", 14, 105, 128, 24, 9F, System.Drawing.FontStyle.Bold); anchor = CreateCombo("PrefabAnchor", 148, 102, 584); placeTab.Controls.Add(anchor);
+            pilot = new CheckBox { Name = "PrefabExperimentalPilot", Text = "I understand that wire connections and power need checking after reload.", ForeColor = TrainerForm.MutedText }; pilot.SetBounds(14, 185, 718, 24); placeTab.Controls.Add(pilot);
             // Reports an acknowledgement failure through the status instead of letting it escape
             // the event handler. It then refreshes, so the box shows the controller's state rather
             // than the click.
             pilot.CheckedChanged += delegate { if (!loading) { try { controller.AcknowledgeExperimentalPilot(pilot.Checked); } catch (Exception error) { controller.ReadFailed(error.Message); } RefreshView(); } };
-            placementCounts = AddLabel(place, "Choose a saved layout, owned planetary destination and saved origin or stock marker.", 14, 147, 718, 36, 10F, System.Drawing.FontStyle.Regular); placementCounts.Name = "PrefabPlacementCounts";
-            preview = TrainerForm.CreateButton("Check placement", false); preview.Name = "PreviewPrefabPlacement"; preview.SetBounds(14, 212, 254, 38); preview.Click += delegate { StartOperation("preview", null); }; place.Controls.Add(preview);
-            this.place = TrainerForm.CreateButton("Place one copy · first test", true); this.place.Name = "PlacePrefab"; this.place.SetBounds(282, 212, 450, 38); this.place.Click += delegate { StartOperation("place", null); }; place.Controls.Add(this.place);
-            AddLabel(place, "Keeps existing objects and adds one complete copy. Choose a clear destination; overlap and power need checking in-game.", 14, 263, 718, 35, 9F, System.Drawing.FontStyle.Regular);
-            AddLabel(capture, "Whole source base", 14, 15, 128, 24, 9F, System.Drawing.FontStyle.Bold); source = CreateCombo("PrefabSource", 148, 12, 584); capture.Controls.Add(source);
-            AddLabel(capture, "Layout name", 14, 60, 128, 24, 9F, System.Drawing.FontStyle.Bold);
-            layoutName = new TextBox { Name = "PrefabLayoutName", Text = "Prefab One", MaxLength = 64, BackColor = TrainerForm.Surface, ForeColor = TrainerForm.PrimaryText }; layoutName.SetBounds(148, 58, 584, 28); capture.Controls.Add(layoutName);
-            captureCounts = AddLabel(capture, "Choose your completed owned planetary source base explicitly.", 14, 104, 718, 30, 10F, System.Drawing.FontStyle.Regular); captureCounts.Name = "PrefabCaptureCounts";
-            exclusions = new TextBox { Name = "PrefabExclusions", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = TrainerForm.Surface, ForeColor = TrainerForm.MutedText, BorderStyle = BorderStyle.FixedSingle }; exclusions.SetBounds(14, 144, 718, 74); capture.Controls.Add(exclusions);
-            this.capture = TrainerForm.CreateButton("Save layout to my library", true); this.capture.Name = "CapturePrefabLayout"; this.capture.SetBounds(14, 232, 718, 38); this.capture.Click += delegate { StartOperation("capture", layoutName.Text); }; capture.Controls.Add(this.capture);
-            AddLabel(capture, "All verified eligible parts are captured together. Unsupported records and unresolved cables are excluded and counted; no base claim or hidden state is copied.", 14, 283, 718, 40, 9F, System.Drawing.FontStyle.Regular);
+            placementCounts = AddLabel(placeTab, "Choose a saved layout, owned planetary destination and saved origin or stock marker.", 14, 147, 718, 36, 10F, System.Drawing.FontStyle.Regular); placementCounts.Name = "PrefabPlacementCounts";
+            preview = TrainerForm.CreateButton("Check placement", false); preview.Name = "PreviewPrefabPlacement"; preview.SetBounds(14, 212, 254, 38); preview.Click += delegate { StartOperation("preview", null); }; placeTab.Controls.Add(preview);
+            this.place = TrainerForm.CreateButton("Place one copy · first test", true); this.place.Name = "PlacePrefab"; this.place.SetBounds(282, 212, 450, 38); this.place.Click += delegate { StartOperation("place", null); }; placeTab.Controls.Add(this.place);
+            AddLabel(placeTab, "Keeps existing objects and adds one complete copy. Choose a clear destination; overlap and power need checking in-game.", 14, 263, 718, 35, 9F, System.Drawing.FontStyle.Regular);
+            AddLabel(captureTab, "Whole source base", 14, 15, 128, 24, 9F, System.Drawing.FontStyle.Bold); source = CreateCombo("PrefabSource", 148, 12, 584); captureTab.Controls.Add(source);
+            AddLabel(captureTab, "Layout name", 14, 60, 128, 24, 9F, System.Drawing.FontStyle.Bold);
+            layoutName = new TextBox { Name = "PrefabLayoutName", Text = "Prefab One", MaxLength = 64, BackColor = TrainerForm.Surface, ForeColor = TrainerForm.PrimaryText }; layoutName.SetBounds(148, 58, 584, 28); captureTab.Controls.Add(layoutName);
+            captureCounts = AddLabel(captureTab, "Choose your completed owned planetary source base explicitly.", 14, 104, 718, 30, 10F, System.Drawing.FontStyle.Regular); captureCounts.Name = "PrefabCaptureCounts";
+            exclusions = new TextBox { Name = "PrefabExclusions", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = TrainerForm.Surface, ForeColor = TrainerForm.MutedText, BorderStyle = BorderStyle.FixedSingle }; exclusions.SetBounds(14, 144, 718, 74); captureTab.Controls.Add(exclusions);
+            this.capture = TrainerForm.CreateButton("Save layout to my library", true); this.capture.Name = "CapturePrefabLayout"; this.capture.SetBounds(14, 232, 718, 38); this.capture.Click += delegate { StartOperation("capture", layoutName.Text); }; captureTab.Controls.Add(this.capture);
+            AddLabel(captureTab, "All verified eligible parts are captured together. Unsupported records and unresolved cables are excluded and counted; no base claim or hidden state is copied.", 14, 283, 718, 40, 9F, System.Drawing.FontStyle.Regular);
             layout.SelectedIndexChanged += delegate { if (!loading && layout.SelectedItem != null) StartOperation("layout", ((PrefabLayoutInfo)layout.SelectedItem).Token); };
             destination.SelectedIndexChanged += delegate { if (!loading && destination.SelectedItem != null) StartOperation("destination", ((PrefabBaseChoice)destination.SelectedItem).Token); };
             anchor.SelectedIndexChanged += delegate { if (!loading && anchor.SelectedItem != null) StartOperation("anchor", ((PrefabAnchorChoice)anchor.SelectedItem).Token); };
@@ -86,7 +84,7 @@ namespace NmsLiveTrainer {
             // less choice.
             if (!controller.RecoveryRequired && controller.Layouts.Count == 1 && controller.LayoutToken == null) controller.SelectLayout(controller.Layouts[0].Token);
             // When capture is not allowed, the whole tab is removed rather than just disabled.
-            if (!controller.CanCapture) tabs.TabPages.Remove(capture);
+            if (!controller.CanCapture) tabs.TabPages.Remove(captureTab);
             RefreshView();
         }
         private static Label AddLabel(Control control, string text, int x, int y, int width, int height, float size, System.Drawing.FontStyle style) { Label label = TrainerForm.CreateLabel(text, size, TrainerForm.PrimaryText, style); label.SetBounds(x, y, width, height); control.Controls.Add(label); return label; }
