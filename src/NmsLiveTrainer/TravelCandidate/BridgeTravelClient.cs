@@ -17,34 +17,34 @@ namespace NmsLiveTrainer.TravelCandidate {
    // mutations.
    Dictionary<string,object> raw=wire.GetManifest();nativeSuspended=AccountUnlockTransactions.TravelResponseParser.GetFlag(raw,"suspendMutations");
    latest=AccountUnlockTransactions.TravelResponseParser.ParseSnapshot(raw,wire.ManifestHash,out choices);
-   AccountUnlockTransactions.TravelRequestJournal.JournalEntry jr=journal.Load();
-   if(jr!=null&&jr.Phase!="completed"){
+   AccountUnlockTransactions.TravelRequestJournal.JournalEntry entry=journal.Load();
+   if(entry!=null&&entry.Phase!="completed"){
     // An unfinished entry from another process lifetime is never attached or resent. Read throws
     // and leaves the journal entry as it is.
-    if(jr.Request.ProcessId!=latest.ProcessId||jr.Request.ProcessCreationTime!=latest.ProcessCreationTime)
+    if(entry.Request.ProcessId!=latest.ProcessId||entry.Request.ProcessCreationTime!=latest.ProcessCreationTime)
      throw new InvalidOperationException("The previous trip belongs to an earlier game process. It will not be resent; trainer edits remain suspended for recovery.");
-    latest.PendingRequest=jr.Request;
+    latest.PendingRequest=entry.Request;
    }
    TravelValidation.Snapshot(latest);
    return latest;
   }
   public TravelEvaluation Evaluate(string session,string scene,string address,int galaxy){
    if(latest==null||latest.SessionToken!=session||latest.SceneToken!=scene)throw new InvalidOperationException("Read the current travel state again.");
-   TravelAddress parsed;string why;
-   if(!TravelAddress.TryParse(address,out parsed,out why))throw new InvalidDataException(why);
-   TravelEvaluation c;
+   TravelAddress parsed;string reason;
+   if(!TravelAddress.TryParse(address,out parsed,out reason))throw new InvalidDataException(reason);
+   TravelEvaluation evaluation;
    // Keys use the same portal:galaxy form as ParseSnapshot. A destination the service did not list
    // comes back ineligible instead of throwing.
-   if(choices.TryGetValue(address+":"+galaxy,out c))return c;
+   if(choices.TryGetValue(address+":"+galaxy,out evaluation))return evaluation;
    return new TravelEvaluation{SessionToken=session,SceneToken=scene,PortalHex=address,GalaxyIndex=galaxy,
     ArrivalMode="system",EffectivePlanetIndex=0,Eligible=false,Reason="This destination has not passed the native travel check."};
   }
   public void Reserve(TravelRequest request){
    ValidateOriginCurrent(request);
-   TravelEvaluation e=Evaluate(request.SessionToken,request.SceneToken,request.PortalHex,request.GalaxyIndex);
+   TravelEvaluation evaluation=Evaluate(request.SessionToken,request.SceneToken,request.PortalHex,request.GalaxyIndex);
    // The capability token must equal the one issued in the latest snapshot. A request built from
    // an older read fails once a re-read changes the token.
-   if(!e.Eligible||e.CapabilityToken!=request.CapabilityToken)throw new InvalidOperationException("This destination is no longer eligible.");
+   if(!evaluation.Eligible||evaluation.CapabilityToken!=request.CapabilityToken)throw new InvalidOperationException("This destination is no longer eligible.");
    journal.Reserve(request);
   }
   public TravelResult TravelOnce(TravelRequest request){
@@ -58,10 +58,10 @@ namespace NmsLiveTrainer.TravelCandidate {
    return AccountUnlockTransactions.TravelResponseParser.ParseResult(wire.SetManifest(body),request);
   }
   public TravelResult ReadResult(string requestId){
-   AccountUnlockTransactions.TravelRequestJournal.JournalEntry jr=journal.Load();
+   AccountUnlockTransactions.TravelRequestJournal.JournalEntry entry=journal.Load();
    // Only the request held in the journal can be queried.
-   if(jr==null||jr.Request.RequestId!=requestId)throw new InvalidOperationException("The travel request is not in this trainer's journal.");
-   return AccountUnlockTransactions.TravelResponseParser.ParseResult(wire.LoadManifest(requestId),jr.Request);
+   if(entry==null||entry.Request.RequestId!=requestId)throw new InvalidOperationException("The travel request is not in this trainer's journal.");
+   return AccountUnlockTransactions.TravelResponseParser.ParseResult(wire.LoadManifest(requestId),entry.Request);
   }
   public void CompleteAfterResume(TravelRequest request,TravelResult result){
    if(result==null||result.RequestId!=request.RequestId||!TravelValidation.SafeResume(request,result))
@@ -74,39 +74,39 @@ namespace NmsLiveTrainer.TravelCandidate {
   /// </summary>
   public void ValidateBeforeRestoration(TravelRequest request){Read();ValidateOriginCurrent(request);}
   public void ValidateAfterDisconnect(TravelRequest request){Read();ValidateOriginCurrent(request);}
-  private void ValidateOriginCurrent(TravelRequest r){
-   TravelValidation.Request(r);
+  private void ValidateOriginCurrent(TravelRequest request){
+   TravelValidation.Request(request);
    // The current galaxy must equal the destination galaxy, so only same-galaxy trips pass.
    if(latest==null||latest.Disabled||nativeSuspended||!latest.SceneReady||
-    !latest.SystemTravelVerified||latest.MultiplayerActive||latest.ProcessId!=r.ProcessId||latest.ProcessCreationTime!=r.ProcessCreationTime||latest.SessionToken!=r.SessionToken||
-    latest.SceneToken!=r.SceneToken||latest.Current==null||latest.Current.PortalHex!=r.Origin.PortalHex||
-    latest.Current.GalaxyIndex!=r.GalaxyIndex)
+    !latest.SystemTravelVerified||latest.MultiplayerActive||latest.ProcessId!=request.ProcessId||latest.ProcessCreationTime!=request.ProcessCreationTime||latest.SessionToken!=request.SessionToken||
+    latest.SceneToken!=request.SceneToken||latest.Current==null||latest.Current.PortalHex!=request.Origin.PortalHex||
+    latest.Current.GalaxyIndex!=request.GalaxyIndex)
      throw new InvalidOperationException("The loaded origin or native travel eligibility changed.");
-   TravelEvaluation e=Evaluate(r.SessionToken,r.SceneToken,r.PortalHex,r.GalaxyIndex);
-   if(!e.Eligible||e.CapabilityToken!=r.CapabilityToken)throw new InvalidOperationException("The native flight or destination capability is no longer valid.");
+   TravelEvaluation evaluation=Evaluate(request.SessionToken,request.SceneToken,request.PortalHex,request.GalaxyIndex);
+   if(!evaluation.Eligible||evaluation.CapabilityToken!=request.CapabilityToken)throw new InvalidOperationException("The native flight or destination capability is no longer valid.");
   }
-  public void ValidateResumeProof(TravelResumeProof p){
-   TravelSnapshot s=Read();
-   if(p==null||p.Loaded==null||!p.FreshStableLoadedState||!p.NativeLoadedSystemVerified||nativeSuspended||s.Disabled||
-    !s.SceneReady||s.Current==null||s.ProcessId!=p.ProcessId||s.ProcessCreationTime!=p.ProcessCreationTime||
-    s.SessionToken!=p.SessionToken||s.SceneToken!=p.SceneToken||s.Current.PortalHex!=p.Loaded.PortalHex||
-    s.Current.GalaxyIndex!=p.Loaded.GalaxyIndex)
+  public void ValidateResumeProof(TravelResumeProof proof){
+   TravelSnapshot snapshot=Read();
+   if(proof==null||proof.Loaded==null||!proof.FreshStableLoadedState||!proof.NativeLoadedSystemVerified||nativeSuspended||snapshot.Disabled||
+    !snapshot.SceneReady||snapshot.Current==null||snapshot.ProcessId!=proof.ProcessId||snapshot.ProcessCreationTime!=proof.ProcessCreationTime||
+    snapshot.SessionToken!=proof.SessionToken||snapshot.SceneToken!=proof.SceneToken||snapshot.Current.PortalHex!=proof.Loaded.PortalHex||
+    snapshot.Current.GalaxyIndex!=proof.Loaded.GalaxyIndex)
      throw new InvalidOperationException("The arrival proof no longer matches the loaded native system.");
   }
   public TravelResumeProof VerifyUnchangedOriginWithoutInvocation(TravelSuspensionRecord record){
-   TravelSnapshot s=Read();Dictionary<string,object> raw=wire.LoadManifest(record.RequestId);
+   TravelSnapshot snapshot=Read();Dictionary<string,object> raw=wire.LoadManifest(record.RequestId);
    // Only a rejected status with invoked false counts as proof that the trip never started.
    if(AccountUnlockTransactions.TravelResponseParser.GetText(raw,"id",32)!=record.RequestId||AccountUnlockTransactions.TravelResponseParser.GetText(raw,"status",32)!="rejected"||AccountUnlockTransactions.TravelResponseParser.GetFlag(raw,"invoked"))
     throw new InvalidOperationException("Native travel has not proven that this request was rejected before invocation.");
-   TravelResumeProof p=AccountUnlockTransactions.TravelResponseParser.ParseResumeProof(raw["resumeProof"]);
+   TravelResumeProof proof=AccountUnlockTransactions.TravelResponseParser.ParseResumeProof(raw["resumeProof"]);
    // The record holds only SHA-256 digests of the session and scene tokens. The proof's tokens
    // must hash to them and also match the fresh snapshot.
-   if(p==null||!p.NativeInvocationNotConsumed||p.TransitionObserved||p.ProcessId!=record.ProcessId||p.ProcessCreationTime!=record.ProcessCreationTime||
-    p.Loaded.GalaxyIndex!=record.GalaxyIndex||p.Loaded.PortalHex!=record.OriginHex||Digest(p.SessionToken)!=record.SessionDigest||
-    Digest(p.SceneToken)!=record.SceneDigest||s.SessionToken!=p.SessionToken||s.SceneToken!=p.SceneToken)
+   if(proof==null||!proof.NativeInvocationNotConsumed||proof.TransitionObserved||proof.ProcessId!=record.ProcessId||proof.ProcessCreationTime!=record.ProcessCreationTime||
+    proof.Loaded.GalaxyIndex!=record.GalaxyIndex||proof.Loaded.PortalHex!=record.OriginHex||Digest(proof.SessionToken)!=record.SessionDigest||
+    Digest(proof.SceneToken)!=record.SceneDigest||snapshot.SessionToken!=proof.SessionToken||snapshot.SceneToken!=proof.SceneToken)
      throw new InvalidOperationException("The never-invoked proof no longer matches the saved origin.");
    // This ends with the arrival-proof checks, which read the live state once more.
-   ValidateResumeProof(p);return p;
+   ValidateResumeProof(proof);return proof;
   }
   /// <summary>
   /// The digest is lowercase hex without separators, 64 characters long. BitConverter's "AB-CD"
