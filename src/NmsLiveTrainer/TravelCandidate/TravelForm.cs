@@ -611,8 +611,7 @@ namespace NmsLiveTrainer.TravelCandidate
 
         private static TableLayoutPanel Panel(int rows)
         {
-            TableLayoutPanel p = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = rows, Margin = new Padding(0) };
-            return p;
+            return new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = rows, Margin = new Padding(0) };
         }
 
         private static Label Label(string text, string name, float size, Color color, FontStyle style)
