@@ -45,7 +45,7 @@ namespace AccountUnlockTransactions {
             var copiedHelper = new PrefabPlacementService(release, gate, verifier, copiedWriter, package, Path.Combine(helperBin, "requests"), PrefabPins.HelperReviewSha256);
             // The closure repeats the game check for later operations, because the game may be
             // started after this destination is built.
-            return new PrefabLibraryService2(Path.Combine(release.RoamingDirectory, "HelloGames", "NMS"), Path.Combine(helperBin, "requests"), () => EnsureGameClosedAndVerified(gamePath), SteamThemeIdentityProvider.ReadFromSteamConfiguration(), package, new PrefabLibraryReader(helper), new DerivedPayloadVerifier(helper), copiedHelper, () => gate.HeldOrRecoveryRequired, 10000, true);
+            return new WiredPrefabLibraryService(Path.Combine(release.RoamingDirectory, "HelloGames", "NMS"), Path.Combine(helperBin, "requests"), () => EnsureGameClosedAndVerified(gamePath), SteamThemeIdentityProvider.ReadFromSteamConfiguration(), package, new PrefabLibraryReader(helper), new DerivedPayloadVerifier(helper), copiedHelper, () => gate.HeldOrRecoveryRequired, 10000, true);
         }
         /// <summary>
         /// Keys are absolute paths compared case-insensitively, so one file named two ways becomes

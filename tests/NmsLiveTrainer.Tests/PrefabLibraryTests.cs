@@ -74,7 +74,7 @@ namespace NmsLiveTrainer.Tests
         [Fact]
         public void DiscoveryListsTheStandInCharactersBasesAndAnchors()
         {
-            PrefabLibraryService2 service = NewService(() => false);
+            WiredPrefabLibraryService service = NewService(() => false);
 
             PrefabDiscovery discovery = service.InspectCharacters();
             BaseThemeCharacter character = discovery.Characters.Single();
@@ -98,7 +98,7 @@ namespace NmsLiveTrainer.Tests
         [Fact]
         public void PlacementRequestForAStalePreviewIsRefusedWithoutWriting()
         {
-            PrefabLibraryService2 service = NewService(() => false);
+            WiredPrefabLibraryService service = NewService(() => false);
             PrefabDiscovery discovery = service.InspectCharacters();
             PrefabBaseSnapshot snapshot = service.InspectBases(discovery.Token, discovery.Characters[0].Token);
             PrefabBaseChoice home = snapshot.Bases[0];
@@ -156,7 +156,7 @@ namespace NmsLiveTrainer.Tests
         {
             SaveGate gate = SaveGateRegistry.GetGate(app);
             string operations = Path.Combine(app, "prefab-pair-requests", "operations");
-            PrefabLibraryService2 service = NewService(() => gate.HeldOrRecoveryRequired);
+            WiredPrefabLibraryService service = NewService(() => gate.HeldOrRecoveryRequired);
 
             using (SaveLease lease = gate.AcquireForOperation("prefab-paste", Id(), operations))
             {
@@ -190,9 +190,9 @@ namespace NmsLiveTrainer.Tests
 
         private readonly PinnedParts parts = new PinnedParts();
 
-        private PrefabLibraryService2 NewService(Func<bool> gateHeld)
+        private WiredPrefabLibraryService NewService(Func<bool> gateHeld)
         {
-            return new PrefabLibraryService2(saves, Path.Combine(app, "prefab-helper", "helper", "requests"), () => { }, parts, parts, new PrefabLibraryReader(app), null, parts, gateHeld, 10000, true);
+            return new WiredPrefabLibraryService(saves, Path.Combine(app, "prefab-helper", "helper", "requests"), () => { }, parts, parts, new PrefabLibraryReader(app), null, parts, gateHeld, 10000, true);
         }
 
         private static string Id()
