@@ -32,8 +32,8 @@ namespace AccountUnlockTransactions
     internal interface IThemeKitService
     {
         bool Available { get; }
-        SaveInspection2 BeginSession(string workDirectory, string copiedSourceDirectory, string dataFileName, FileSnapshot data, FileSnapshot metadata);
-        Dictionary<string, object> BuildPayload(string command, SaveInspection2 inspection, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity owner, string snapshotToken, int reviewedTotalBudget, Dictionary<string, object> options);
+        PrefabSaveInspection BeginSession(string workDirectory, string copiedSourceDirectory, string dataFileName, FileSnapshot data, FileSnapshot metadata);
+        Dictionary<string, object> BuildPayload(string command, PrefabSaveInspection inspection, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity owner, string snapshotToken, int reviewedTotalBudget, Dictionary<string, object> options);
         ArchivedAppendResult ApplyPayload(string workDirectory, string sourceDirectory, string dataFileName, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity owner, Dictionary<string, object> envelope, Dictionary<string, object> archive);
     }
 

@@ -19,7 +19,7 @@ namespace AccountUnlockTransactions
     /// </summary>
     internal static class BoundedJsonWriter
     {
-        internal static string Serialize2(object value)
+        internal static string Serialize(object value)
         {
             StringBuilder builder = new StringBuilder();
             Serialize(value, builder, 0);
@@ -126,7 +126,7 @@ namespace AccountUnlockTransactions
     /// Result of BeginSession. RootJson is filled only when Compatible is true; Error is read only
     /// when it is false.
     /// </summary>
-    internal sealed class SaveInspection2
+    internal sealed class PrefabSaveInspection
     {
         internal int SaveSlot;
         internal bool Compatible;
@@ -229,7 +229,7 @@ namespace PrefabTransport
         /// Inspects the copied save through the .NET helper. The owner is passed as null, so no
         /// owner fields are sent for this command.
         /// </summary>
-        public SaveInspection2 BeginSession(
+        public PrefabSaveInspection BeginSession(
             string writableDirectory,
             string sourceDirectory,
             string libraryDataFileName,
@@ -238,7 +238,7 @@ namespace PrefabTransport
         {
             Dictionary<string, object> raw = BackendRequest(writableDirectory,
                 BaseRequest("prefab-inspect", sourceDirectory, libraryDataFileName, productionObserver, completedObserver, null));
-            SaveInspection2 audit = new SaveInspection2
+            PrefabSaveInspection audit = new PrefabSaveInspection
             {
                 SaveSlot = PrefabDtoReader.GetCount(raw, "SaveSlot"),
                 SaveName = PrefabDtoReader.GetText(raw, "SaveName"),
@@ -267,7 +267,7 @@ namespace PrefabTransport
         /// </summary>
         public Dictionary<string, object> BuildPayload(
             string requestCommand,
-            SaveInspection2 audit,
+            PrefabSaveInspection audit,
             FileSnapshot productionObserver,
             FileSnapshot completedObserver,
             SteamThemeIdentity owner,
@@ -493,7 +493,7 @@ namespace PrefabTransport
                 NativeReloadVerified = false,
                 PoweredGameplayVerified = false,
                 SourcePowerPolicyCopied = false,
-                RawReceiptJson = BoundedJsonWriter.Serialize2(receipt)
+                RawReceiptJson = BoundedJsonWriter.Serialize(receipt)
             };
         }
 
@@ -567,7 +567,7 @@ namespace PrefabTransport
                 PrefabDtoReader.GetText(receipt, "StagedMetadataSha256") != stagedMetadataFileName ||
                 !string.Equals(Path.GetFullPath(PrefabDtoReader.GetText(receipt, "StagedDirectory")), staged, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Nonwriting verification receipt changed its bound complete pair/assembly.");
-            return new WiredAssemblyResult{Directory=staged,DataHash=stagedDataFileName,MetadataHash=stagedMetadataFileName,PlanFileHash=planHash,ArchiveFileHash=review.OriginalArchiveFileSha256,DerivedFileHash=review.DerivedPayloadFileSha256,ExistingObjects=PrefabDtoReader.GetCount(plan,"ExistingObjects"),AppendedObjects=review.ProposedPlacementObjects,AppendedElectricalConnections=review.WireObjects,ExpectedTotalObjects=PrefabDtoReader.GetCount(plan,"ExpectedObjectCount"),ExactCompleteAppendAndPairVerified=true,CompleteWiredAssemblyPreparedVerified=true,NativeLoaderPoseAuthorityVerified=true,NativeSocketGraphVerified=false,NativeReloadVerified=false,PoweredGameplayVerified=false,SourcePowerPolicyCopied=false,RawReceiptJson=BoundedJsonWriter.Serialize2(receipt)};
+            return new WiredAssemblyResult{Directory=staged,DataHash=stagedDataFileName,MetadataHash=stagedMetadataFileName,PlanFileHash=planHash,ArchiveFileHash=review.OriginalArchiveFileSha256,DerivedFileHash=review.DerivedPayloadFileSha256,ExistingObjects=PrefabDtoReader.GetCount(plan,"ExistingObjects"),AppendedObjects=review.ProposedPlacementObjects,AppendedElectricalConnections=review.WireObjects,ExpectedTotalObjects=PrefabDtoReader.GetCount(plan,"ExpectedObjectCount"),ExactCompleteAppendAndPairVerified=true,CompleteWiredAssemblyPreparedVerified=true,NativeLoaderPoseAuthorityVerified=true,NativeSocketGraphVerified=false,NativeReloadVerified=false,PoweredGameplayVerified=false,SourcePowerPolicyCopied=false,RawReceiptJson=BoundedJsonWriter.Serialize(receipt)};
         }
 
         private Dictionary<string, object> BackendRequest(
@@ -631,7 +631,7 @@ namespace PrefabTransport
             request.Add("RequestDirectory", Path.GetFullPath(requestDirectory));
             string requestFile = Path.Combine(requestDirectory, "request-" + requestToken + ".json");
             string resultFile = Path.Combine(requestDirectory, "result-" + requestToken + ".json");
-            byte[] encoded = FileSnapshotReader.Encode(BoundedJsonWriter.Serialize2(request));
+            byte[] encoded = FileSnapshotReader.Encode(BoundedJsonWriter.Serialize(request));
             // This bounds the encoded bytes, separately from the writer's character limit.
             if (encoded.Length > 32 * 1024 * 1024) throw new InvalidDataException("Private request exceeds bound.");
             FileSnapshotReader.Write(requestFile, encoded);

@@ -39,7 +39,7 @@ namespace PrefabPlacement
         /// </summary>
         private readonly HashSet<string> consumed = new HashSet<string>();
         private FolderLease raw; private SteamThemeIdentity owner;
-        private string discoveryToken, snapshotToken; private SaveEntry target; private SaveInspection2 copied;
+        private string discoveryToken, snapshotToken; private SaveEntry target; private PrefabSaveInspection copied;
         private bool hold;
 
         internal PrefabLibraryService(string save, string request, string library, Action guard, IThemeIdentityStore steam,
@@ -82,7 +82,7 @@ namespace PrefabPlacement
                     if (save.SupportedName && save.CompletePair)
                     {
                         string inspect = Work("inspect");
-                        SaveInspection2 meta = backend.BeginSession(inspect, Original(save, inspect, false), save.Name, save.Data, save.Metadata);
+                        PrefabSaveInspection meta = backend.BeginSession(inspect, Original(save, inspect, false), save.Name, save.Data, save.Metadata);
                         // Only slots 1 to 30 are accepted.
                         if (meta == null || meta.SaveSlot < 1 || meta.SaveSlot > 30) throw new InvalidDataException("Copied helper did not identify the raw character.");
                         save.SaveSlot = meta.SaveSlot; save.SaveName = meta.SaveName; save.SaveKind = meta.SaveKind; save.ContextName = meta.ContextName;
@@ -422,7 +422,7 @@ namespace PrefabPlacement
         /// The round trip through JSON yields a deep copy that shares nothing with the source
         /// dictionary.
         /// </summary>
-        private Dictionary<string, object> Clone(Dictionary<string, object> value) { return PrefabDtoReader.ExpectDictionary(json.DeserializeObject(BoundedJsonWriter.Serialize2(value))); }
+        private Dictionary<string, object> Clone(Dictionary<string, object> value) { return PrefabDtoReader.ExpectDictionary(json.DeserializeObject(BoundedJsonWriter.Serialize(value))); }
         private void Reset() { snapshotToken = null; target = null; copied = null; bases.Clear(); anchors.Clear(); layouts.Clear(); captures.Clear(); placements.Clear(); }
         /// <summary>
         /// This runs in order: availability, then pending recovery, then rejection of any root

@@ -287,7 +287,7 @@ namespace PrefabPlacement
         /// </summary>
         private static void Own(string path, Dictionary<string, object> value)
         {
-            FileSnapshotReader.CheckPath(path); Directory.CreateDirectory(Path.GetDirectoryName(path)); FileSnapshotReader.WriteNew(path, FileSnapshotReader.Utf8(BoundedJsonWriter.Serialize2(value)));
+            FileSnapshotReader.CheckPath(path); Directory.CreateDirectory(Path.GetDirectoryName(path)); FileSnapshotReader.WriteNew(path, FileSnapshotReader.Utf8(BoundedJsonWriter.Serialize(value)));
         }
         /// <summary>
         /// Tolerates a null request so the first guard clause can refuse it.
@@ -322,7 +322,7 @@ namespace PrefabPlacement
                 {
                     // Each field the context sends must exist in the binding with identical
                     // serialized JSON. Binding keys the context omits are not checked.
-                    object expected; if (!binding.TryGetValue(field.Key, out expected) || BoundedJsonWriter.Serialize2(field.Value) != BoundedJsonWriter.Serialize2(expected)) throw new InvalidDataException("Guard differs from prepared source facts.");
+                    object expected; if (!binding.TryGetValue(field.Key, out expected) || BoundedJsonWriter.Serialize(field.Value) != BoundedJsonWriter.Serialize(expected)) throw new InvalidDataException("Guard differs from prepared source facts.");
                 }
                 prepared.RequireImmutablePayload();
             }

@@ -213,12 +213,12 @@ namespace NmsLiveTrainer.Tests
             public string AvailabilityStatus { get { return "Ready."; } }
             public SteamThemeIdentity GetIdentity() { return owner; }
             public void SetIdentity(SteamThemeIdentity expected) { Assert.Same(owner, expected); }
-            public SaveInspection2 BeginSession(string work, string copied, string name, FileSnapshot data, FileSnapshot metadata)
+            public PrefabSaveInspection BeginSession(string work, string copied, string name, FileSnapshot data, FileSnapshot metadata)
             {
                 Assert.Equal("stand-in save data", File.ReadAllText(Path.Combine(copied, name)));
-                return new SaveInspection2 { SaveSlot = 1, Compatible = Compatible, SaveName = "Explorer", SaveKind = "Manual", ContextName = "Main", RootJson = "{}" };
+                return new PrefabSaveInspection { SaveSlot = 1, Compatible = Compatible, SaveName = "Explorer", SaveKind = "Manual", ContextName = "Main", RootJson = "{}" };
             }
-            public Dictionary<string, object> BuildPayload(string command, SaveInspection2 inspection, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, string token, int budget, Dictionary<string, object> options)
+            public Dictionary<string, object> BuildPayload(string command, PrefabSaveInspection inspection, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, string token, int budget, Dictionary<string, object> options)
             {
                 Assert.Equal("bases", command);
                 return StrictJson.Parse(Bases);
