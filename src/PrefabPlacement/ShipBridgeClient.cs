@@ -22,7 +22,7 @@ namespace PrefabPlacement {
   launcher=sharedLauncher;
   endpointPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"calrafenSky","shipbridge-endpoint.json");
  }
- public Dictionary<string,object> GetManifest(){
+ public Dictionary<string,object> ReadTravelSnapshot(){
   launcher.EnsureAvailable();
   Dictionary<string,object> endpoint=global::NmsLiveTrainer.WorkshopCandidate.ShipRuntimeLauncher.ReadPrivateJsonFile(endpointPath,8192);
   game=global::NmsLiveTrainer.WorkshopCandidate.ShipRuntimeEnvironment.ReadWorkshopProcess(global::NmsLiveTrainer.WorkshopCandidate.ShipRuntimeLauncher.ReadRequiredInt(endpoint,"pid"));
@@ -47,11 +47,11 @@ namespace PrefabPlacement {
    throw new InvalidDataException("The travel snapshot belongs to a different game process lifetime.");
  }
 
- public Dictionary<string,object> SetManifest(Dictionary<string,object> body){
+ public Dictionary<string,object> SendTrip(Dictionary<string,object> body){
   return Send("POST","/travel/system",body);
  }
 
- public Dictionary<string,object> LoadManifest(string requestId){
+ public Dictionary<string,object> ReadTripResult(string requestId){
   if(!global::NmsLiveTrainer.TravelCandidate.TravelValidation.HexToken(requestId,32))throw new InvalidDataException("Invalid travel request ID.");
   return Send("GET","/travel/result/"+requestId,null);
  }

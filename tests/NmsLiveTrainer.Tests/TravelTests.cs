@@ -291,9 +291,9 @@ namespace NmsLiveTrainer.Tests
             public Dictionary<string, object> Live = Snapshot(), Next, Result;
             public int Posts { get; private set; }
             public string ManifestHash { get { return Release; } }
-            public Dictionary<string, object> GetManifest() { Dictionary<string, object> read = Live; if (Next != null) { Live = Next; Next = null; } return read; }
-            public Dictionary<string, object> SetManifest(Dictionary<string, object> body) { Posts++; throw new InvalidOperationException("The travel reply was not received. Check status; do not resend."); }
-            public Dictionary<string, object> LoadManifest(string requestId) { if (Result == null) throw new InvalidOperationException("No result yet."); return Result; }
+            public Dictionary<string, object> ReadTravelSnapshot() { Dictionary<string, object> read = Live; if (Next != null) { Live = Next; Next = null; } return read; }
+            public Dictionary<string, object> SendTrip(Dictionary<string, object> body) { Posts++; throw new InvalidOperationException("The travel reply was not received. Check status; do not resend."); }
+            public Dictionary<string, object> ReadTripResult(string requestId) { if (Result == null) throw new InvalidOperationException("No result yet."); return Result; }
         }
 
         private sealed class Workshop : IShipWorkshopClient

@@ -15,7 +15,7 @@ namespace NmsLiveTrainer.TravelCandidate {
   public TravelSnapshot Read(){
    // suspendMutations is kept so every origin check refuses while the service reports suspended
    // mutations.
-   Dictionary<string,object> raw=wire.GetManifest();nativeSuspended=AccountUnlockTransactions.TravelResponseParser.GetFlag(raw,"suspendMutations");
+   Dictionary<string,object> raw=wire.ReadTravelSnapshot();nativeSuspended=AccountUnlockTransactions.TravelResponseParser.GetFlag(raw,"suspendMutations");
    latest=AccountUnlockTransactions.TravelResponseParser.ParseSnapshot(raw,wire.ManifestHash,out choices);
    AccountUnlockTransactions.TravelRequestJournal.JournalEntry jr=journal.Load();
    if(jr!=null&&jr.Phase!="completed"){
@@ -55,13 +55,13 @@ namespace NmsLiveTrainer.TravelCandidate {
     {"session",request.SessionToken},{"sceneToken",request.SceneToken},
     {"destinationToken",request.CapabilityToken},{"portalHex",request.PortalHex},
     {"galaxyIndex",request.GalaxyIndex},{"arrivalMode","system"}};
-   return AccountUnlockTransactions.TravelResponseParser.ParseResult(wire.SetManifest(body),request);
+   return AccountUnlockTransactions.TravelResponseParser.ParseResult(wire.SendTrip(body),request);
   }
   public TravelResult ReadResult(string requestId){
    AccountUnlockTransactions.TravelRequestJournal.JournalEntry jr=journal.Load();
    // Only the request held in the journal can be queried.
    if(jr==null||jr.Request.RequestId!=requestId)throw new InvalidOperationException("The travel request is not in this trainer's journal.");
-   return AccountUnlockTransactions.TravelResponseParser.ParseResult(wire.LoadManifest(requestId),jr.Request);
+   return AccountUnlockTransactions.TravelResponseParser.ParseResult(wire.ReadTripResult(requestId),jr.Request);
   }
   public void CompleteAfterResume(TravelRequest request,TravelResult result){
    if(result==null||result.RequestId!=request.RequestId||!TravelValidation.SafeResume(request,result))
@@ -94,7 +94,7 @@ namespace NmsLiveTrainer.TravelCandidate {
      throw new InvalidOperationException("The arrival proof no longer matches the loaded native system.");
   }
   public TravelResumeProof VerifyUnchangedOriginWithoutInvocation(TravelSuspensionRecord record){
-   TravelSnapshot s=Read();Dictionary<string,object> raw=wire.LoadManifest(record.RequestId);
+   TravelSnapshot s=Read();Dictionary<string,object> raw=wire.ReadTripResult(record.RequestId);
    // Only a rejected status with invoked false counts as proof that the trip never started.
    if(AccountUnlockTransactions.TravelResponseParser.GetText(raw,"id",32)!=record.RequestId||AccountUnlockTransactions.TravelResponseParser.GetText(raw,"status",32)!="rejected"||AccountUnlockTransactions.TravelResponseParser.GetFlag(raw,"invoked"))
     throw new InvalidOperationException("Native travel has not proven that this request was rejected before invocation.");
