@@ -232,13 +232,13 @@ namespace PrefabTransport
         public PrefabSaveInspection BeginSession(
             string writableDirectory,
             string sourceDirectory,
-            string libraryDataFileName,
-            FileSnapshot productionObserver,
-            FileSnapshot completedObserver)
+            string dataFileName,
+            FileSnapshot data,
+            FileSnapshot metadata)
         {
             Dictionary<string, object> raw = BackendRequest(writableDirectory,
-                BaseRequest("prefab-inspect", sourceDirectory, libraryDataFileName, productionObserver, completedObserver, null));
-            PrefabSaveInspection audit = new PrefabSaveInspection
+                BaseRequest("prefab-inspect", sourceDirectory, dataFileName, data, metadata, null));
+            PrefabSaveInspection inspection = new PrefabSaveInspection
             {
                 SaveSlot = PrefabDtoReader.GetCount(raw, "SaveSlot"),
                 SaveName = PrefabDtoReader.GetText(raw, "SaveName"),
@@ -246,7 +246,7 @@ namespace PrefabTransport
                 ContextName = PrefabDtoReader.GetText(raw, "ContextName"),
                 Compatible = PrefabDtoReader.GetBool(raw, "Compatible")
             };
-            if (audit.Compatible)
+            if (inspection.Compatible)
             {
                 // A compatible result is usable only with all three proofs. Without them, RootJson
                 // could come from an ambiguous or altered root.
@@ -254,10 +254,10 @@ namespace PrefabTransport
                     !PrefabDtoReader.GetBool(raw, "RawMappedRootUniqueVerified") ||
                     !PrefabDtoReader.GetBool(raw, "CopiedBaseArrayAndContextVerified"))
                     throw new InvalidDataException("Unique exact raw root/base context proof missing.");
-                audit.RootJson = PrefabDtoReader.GetOpaqueJson(raw, "RootRawJson");
+                inspection.RootJson = PrefabDtoReader.GetOpaqueJson(raw, "RootRawJson");
             }
-            else audit.Error = PrefabDtoReader.GetText(raw, "Error");
-            return audit;
+            else inspection.Error = PrefabDtoReader.GetText(raw, "Error");
+            return inspection;
         }
 
         /// <summary>
@@ -267,15 +267,15 @@ namespace PrefabTransport
         /// </summary>
         public Dictionary<string, object> BuildPayload(
             string requestCommand,
-            PrefabSaveInspection audit,
-            FileSnapshot productionObserver,
-            FileSnapshot completedObserver,
+            PrefabSaveInspection inspection,
+            FileSnapshot data,
+            FileSnapshot metadata,
             SteamThemeIdentity owner,
             string snapshotToken,
             int reviewedTotalBudget,
             Dictionary<string, object> options)
         {
-            if (!Available || audit == null || !audit.Compatible || string.IsNullOrEmpty(audit.RootJson) || owner == null)
+            if (!Available || inspection == null || !inspection.Compatible || string.IsNullOrEmpty(inspection.RootJson) || owner == null)
                 throw new InvalidOperationException("Private copied planner prerequisites missing.");
             // The snapshot token must have hash form before it is sent to the gateway.
             PrefabDtoReader.ValidateHash(snapshotToken);
@@ -284,18 +284,18 @@ namespace PrefabTransport
                 { "SchemaVersion", 1 },
                 { "Command", requestCommand },
                 { "LiveCommitEnabled", false },
-                { "RootRawJson", audit.RootJson },
+                { "RootRawJson", inspection.RootJson },
                 { "Facts", new Dictionary<string, object>
                     {
-                        { "SaveSlot", audit.SaveSlot },
-                        { "ContextName", audit.ContextName },
-                        { "SaveName", audit.SaveName },
+                        { "SaveSlot", inspection.SaveSlot },
+                        { "ContextName", inspection.ContextName },
+                        { "SaveName", inspection.SaveName },
                         { "Compatible", true },
                         { "CopyOnly", true },
                         { "LiveCommitEnabled", false },
                         { "SourceSnapshotUnchanged", true },
-                        { "DataSha256", productionObserver.Hash },
-                        { "MetadataSha256", completedObserver.Hash }
+                        { "DataSha256", data.Hash },
+                        { "MetadataSha256", metadata.Hash }
                     }
                 },
                 { "Owner", new Dictionary<string, object>
@@ -329,25 +329,25 @@ namespace PrefabTransport
             Directory.CreateDirectory(requestDirectory);
             Dictionary<string, object> raw = Run(python, Path.Combine(gatewayDirectory, "prefab_plan_gateway.py"),
                 requestDirectory, request);
-            Dictionary<string, object> arguments = PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(raw, "Result"));
+            Dictionary<string, object> result = PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(raw, "Result"));
             // The exact JSON text is attached under "_ExactJson". That is the key ApplyPayload and
             // StartLoad read when writing the plan and archive files, so those files carry the
             // gateway's bytes, not a re-serialization.
-            if (arguments.ContainsKey("Archive"))
-                PrefabDtoReader.ExpectDictionary(arguments["Archive"])["_ExactJson"] =
-                    PrefabDtoReader.GetOpaqueJson(arguments, "ArchiveJson");
-            if (arguments.ContainsKey("Envelope"))
-                PrefabDtoReader.ExpectDictionary(arguments["Envelope"])["_ExactJson"] =
-                    PrefabDtoReader.GetOpaqueJson(arguments, "EnvelopeJson");
-            return arguments;
+            if (result.ContainsKey("Archive"))
+                PrefabDtoReader.ExpectDictionary(result["Archive"])["_ExactJson"] =
+                    PrefabDtoReader.GetOpaqueJson(result, "ArchiveJson");
+            if (result.ContainsKey("Envelope"))
+                PrefabDtoReader.ExpectDictionary(result["Envelope"])["_ExactJson"] =
+                    PrefabDtoReader.GetOpaqueJson(result, "EnvelopeJson");
+            return result;
         }
 
         public ArchivedAppendResult ApplyPayload(
             string writableDirectory,
             string sourceDirectory,
-            string libraryDataFileName,
-            FileSnapshot productionObserver,
-            FileSnapshot completedObserver,
+            string dataFileName,
+            FileSnapshot data,
+            FileSnapshot metadata,
             SteamThemeIdentity owner,
             Dictionary<string, object> plan,
             Dictionary<string, object> archive)
@@ -361,7 +361,7 @@ namespace PrefabTransport
             FileSnapshotReader.Write(archiveFile, FileSnapshotReader.Encode(PrefabDtoReader.GetOpaqueJson(archive, "_ExactJson")));
 
             Dictionary<string, object> request = BaseRequest(
-                "prefab-archived-stage", sourceDirectory, libraryDataFileName, productionObserver, completedObserver, owner);
+                "prefab-archived-stage", sourceDirectory, dataFileName, data, metadata, owner);
             request.Add("PlanFileName", "declared-plan.json");
             request.Add("ExpectedPlanFileSha256", FileSnapshotReader.Read(planFile, 16 * 1024 * 1024).Hash);
             request.Add("ArchiveFileName", "archived-layout.json");
@@ -405,9 +405,9 @@ namespace PrefabTransport
         public WiredAssemblyResult StartLoad(
             string writableDirectory,
             string sourceDirectory,
-            string libraryDataFileName,
-            FileSnapshot productionObserver,
-            FileSnapshot completedObserver,
+            string dataFileName,
+            FileSnapshot data,
+            FileSnapshot metadata,
             SteamThemeIdentity owner,
             Dictionary<string, object> plan,
             string archivedLayoutJson,
@@ -434,7 +434,7 @@ namespace PrefabTransport
                 throw new InvalidDataException("Immutable source or derivative bytes changed in transport.");
 
             Dictionary<string, object> request = BaseRequest(
-                "prefab-wired-stage", sourceDirectory, libraryDataFileName, productionObserver, completedObserver, owner);
+                "prefab-wired-stage", sourceDirectory, dataFileName, data, metadata, owner);
             request.Add("PlanFileName", "declared-plan.json");
             request.Add("ExpectedPlanFileSha256", planHash);
             request.Add("ArchiveFileName", "archived-layout.json");
@@ -505,15 +505,15 @@ namespace PrefabTransport
         public WiredAssemblyResult StartLoadWithSecondary(
             string writableDirectory,
             string sourceDirectory,
-            string libraryDataFileName,
-            FileSnapshot productionObserver,
-            FileSnapshot completedObserver,
+            string dataFileName,
+            FileSnapshot data,
+            FileSnapshot metadata,
             SteamThemeIdentity owner,
             Dictionary<string, object> plan,
             string archivedLayoutJson,
             VerificationRecord review,
-            string stagedDataFileName,
-            string stagedMetadataFileName)
+            string stagedDataSha256,
+            string stagedMetadataSha256)
         {
             if (!Available || review == null) throw new InvalidOperationException("Reviewed copied-pair verifier unavailable.");
             string original = Path.Combine(writableDirectory, "original");
@@ -521,8 +521,8 @@ namespace PrefabTransport
             // sourceDirectory must resolve to writableDirectory\original. writableDirectory is not
             // normalized here, so it must already be a full path for this comparison to succeed.
             if (!string.Equals(Path.GetFullPath(sourceDirectory), original, StringComparison.OrdinalIgnoreCase) ||
-                FileSnapshotReader.Read(Path.Combine(staged, libraryDataFileName), 64 * 1024 * 1024).Hash != PrefabDtoReader.ValidateHash(stagedDataFileName) ||
-                FileSnapshotReader.Read(Path.Combine(staged, "mf_" + libraryDataFileName), 1024 * 1024).Hash != PrefabDtoReader.ValidateHash(stagedMetadataFileName))
+                FileSnapshotReader.Read(Path.Combine(staged, dataFileName), 64 * 1024 * 1024).Hash != PrefabDtoReader.ValidateHash(stagedDataSha256) ||
+                FileSnapshotReader.Read(Path.Combine(staged, "mf_" + dataFileName), 1024 * 1024).Hash != PrefabDtoReader.ValidateHash(stagedMetadataSha256))
                 throw new InvalidDataException("Fresh verifier receives only exact copied original/staged siblings.");
             string planFile = Path.Combine(writableDirectory, "declared-plan.json");
             string archiveFile = Path.Combine(writableDirectory, "archived-layout.json");
@@ -534,16 +534,16 @@ namespace PrefabTransport
             if (FileSnapshotReader.Read(archiveFile, 16 * 1024 * 1024).Hash != review.OriginalArchiveFileSha256 ||
                 FileSnapshotReader.Read(derivedFile, 16 * 1024 * 1024).Hash != review.DerivedPayloadFileSha256)
                 throw new InvalidDataException("Verifier source/derivative changed.");
-            Dictionary<string, object> request = BaseRequest("prefab-wired-verify", sourceDirectory, libraryDataFileName,
-                productionObserver, completedObserver, owner);
+            Dictionary<string, object> request = BaseRequest("prefab-wired-verify", sourceDirectory, dataFileName,
+                data, metadata, owner);
             request.Add("PlanFileName", "declared-plan.json");
             request.Add("ExpectedPlanFileSha256", planHash);
             request.Add("ArchiveFileName", "archived-layout.json");
             request.Add("ExpectedArchiveFileSha256", review.OriginalArchiveFileSha256);
             request.Add("DerivedFileName", "derived-wired-layout.json");
             request.Add("ExpectedDerivedFileSha256", review.DerivedPayloadFileSha256);
-            request.Add("ExpectedStagedDataSha256", stagedDataFileName);
-            request.Add("ExpectedStagedMetadataSha256", stagedMetadataFileName);
+            request.Add("ExpectedStagedDataSha256", stagedDataSha256);
+            request.Add("ExpectedStagedMetadataSha256", stagedMetadataSha256);
             Dictionary<string, object> receipt = BackendRequest(writableDirectory, request);
             // Beyond the staging proofs, the receipt must declare that it only verified and wrote
             // neither save data nor metadata.
@@ -563,11 +563,11 @@ namespace PrefabTransport
                 PrefabDtoReader.GetCount(receipt, "AppendedObjectCount") != review.ProposedPlacementObjects ||
                 PrefabDtoReader.GetCount(receipt, "ExpectedObjectCount") != PrefabDtoReader.GetCount(plan, "ExpectedObjectCount") ||
                 PrefabDtoReader.GetCount(receipt, "RawReplacementCount") != 0 || PrefabDtoReader.GetCount(receipt, "RawSuffixInsertionCount") != 1 ||
-                PrefabDtoReader.GetText(receipt, "StagedDataSha256") != stagedDataFileName ||
-                PrefabDtoReader.GetText(receipt, "StagedMetadataSha256") != stagedMetadataFileName ||
+                PrefabDtoReader.GetText(receipt, "StagedDataSha256") != stagedDataSha256 ||
+                PrefabDtoReader.GetText(receipt, "StagedMetadataSha256") != stagedMetadataSha256 ||
                 !string.Equals(Path.GetFullPath(PrefabDtoReader.GetText(receipt, "StagedDirectory")), staged, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Nonwriting verification receipt changed its bound complete pair/assembly.");
-            return new WiredAssemblyResult{Directory=staged,DataHash=stagedDataFileName,MetadataHash=stagedMetadataFileName,PlanFileHash=planHash,ArchiveFileHash=review.OriginalArchiveFileSha256,DerivedFileHash=review.DerivedPayloadFileSha256,ExistingObjects=PrefabDtoReader.GetCount(plan,"ExistingObjects"),AppendedObjects=review.ProposedPlacementObjects,AppendedElectricalConnections=review.WireObjects,ExpectedTotalObjects=PrefabDtoReader.GetCount(plan,"ExpectedObjectCount"),ExactCompleteAppendAndPairVerified=true,CompleteWiredAssemblyPreparedVerified=true,NativeLoaderPoseAuthorityVerified=true,NativeSocketGraphVerified=false,NativeReloadVerified=false,PoweredGameplayVerified=false,SourcePowerPolicyCopied=false,RawReceiptJson=BoundedJsonWriter.Serialize(receipt)};
+            return new WiredAssemblyResult{Directory=staged,DataHash=stagedDataSha256,MetadataHash=stagedMetadataSha256,PlanFileHash=planHash,ArchiveFileHash=review.OriginalArchiveFileSha256,DerivedFileHash=review.DerivedPayloadFileSha256,ExistingObjects=PrefabDtoReader.GetCount(plan,"ExistingObjects"),AppendedObjects=review.ProposedPlacementObjects,AppendedElectricalConnections=review.WireObjects,ExpectedTotalObjects=PrefabDtoReader.GetCount(plan,"ExpectedObjectCount"),ExactCompleteAppendAndPairVerified=true,CompleteWiredAssemblyPreparedVerified=true,NativeLoaderPoseAuthorityVerified=true,NativeSocketGraphVerified=false,NativeReloadVerified=false,PoweredGameplayVerified=false,SourcePowerPolicyCopied=false,RawReceiptJson=BoundedJsonWriter.Serialize(receipt)};
         }
 
         private Dictionary<string, object> BackendRequest(
@@ -593,18 +593,18 @@ namespace PrefabTransport
         private static Dictionary<string, object> BaseRequest(
             string command,
             string sourceDirectory,
-            string libraryDataFileName,
-            FileSnapshot productionObserver,
-            FileSnapshot completedObserver,
+            string dataFileName,
+            FileSnapshot data,
+            FileSnapshot metadata,
             SteamThemeIdentity owner)
         {
             Dictionary<string, object> request = new Dictionary<string, object>();
             request["SchemaVersion"] = 1;
             request["Command"] = command;
             request["SaveDirectory"] = sourceDirectory;
-            request["DataFileName"] = libraryDataFileName;
-            request["ExpectedDataSha256"] = productionObserver.Hash;
-            request["ExpectedMetadataSha256"] = completedObserver.Hash;
+            request["DataFileName"] = dataFileName;
+            request["ExpectedDataSha256"] = data.Hash;
+            request["ExpectedMetadataSha256"] = metadata.Hash;
             if (owner != null)
             {
                 request.Add("AuthorUID", owner.Uid);
@@ -719,8 +719,8 @@ namespace PrefabTransport
             // and still exists afterward with length zero and the same creation and write times.
             if (before.Length == 0)
             {
-                DateTime before0Creation = before.CreationTimeUtc;
-                DateTime before0Write = before.LastWriteTimeUtc;
+                DateTime createdUtc = before.CreationTimeUtc;
+                DateTime writtenUtc = before.LastWriteTimeUtc;
                 string hash;
                 using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
@@ -729,9 +729,9 @@ namespace PrefabTransport
                     hash = FileSnapshotReader.Hash(new byte[0]);
                 }
                 FileSnapshotReader.GuardPath(path);
-                FileInfo after0 = new FileInfo(path);
-                if (!after0.Exists || after0.Length != 0 || after0.CreationTimeUtc != before0Creation ||
-                    after0.LastWriteTimeUtc != before0Write)
+                FileInfo after = new FileInfo(path);
+                if (!after.Exists || after.Length != 0 || after.CreationTimeUtc != createdUtc ||
+                    after.LastWriteTimeUtc != writtenUtc)
                     throw new IOException("Empty pinned runtime file changed.");
                 return hash;
             }
