@@ -39,52 +39,52 @@ namespace PrefabPlacement {
   /// Order matters: availability first, then the recovery latch, then the workspace location. Every
   /// public entry point runs this before touching saves.
   /// </summary>
-  void Reader(){ if(!Available) throw new InvalidOperationException(AvailabilityStatus); if(RecoveryRequired) throw new IOException("A save-edit outcome needs review before another request. Do not resend it."); Away(requestRoot); }
+  void RequireReady(){ if(!Available) throw new InvalidOperationException(AvailabilityStatus); if(RecoveryRequired) throw new IOException("A save-edit outcome needs review before another request. Do not resend it."); RequireOutsideLiveSaves(requestRoot); }
   void CloseGuard(){ requireClosedAndBuild(); }
   /// <summary>
   /// The separator is appended to both paths so that only the live save folder and its subfolders
   /// match. A sibling folder whose name merely starts with "NMS" does not match, while the live
   /// folder itself does.
   /// </summary>
-  static void Away(string p){ string steam=Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"HelloGames","NMS")).TrimEnd(Path.DirectorySeparatorChar); if((Path.GetFullPath(p)+Path.DirectorySeparatorChar).StartsWith(steam+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Prefab helper workspace cannot be inside live saves."); }
+  static void RequireOutsideLiveSaves(string path){ string steam=Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"HelloGames","NMS")).TrimEnd(Path.DirectorySeparatorChar); if((Path.GetFullPath(path)+Path.DirectorySeparatorChar).StartsWith(steam+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Prefab helper workspace cannot be inside live saves."); }
   public PrefabDiscovery InspectCharacters(){
    lock(sync){
-    Reader(); CloseGuard(); characters.Clear();
+    RequireReady(); CloseGuard(); characters.Clear();
     // Drops any earlier target, snapshot and preview so tokens from a previous discovery cannot be
     // reused.
     ClearCandidates(); owner=identity.GetIdentity(); raw=SaveScanner.Inspect(saveRoot);
     foreach(var target in raw.Saves.Where(s=>s.SupportedName && s.CompletePair)){
-     string manifest=Stage("inspect"), root=WriteOriginal(target,manifest,false);
-     var verified=((IThemeKitService)backend).BeginSession(manifest,root,target.Name,target.Data,target.Metadata);
+     string workDirectory=Stage("inspect"), root=WriteOriginal(target,workDirectory,false);
+     var verified=((IThemeKitService)backend).BeginSession(workDirectory,root,target.Name,target.Data,target.Metadata);
      // Slots outside 1..30 abort the whole discovery rather than skipping one save.
      if(verified==null || verified.SaveSlot<1 || verified.SaveSlot>30) throw new InvalidDataException("Copied helper did not identify the character.");
      target.SaveSlot=verified.SaveSlot; target.SaveName=verified.SaveName; target.SaveKind=verified.SaveKind; target.ContextName=verified.ContextName; target.BlockedReason=verified.Compatible?null:(verified.Error ?? "Newest version unsupported.");
     }
-    ClosedAgain(); var levels=new List<BaseThemeCharacter>();
+    ClosedAgain(); var characterList=new List<BaseThemeCharacter>();
     // If Newest throws, the newest save by time is shown for display only and marked blocked. A
     // save from another account is blocked regardless of version.
     foreach(var family in SaveScanner.GroupCharacters(raw)){ string token=NewToken(); characters.Add(token,family); SaveEntry newest=null; string reason=null; try{ newest=SaveScanner.Newest(family); }catch(InvalidOperationException ex){ reason=ex.Message; } if(newest==null) newest=family.OrderByDescending(s=>s.SavedUtc).First(); if(!SteamThemeIdentityProvider.BelongsTo(owner,newest.Directory)) reason="Different verified Steam account.";
-     levels.Add(new BaseThemeCharacter{Token=token,AccountLabel=SteamThemeIdentityProvider.BelongsTo(owner,newest.Directory)?"Current Steam account":"Other Steam account",SaveSlot=newest.SaveSlot,Name=newest.SaveName ?? "Unnamed save",LatestVersionLabel=newest.SaveKind+" · "+newest.SavedUtc.ToLocalTime().ToString("g",CultureInfo.CurrentCulture),SupportedLatestVersion=reason==null,BlockedReason=reason});
+     characterList.Add(new BaseThemeCharacter{Token=token,AccountLabel=SteamThemeIdentityProvider.BelongsTo(owner,newest.Directory)?"Current Steam account":"Other Steam account",SaveSlot=newest.SaveSlot,Name=newest.SaveName ?? "Unnamed save",LatestVersionLabel=newest.SaveKind+" · "+newest.SavedUtc.ToLocalTime().ToString("g",CultureInfo.CurrentCulture),SupportedLatestVersion=reason==null,BlockedReason=reason});
     }
     // Replaces discoveryToken, so InspectBases rejects any older discovery.
-    discoveryToken=NewToken(); ClosedAgain(); return new PrefabDiscovery{Token=discoveryToken,CompleteRawFamiliesVerified=true,ClosedGuardVerified=true,Characters=levels.AsReadOnly()};
+    discoveryToken=NewToken(); ClosedAgain(); return new PrefabDiscovery{Token=discoveryToken,CompleteRawFamiliesVerified=true,ClosedGuardVerified=true,Characters=characterList.AsReadOnly()};
    }
   }
   public PrefabBaseSnapshot InspectBases(string discovery, string character){
    lock(sync){
-    Reader(); if(discovery!=discoveryToken || !characters.ContainsKey(character??"")) throw new InvalidDataException("Choose a current verified character."); ClosedAgain(); ClearCandidates(); target=SaveScanner.Newest(characters[character]); characterToken=character; ClosedTarget();
-    string manifest=Stage("bases"), root=WriteOriginal(target,manifest,true);
+    RequireReady(); if(discovery!=discoveryToken || !characters.ContainsKey(character??"")) throw new InvalidDataException("Choose a current verified character."); ClosedAgain(); ClearCandidates(); target=SaveScanner.Newest(characters[character]); characterToken=character; ClosedTarget();
+    string workDirectory=Stage("bases"), root=WriteOriginal(target,workDirectory,true);
     // The copied session must match the slot and context just resolved from the newest pair.
-    copied=((IThemeKitService)backend).BeginSession(manifest,root,target.Name,target.Data,target.Metadata); if(copied==null || !copied.Compatible || string.IsNullOrEmpty(copied.RootJson) || copied.SaveSlot!=target.SaveSlot || copied.ContextName!=target.ContextName) throw new InvalidDataException("Copied character/context differs from newest target.");
-    var result=Required("bases",null); if(!PrefabDtoReader.GetBool(result,"CopiedOwnerScopeVerified")) throw new InvalidDataException("Owned base inspection missing.");
+    copied=((IThemeKitService)backend).BeginSession(workDirectory,root,target.Name,target.Data,target.Metadata); if(copied==null || !copied.Compatible || string.IsNullOrEmpty(copied.RootJson) || copied.SaveSlot!=target.SaveSlot || copied.ContextName!=target.ContextName) throw new InvalidDataException("Copied character/context differs from newest target.");
+    var result=RunPlanner("bases",null); if(!PrefabDtoReader.GetBool(result,"CopiedOwnerScopeVerified")) throw new InvalidDataException("Owned base inspection missing.");
     // A new snapshot token invalidates all earlier base, anchor and preview tokens.
     bases.Clear(); anchors.Clear(); placements.Clear(); snapshotToken=NewToken(); var exposed=new List<PrefabBaseChoice>();
     // Index and BeforeRevision are read only to fail early on a malformed row. Their values are
     // not kept.
-    foreach(object raw in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(result,"Bases"))){ var b=PrefabDtoReader.ExpectDictionary(raw); PrefabDtoReader.GetCount(b,"Index"); PrefabDtoReader.ValidateHash(PrefabDtoReader.GetText(b,"BeforeRevision")); string t=NewToken(); bases.Add(t,b); var choices=new List<PrefabAnchorChoice>();
+    foreach(object raw in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(result,"Bases"))){ var baseRow=PrefabDtoReader.ExpectDictionary(raw); PrefabDtoReader.GetCount(baseRow,"Index"); PrefabDtoReader.ValidateHash(PrefabDtoReader.GetText(baseRow,"BeforeRevision")); string baseToken=NewToken(); bases.Add(baseToken,baseRow); var choices=new List<PrefabAnchorChoice>();
      // Any anchor kind other than these two rejects the whole snapshot.
-     foreach(object rawAnchor in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(b,"Anchors"))){ var a=PrefabDtoReader.ExpectDictionary(rawAnchor); string kind=PrefabDtoReader.GetText(a,"Kind"); if(kind!="SavedBaseOrigin" && kind!="StockMarkerPivot") throw new InvalidDataException("Unknown anchor kind."); string at=NewToken(); anchors.Add(at,new AnchorRecord{BaseToken=t,Choice=PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(a,"Choice"))}); choices.Add(new PrefabAnchorChoice{Token=at,BaseToken=t,Label=kind=="SavedBaseOrigin"?"Default base position":PrefabDtoReader.GetText(a,"Label"),Kind=kind=="SavedBaseOrigin"?PrefabAnchorKind.SavedBaseOrigin:PrefabAnchorKind.StockMarkerPivot,SavedPoseAndRevisionVerified=true}); }
-     exposed.Add(new PrefabBaseChoice{Token=t,Name=PrefabDtoReader.GetText(b,"Name"),ContextLabel=PrefabDtoReader.GetText(b,"Context"),LocationLabel="Planetary base",OwnedCurrentPlanetaryScopeVerified=true,Anchors=choices.AsReadOnly()}); }
+     foreach(object rawAnchor in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(baseRow,"Anchors"))){ var anchor=PrefabDtoReader.ExpectDictionary(rawAnchor); string kind=PrefabDtoReader.GetText(anchor,"Kind"); if(kind!="SavedBaseOrigin" && kind!="StockMarkerPivot") throw new InvalidDataException("Unknown anchor kind."); string anchorToken=NewToken(); anchors.Add(anchorToken,new AnchorRecord{BaseToken=baseToken,Choice=PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(anchor,"Choice"))}); choices.Add(new PrefabAnchorChoice{Token=anchorToken,BaseToken=baseToken,Label=kind=="SavedBaseOrigin"?"Default base position":PrefabDtoReader.GetText(anchor,"Label"),Kind=kind=="SavedBaseOrigin"?PrefabAnchorKind.SavedBaseOrigin:PrefabAnchorKind.StockMarkerPivot,SavedPoseAndRevisionVerified=true}); }
+     exposed.Add(new PrefabBaseChoice{Token=baseToken,Name=PrefabDtoReader.GetText(baseRow,"Name"),ContextLabel=PrefabDtoReader.GetText(baseRow,"Context"),LocationLabel="Planetary base",OwnedCurrentPlanetaryScopeVerified=true,Anchors=choices.AsReadOnly()}); }
     ClosedTarget(); return new PrefabBaseSnapshot{Token=snapshotToken,DiscoveryToken=discoveryToken,CharacterToken=character,LatestVersionToken=Fingerprint(target),FreshNewestPairClosedAndOwnerVerified=true,Bases=exposed.AsReadOnly(),SkippedForeignOrUnsupportedBases=PrefabDtoReader.GetCount(result,"SkippedBases")};
    }
   }
@@ -92,13 +92,13 @@ namespace PrefabPlacement {
   /// Returns an empty list, without throwing, when no base snapshot exists or the archive's author,
   /// platform, slot or context differs from the copied character.
   /// </summary>
-  public IList<PrefabLayoutInfo> ListLayouts(){ lock(sync){ Reader(); if(copied==null) return new PrefabLayoutInfo[0]; ClosedTarget(); string raw=source.RawArchiveJson; var root=StrictJson.Parse(raw); var body=PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(root,"Body")); if(PrefabDtoReader.GetText(body,"AuthorUID")!=owner.Uid || PrefabDtoReader.GetText(body,"PlatformToken")!=owner.PlatformToken || PrefabDtoReader.GetCount(body,"SaveSlot")!=copied.SaveSlot || PrefabDtoReader.GetText(body,"SourceContext")!=copied.ContextName) return new PrefabLayoutInfo[0]; if(!PrefabDtoReader.GetBool(Required("validate-archive",new Dictionary<string,object>{{"ArchiveJson",raw}}),"ArchiveVerified")) throw new InvalidDataException("The saved layout was not verified."); var payload=FullPayload(); var layout=source.BuildLayoutInfo(); layout.IncludedObjects=payload.ProposedPlacementObjects; layout.ExcludedObjects=payload.ExcludedObjects; layout.ProposedPlacementObjects=payload.ProposedPlacementObjects; layout.DeployableElectricalConnections=payload.WireObjects; layout.CompleteWiredAssemblyPreparedVerified=payload.CompleteWiredAssemblyPreparedVerified; layout.NativeLoaderPoseAuthorityVerified=payload.NativeLoaderPoseAuthorityVerified; ClosedTarget(); return new[]{layout}; } }
+  public IList<PrefabLayoutInfo> ListLayouts(){ lock(sync){ RequireReady(); if(copied==null) return new PrefabLayoutInfo[0]; ClosedTarget(); string raw=source.RawArchiveJson; var root=StrictJson.Parse(raw); var body=PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(root,"Body")); if(PrefabDtoReader.GetText(body,"AuthorUID")!=owner.Uid || PrefabDtoReader.GetText(body,"PlatformToken")!=owner.PlatformToken || PrefabDtoReader.GetCount(body,"SaveSlot")!=copied.SaveSlot || PrefabDtoReader.GetText(body,"SourceContext")!=copied.ContextName) return new PrefabLayoutInfo[0]; if(!PrefabDtoReader.GetBool(RunPlanner("validate-archive",new Dictionary<string,object>{{"ArchiveJson",raw}}),"ArchiveVerified")) throw new InvalidDataException("The saved layout was not verified."); var payload=FullPayload(); var layout=source.BuildLayoutInfo(); layout.IncludedObjects=payload.ProposedPlacementObjects; layout.ExcludedObjects=payload.ExcludedObjects; layout.ProposedPlacementObjects=payload.ProposedPlacementObjects; layout.DeployableElectricalConnections=payload.WireObjects; layout.CompleteWiredAssemblyPreparedVerified=payload.CompleteWiredAssemblyPreparedVerified; layout.NativeLoaderPoseAuthorityVerified=payload.NativeLoaderPoseAuthorityVerified; ClosedTarget(); return new[]{layout}; } }
   public PrefabPlacementPreview PreviewPlacement(string snapshot, string layout, string destination, string anchor){
    lock(sync){
-    Reader(); ValidateSnapshot(snapshot,destination); ClosedTarget(); if(layout!="677649b339089074ba809e35edc820f49314ef661470aa61dfaf71fff37a8eb9") throw new InvalidDataException("Immutable selected layout required.");
+    RequireReady(); ValidateSnapshot(snapshot,destination); ClosedTarget(); if(layout!="677649b339089074ba809e35edc820f49314ef661470aa61dfaf71fff37a8eb9") throw new InvalidDataException("Immutable selected layout required.");
     // An anchor token from another base is refused even if it is current.
     AnchorRecord entry; if(!anchors.TryGetValue(anchor??"",out entry) || entry.BaseToken!=destination) throw new InvalidDataException("Choose the current destination anchor.");
-    var payload=FullPayload(); var plan=Required("wired-placement-plan",new Dictionary<string,object>{{"ArchiveJson",source.RawArchiveJson},{"DerivedJson",payload.RawDerivedPayloadJson},{"DestinationIndex",PrefabDtoReader.GetCount(bases[destination],"Index")},{"AnchorChoice",entry.Choice}});
+    var payload=FullPayload(); var plan=RunPlanner("wired-placement-plan",new Dictionary<string,object>{{"ArchiveJson",source.RawArchiveJson},{"DerivedJson",payload.RawDerivedPayloadJson},{"DestinationIndex",PrefabDtoReader.GetCount(bases[destination],"Index")},{"AnchorChoice",entry.Choice}});
     // Only the newest preview stays valid.
     ValidatePlan(plan,payload); if(PrefabDtoReader.GetCount(plan,"ExpectedTotalObjects")>budget) throw new InvalidDataException("The placement exceeds the reviewed object budget."); string preview=NewToken(); placements.Clear(); placements.Add(preview,new PlacementRecord{LayoutToken=layout,BaseToken=destination,AnchorToken=anchor,Plan=plan,Payload=payload}); ClosedTarget();
     return new PrefabPlacementPreview{Token=preview,SnapshotToken=snapshotToken,LayoutToken=layout,DestinationBaseToken=destination,AnchorToken=anchor,ExistingObjects=PrefabDtoReader.GetCount(plan,"ExistingObjects"),AppendedObjects=payload.ProposedPlacementObjects,ExpectedTotalObjects=PrefabDtoReader.GetCount(plan,"ExpectedTotalObjects"),AppendedElectricalConnections=payload.WireObjects,StoredLayoutPayloadAndProvenanceVerified=true,DestinationAnchorOwnerContextAndRevisionVerified=true,FreshNewestPairAndClosedGuardVerified=true,ReviewedAppendOnlyBudgetVerified=true,CompleteWiredAssemblyPreparedVerified=true,NativeLoaderPoseAuthorityVerified=true};
@@ -106,16 +106,16 @@ namespace PrefabPlacement {
   public PrefabPlacementResult Place(PrefabPlacementRequest request){
    lock(sync){
     bool held=false;
-    // Identity consumes the request id before any other check. A request rejected later still
+    // ConsumeRequestId uses up the request id before any other check. A request rejected later still
     // burns its id and cannot be resent. Clearing placements before publication makes each preview
     // single-use.
-    try{ Reader(); if(!SupportsGuardedPlacement) throw new InvalidOperationException("The reviewed paired-save writer is not available; no placement is applied."); if(request==null || !request.ExperimentalPilotAcknowledged) throw new InvalidDataException("Acknowledge the first reload/power test before placing."); Identity(request.RequestId); var entry=ValidPlacement(request); ClosedTarget(); var payload=FullPayload(); if(payload.DerivedPayloadFileSha256!=entry.Payload.DerivedPayloadFileSha256) throw new InvalidDataException("Prepared layout changed."); placements.Clear(); var publication=Publication(request,entry,payload); held=true; return writer.PlaceLayout(request,publication);
+    try{ RequireReady(); if(!SupportsGuardedPlacement) throw new InvalidOperationException("The reviewed paired-save writer is not available; no placement is applied."); if(request==null || !request.ExperimentalPilotAcknowledged) throw new InvalidDataException("Acknowledge the first reload/power test before placing."); ConsumeRequestId(request.RequestId); var entry=ValidPlacement(request); ClosedTarget(); var payload=FullPayload(); if(payload.DerivedPayloadFileSha256!=entry.Payload.DerivedPayloadFileSha256) throw new InvalidDataException("Prepared layout changed."); placements.Clear(); var publication=Publication(request,entry,payload); held=true; return writer.PlaceLayout(request,publication);
     }catch(Exception ex){ if(held) hold=true; return new PrefabPlacementResult{RequestId=request==null?null:request.RequestId,PreviewToken=request==null?null:request.PreviewToken,Outcome=held?PrefabPlacementOutcome.RecoveryRequired:PrefabPlacementOutcome.RejectedWithoutWrite,NoWriteVerified=!held,Message=ex.Message}; } } }
   /// <summary>
   /// The callbacks let the writer rerun the newest-pair, owner and payload checks at its own commit
   /// points.
   /// </summary>
-  CopiedPairContext Publication(PrefabPlacementRequest request, PlacementRecord entry, VerificationRecord derived){ var e=entry; return new CopiedPairContext{RequestId=request.RequestId,PreviewToken=request.PreviewToken,CharacterToken=characterToken,DestinationBaseToken=e.BaseToken,AnchorToken=e.AnchorToken,Target=target,RawFamily=raw,Owner=owner,Derived=derived,RawArchiveJson=source.RawArchiveJson,RawEnvelopeJson=PrefabDtoReader.GetOpaqueJson(PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(e.Plan,"Envelope")),"_ExactJson"),RequireOriginalNewest=ClosedTarget,RequireOwnerAndUnrelatedFamily=OwnerAgain,RequireImmutablePayload=ValidatedPayload,PrepareCopiedPair=context=>PrepareCopiedPair(context,e)}; }
+  CopiedPairContext Publication(PrefabPlacementRequest request, PlacementRecord entry, VerificationRecord derived){ return new CopiedPairContext{RequestId=request.RequestId,PreviewToken=request.PreviewToken,CharacterToken=characterToken,DestinationBaseToken=entry.BaseToken,AnchorToken=entry.AnchorToken,Target=target,RawFamily=raw,Owner=owner,Derived=derived,RawArchiveJson=source.RawArchiveJson,RawEnvelopeJson=PrefabDtoReader.GetOpaqueJson(PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(entry.Plan,"Envelope")),"_ExactJson"),RequireOriginalNewest=ClosedTarget,RequireOwnerAndUnrelatedFamily=OwnerAgain,RequireImmutablePayload=ValidatedPayload,PrepareCopiedPair=context=>PrepareCopiedPair(context,entry)}; }
   /// <summary>
   /// Every staging run copies the original pair afresh into a new directory. Ownership and payload
   /// are re-proved after the load, and the context is filled in only when verification passes.
@@ -125,7 +125,7 @@ namespace PrefabPlacement {
   /// Runs staging without the writer, without consuming a request id and without clearing the
   /// preview.
   /// </summary>
-  internal WiredAssemblyResult SelfTestCopiedAppend(PrefabPlacementRequest request){ lock(sync){ Reader(); var entry=ValidPlacement(request); return PrepareCopiedPair(Publication(request,entry,FullPayload()),entry); } }
+  internal WiredAssemblyResult SelfTestCopiedAppend(PrefabPlacementRequest request){ lock(sync){ RequireReady(); var entry=ValidPlacement(request); return PrepareCopiedPair(Publication(request,entry,FullPayload()),entry); } }
   /// <summary>
   /// The prepared and pose checks must be true, while the socket, reload, gameplay and power-copy
   /// flags must all be false. The stage must sit exactly at requestRoot\staged. The size caps are
@@ -145,7 +145,7 @@ namespace PrefabPlacement {
   /// </summary>
   VerificationRecord FullPayload(){ VerificationRecord record; if(!payload.TryLookup("677649b339089074ba809e35edc820f49314ef661470aa61dfaf71fff37a8eb9",out record) || record==null || !record.CompleteWiredAssemblyPreparedVerified || !record.NativeLoaderPoseAuthorityVerified || record.NativeSocketGraphVerified || record.NativeReloadVerified || record.PoweredGameplayVerified || record.SourcePowerPolicyCopied) throw new InvalidDataException("Complete captured assembly proof unavailable."); return record; }
   void ValidatedPayload(){ FullPayload(); }
-  Dictionary<string,object> Required(string operation, Dictionary<string,object> values){ return ((IThemeKitService)backend).BuildPayload(operation,copied,target.Data,target.Metadata,owner,Fingerprint(target),budget,values ?? new Dictionary<string,object>()); }
+  Dictionary<string,object> RunPlanner(string operation, Dictionary<string,object> values){ return ((IThemeKitService)backend).BuildPayload(operation,copied,target.Data,target.Metadata,owner,Fingerprint(target),budget,values ?? new Dictionary<string,object>()); }
   /// <summary>
   /// Reasserts the owner identity and requires a fresh scan to agree with the families captured at
   /// discovery.
@@ -174,14 +174,14 @@ namespace PrefabPlacement {
   /// Accepts exactly 32 lowercase hex characters, which is the Guid "N" format. An empty, null or
   /// previously seen id fails.
   /// </summary>
-  void Identity(string request){ if(!Regex.IsMatch(request??"","^[a-f0-9]{32}$") || !consumed.Add(request)) throw new InvalidDataException("One new deliberate request required."); }
+  void ConsumeRequestId(string requestId){ if(!Regex.IsMatch(requestId??"","^[a-f0-9]{32}$") || !consumed.Add(requestId)) throw new InvalidDataException("One new deliberate request required."); }
   void ClearCandidates(){ target=null; copied=null; snapshotToken=characterToken=null; bases.Clear(); anchors.Clear(); placements.Clear(); }
   static string NewToken()=>Guid.NewGuid().ToString("N");
   /// <summary>
   /// The directory is upper-cased so path casing cannot change the fingerprint. Write times are
   /// included, so a file rewritten with identical bytes still yields a new fingerprint.
   /// </summary>
-  static string Fingerprint(SaveEntry t)=>FileSnapshotReader.Hash(FileSnapshotReader.Encode(t.Directory.ToUpperInvariant()+"\n"+t.Name+"\n"+t.Data.Hash+"\n"+t.Metadata.Hash+"\n"+t.Data.WrittenUtc.Ticks+"\n"+t.Metadata.WrittenUtc.Ticks));
+  static string Fingerprint(SaveEntry save)=>FileSnapshotReader.Hash(FileSnapshotReader.Encode(save.Directory.ToUpperInvariant()+"\n"+save.Name+"\n"+save.Data.Hash+"\n"+save.Metadata.Hash+"\n"+save.Data.WrittenUtc.Ticks+"\n"+save.Metadata.WrittenUtc.Ticks));
   public PrefabCapturePreview PreviewCapture(string selectedLayout,string spec){ throw new InvalidOperationException("Prefab One is already captured; it is not recaptured or overwritten."); }
   public PrefabCaptureResult Capture(PrefabCaptureRequest request){ return new PrefabCaptureResult{RequestId=request==null?null:request.RequestId,PreviewToken=request==null?null:request.PreviewToken,Outcome=PrefabCaptureOutcome.RejectedWithoutWrite,NoWriteVerified=true,Message="Original library capture retained. No recapture performed."}; }
   sealed class AnchorRecord { internal string BaseToken; internal Dictionary<string, object> Choice; }
