@@ -17,7 +17,7 @@ namespace AccountUnlockTransactions
         /// <summary>
         /// 67108864 bytes is 64 MiB. The metadata limit, 1048576 bytes, is 1 MiB.
         /// </summary>
-        private const int MaximumRaceSaveBytes = 67108864;
+        private const int MaximumSaveBytes = 67108864;
         private const int MaximumMetadataBytes = 1048576;
         private readonly string liveRoot;
         private readonly string requestRoot;
@@ -28,7 +28,7 @@ namespace AccountUnlockTransactions
         private readonly object sync = new object();
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 1048576 };
 
-        internal SaveTransaction(string live, string requests, Action closed, bool enabled, Action<string, string> replaceTwo)
+        internal SaveTransaction(string live, string requests, Action requireGameClosed, bool commitEnabled, Action<string, string> replaceFile)
         {
             liveRoot = Path.GetFullPath(live);
             requestRoot = Path.GetFullPath(requests);
@@ -36,9 +36,9 @@ namespace AccountUnlockTransactions
             // separator is appended so that a sibling such as "saves2" next to "saves" does not
             // count as inside.
             if (requestRoot.Equals(liveRoot, StringComparison.OrdinalIgnoreCase) || requestRoot.StartsWith(liveRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Theme request/backup storage must be outside the live save root.");
-            requireClosed = closed;
-            reviewedCommitEnabled = enabled;
-            replace = replaceTwo ?? new Action<string, string>(Replace);
+            requireClosed = requireGameClosed;
+            reviewedCommitEnabled = commitEnabled;
+            replace = replaceFile ?? new Action<string, string>(Replace);
             marker = Path.Combine(requestRoot, "pending-base-theme.json");
         }
         /// <summary>
@@ -59,7 +59,7 @@ namespace AccountUnlockTransactions
                 if (!reviewedCommitEnabled) return new ThemeRunResult { Outcome = NmsLiveTrainer.BaseThemeOutcome.RejectedWithoutWrite, PairVerified = true, Message = "Live base-theme commit is disabled pending independent review." };
                 // The receipt sits in the parent of "original", next to "staged". If a receipt
                 // already exists, the request is refused, so each request runs at most once.
-                Validate(plan); requireClosed(); requireNoEvidentEdit(); VerifyOriginalInstalled(plan); VerifyBackup(plan); VerifyStaged(plan); string backup = FileSnapshotReader.RequireContained(plan.BackupDirectory, requestRoot); string owner = Path.GetDirectoryName(backup); string receipt = FileSnapshotReader.RequireContained(Path.Combine(owner, "outcome.json"), requestRoot); if (File.Exists(receipt)) throw new IOException("This transaction already has an outcome receipt. It will not be repeated.");
+                Validate(plan); requireClosed(); requireNoEvidentEdit(); VerifyOriginalInstalled(plan); VerifyBackup(plan); VerifyStaged(plan); string backup = FileSnapshotReader.RequireContained(plan.BackupDirectory, requestRoot); string transactionDirectory = Path.GetDirectoryName(backup); string receipt = FileSnapshotReader.RequireContained(Path.Combine(transactionDirectory, "outcome.json"), requestRoot); if (File.Exists(receipt)) throw new IOException("This transaction already has an outcome receipt. It will not be repeated.");
                 byte[] intent = FileSnapshotReader.Utf8(json.Serialize(new { schemaVersion = 1, requestId = plan.RequestId, previewToken = plan.PreviewToken, liveDirectory = plan.LiveDirectory, name = plan.Name, backup = plan.BackupDirectory, staged = plan.StagedDirectory, originalData = plan.OriginalData.Hash, originalMeta = plan.OriginalMetadata.Hash, desiredData = plan.DesiredData.Hash, desiredMeta = plan.DesiredMetadata.Hash, state = "commit-intent" }));
                 string intentHash = FileSnapshotReader.Sha256(intent);
                 bool ownMarker = false, liveDataRenamed = false, liveMetadataRenamed = false, receiptWritten = false;
@@ -75,22 +75,22 @@ namespace AccountUnlockTransactions
                     // throws, nothing has been written yet.
                     requireClosed(); requireNoEvidentEdit(); VerifyOriginalInstalled(plan); VerifyBackup(plan); VerifyStaged(plan); FileSnapshotReader.WriteAtomicNew(marker, intent); ownMarker = true;
                     FileSnapshotReader.WriteAtomicNew(tempData, plan.DesiredData.Bytes); FileSnapshotReader.WriteAtomicNew(tempMeta, plan.DesiredMetadata.Bytes);
-                    requireClosed(); requireNoEvidentEdit(); VerifyOriginalInstalled(plan); VerifyBackup(plan); VerifyStaged(plan); VerifyFile(tempData, plan.DesiredData.Hash, MaximumRaceSaveBytes); VerifyFile(tempMeta, plan.DesiredMetadata.Hash, MaximumMetadataBytes);
+                    requireClosed(); requireNoEvidentEdit(); VerifyOriginalInstalled(plan); VerifyBackup(plan); VerifyStaged(plan); VerifyFile(tempData, plan.DesiredData.Hash, MaximumSaveBytes); VerifyFile(tempMeta, plan.DesiredMetadata.Hash, MaximumMetadataBytes);
                     // The flag is set before the swap so that a replace which throws part-way
                     // still gets a rollback attempt. ReplaceListedFile leaves the file alone if it
                     // still holds the original hash. Metadata goes first, so at this point the
                     // data file must still be the original.
-                    liveMetadataRenamed = true; replace(tempMeta, liveMeta); requireClosed(); verifyDuringOwnPairPhase(); VerifyFile(liveData, plan.OriginalData.Hash, MaximumRaceSaveBytes); VerifyFile(liveMeta, plan.DesiredMetadata.Hash, MaximumMetadataBytes);
+                    liveMetadataRenamed = true; replace(tempMeta, liveMeta); requireClosed(); verifyDuringOwnPairPhase(); VerifyFile(liveData, plan.OriginalData.Hash, MaximumSaveBytes); VerifyFile(liveMeta, plan.DesiredMetadata.Hash, MaximumMetadataBytes);
                     liveDataRenamed = true; replace(tempData, liveData); requireClosed(); verifyDuringOwnPairPhase(); VerifyInstalled(plan);
                     // The replace changes the live timestamps. The original creation and write
                     // times are put back so the pair carries the stamps recorded in the snapshots.
-                    FileSnapshotReader.CompareAndRestoreStamps(liveData, plan.OriginalData); FileSnapshotReader.CompareAndRestoreStamps(liveMeta, plan.OriginalMetadata); requireClosed(); verifyDuringOwnPairPhase(); RestoreStampsAndVerify(plan); VerifyBackup(plan);
+                    FileSnapshotReader.CompareAndRestoreStamps(liveData, plan.OriginalData); FileSnapshotReader.CompareAndRestoreStamps(liveMeta, plan.OriginalMetadata); requireClosed(); verifyDuringOwnPairPhase(); VerifyInstalledWithStamps(plan); VerifyBackup(plan);
                     // The flag is set before the write. If writing the receipt fails, the catch
                     // reports Uncertain and does not roll back a pair that was already applied.
                     receiptWritten = true; FileSnapshotReader.WriteAtomicNew(receipt, FileSnapshotReader.Utf8(json.Serialize(new { requestId = plan.RequestId, outcome = "applied-verified", backup = plan.BackupDirectory, previewToken = plan.PreviewToken, data = plan.DesiredData.Hash, meta = plan.DesiredMetadata.Hash })));
                     // The marker is removed last, and only if it still holds this request's intent
                     // bytes. A failure here leaves the receipt and the marker both in place.
-                    SafeDeleteExpected(marker, intentHash, () => { requireClosed(); verifyDuringOwnPairPhase(); RestoreStampsAndVerify(plan); });
+                    SafeDeleteExpected(marker, intentHash, () => { requireClosed(); verifyDuringOwnPairPhase(); VerifyInstalledWithStamps(plan); });
                     return new ThemeRunResult { Outcome = NmsLiveTrainer.BaseThemeOutcome.AppliedVerified, PairVerified = true, Backup = plan.BackupDirectory, Message = "The verified color-only save pair was applied." };
                 }
                 catch (Exception error)
@@ -115,7 +115,7 @@ namespace AccountUnlockTransactions
                     }
                     catch (Exception recovering) { return Uncertain(plan, new IOException(error.Message + " Recovery: " + recovering.Message)); }
                 }
-                finally { CleanupExact(tempData, plan.DesiredData.Hash, MaximumRaceSaveBytes); CleanupExact(tempMeta, plan.DesiredMetadata.Hash, MaximumMetadataBytes); }
+                finally { CleanupExact(tempData, plan.DesiredData.Hash, MaximumSaveBytes); CleanupExact(tempMeta, plan.DesiredMetadata.Hash, MaximumMetadataBytes); }
             }
         }
         /// <summary>
@@ -134,11 +134,11 @@ namespace AccountUnlockTransactions
             if (Path.GetDirectoryName(plan.BackupDirectory) != Path.GetDirectoryName(plan.StagedDirectory) || Path.GetFileName(plan.BackupDirectory) != "original" || Path.GetFileName(plan.StagedDirectory) != "staged") throw new InvalidDataException("Backup/stage transaction paths do not match.");
             if (plan.OriginalData == null || plan.OriginalMetadata == null || plan.DesiredData == null || plan.DesiredMetadata == null) throw new InvalidDataException("Missing exact pair bytes.");
         }
-        private void VerifyOriginalInstalled(ThemeTransaction p) { FileSnapshotReader.VerifySnapshot(p.OriginalData, FileSnapshotReader.ReadExact(Path.Combine(p.LiveDirectory, p.Name), MaximumRaceSaveBytes)); FileSnapshotReader.VerifySnapshot(p.OriginalMetadata, FileSnapshotReader.ReadExact(Path.Combine(p.LiveDirectory, SaveScanner.MetadataPrefix + p.Name), MaximumMetadataBytes)); }
-        private void VerifyBackup(ThemeTransaction p) { FileSnapshotReader.VerifySnapshot(p.OriginalData, FileSnapshotReader.ReadExact(Path.Combine(p.BackupDirectory, p.Name), MaximumRaceSaveBytes)); FileSnapshotReader.VerifySnapshot(p.OriginalMetadata, FileSnapshotReader.ReadExact(Path.Combine(p.BackupDirectory, SaveScanner.MetadataPrefix + p.Name), MaximumMetadataBytes)); }
-        private void VerifyStaged(ThemeTransaction p) { FileSnapshotReader.VerifySnapshot(p.DesiredData, FileSnapshotReader.ReadExact(Path.Combine(p.StagedDirectory, p.Name), MaximumRaceSaveBytes)); FileSnapshotReader.VerifySnapshot(p.DesiredMetadata, FileSnapshotReader.ReadExact(Path.Combine(p.StagedDirectory, SaveScanner.MetadataPrefix + p.Name), MaximumMetadataBytes)); }
-        private void VerifyInstalled(ThemeTransaction p) { VerifyFile(Path.Combine(p.LiveDirectory, p.Name), p.DesiredData.Hash, MaximumRaceSaveBytes); VerifyFile(Path.Combine(p.LiveDirectory, SaveScanner.MetadataPrefix + p.Name), p.DesiredMetadata.Hash, MaximumMetadataBytes); }
-        private void RestoreStampsAndVerify(ThemeTransaction plan)
+        private void VerifyOriginalInstalled(ThemeTransaction plan) { FileSnapshotReader.VerifySnapshot(plan.OriginalData, FileSnapshotReader.ReadExact(Path.Combine(plan.LiveDirectory, plan.Name), MaximumSaveBytes)); FileSnapshotReader.VerifySnapshot(plan.OriginalMetadata, FileSnapshotReader.ReadExact(Path.Combine(plan.LiveDirectory, SaveScanner.MetadataPrefix + plan.Name), MaximumMetadataBytes)); }
+        private void VerifyBackup(ThemeTransaction plan) { FileSnapshotReader.VerifySnapshot(plan.OriginalData, FileSnapshotReader.ReadExact(Path.Combine(plan.BackupDirectory, plan.Name), MaximumSaveBytes)); FileSnapshotReader.VerifySnapshot(plan.OriginalMetadata, FileSnapshotReader.ReadExact(Path.Combine(plan.BackupDirectory, SaveScanner.MetadataPrefix + plan.Name), MaximumMetadataBytes)); }
+        private void VerifyStaged(ThemeTransaction plan) { FileSnapshotReader.VerifySnapshot(plan.DesiredData, FileSnapshotReader.ReadExact(Path.Combine(plan.StagedDirectory, plan.Name), MaximumSaveBytes)); FileSnapshotReader.VerifySnapshot(plan.DesiredMetadata, FileSnapshotReader.ReadExact(Path.Combine(plan.StagedDirectory, SaveScanner.MetadataPrefix + plan.Name), MaximumMetadataBytes)); }
+        private void VerifyInstalled(ThemeTransaction plan) { VerifyFile(Path.Combine(plan.LiveDirectory, plan.Name), plan.DesiredData.Hash, MaximumSaveBytes); VerifyFile(Path.Combine(plan.LiveDirectory, SaveScanner.MetadataPrefix + plan.Name), plan.DesiredMetadata.Hash, MaximumMetadataBytes); }
+        private void VerifyInstalledWithStamps(ThemeTransaction plan)
         {
             VerifyInstalled(plan);
             var expected = new[] { new { Name = plan.Name, Stamp = plan.OriginalData }, new { Name = SaveScanner.MetadataPrefix + plan.Name, Stamp = plan.OriginalMetadata } };
@@ -154,19 +154,19 @@ namespace AccountUnlockTransactions
         private void ReplaceListedFile(string live, FileSnapshot original, string desiredHash, List<string> failures)
         {
             // A fresh GUID per call keeps the rollback temp separate from the commit temp.
-            string staged = live + ".calrafen-theme-rollback-" + Guid.NewGuid().ToString("N") + ".tmp";
+            string rollbackTemp = live + ".calrafen-theme-rollback-" + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
-                requireClosed(); var current = FileSnapshotReader.ReadExact(live, MaximumRaceSaveBytes);
+                requireClosed(); var current = FileSnapshotReader.ReadExact(live, MaximumSaveBytes);
                 // There are three cases. If the file already holds the original, it is verified
                 // and kept. If it holds the desired bytes, it is swapped back. Anything else is
                 // treated as a newer change, preserved, and recorded as a failure.
                 if (current.Hash == original.Hash) { FileSnapshotReader.VerifySnapshot(original, current); return; }
                 if (current.Hash != desiredHash) throw new IOException("A newer or foreign save change was preserved.");
-                FileSnapshotReader.WriteAtomicNew(staged, original.Bytes); requireClosed(); VerifyFile(live, desiredHash, MaximumRaceSaveBytes); replace(staged, live); requireClosed(); VerifyFile(live, original.Hash, MaximumRaceSaveBytes); requireClosed(); FileSnapshotReader.CompareAndRestoreStamps(live, original);
+                FileSnapshotReader.WriteAtomicNew(rollbackTemp, original.Bytes); requireClosed(); VerifyFile(live, desiredHash, MaximumSaveBytes); replace(rollbackTemp, live); requireClosed(); VerifyFile(live, original.Hash, MaximumSaveBytes); requireClosed(); FileSnapshotReader.CompareAndRestoreStamps(live, original);
             }
             catch (Exception recovering) { failures.Add(recovering.Message); }
-            finally { CleanupExact(staged, original.Hash, MaximumRaceSaveBytes); }
+            finally { CleanupExact(rollbackTemp, original.Hash, MaximumSaveBytes); }
         }
         /// <summary>
         /// This is best effort and swallows every exception. A temp file is deleted only while it
@@ -201,7 +201,7 @@ namespace AccountUnlockTransactions
         internal const string MetadataPrefix = "mf_";
         private const int MaximumAccounts = 64;
         private const int MaximumRawFiles = 240;
-        private const int MaximumRaceSaveBytes = 67108864;
+        private const int MaximumSaveBytes = 67108864;
         internal static FolderLease Inspect(string root)
         {
             root = Path.GetFullPath(root); FileSnapshotReader.RequireNoReparse(root); if (!Directory.Exists(root)) throw new InvalidOperationException("No Steam save directory was found."); var snapshot = new FolderLease { Root = root }; var rows = new List<string>();
@@ -233,7 +233,7 @@ namespace AccountUnlockTransactions
         /// A file that is empty or larger than 64 MiB aborts the whole inspection, not just that
         /// file.
         /// </summary>
-        static string Stamp(string path) { FileSnapshotReader.RequireNoReparse(path); var file = new FileInfo(path); if (!file.Exists || file.Length < 1 || file.Length > MaximumRaceSaveBytes) throw new InvalidDataException("Raw save identity is absent or outside its size bound."); return file.Length.ToString(CultureInfo.InvariantCulture) + ":" + file.CreationTimeUtc.Ticks + ":" + file.LastWriteTimeUtc.Ticks; }
+        static string Stamp(string path) { FileSnapshotReader.RequireNoReparse(path); var file = new FileInfo(path); if (!file.Exists || file.Length < 1 || file.Length > MaximumSaveBytes) throw new InvalidDataException("Raw save identity is absent or outside its size bound."); return file.Length.ToString(CultureInfo.InvariantCulture) + ":" + file.CreationTimeUtc.Ticks + ":" + file.LastWriteTimeUtc.Ticks; }
         /// <summary>
         /// Only save.hg and save2.hg to save30.hg are accepted, so save1.hg and save31.hg fail. The
         /// match is case-sensitive, while the scan is not, so "Save.hg" is scanned but unsupported.
