@@ -71,7 +71,7 @@ namespace AccountUnlockTransactions
         }
 
         internal UnlockResult CommitAccountUnlock(UnlockRequest plan,
-            Action acquireLease, Action verifyDuringOwnPairPhase)
+            Action checkBeforeWrite, Action verifyDuringOwnPairPhase)
         {
             lock (sync)
             {
@@ -86,16 +86,16 @@ namespace AccountUnlockTransactions
                 };
                 Validate(plan);
                 requireClosed();
-                acquireLease();
+                checkBeforeWrite();
                 RequireOriginalPair(plan);
                 RequireBackupPair(plan);
                 RequireStagedPair(plan);
                 string backup = FileSnapshotReader.ResolveUnder(plan.BackupDirectory, requestRoot);
                 string transaction = Path.GetDirectoryName(backup);
-                string backupMarker = FileSnapshotReader.ResolveUnder(Path.Combine(transaction, "outcome.json"), requestRoot);
+                string receipt = FileSnapshotReader.ResolveUnder(Path.Combine(transaction, "outcome.json"), requestRoot);
                 // An existing receipt means this transaction id already finished, either applied
                 // or restored.
-                if (File.Exists(backupMarker)) throw new IOException(
+                if (File.Exists(receipt)) throw new IOException(
                     "This transaction already has an outcome receipt. It will not be repeated.");
                 var value = new
                 {
@@ -123,10 +123,10 @@ namespace AccountUnlockTransactions
                 string tempMeta = liveMetadata + ".calrafen-account-unlock-" + plan.RequestId + ".tmp";
                 try
                 {
-                    // The pre-try checks are repeated here, because the files or the lease may
-                    // have changed before the marker is written.
+                    // The pre-try checks are repeated here, because the files or what
+                    // checkBeforeWrite checks may have changed before the marker is written.
                     requireClosed();
-                    acquireLease();
+                    checkBeforeWrite();
                     RequireOriginalPair(plan);
                     RequireBackupPair(plan);
                     RequireStagedPair(plan);
@@ -137,7 +137,7 @@ namespace AccountUnlockTransactions
                     // Rechecked after the temp writes, since writing them takes time during which
                     // the game or another process could touch the pair.
                     requireClosed();
-                    acquireLease();
+                    checkBeforeWrite();
                     RequireOriginalPair(plan);
                     RequireBackupPair(plan);
                     RequireStagedPair(plan);
@@ -171,7 +171,7 @@ namespace AccountUnlockTransactions
                     outcomeWritten = true;
                     // The receipt is written before the marker is cleared; if clearing then fails,
                     // the marker stays and the outcome is reported as uncertain.
-                    FileSnapshotReader.WriteAllBytes(backupMarker, FileSnapshotReader.Encode(json.Serialize(new
+                    FileSnapshotReader.WriteAllBytes(receipt, FileSnapshotReader.Encode(json.Serialize(new
                     {
                         requestId = plan.RequestId,
                         outcome = "applied-verified",
@@ -223,8 +223,8 @@ namespace AccountUnlockTransactions
                         // Uncertain and leaves the marker in place.
                         if (rollbackErrors.Count > 0) throw new IOException(
                             string.Join("; ", rollbackErrors.ToArray()));
-                        if (!File.Exists(backupMarker))
-                            FileSnapshotReader.WriteAllBytes(backupMarker, FileSnapshotReader.Encode(json.Serialize(new
+                        if (!File.Exists(receipt))
+                            FileSnapshotReader.WriteAllBytes(receipt, FileSnapshotReader.Encode(json.Serialize(new
                             {
                                 requestId = plan.RequestId,
                                 outcome = "original-pair-restored",
@@ -391,13 +391,13 @@ namespace AccountUnlockTransactions
         /// A temp file is deleted only when it holds the expected bytes. Errors are swallowed, so
         /// cleanup never replaces the result or exception being returned.
         /// </summary>
-        private void CleanupTempIfOwned(string temp, string rejectedHash, int maximum)
+        private void CleanupTempIfOwned(string temp, string expectedHash, int maximum)
         {
             try
             {
                 requireClosed();
                 FileSnapshotReader.ValidatePath(temp);
-                if (File.Exists(temp) && FileSnapshotReader.Read(temp, maximum).Hash == rejectedHash) File.Delete(temp);
+                if (File.Exists(temp) && FileSnapshotReader.Read(temp, maximum).Hash == expectedHash) File.Delete(temp);
             }
             catch { }
         }

@@ -64,15 +64,15 @@ namespace AccountUnlockTransactions {
     requireClosed(); checkBeforeWrite(); VerifyLiveOriginal(plan); VerifyBackup(plan); VerifyStaged(plan);
     // outcome.json lives in the set directory that holds the sibling "original" and "staged"
     // folders.
-    string backupJson = FileSnapshotReader.A(plan.BackupDirectory, requestRoot), setDir = Path.GetDirectoryName(backupJson), outcome = FileSnapshotReader.A(Path.Combine(setDir, "outcome.json"), requestRoot);
+    string backup = FileSnapshotReader.A(plan.BackupDirectory, requestRoot), setDir = Path.GetDirectoryName(backup), outcome = FileSnapshotReader.A(Path.Combine(setDir, "outcome.json"), requestRoot);
     if (File.Exists(outcome)) throw new System.IO.IOException("This transaction already has an outcome receipt. It will not be repeated.");
     var markerBytes = FileSnapshotReader.a(json.Serialize(new { version = 1, requestId = plan.RequestId, previewToken = plan.PreviewToken, directory = plan.LiveDirectory, name = plan.Name, backup = plan.BackupDirectory, staged = plan.StagedDirectory, originalData = plan.OriginalData.Hash, originalMetadata = plan.OriginalMetadata.Hash, desiredData = plan.DesiredData.Hash, desiredMetadata = plan.DesiredMetadata.Hash, stage = "commit-intent" }));
     // ReleaseMarker compares this value with the marker file's hash, so only this transaction's
     // marker is ever deleted.
-    string pairName = FileSnapshotReader.A(markerBytes);
+    string intentHash = FileSnapshotReader.A(markerBytes);
     // Each flag is set before its replace call. A replace that throws partway still triggers a
     // rollback, and Rollback then checks hashes before touching anything.
-    bool markerOwned = false, addRenamed = false, mainRenamed = false; var verifiedPair = false;
+    bool markerOwned = false, metadataRenamed = false, mainRenamed = false; var verifiedPair = false;
     string main = FileSnapshotReader.A(Path.Combine(plan.LiveDirectory, plan.Name), liveRoot), metadata = FileSnapshotReader.A(Path.Combine(plan.LiveDirectory, "mf_" + plan.Name), liveRoot);
     // Temp files sit beside their targets and carry the request id, so each transaction has its
     // own names.
@@ -91,7 +91,7 @@ namespace AccountUnlockTransactions {
      RequireHash(mainTemp, plan.DesiredData.Hash, 67108864); RequireHash(metadataTemp, plan.DesiredMetadata.Hash, 1048576);
      // Metadata is replaced first. Between the two replaces, main must still hold the original and
      // metadata the desired bytes.
-     addRenamed = true; replace(metadataTemp, metadata);
+     metadataRenamed = true; replace(metadataTemp, metadata);
      requireClosed(); verifyDuringOwnPairPhase();
      RequireHash(main, plan.OriginalData.Hash, 67108864); RequireHash(metadata, plan.DesiredMetadata.Hash, 1048576);
      mainRenamed = true; replace(mainTemp, main);
@@ -100,7 +100,7 @@ namespace AccountUnlockTransactions {
      // verifiedPair is set before the receipt is written. A failure from here on returns Uncertain
      // instead of rolling back a verified install.
      requireClosed(); verifyDuringOwnPairPhase(); VerifyInstalled(plan); VerifyBackup(plan); verifiedPair = true; FileSnapshotReader.A(outcome, FileSnapshotReader.a(json.Serialize(new { requestId = plan.RequestId, stage = "applied-verified", backup = plan.BackupDirectory, previewToken = plan.PreviewToken, desiredData = plan.DesiredData.Hash, desiredMetadata = plan.DesiredMetadata.Hash })));
-     ReleaseMarker(pairName, delegate { requireClosed(); verifyDuringOwnPairPhase(); VerifyInstalled(plan); });
+     ReleaseMarker(intentHash, delegate { requireClosed(); verifyDuringOwnPairPhase(); VerifyInstalled(plan); });
      return new PairTransactionResult { Outcome = NmsLiveTrainer.ContentKitOutcome.AppliedVerified, PairVerified = true, Backup = plan.BackupDirectory, Message = "The verified item-only save pair was applied." };
     } catch (Exception cause) {
      // If no marker of ours was written, the live pair was never touched, unless some marker now
@@ -113,13 +113,13 @@ namespace AccountUnlockTransactions {
      List<string> issues = new List<string>();
      // Rollback runs in the reverse order of installation, main first.
      if (mainRenamed) Rollback(main, plan.OriginalData, plan.DesiredData.Hash, issues);
-     if (addRenamed) Rollback(metadata, plan.OriginalMetadata, plan.DesiredMetadata.Hash, issues);
+     if (metadataRenamed) Rollback(metadata, plan.OriginalMetadata, plan.DesiredMetadata.Hash, issues);
      try {
       requireClosed(); VerifyLiveOriginal(plan); VerifyBackup(plan);
       if (issues.Count != 0) throw new System.IO.IOException(string.Join("; ", issues.ToArray()));
       // An existing receipt is never overwritten.
       if (!File.Exists(outcome)) FileSnapshotReader.A(outcome, FileSnapshotReader.a(json.Serialize(new { requestId = plan.RequestId, stage = "original-pair-restored", backup = plan.BackupDirectory, error = cause.Message })));
-      ReleaseMarker(pairName, delegate { requireClosed(); VerifyLiveOriginal(plan); });
+      ReleaseMarker(intentHash, delegate { requireClosed(); VerifyLiveOriginal(plan); });
       return new PairTransactionResult { Outcome = NmsLiveTrainer.ContentKitOutcome.OriginalPairRestored, PairVerified = true, Backup = plan.BackupDirectory, Message = cause.Message + " The original pair is verified." };
      } catch (Exception restoreFailure) { return Uncertain(plan, new System.IO.IOException(cause.Message + " Recovery: " + restoreFailure.Message)); }
     } finally { DeleteIfOwned(mainTemp, plan.DesiredData.Hash, 67108864); DeleteIfOwned(metadataTemp, plan.DesiredMetadata.Hash, 1048576); }
