@@ -53,28 +53,28 @@ namespace AccountUnlockTransactions
         /// <summary>
         /// Never throws: every failure becomes an outcome. The lease is only read, never cleared.
         /// </summary>
-        internal PreparationOutcome PrepareSnapshot(string request, string specificationSha256, IStateRecorder completion)
+        internal PreparationOutcome PrepareSnapshot(string request, string specificationSha256, IStateRecorder recorder)
         {
             if (!this.Available)
                 return new PreparationOutcome { RequestId = request, Message = "Production snapshot preparation is disabled before source queries." };
             bool started = false;
             try
             {
-                if (this.uncertain || completion == null || !Regex.IsMatch(request ?? "", "^[a-f0-9]{32}$")
+                if (this.uncertain || recorder == null || !Regex.IsMatch(request ?? "", "^[a-f0-9]{32}$")
                     || !Regex.IsMatch(specificationSha256 ?? "", "^[a-f0-9]{64}$"))
                     throw new InvalidDataException("One current bound preparation required.");
                 this.VerifyRuntime();
                 string specificationPath = this.policy.SpecificationPath(request, true);
                 this.policy.ValidateSpecificationFile(specificationPath, request, true);
-                Dictionary<string, object> specification = this.ReadSpecification(specificationPath, specificationSha256);
+                Dictionary<string, object> specification = this.ReadHashedJson(specificationPath, specificationSha256);
                 this.policy.ValidatePairRequest(specification);
                 this.ValidateLease(specification, request);
                 string script = Path.Combine(this.policy.WorkerDirectory, "production_pair_worker.py");
                 // -B stops .pyc writes next to the scripts, and the cache prefix points at a path
                 // that must not exist yet. The request and hash are hex-only, so they need no
                 // quoting.
-                ProcessStartInfo start = new ProcessStartInfo(this.python, "-B -X " + Q("pycache_prefix=" + this.policy.CreateBytecodeCachePath(request))
-                    + " " + Q(script) + " prepare " + request + " " + specificationSha256);
+                ProcessStartInfo start = new ProcessStartInfo(this.python, "-B -X " + Quote("pycache_prefix=" + this.policy.CreateBytecodeCachePath(request))
+                    + " " + Quote(script) + " prepare " + request + " " + specificationSha256);
                 start.UseShellExecute = false; start.CreateNoWindow = true; start.WorkingDirectory = this.policy.WorkerDirectory;
                 start.RedirectStandardInput = true; start.RedirectStandardOutput = true; start.RedirectStandardError = true;
                 // An inherited fixture variable is removed so it cannot switch the worker to
@@ -125,7 +125,7 @@ namespace AccountUnlockTransactions
                         approvedIntent = intent;
                         // The intent file must hash to the announced intent. Its specification and
                         // the challenge binding must deep-equal the specification read earlier.
-                        Dictionary<string, object> durableIntent = this.ReadSpecification(Path.Combine(this.policy.SupportPath(request), "preparation-intent.json"), intent);
+                        Dictionary<string, object> durableIntent = this.ReadHashedJson(Path.Combine(this.policy.SupportPath(request), "preparation-intent.json"), intent);
                         if (Required(durableIntent, "RequestId") != request || Required(durableIntent, "SpecificationSha256") != specificationSha256
                             || Required(durableIntent, "Outcome") != "preparation-intent" || !this.Equal(durableIntent["Specification"], specification)
                             || !this.Equal(response["Binding"], specification))
@@ -136,7 +136,7 @@ namespace AccountUnlockTransactions
                         // for a reply that is then sent as not approved. Only a fully approved
                         // challenge counts. Failures go back to the worker, truncated to 1024
                         // characters, instead of being thrown.
-                        try { completion.RecordVerified(new ChallengeRecord { RequestId = request, IntentSha256 = intent, ChallengeId = challenge, Phase = "SnapshotPreparation", Path = Required(response, "Path"), Binding = Object(response["Binding"]) }); this.VerifyRuntime(); this.ReadSpecification(specificationPath, specificationSha256); this.ValidateLease(specification, request); approved = true; completed++; }
+                        try { recorder.RecordVerified(new ChallengeRecord { RequestId = request, IntentSha256 = intent, ChallengeId = challenge, Phase = "SnapshotPreparation", Path = Required(response, "Path"), Binding = Object(response["Binding"]) }); this.VerifyRuntime(); this.ReadHashedJson(specificationPath, specificationSha256); this.ValidateLease(specification, request); approved = true; completed++; }
                         catch (Exception guardException) { guardError = guardException.Message.Length > 1024 ? guardException.Message.Substring(0, 1024) : guardException.Message; }
                         Dictionary<string, object> approval = new Dictionary<string, object> { { "Kind", "PreparationGuardReply" }, { "Approved", approved }, { "Error", guardError } };
                         // Echoes the challenge's own fields, all checked above, so the worker can
@@ -159,9 +159,9 @@ namespace AccountUnlockTransactions
                     string receiptSha256 = Required(result, "ReceiptSha256");
                     // The receipt and baseline must hash to the values the result reports, and
                     // each must parse as a JSON object.
-                    Dictionary<string, object> receipt = this.ReadSpecification(receiptPath, receiptSha256);
+                    Dictionary<string, object> receipt = this.ReadHashedJson(receiptPath, receiptSha256);
                     string baseline = Required(result, "BaselineSha256");
-                    this.ReadSpecification(Path.Combine(this.policy.SupportPath(request), "backup", "baseline.json"), baseline);
+                    this.ReadHashedJson(Path.Combine(this.policy.SupportPath(request), "backup", "baseline.json"), baseline);
                     // The receipt must restate every binding fact. All three verification flags
                     // must be present and false.
                     if (Int(receipt, "SchemaVersion") != 2 || Required(receipt, "PairTransactionNamespace") != ReleasePolicy.Namespace || Required(receipt, "RequestId") != request
@@ -173,9 +173,9 @@ namespace AccountUnlockTransactions
                     // Re-checks, after the worker has exited, that the runtime, specification,
                     // lease and intent file are unchanged since the worker used them.
                     this.VerifyRuntime();
-                    this.ReadSpecification(specificationPath, specificationSha256);
+                    this.ReadHashedJson(specificationPath, specificationSha256);
                     this.ValidateLease(specification, request);
-                    this.ReadSpecification(Path.Combine(this.policy.SupportPath(request), "preparation-intent.json"), approvedIntent);
+                    this.ReadHashedJson(Path.Combine(this.policy.SupportPath(request), "preparation-intent.json"), approvedIntent);
                     return new PreparationOutcome { RequestId = request, PreparationIntentSha256 = approvedIntent, ReceiptSha256 = receiptSha256,
                         BaselineSha256 = baseline, CompleteAccountSnapshotVerified = true, SourceSaveWritesAttempted = false,
                         Message = "Complete account copied; source save files were not written. Common lease remains held for final pair operation." };
@@ -194,7 +194,7 @@ namespace AccountUnlockTransactions
             if (this.gate == null) throw new InvalidDataException("Common held lease required.");
             ReleasePolicy.EnsureExactPath(this.gate.MarkerPath, this.policy.MarkerPath);
             ReleasePolicy.EnsureExactPath(Required(specification, "ExternalLeasePath"), this.gate.MarkerPath);
-            Dictionary<string, object> marker = this.ReadSpecification(this.gate.MarkerPath, Required(specification, "ExternalLeaseSha256"));
+            Dictionary<string, object> marker = this.ReadHashedJson(this.gate.MarkerPath, Required(specification, "ExternalLeaseSha256"));
             if (Required(marker, "Operation") != "prefab-paste" || Required(marker, "RequestId") != request)
                 throw new InvalidDataException("Another lease owns this preparation.");
             ReleasePolicy.EnsureExactPath(Required(marker, "PairRequestRoot"), this.policy.Operations);
@@ -215,7 +215,7 @@ namespace AccountUnlockTransactions
         /// Used for every hashed JSON file, not only specifications. The hash is checked before
         /// parsing, and strict UTF-8 throws on invalid bytes.
         /// </summary>
-        private Dictionary<string, object> ReadSpecification(string path, string hash)
+        private Dictionary<string, object> ReadHashedJson(string path, string hash)
         {
             if (!Regex.IsMatch(hash ?? "", "^[a-f0-9]{64}$")) throw new InvalidDataException("Exact file hash required.");
             SaveGate.ValidatePathChain(path);
@@ -266,6 +266,6 @@ namespace AccountUnlockTransactions
         /// Refuses a quote character rather than escaping it, since one would end the argument
         /// early.
         /// </summary>
-        private static string Q(string value) { if (value.Contains("\"")) throw new InvalidDataException("Quoted path unsupported."); return "\"" + value + "\""; }
+        private static string Quote(string value) { if (value.Contains("\"")) throw new InvalidDataException("Quoted path unsupported."); return "\"" + value + "\""; }
     }
 }
