@@ -35,17 +35,17 @@ namespace AccountUnlockTransactions {
             // The runtime's own digest is computed here and added last, so a runtime pin for the
             // same path with a different digest fails the build.
             var pins = BuildPinnedDependencies(helper, app, runtime, FileSnapshotReader.Read(runtime, 16777216).Hash, release.RuntimePins);
-            var package = new PrefabHelperClient(helperBin, packageRoot, app, runtime, release.PythonExecutable, pins, true);
-            if (!package.Available) throw new InvalidOperationException("The complete pinned prefab helper, portable runtime or matching local NomNom libraries are unavailable. No save was read or changed.");
+            var helperClient = new PrefabHelperClient(helperBin, packageRoot, app, runtime, release.PythonExecutable, pins, true);
+            if (!helperClient.Available) throw new InvalidOperationException("The complete pinned prefab helper, portable runtime or matching local NomNom libraries are unavailable. No save was read or changed.");
             // There is one gate per helper folder, shared by the preparer, the coordinator, the
             // placement service and the busy check below.
             var gate = SaveGateRegistry.GetGate(helper);
-            var verifier = new SnapshotPreparer(release, gate);
-            var copiedWriter = new PrefabPairCoordinator(release, gate);
-            var copiedHelper = new PrefabPlacementService(release, gate, verifier, copiedWriter, package, Path.Combine(helperBin, "requests"), PrefabPins.HelperReviewSha256);
+            var preparer = new SnapshotPreparer(release, gate);
+            var coordinator = new PrefabPairCoordinator(release, gate);
+            var placement = new PrefabPlacementService(release, gate, preparer, coordinator, helperClient, Path.Combine(helperBin, "requests"), PrefabPins.HelperReviewSha256);
             // The closure repeats the game check for later operations, because the game may be
             // started after this destination is built.
-            return new WiredPrefabLibraryService(Path.Combine(release.RoamingDirectory, "HelloGames", "NMS"), Path.Combine(helperBin, "requests"), () => EnsureGameClosedAndVerified(gamePath), SteamThemeIdentityProvider.ReadFromSteamConfiguration(), package, new PrefabLibraryReader(helper), new DerivedPayloadVerifier(helper), copiedHelper, () => gate.HeldOrRecoveryRequired, 10000, true);
+            return new WiredPrefabLibraryService(Path.Combine(release.RoamingDirectory, "HelloGames", "NMS"), Path.Combine(helperBin, "requests"), () => EnsureGameClosedAndVerified(gamePath), SteamThemeIdentityProvider.ReadFromSteamConfiguration(), helperClient, new PrefabLibraryReader(helper), new DerivedPayloadVerifier(helper), placement, () => gate.HeldOrRecoveryRequired, 10000, true);
         }
         /// <summary>
         /// Keys are absolute paths compared case-insensitively, so one file named two ways becomes
@@ -76,12 +76,12 @@ namespace AccountUnlockTransactions {
         private static string LocateNomNomApp(string helper) {
             var candidates = new List<string>();
             string note = Path.Combine(helper, "companion-import-settings.json");
-            FileSnapshot identity;
+            FileSnapshot settingsFile;
             Dictionary<string, object> payload;
             object appPath;
             // Decoding is strict UTF-8, so invalid bytes throw instead of being replaced. A
             // missing or non-string NomNomAppPath is skipped.
-            if (File.Exists(note)) { identity = FileSnapshotReader.Read(note, 1048576); payload = new JavaScriptSerializer().DeserializeObject(new UTF8Encoding(false, true).GetString(identity.Bytes)) as Dictionary<string, object>;
+            if (File.Exists(note)) { settingsFile = FileSnapshotReader.Read(note, 1048576); payload = new JavaScriptSerializer().DeserializeObject(new UTF8Encoding(false, true).GetString(settingsFile.Bytes)) as Dictionary<string, object>;
                 if (payload != null && payload.TryGetValue("NomNomAppPath", out appPath) && appPath is string) candidates.Add((string)appPath); }
             candidates.Add(Path.GetFullPath(Path.Combine(helper, "..", "NomNom-Repaired", "app")));
             candidates.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NomNom", "current"));
