@@ -111,9 +111,9 @@ namespace AccountUnlockTransactions {
             // touched mid-read is rejected even if its digest matched.
             FileSnapshotReader.ValidatePath(gamePath);
             var after = new FileInfo(gamePath);
-            if (after.Length != length || after.CreationTimeUtc != created || after.LastWriteTimeUtc != written || hash != "13d5060d4efb9d2a6a6b1b349bc4257231056cc2a055df4bb15d816262cc3499") throw new InvalidDataException("The game build changed. Recheck the prefab schema before placement.");
+            if (after.Length != length || after.CreationTimeUtc != created || after.LastWriteTimeUtc != written || hash != ThemeHashPins.ExactGameSha256) throw new InvalidDataException("The game build changed. Recheck the prefab schema before placement.");
             // The return value is discarded; only an exception from this call stops the check.
-            new ThemeArchiveGuard("a6371a8b2f065eca33fd306a16cbe2baca9d4ce75806c71e42f74e1ab9295032", 6119936L).ComputeFingerprint(gamePath);
+            new ThemeArchiveGuard(ThemeHashPins.ExactStockArchiveSha256, 6119936L).ComputeFingerprint(gamePath);
         }
     }
 }
