@@ -125,10 +125,10 @@ namespace AccountUnlockTransactions
             EnsureExactPath(path, this.SpecificationPath(request, preparation));
             SaveGate.ValidatePathChain(path);
         }
-        internal void ValidateReceiptFile(string root, string request)
+        internal void ValidateReceiptFile(string path, string request)
         {
-            EnsureExactPath(root, Path.Combine(this.Operations, request, "receipt.json"));
-            SaveGate.ValidatePathChain(root);
+            EnsureExactPath(path, Path.Combine(this.Operations, request, "receipt.json"));
+            SaveGate.ValidatePathChain(path);
         }
         internal void ValidatePairRequest(IDictionary<string, object> raw)
         {

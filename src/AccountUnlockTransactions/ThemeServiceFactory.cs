@@ -20,7 +20,7 @@ namespace AccountUnlockTransactions {
                 string helper = Path.Combine(root, "base-theme-helper");
                 // This runs before the dotnet check, so a missing NomNom install reports its own
                 // message through the catch below.
-                string codecRoot = PinnedCodecIdentity(root);
+                string codecRoot = LocateCodecRoot(root);
                 string dotnet = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet", "dotnet.exe");
                 if (!File.Exists(dotnet)) return new UnavailableThemeService("Theme my bases requires the installed .NET10 runtime and a matching local NomNom installation. Your other trainer tools remain available.");
                 VerifyExactGame(exactGamePath);
@@ -44,11 +44,11 @@ namespace AccountUnlockTransactions {
         /// NomNom-Repaired\app folder, then LocalApplicationData NomNom\current, then NomNom. The
         /// first folder holding both NomNom.dll and libNOM.io.dll wins.
         /// </summary>
-        private static string PinnedCodecIdentity(string packageRoot) {
-            string pinPath = Path.Combine(packageRoot, "companion-import-settings.json");
+        private static string LocateCodecRoot(string packageRoot) {
+            string settingsPath = Path.Combine(packageRoot, "companion-import-settings.json");
             var candidates = new List<string>();
-            if (File.Exists(pinPath)) {
-                FileSnapshot file = FileSnapshotReader.A(pinPath, 1048576);
+            if (File.Exists(settingsPath)) {
+                FileSnapshot file = FileSnapshotReader.A(settingsPath, 1048576);
                 // The strict UTF-8 decoder throws on invalid bytes. JSON that is not an object, or
                 // a key that is missing or not a string, only skips this candidate.
                 var parsed = new JavaScriptSerializer().DeserializeObject(new UTF8Encoding(false, true).GetString(file.Bytes)) as Dictionary<string, object>;
