@@ -52,7 +52,7 @@ namespace PrefabPlacement {
     RequireReady(); CloseGuard(); characters.Clear();
     // Drops any earlier target, snapshot and preview so tokens from a previous discovery cannot be
     // reused.
-    ClearCandidates(); owner=identity.GetIdentity(); raw=SaveScanner.Inspect(saveRoot);
+    ClearSelection(); owner=identity.GetIdentity(); raw=SaveScanner.Inspect(saveRoot);
     foreach(var target in raw.Saves.Where(s=>s.SupportedName && s.CompletePair)){
      string workDirectory=Stage("inspect"), root=WriteOriginal(target,workDirectory,false);
      var verified=((IThemeKitService)backend).BeginSession(workDirectory,root,target.Name,target.Data,target.Metadata);
@@ -72,7 +72,7 @@ namespace PrefabPlacement {
   }
   public PrefabBaseSnapshot InspectBases(string discovery, string character){
    lock(sync){
-    RequireReady(); if(discovery!=discoveryToken || !characters.ContainsKey(character??"")) throw new InvalidDataException("Choose a current verified character."); ClosedAgain(); ClearCandidates(); target=SaveScanner.Newest(characters[character]); characterToken=character; ClosedTarget();
+    RequireReady(); if(discovery!=discoveryToken || !characters.ContainsKey(character??"")) throw new InvalidDataException("Choose a current verified character."); ClosedAgain(); ClearSelection(); target=SaveScanner.Newest(characters[character]); characterToken=character; ClosedTarget();
     string workDirectory=Stage("bases"), root=WriteOriginal(target,workDirectory,true);
     // The copied session must match the slot and context just resolved from the newest pair.
     copied=((IThemeKitService)backend).BeginSession(workDirectory,root,target.Name,target.Data,target.Metadata); if(copied==null || !copied.Compatible || string.IsNullOrEmpty(copied.RootJson) || copied.SaveSlot!=target.SaveSlot || copied.ContextName!=target.ContextName) throw new InvalidDataException("Copied character/context differs from newest target.");
@@ -175,7 +175,7 @@ namespace PrefabPlacement {
   /// previously seen id fails.
   /// </summary>
   void ConsumeRequestId(string requestId){ if(!Regex.IsMatch(requestId??"","^[a-f0-9]{32}$") || !consumed.Add(requestId)) throw new InvalidDataException("One new deliberate request required."); }
-  void ClearCandidates(){ target=null; copied=null; snapshotToken=characterToken=null; bases.Clear(); anchors.Clear(); placements.Clear(); }
+  void ClearSelection(){ target=null; copied=null; snapshotToken=characterToken=null; bases.Clear(); anchors.Clear(); placements.Clear(); }
   static string NewToken()=>Guid.NewGuid().ToString("N");
   /// <summary>
   /// The directory is upper-cased so path casing cannot change the fingerprint. Write times are
