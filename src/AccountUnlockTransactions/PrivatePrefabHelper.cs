@@ -625,8 +625,7 @@ namespace PrefabTransport
             // A fresh id per call names both files and goes into the request. A result left over
             // from an earlier call therefore cannot match. Because the id is added with Add, the
             // same request dictionary cannot be run twice.
-            Guid requestId = Guid.NewGuid();
-            string requestToken = requestId.ToString("N");
+            string requestToken = Guid.NewGuid().ToString("N");
             request.Add("RequestId", requestToken);
             request.Add("RequestDirectory", Path.GetFullPath(requestDirectory));
             string requestFile = Path.Combine(requestDirectory, "request-" + requestToken + ".json");

@@ -145,7 +145,7 @@ namespace AccountUnlockTransactions
             // The times must equal the snapshot stamps exactly; any difference throws.
             foreach (var item in expected) if (File.GetCreationTimeUtc(Path.Combine(plan.LiveDirectory, item.Name)) != item.Stamp.CreatedUtc || File.GetLastWriteTimeUtc(Path.Combine(plan.LiveDirectory, item.Name)) != item.Stamp.WrittenUtc) throw new IOException("Installed pair timestamps changed.");
         }
-        private static void VerifyFile(string path, string expectedHash, int maximum) { var value = FileSnapshotReader.ReadExact(path, maximum); if (value.Hash != expectedHash) throw new IOException("Pair bytes changed during installation."); }
+        private static void VerifyFile(string path, string expectedHash, int maximum) { if (FileSnapshotReader.ReadExact(path, maximum).Hash != expectedHash) throw new IOException("Pair bytes changed during installation."); }
         /// <summary>
         /// The fence runs before the hash check, so a closed-state or verification failure keeps
         /// the marker.
