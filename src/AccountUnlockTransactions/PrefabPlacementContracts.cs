@@ -32,7 +32,7 @@ namespace AccountUnlockTransactions
     internal interface IThemeKitService
     {
         bool Available { get; }
-        PrefabSaveInspection BeginSession(string workDirectory, string copiedSourceDirectory, string dataFileName, FileSnapshot data, FileSnapshot metadata);
+        PrefabSaveInspection InspectCopiedSave(string workDirectory, string copiedSourceDirectory, string dataFileName, FileSnapshot data, FileSnapshot metadata);
         Dictionary<string, object> BuildPayload(string command, PrefabSaveInspection inspection, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity owner, string snapshotToken, int reviewedTotalBudget, Dictionary<string, object> options);
         ArchivedAppendResult ApplyPayload(string workDirectory, string sourceDirectory, string dataFileName, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity owner, Dictionary<string, object> envelope, Dictionary<string, object> archive);
     }
@@ -43,8 +43,8 @@ namespace AccountUnlockTransactions
     internal interface IThemeKitBridge
     {
         bool Available { get; }
-        WiredAssemblyResult StartLoad(string workDirectory, string sourceDirectory, string dataFileName, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity owner, Dictionary<string, object> envelope, string archiveJson, VerificationRecord review);
-        WiredAssemblyResult StartLoadWithSecondary(string workDirectory, string sourceDirectory, string dataFileName, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity owner, Dictionary<string, object> envelope, string archiveJson, VerificationRecord review, string stagedDataSha256, string stagedMetadataSha256);
+        WiredAssemblyResult StageWiredAssembly(string workDirectory, string sourceDirectory, string dataFileName, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity owner, Dictionary<string, object> envelope, string archiveJson, VerificationRecord review);
+        WiredAssemblyResult VerifyWiredAssembly(string workDirectory, string sourceDirectory, string dataFileName, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity owner, Dictionary<string, object> envelope, string archiveJson, VerificationRecord review, string stagedDataSha256, string stagedMetadataSha256);
     }
 
     /// <summary>
@@ -66,8 +66,8 @@ namespace AccountUnlockTransactions
         bool Available { get; }
         bool RecoveryRequired { get; }
         string AvailabilityStatus { get; }
-        WriteReceipt StartPlacement(AppendPlan request, IStateRecorder guard);
-        WriteReceipt StartPlacementFallback(AppendPlan request, IStateRecorder guard);
+        WriteReceipt Execute(AppendPlan request, IStateRecorder guard);
+        WriteReceipt RecoverReadOnly(AppendPlan request, IStateRecorder guard);
     }
 
     /// <summary>

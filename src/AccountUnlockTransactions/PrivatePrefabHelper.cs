@@ -123,7 +123,7 @@ namespace AccountUnlockTransactions
     }
 
     /// <summary>
-    /// Result of BeginSession. RootJson is filled only when Compatible is true; Error is read only
+    /// Result of InspectCopiedSave. RootJson is filled only when Compatible is true; Error is read only
     /// when it is false.
     /// </summary>
     internal sealed class PrefabSaveInspection
@@ -229,7 +229,7 @@ namespace PrefabTransport
         /// Inspects the copied save through the .NET helper. The owner is passed as null, so no
         /// owner fields are sent for this command.
         /// </summary>
-        public PrefabSaveInspection BeginSession(
+        public PrefabSaveInspection InspectCopiedSave(
             string writableDirectory,
             string sourceDirectory,
             string dataFileName,
@@ -331,7 +331,7 @@ namespace PrefabTransport
                 requestDirectory, request);
             Dictionary<string, object> result = PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(raw, "Result"));
             // The exact JSON text is attached under "_ExactJson". That is the key ApplyPayload and
-            // StartLoad read when writing the plan and archive files, so those files carry the
+            // StageWiredAssembly read when writing the plan and archive files, so those files carry the
             // gateway's bytes, not a re-serialization.
             if (result.ContainsKey("Archive"))
                 PrefabDtoReader.ExpectDictionary(result["Archive"])["_ExactJson"] =
@@ -384,7 +384,7 @@ namespace PrefabTransport
                 PrefabDtoReader.GetText(receipt, "OwnerEvidenceToken") != owner.EvidenceToken)
                 throw new InvalidDataException("Exact archived append receipt incomplete.");
 
-            // Counts are taken from plan.Plan.Document here. StartLoad and StartLoadWithSecondary
+            // Counts are taken from plan.Plan.Document here. StageWiredAssembly and VerifyWiredAssembly
             // read the top-level plan fields "ExistingObjects" and "ExpectedObjectCount" instead.
             Dictionary<string, object> planDocument = PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(
                 PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(plan, "Plan")), "Document"));
@@ -402,7 +402,7 @@ namespace PrefabTransport
             };
         }
 
-        public WiredAssemblyResult StartLoad(
+        public WiredAssemblyResult StageWiredAssembly(
             string writableDirectory,
             string sourceDirectory,
             string dataFileName,
@@ -502,7 +502,7 @@ namespace PrefabTransport
         /// "staged" under writableDirectory, whose staged files must already hash to the two
         /// expected values.
         /// </summary>
-        public WiredAssemblyResult StartLoadWithSecondary(
+        public WiredAssemblyResult VerifyWiredAssembly(
             string writableDirectory,
             string sourceDirectory,
             string dataFileName,

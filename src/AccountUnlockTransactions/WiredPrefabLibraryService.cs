@@ -55,7 +55,7 @@ namespace PrefabPlacement {
     ClearSelection(); owner=identity.GetIdentity(); raw=SaveScanner.Inspect(saveRoot);
     foreach(var target in raw.Saves.Where(s=>s.SupportedName && s.CompletePair)){
      string workDirectory=Stage("inspect"), root=WriteOriginal(target,workDirectory,false);
-     var verified=((IThemeKitService)backend).BeginSession(workDirectory,root,target.Name,target.Data,target.Metadata);
+     var verified=((IThemeKitService)backend).InspectCopiedSave(workDirectory,root,target.Name,target.Data,target.Metadata);
      // Slots outside 1..30 abort the whole discovery rather than skipping one save.
      if(verified==null || verified.SaveSlot<1 || verified.SaveSlot>30) throw new InvalidDataException("Copied helper did not identify the character.");
      target.SaveSlot=verified.SaveSlot; target.SaveName=verified.SaveName; target.SaveKind=verified.SaveKind; target.ContextName=verified.ContextName; target.BlockedReason=verified.Compatible?null:(verified.Error ?? "Newest version unsupported.");
@@ -75,7 +75,7 @@ namespace PrefabPlacement {
     RequireReady(); if(discovery!=discoveryToken || !characters.ContainsKey(character??"")) throw new InvalidDataException("Choose a current verified character."); ClosedAgain(); ClearSelection(); target=SaveScanner.Newest(characters[character]); characterToken=character; ClosedTarget();
     string workDirectory=Stage("bases"), root=WriteOriginal(target,workDirectory,true);
     // The copied session must match the slot and context just resolved from the newest pair.
-    copied=((IThemeKitService)backend).BeginSession(workDirectory,root,target.Name,target.Data,target.Metadata); if(copied==null || !copied.Compatible || string.IsNullOrEmpty(copied.RootJson) || copied.SaveSlot!=target.SaveSlot || copied.ContextName!=target.ContextName) throw new InvalidDataException("Copied character/context differs from newest target.");
+    copied=((IThemeKitService)backend).InspectCopiedSave(workDirectory,root,target.Name,target.Data,target.Metadata); if(copied==null || !copied.Compatible || string.IsNullOrEmpty(copied.RootJson) || copied.SaveSlot!=target.SaveSlot || copied.ContextName!=target.ContextName) throw new InvalidDataException("Copied character/context differs from newest target.");
     var result=RunPlanner("bases",null); if(!PrefabDtoReader.GetBool(result,"CopiedOwnerScopeVerified")) throw new InvalidDataException("Owned base inspection missing.");
     // A new snapshot token invalidates all earlier base, anchor and preview tokens.
     bases.Clear(); anchors.Clear(); placements.Clear(); snapshotToken=NewToken(); var exposed=new List<PrefabBaseChoice>();
@@ -120,7 +120,7 @@ namespace PrefabPlacement {
   /// Every staging run copies the original pair afresh into a new directory. Ownership and payload
   /// are re-proved after the load, and the context is filled in only when verification passes.
   /// </summary>
-  WiredAssemblyResult PrepareCopiedPair(CopiedPairContext context, PlacementRecord entry){ ClosedTarget(); var payload=FullPayload(); string data=Stage("wired-stage"), root=WriteOriginal(target,data,true); var stage=backend.StartLoad(data,root,target.Name,target.Data,target.Metadata,owner,PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(entry.Plan,"Envelope")),source.RawArchiveJson,payload); Verified(data,stage,payload); ClosedTarget(); FullPayload(); context.RunDirectory=data; context.OriginalDirectory=root; context.Stage=stage; return stage; }
+  WiredAssemblyResult PrepareCopiedPair(CopiedPairContext context, PlacementRecord entry){ ClosedTarget(); var payload=FullPayload(); string data=Stage("wired-stage"), root=WriteOriginal(target,data,true); var stage=backend.StageWiredAssembly(data,root,target.Name,target.Data,target.Metadata,owner,PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(entry.Plan,"Envelope")),source.RawArchiveJson,payload); Verified(data,stage,payload); ClosedTarget(); FullPayload(); context.RunDirectory=data; context.OriginalDirectory=root; context.Stage=stage; return stage; }
   /// <summary>
   /// Runs staging without the writer, without consuming a request id and without clearing the
   /// preview.

@@ -82,7 +82,7 @@ namespace PrefabPlacement
                     if (save.SupportedName && save.CompletePair)
                     {
                         string inspect = Work("inspect");
-                        PrefabSaveInspection meta = backend.BeginSession(inspect, Original(save, inspect, false), save.Name, save.Data, save.Metadata);
+                        PrefabSaveInspection meta = backend.InspectCopiedSave(inspect, Original(save, inspect, false), save.Name, save.Data, save.Metadata);
                         // Only slots 1 to 30 are accepted.
                         if (meta == null || meta.SaveSlot < 1 || meta.SaveSlot > 30) throw new InvalidDataException("Copied helper did not identify the raw character.");
                         save.SaveSlot = meta.SaveSlot; save.SaveName = meta.SaveName; save.SaveKind = meta.SaveKind; save.ContextName = meta.ContextName;
@@ -123,7 +123,7 @@ namespace PrefabPlacement
             {
                 Ensure(); RequireCharacter(discovery, character); Verify(); Reset(); target = SaveScanner.Newest(characters[character]);
                 Latest(); string inspect = Work("bases"); string original = Original(target, inspect, true);
-                copied = backend.BeginSession(inspect, original, target.Name, target.Data, target.Metadata);
+                copied = backend.InspectCopiedSave(inspect, original, target.Name, target.Data, target.Metadata);
                 // The copied session must agree on slot and context with the newest target picked
                 // in discovery.
                 if (copied == null || !copied.Compatible || string.IsNullOrEmpty(copied.RootJson)

@@ -38,8 +38,8 @@ namespace PrefabPlacement
         /// Execute refuses while any uncertainty is known. The read-only recovery entry below does
         /// not check it.
         /// </summary>
-        public WriteReceipt StartPlacement(AppendPlan request, IStateRecorder guard) { lock (sync) { if (!Available) return Rejected(request, "Live paired-save commit is disabled; no worker/lease/source operation was attempted."); if (uncertain || PendingMarkerExists()) throw new IOException("A prefab pair operation is uncertain. Do not resend it."); return Run("execute", Copy(request), guard); } }
-        public WriteReceipt StartPlacementFallback(AppendPlan request, IStateRecorder guard) { lock (sync) { if (!Available) return Rejected(request, "Live recovery diagnostics are not enabled in this fixture candidate."); return Run("recover-read-only", Copy(request), guard); } }
+        public WriteReceipt Execute(AppendPlan request, IStateRecorder guard) { lock (sync) { if (!Available) return Rejected(request, "Live paired-save commit is disabled; no worker/lease/source operation was attempted."); if (uncertain || PendingMarkerExists()) throw new IOException("A prefab pair operation is uncertain. Do not resend it."); return Run("execute", Copy(request), guard); } }
+        public WriteReceipt RecoverReadOnly(AppendPlan request, IStateRecorder guard) { lock (sync) { if (!Available) return Rejected(request, "Live recovery diagnostics are not enabled in this fixture candidate."); return Run("recover-read-only", Copy(request), guard); } }
         private static AppendPlan Copy(AppendPlan h)
         {
             // The run uses this copy, so later changes the caller makes to the passed object do

@@ -116,10 +116,10 @@ namespace PrefabPlacement
                     // Only preparation and pose authority are claimed. Socket graph, reload and
                     // powered gameplay are always sent as unverified.
                     AppendPlan spec = new AppendPlan { RequestId = request.RequestId, PreviewToken = request.PreviewToken, RequestJsonPath = helperDirectory, SpecSha256 = FileSnapshotReader.Read(helperDirectory, 1048576).Hash, ExistingObjects = stage.ExistingObjects, AppendedObjects = stage.AppendedObjects, AppendedWires = stage.AppendedElectricalConnections, SourceWires = prepared.Derived.WireObjects, CompleteWiredAssemblyPreparedVerified = true, NativeLoaderPoseAuthorityVerified = true, ExperimentalPilotAcknowledged = true, NativeSocketGraphVerified = false, NativeReloadVerified = false, PoweredGameplayVerified = false };
-                    // Set before the call, so an exception from StartPlacement, which may have
+                    // Set before the call, so an exception from Execute, which may have
                     // partly written, is reported as uncertain.
                     attempted = true;
-                    WriteReceipt result = pair.StartPlacement(spec, guard);
+                    WriteReceipt result = pair.Execute(spec, guard);
                     if (result == null || result.RequestId != request.RequestId || result.Outcome == PairWriteOutcome.Uncertain) throw new IOException(result == null ? "No verified paired-save response." : result.Message);
                     // Each outcome needs its own proof flag. For example, AppliedPairVerified
                     // without ExactAppendAndWirePairVerified is a failure, not a success.
@@ -142,7 +142,7 @@ namespace PrefabPlacement
                         // replayed publication.
                         recoverAfterUnknown = delegate
                         {
-                            WriteReceipt fresh = pair.StartPlacementFallback(spec, guard);
+                            WriteReceipt fresh = pair.RecoverReadOnly(spec, guard);
                             if (fresh == null || fresh.RequestId != result.RequestId || fresh.Outcome != result.Outcome || fresh.ReceiptSha256 != result.ReceiptSha256 || !fresh.NoPublicationReplay) throw new IOException("Fresh read-only recovery does not confirm the original request outcome.");
                             prepared.RequireImmutablePayload();
                             // After an applied write the account holds the new pair, so the
@@ -371,7 +371,7 @@ namespace PrefabPlacement
                 Dictionary<string, object> envelope = StrictJson.Parse(prepared.RawEnvelopeJson);
                 // The exact envelope text travels with the parsed form under _ExactJson.
                 envelope["_ExactJson"] = prepared.RawEnvelopeJson;
-                WiredAssemblyResult proof = host.backend.StartLoadWithSecondary(work, originalCopy, prepared.Target.Name, prepared.Target.Data, prepared.Target.Metadata, prepared.Owner, envelope, prepared.RawArchiveJson, prepared.Derived, prepared.Stage.DataHash, prepared.Stage.MetadataHash);
+                WiredAssemblyResult proof = host.backend.VerifyWiredAssembly(work, originalCopy, prepared.Target.Name, prepared.Target.Data, prepared.Target.Metadata, prepared.Owner, envelope, prepared.RawArchiveJson, prepared.Derived, prepared.Stage.DataHash, prepared.Stage.MetadataHash);
                 if (proof == null || !proof.ExactCompleteAppendAndPairVerified || proof.AppendedObjects != 2121 || proof.AppendedElectricalConnections != 273 || proof.NativeSocketGraphVerified || proof.NativeReloadVerified || proof.PoweredGameplayVerified || proof.SourcePowerPolicyCopied) throw new InvalidDataException("Fresh complete suffix/root/raw/metadata proof unavailable.");
                 prepared.RequireOwnerAndUnrelatedFamily(); prepared.RequireImmutablePayload();
                 // Re-reads the candidate and rechecks the backup after the helper returns, so a

@@ -177,7 +177,7 @@ namespace NmsLiveTrainer.Tests
             AppendPlan plan = new AppendPlan { RequestId = Id(), PreviewToken = Id(), SpecSha256 = Hash, RequestJsonPath = Path.Combine(app, "spec.json"), ExistingObjects = 40, AppendedObjects = 2121,
                 AppendedWires = 273, SourceWires = 273, CompleteWiredAssemblyPreparedVerified = true, NativeLoaderPoseAuthorityVerified = true, ExperimentalPilotAcknowledged = true };
 
-            WriteReceipt refused = coordinator.StartPlacement(plan, null);
+            WriteReceipt refused = coordinator.Execute(plan, null);
 
             Assert.Equal(PairWriteOutcome.RejectedWithoutWrite, refused.Outcome);
             Assert.True(refused.NoWriteAttemptedVerified);
@@ -213,7 +213,7 @@ namespace NmsLiveTrainer.Tests
             public string AvailabilityStatus { get { return "Ready."; } }
             public SteamThemeIdentity GetIdentity() { return owner; }
             public void SetIdentity(SteamThemeIdentity expected) { Assert.Same(owner, expected); }
-            public PrefabSaveInspection BeginSession(string work, string copied, string name, FileSnapshot data, FileSnapshot metadata)
+            public PrefabSaveInspection InspectCopiedSave(string work, string copied, string name, FileSnapshot data, FileSnapshot metadata)
             {
                 Assert.Equal("stand-in save data", File.ReadAllText(Path.Combine(copied, name)));
                 return new PrefabSaveInspection { SaveSlot = 1, Compatible = Compatible, SaveName = "Explorer", SaveKind = "Manual", ContextName = "Main", RootJson = "{}" };
@@ -224,8 +224,8 @@ namespace NmsLiveTrainer.Tests
                 return StrictJson.Parse(Bases);
             }
             public ArchivedAppendResult ApplyPayload(string work, string source, string name, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, Dictionary<string, object> envelope, Dictionary<string, object> archive) { throw new NotSupportedException(); }
-            public WiredAssemblyResult StartLoad(string work, string source, string name, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, Dictionary<string, object> envelope, string archive, VerificationRecord review) { throw new NotSupportedException(); }
-            public WiredAssemblyResult StartLoadWithSecondary(string work, string source, string name, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, Dictionary<string, object> envelope, string archive, VerificationRecord review, string stagedData, string stagedMetadata) { throw new NotSupportedException(); }
+            public WiredAssemblyResult StageWiredAssembly(string work, string source, string name, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, Dictionary<string, object> envelope, string archive, VerificationRecord review) { throw new NotSupportedException(); }
+            public WiredAssemblyResult VerifyWiredAssembly(string work, string source, string name, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, Dictionary<string, object> envelope, string archive, VerificationRecord review, string stagedData, string stagedMetadata) { throw new NotSupportedException(); }
             public PrefabPlacementResult PlaceLayout(PrefabPlacementRequest request, CopiedPairContext prepared) { throw new NotSupportedException(); }
         }
     }
