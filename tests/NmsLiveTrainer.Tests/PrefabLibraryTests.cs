@@ -74,7 +74,7 @@ namespace NmsLiveTrainer.Tests
         [Fact]
         public void DiscoveryListsTheStandInCharactersBasesAndAnchors()
         {
-            PrefabLibraryService2 service = NewService(() => false);
+            WiredPrefabLibraryService service = NewService(() => false);
 
             PrefabDiscovery discovery = service.InspectCharacters();
             BaseThemeCharacter character = discovery.Characters.Single();
@@ -98,7 +98,7 @@ namespace NmsLiveTrainer.Tests
         [Fact]
         public void PlacementRequestForAStalePreviewIsRefusedWithoutWriting()
         {
-            PrefabLibraryService2 service = NewService(() => false);
+            WiredPrefabLibraryService service = NewService(() => false);
             PrefabDiscovery discovery = service.InspectCharacters();
             PrefabBaseSnapshot snapshot = service.InspectBases(discovery.Token, discovery.Characters[0].Token);
             PrefabBaseChoice home = snapshot.Bases[0];
@@ -156,7 +156,7 @@ namespace NmsLiveTrainer.Tests
         {
             SaveGate gate = SaveGateRegistry.GetGate(app);
             string operations = Path.Combine(app, "prefab-pair-requests", "operations");
-            PrefabLibraryService2 service = NewService(() => gate.HeldOrRecoveryRequired);
+            WiredPrefabLibraryService service = NewService(() => gate.HeldOrRecoveryRequired);
 
             using (SaveLease lease = gate.AcquireForOperation("prefab-paste", Id(), operations))
             {
@@ -177,7 +177,7 @@ namespace NmsLiveTrainer.Tests
             AppendPlan plan = new AppendPlan { RequestId = Id(), PreviewToken = Id(), SpecSha256 = Hash, RequestJsonPath = Path.Combine(app, "spec.json"), ExistingObjects = 40, AppendedObjects = 2121,
                 AppendedWires = 273, SourceWires = 273, CompleteWiredAssemblyPreparedVerified = true, NativeLoaderPoseAuthorityVerified = true, ExperimentalPilotAcknowledged = true };
 
-            WriteReceipt refused = coordinator.StartPlacement(plan, null);
+            WriteReceipt refused = coordinator.Execute(plan, null);
 
             Assert.Equal(PairWriteOutcome.RejectedWithoutWrite, refused.Outcome);
             Assert.True(refused.NoWriteAttemptedVerified);
@@ -190,9 +190,9 @@ namespace NmsLiveTrainer.Tests
 
         private readonly PinnedParts parts = new PinnedParts();
 
-        private PrefabLibraryService2 NewService(Func<bool> gateHeld)
+        private WiredPrefabLibraryService NewService(Func<bool> gateHeld)
         {
-            return new PrefabLibraryService2(saves, Path.Combine(app, "prefab-helper", "helper", "requests"), () => { }, parts, parts, new PrefabLibraryReader(app), null, parts, gateHeld, 10000, true);
+            return new WiredPrefabLibraryService(saves, Path.Combine(app, "prefab-helper", "helper", "requests"), () => { }, parts, parts, new PrefabLibraryReader(app), null, parts, gateHeld, 10000, true);
         }
 
         private static string Id()
@@ -213,19 +213,19 @@ namespace NmsLiveTrainer.Tests
             public string AvailabilityStatus { get { return "Ready."; } }
             public SteamThemeIdentity GetIdentity() { return owner; }
             public void SetIdentity(SteamThemeIdentity expected) { Assert.Same(owner, expected); }
-            public SaveInspection2 BeginSession(string work, string copied, string name, FileSnapshot data, FileSnapshot metadata)
+            public PrefabSaveInspection InspectCopiedSave(string work, string copied, string name, FileSnapshot data, FileSnapshot metadata)
             {
                 Assert.Equal("stand-in save data", File.ReadAllText(Path.Combine(copied, name)));
-                return new SaveInspection2 { SaveSlot = 1, Compatible = Compatible, SaveName = "Explorer", SaveKind = "Manual", ContextName = "Main", RootJson = "{}" };
+                return new PrefabSaveInspection { SaveSlot = 1, Compatible = Compatible, SaveName = "Explorer", SaveKind = "Manual", ContextName = "Main", RootJson = "{}" };
             }
-            public Dictionary<string, object> BuildPayload(string command, SaveInspection2 inspection, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, string token, int budget, Dictionary<string, object> options)
+            public Dictionary<string, object> BuildPayload(string command, PrefabSaveInspection inspection, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, string token, int budget, Dictionary<string, object> options)
             {
                 Assert.Equal("bases", command);
                 return StrictJson.Parse(Bases);
             }
             public ArchivedAppendResult ApplyPayload(string work, string source, string name, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, Dictionary<string, object> envelope, Dictionary<string, object> archive) { throw new NotSupportedException(); }
-            public WiredAssemblyResult StartLoad(string work, string source, string name, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, Dictionary<string, object> envelope, string archive, VerificationRecord review) { throw new NotSupportedException(); }
-            public WiredAssemblyResult StartLoadWithSecondary(string work, string source, string name, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, Dictionary<string, object> envelope, string archive, VerificationRecord review, string stagedData, string stagedMetadata) { throw new NotSupportedException(); }
+            public WiredAssemblyResult StageWiredAssembly(string work, string source, string name, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, Dictionary<string, object> envelope, string archive, VerificationRecord review) { throw new NotSupportedException(); }
+            public WiredAssemblyResult VerifyWiredAssembly(string work, string source, string name, FileSnapshot data, FileSnapshot metadata, SteamThemeIdentity author, Dictionary<string, object> envelope, string archive, VerificationRecord review, string stagedData, string stagedMetadata) { throw new NotSupportedException(); }
             public PrefabPlacementResult PlaceLayout(PrefabPlacementRequest request, CopiedPairContext prepared) { throw new NotSupportedException(); }
         }
     }
