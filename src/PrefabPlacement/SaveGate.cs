@@ -15,32 +15,32 @@ namespace PrefabPlacement
         /// released only after the result (or, on failure, the safe outcome) has
         /// been verified.
         /// </summary>
-        internal static T RunGated<T>(SaveGate h, string j, string k, Action l, Func<T> m, Action<T> r, Action t)
+        internal static T RunGated<T>(SaveGate gate, string operation, string requestId, Action precondition, Func<T> run, Action<T> verifyResult, Action verifyFailure)
         {
-            if (h == null || l == null || m == null || r == null || t == null)
+            if (gate == null || precondition == null || run == null || verifyResult == null || verifyFailure == null)
                 throw new ArgumentNullException("Whole-operation save gate dependencies required.");
             // The first delegate runs before the lease is taken and again once it is held, since
             // conditions can change in between.
-            l();
-            using (SaveLease i = h.Acquire(j, k))
+            precondition();
+            using (SaveLease lease = gate.Acquire(operation, requestId))
             {
-                T u;
+                T result;
                 try
                 {
-                    l();
-                    u = m();
+                    precondition();
+                    result = run();
                 }
                 catch
                 {
                     // On failure the failure verifier runs instead. If it or the release throws,
                     // that exception replaces the original one and the marker stays on disk.
-                    i.ReleaseAfterVerification(t);
+                    lease.ReleaseAfterVerification(verifyFailure);
                     throw;
                 }
                 // If release throws, the result is not returned and the marker remains, so
                 // HeldOrRecoveryRequired blocks later operations.
-                i.ReleaseAfterVerification(() => r(u));
-                return u;
+                lease.ReleaseAfterVerification(() => verifyResult(result));
+                return result;
             }
         }
     }
@@ -53,9 +53,9 @@ namespace PrefabPlacement
     {
         private readonly string appRoot, directory, marker;
         private readonly object sync = new object();
-        internal SaveGate(string h)
+        internal SaveGate(string root)
         {
-            appRoot = Path.GetFullPath(h);
+            appRoot = Path.GetFullPath(root);
             directory = Path.Combine(appRoot, "save-mutation");
             marker = Path.Combine(directory, "pending-save-operation.json");
         }
@@ -90,35 +90,35 @@ namespace PrefabPlacement
             }
         }
 
-        internal SaveLease Acquire(string h, string j)
+        internal SaveLease Acquire(string operation, string requestId)
         {
-            return AcquireForOperation(h, j, null);
+            return AcquireForOperation(operation, requestId, null);
         }
 
-        internal SaveLease AcquireForOperation(string h, string j, string k)
+        internal SaveLease AcquireForOperation(string operation, string requestId, string pairRequestRoot)
         {
             // This lock serializes acquisitions within one process only. FileMode.CreateNew below
             // is what excludes other processes.
             lock (sync)
             {
-                if (h != "base-theme" && h != "companion-add" && h != "prefab-paste" &&
-                    h != "content-kit" && h != "account-unlocks")
+                if (operation != "base-theme" && operation != "companion-add" && operation != "prefab-paste" &&
+                    operation != "content-kit" && operation != "account-unlocks")
                     throw new InvalidDataException("Unknown save operation.");
                 // Exactly 32 lowercase hex digits, the same shape as Guid "N" format.
-                if (!Regex.IsMatch(j ?? "", "^[a-f0-9]{32}$"))
+                if (!Regex.IsMatch(requestId ?? "", "^[a-f0-9]{32}$"))
                     throw new InvalidDataException("Exact deliberate request ID required.");
-                if (h == "prefab-paste")
+                if (operation == "prefab-paste")
                 {
                     // The trailing separator stops a sibling directory such as appRoot followed by
                     // "2" from passing the prefix test.
                     string rootPrefix = appRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                    if (string.IsNullOrEmpty(k) ||
-                        !Path.GetFullPath(k).StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
+                    if (string.IsNullOrEmpty(pairRequestRoot) ||
+                        !Path.GetFullPath(pairRequestRoot).StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("Prefab lease requires its fixed app-owned transaction root.");
-                    k = Path.GetFullPath(k);
-                    ValidatePathChain(k);
+                    pairRequestRoot = Path.GetFullPath(pairRequestRoot);
+                    ValidatePathChain(pairRequestRoot);
                 }
-                else if (k != null)
+                else if (pairRequestRoot != null)
                     throw new InvalidDataException("Unexpected prefab root on a legacy save operation.");
 
                 ValidatePathChain(appRoot);
@@ -133,7 +133,7 @@ namespace PrefabPlacement
                 // A fresh Guid makes every marker's bytes, and so its hash, unique. A marker
                 // written by another acquisition therefore never matches sha.
                 byte[] content = new UTF8Encoding(false, true).GetBytes(new JavaScriptSerializer().Serialize(
-                    new SaveRequest<int, string, string, string, string>(1, h, j, k, Guid.NewGuid().ToString("N"))));
+                    new SaveRequest<int, string, string, string, string>(1, operation, requestId, pairRequestRoot, Guid.NewGuid().ToString("N"))));
                 string sha = ComputeSha256(content);
                 // CreateNew fails if the file already exists, so two processes racing past the
                 // check above cannot both create it. Flush(true) writes through to disk before the
@@ -175,12 +175,12 @@ namespace PrefabPlacement
             RejectPendingRequest(Path.Combine(appRoot, "save-add-requests", "pending-companion-install.json"));
         }
 
-        private static void RejectPendingRequest(string h)
+        private static void RejectPendingRequest(string path)
         {
-            ValidatePathChain(h);
+            ValidatePathChain(path);
             try
             {
-                File.GetAttributes(h);
+                File.GetAttributes(path);
                 // Mere existence of any listed request cancels the operation. Its contents are
                 // never read.
                 throw new IOException("An existing theme/companion outcome is unresolved; it is not adopted.");
@@ -198,9 +198,9 @@ namespace PrefabPlacement
         /// Components that do not exist yet are skipped, so it can run before directories are
         /// created.
         /// </summary>
-        internal static void ValidatePathChain(string h)
+        internal static void ValidatePathChain(string path)
         {
-            string current = Path.GetFullPath(h);
+            string current = Path.GetFullPath(path);
             while (!string.IsNullOrEmpty(current))
             {
                 try
@@ -221,20 +221,20 @@ namespace PrefabPlacement
             }
         }
 
-        internal static byte[] ReadBoundedMarker(Stream h, int j)
+        internal static byte[] ReadBoundedMarker(Stream stream, int maximum)
         {
             // Empty markers are rejected as well as oversized ones. The bound also keeps the int
             // cast below in range.
-            if (h.Length < 1 || h.Length > j)
+            if (stream.Length < 1 || stream.Length > maximum)
                 throw new InvalidDataException("Unbounded shared marker.");
-            h.Position = 0;
-            byte[] buffer = new byte[(int)h.Length];
+            stream.Position = 0;
+            byte[] buffer = new byte[(int)stream.Length];
             int offset = 0;
             while (offset < buffer.Length)
             {
                 // Read may return fewer bytes than asked, so this loops until the buffer is full.
                 // A zero read before that means the file shrank.
-                int read = h.Read(buffer, offset, buffer.Length - offset);
+                int read = stream.Read(buffer, offset, buffer.Length - offset);
                 if (read == 0)
                     throw new EndOfStreamException();
                 offset += read;
@@ -242,12 +242,12 @@ namespace PrefabPlacement
             return buffer;
         }
 
-        internal static string ComputeSha256(byte[] h)
+        internal static string ComputeSha256(byte[] bytes)
         {
             // Lowercase hex without dashes, the same form as the fixed hash constants compared
             // elsewhere.
             using (SHA256 sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(h)).Replace("-", "").ToLowerInvariant();
+                return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
         }
     }
 
@@ -258,11 +258,11 @@ namespace PrefabPlacement
         private readonly string hash;
         private FileStream hold;
         private bool released;
-        internal SaveLease(string p, string k, FileStream x)
+        internal SaveLease(string markerPath, string sha256, FileStream held)
         {
-            path = p;
-            hash = k;
-            hold = x;
+            path = markerPath;
+            hash = sha256;
+            hold = held;
         }
 
         internal string Path
