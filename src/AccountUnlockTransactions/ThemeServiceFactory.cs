@@ -31,7 +31,7 @@ namespace AccountUnlockTransactions {
                 foreach (var pin in ThemeHashPins.CodecPins) pins.Add(Path.Combine(codecRoot, pin.Key), pin.Value);
                 // Unlike the helper and codec entries, the expected value for dotnet.exe comes
                 // from the file as it stands now, not from ThemeHashPins.
-                pins.Add(dotnet, FileSnapshotReader.A(dotnet, 16777216).Hash);
+                pins.Add(dotnet, FileSnapshotReader.Read(dotnet, 16777216).Hash);
                 var runtime = new HelperClient(helper, codecRoot, dotnet, pins, true);
                 string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HelloGames", "NMS");
                 // PreApplyGuard is passed as a delegate so the process check and the build check
@@ -48,7 +48,7 @@ namespace AccountUnlockTransactions {
             string pinPath = Path.Combine(packageRoot, "companion-import-settings.json");
             var candidates = new List<string>();
             if (File.Exists(pinPath)) {
-                FileSnapshot file = FileSnapshotReader.A(pinPath, 1048576);
+                FileSnapshot file = FileSnapshotReader.Read(pinPath, 1048576);
                 // The strict UTF-8 decoder throws on invalid bytes. JSON that is not an object, or
                 // a key that is missing or not a string, only skips this candidate.
                 var parsed = new JavaScriptSerializer().DeserializeObject(new UTF8Encoding(false, true).GetString(file.Bytes)) as Dictionary<string, object>;
@@ -59,7 +59,7 @@ namespace AccountUnlockTransactions {
             candidates.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NomNom", "current"));
             candidates.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NomNom"));
             // The normalized path is returned because the codec pins are joined onto it.
-            foreach (string candidate in candidates) if (!String.IsNullOrWhiteSpace(candidate) && File.Exists(Path.Combine(candidate, "NomNom.dll")) && File.Exists(Path.Combine(candidate, "libNOM.io.dll"))) { FileSnapshotReader.A(candidate); return Path.GetFullPath(candidate); }
+            foreach (string candidate in candidates) if (!String.IsNullOrWhiteSpace(candidate) && File.Exists(Path.Combine(candidate, "NomNom.dll")) && File.Exists(Path.Combine(candidate, "libNOM.io.dll"))) { FileSnapshotReader.RequireNoReparse(candidate); return Path.GetFullPath(candidate); }
             throw new FileNotFoundException("Locate NomNom once using the companion tools. Its locally installed save libraries are reused; NomNom itself stays closed during the save edit.");
         }
         private static void PreApplyGuard(string exactGamePath) {
@@ -79,7 +79,7 @@ namespace AccountUnlockTransactions {
         /// so a file replaced during the hash is rejected even when its content matches.
         /// </summary>
         private static void VerifyExactGame(string path) {
-            FileSnapshotReader.A(path);
+            FileSnapshotReader.RequireNoReparse(path);
             var info = new FileInfo(path);
             if (!info.Exists || !String.Equals(info.Name, "NMS.exe", StringComparison.OrdinalIgnoreCase) || info.Length < 1024L || info.Length > (1L << 30)) throw new InvalidDataException("The configured game executable is unavailable for the exact color-schema check.");
             long length = info.Length;
@@ -88,7 +88,7 @@ namespace AccountUnlockTransactions {
             // FileShare.Read refuses writers while the file is open. The digest is lowercase hex
             // without dashes so it compares equal to the pinned strings.
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) using (var digest = SHA256.Create()) sha = BitConverter.ToString(digest.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
-            FileSnapshotReader.A(path);
+            FileSnapshotReader.RequireNoReparse(path);
             var after = new FileInfo(path);
             if (after.Length != length || after.CreationTimeUtc != created || after.LastWriteTimeUtc != modified || sha != ThemeHashPins.ExactGameSha256) throw new InvalidDataException("The game build changed. This saved color encoding must be rechecked before theming bases.");
             // The fingerprint is discarded; this call matters only for the exceptions it throws.

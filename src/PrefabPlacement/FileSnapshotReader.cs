@@ -54,7 +54,6 @@ namespace PrefabPlacement
         internal static FileSnapshot ReadExact(string path, long maximum) { return Read(path, maximum); }
         internal static FileSnapshot ReadBounded(string path, long maximum) { return Read(path, maximum); }
         internal static FileSnapshot ReadExistingFile(string path, long maximum) { return Read(path, maximum); }
-        internal static FileSnapshot A(string path, long maximum) { return Read(path, maximum); }
 
         /// <summary>
         /// Compares content only (length and hash). Stamps are not compared: an installed file
@@ -70,7 +69,6 @@ namespace PrefabPlacement
         internal static void RequireUnchanged(FileSnapshot expected, FileSnapshot actual) { RequireSame(expected, actual); }
         internal static void EnsureUnchanged(FileSnapshot expected, FileSnapshot actual) { RequireSame(expected, actual); }
         internal static void VerifyFile(FileSnapshot expected, FileSnapshot actual) { RequireSame(expected, actual); }
-        internal static void A(FileSnapshot expected, FileSnapshot actual) { RequireSame(expected, actual); }
 
         /// <summary>
         /// Puts back the creation and write times of the original file after a replace, then
@@ -85,7 +83,6 @@ namespace PrefabPlacement
                 throw new IOException("The original timestamps could not be restored: " + Path.GetFileName(path));
         }
         internal static void RestoreTimestamps(string path, FileSnapshot original) { CompareAndRestoreStamps(path, original); }
-        internal static void A(string path, FileSnapshot original) { CompareAndRestoreStamps(path, original); }
 
         /// <summary>
         /// The source must still equal the snapshot. The snapshot's bytes, not a second read of
@@ -100,7 +97,6 @@ namespace PrefabPlacement
         internal static void CopyExact(string source, string destination, FileSnapshot expected, long maximum) { Copy(source, destination, expected, maximum); }
         internal static void CopyFileNoOverwrite(string source, string destination, FileSnapshot expected, long maximum) { Copy(source, destination, expected, maximum); }
         internal static void CopyVerified(string source, string destination, FileSnapshot expected, long maximum) { Copy(source, destination, expected, maximum); }
-        internal static void A(string source, string destination, FileSnapshot expected, long maximum) { Copy(source, destination, expected, maximum); }
 
         /// <summary>
         /// Writes a new file and never overwrites one. The bytes go to a uniquely named partial
@@ -144,7 +140,6 @@ namespace PrefabPlacement
         internal static void WriteUserFile(string path, byte[] bytes) { WriteAtomicNew(path, bytes); }
         internal static void WriteNew(string path, byte[] bytes) { WriteAtomicNew(path, bytes); }
         internal static void WriteAllBytesAtomic(string path, byte[] bytes) { WriteAtomicNew(path, bytes); }
-        internal static void A(string path, byte[] bytes) { WriteAtomicNew(path, bytes); }
 
         /// <summary>
         /// UTF-8 without a byte order mark; an unpaired surrogate throws instead of being replaced.
@@ -157,7 +152,6 @@ namespace PrefabPlacement
         internal static byte[] EncodeUtf8(string text) { return Utf8(text); }
         internal static byte[] ToUtf8Bytes(string text) { return Utf8(text); }
         internal static byte[] Utf8NoBom(string text) { return Utf8(text); }
-        internal static byte[] a(string text) { return Utf8(text); }
 
         /// <summary>
         /// Lowercase hex SHA-256 without dashes, the form of every pinned digest.
@@ -168,7 +162,6 @@ namespace PrefabPlacement
         }
         internal static string ComputeHash(byte[] bytes) { return Sha256(bytes); }
         internal static string Hash(byte[] bytes) { return Sha256(bytes); }
-        internal static string A(byte[] bytes) { return Sha256(bytes); }
 
         /// <summary>
         /// The raw 32-byte SHA-256 digest of the text's UTF-8 bytes.
@@ -204,7 +197,6 @@ namespace PrefabPlacement
         internal static void EnsureSafeDirectory(string path) { RequireNoReparse(path); }
         internal static void RequireOrdinaryDirectory(string path) { RequireNoReparse(path); }
         internal static void GuardedPath(string path) { RequireNoReparse(path); }
-        internal static void A(string path) { RequireNoReparse(path); }
 
         /// <summary>
         /// Returns the full path if it lies strictly inside root and no existing part of it is a
@@ -226,7 +218,6 @@ namespace PrefabPlacement
         internal static string RequireWithin(string path, string root) { return RequireContained(path, root); }
         internal static string EnsureNoReparseUnder(string path, string root) { return RequireContained(path, root); }
         internal static string GuardedPath(string path, string root) { return RequireContained(path, root); }
-        internal static string A(string path, string root) { return RequireContained(path, root); }
 
         internal static void RequireOwnedDirectory(string directory, string root)
         {

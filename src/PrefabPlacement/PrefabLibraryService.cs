@@ -64,7 +64,7 @@ namespace PrefabPlacement
             get
             {
                 // Without a library folder there can be no pending intent.
-                if (hold) return true; if (!Directory.Exists(libraryRoot)) return false; FileSnapshotReader.A(libraryRoot);
+                if (hold) return true; if (!Directory.Exists(libraryRoot)) return false; FileSnapshotReader.RequireNoReparse(libraryRoot);
                 return Directory.GetFiles(libraryRoot, "capture-intent-*.json").Any(Unfinished);
             }
         }
@@ -214,11 +214,11 @@ namespace PrefabPlacement
                     // The preview is consumed here, so even a failed capture requires a new
                     // preview.
                     RequireMembership(plan); Dictionary<string, object> archive = PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(plan, "Archive")); Latest(); captures.Clear();
-                    FileSnapshotReader.A(libraryRoot); Directory.CreateDirectory(libraryRoot);
-                    string archivePath = FileSnapshotReader.A(Path.Combine(libraryRoot, "layout-" + Id() + ".json"), libraryRoot);
+                    FileSnapshotReader.RequireNoReparse(libraryRoot); Directory.CreateDirectory(libraryRoot);
+                    string archivePath = FileSnapshotReader.RequireContained(Path.Combine(libraryRoot, "layout-" + Id() + ".json"), libraryRoot);
                     // The 16777216-byte (16 MiB) bound matches the limit used whenever an archive
                     // is read back, so a file written here can always be read again.
-                    byte[] bytes = FileSnapshotReader.a(PrefabDtoReader.GetOpaqueJson(archive, "_ExactJson")); if (bytes.Length > 16777216) throw new InvalidDataException("Archive exceeds file bound.");
+                    byte[] bytes = FileSnapshotReader.Utf8(PrefabDtoReader.GetOpaqueJson(archive, "_ExactJson")); if (bytes.Length > 16777216) throw new InvalidDataException("Archive exceeds file bound.");
                     string requestPath = Path.Combine(libraryRoot, "capture-intent-" + request.RequestId + ".json");
                     string resultPath = Path.Combine(libraryRoot, "capture-done-" + request.RequestId + ".json");
                     // The consumed set is kept only in memory, so these files are what stop a
@@ -228,9 +228,9 @@ namespace PrefabPlacement
                     // The intent file is written before the archive and the done marker after it.
                     // A crash at any point in between leaves an intent without a done file, which
                     // RecoveryRequired then reports.
-                    FileSnapshotReader.A(requestPath, FileSnapshotReader.a(json.Serialize(new { RequestID = request.RequestId, LayoutPath = archivePath, ExpectedHash = FileSnapshotReader.A(bytes), Hold = false })));
-                    FileSnapshotReader.A(archivePath, bytes); FileSnapshot file = FileSnapshotReader.A(archivePath, 16777216);
-                    if (file.Hash != FileSnapshotReader.A(bytes)) throw new InvalidDataException("Library publication differs.");
+                    FileSnapshotReader.WriteAtomicNew(requestPath, FileSnapshotReader.Utf8(json.Serialize(new { RequestID = request.RequestId, LayoutPath = archivePath, ExpectedHash = FileSnapshotReader.Sha256(bytes), Hold = false })));
+                    FileSnapshotReader.WriteAtomicNew(archivePath, bytes); FileSnapshot file = FileSnapshotReader.Read(archivePath, 16777216);
+                    if (file.Hash != FileSnapshotReader.Sha256(bytes)) throw new InvalidDataException("Library publication differs.");
                     // Validation runs on the bytes re-read from disk, not on the in-memory plan,
                     // so what is checked is what was actually stored.
                     Dictionary<string, object> validation = Run("validate-archive", new Dictionary<string, object>{{"Archive", Parse(file.Bytes)}});
@@ -238,7 +238,7 @@ namespace PrefabPlacement
                     LayoutRecord stored = Publish(archivePath, file.Hash, archive, validation);
                     // The done marker is written only after the archive passed validation and was
                     // registered. This is what clears the matching intent in Unfinished.
-                    FileSnapshotReader.A(resultPath, FileSnapshotReader.a(json.Serialize(new { RequestID = request.RequestId, ArchiveHash = file.Hash, Hold = true })));
+                    FileSnapshotReader.WriteAtomicNew(resultPath, FileSnapshotReader.Utf8(json.Serialize(new { RequestID = request.RequestId, ArchiveHash = file.Hash, Hold = true })));
                     return new PrefabCaptureResult
                     {
                         RequestId = request.RequestId, PreviewToken = request.PreviewToken,
@@ -270,7 +270,7 @@ namespace PrefabPlacement
                 // the result is empty. Clearing layouts and placements invalidates every earlier
                 // layout and placement token.
                 Ensure(); if (copied == null) return new List<PrefabLayoutInfo>(); Latest(); layouts.Clear(); placements.Clear();
-                if (!Directory.Exists(libraryRoot)) return new List<PrefabLayoutInfo>(); FileSnapshotReader.A(libraryRoot);
+                if (!Directory.Exists(libraryRoot)) return new List<PrefabLayoutInfo>(); FileSnapshotReader.RequireNoReparse(libraryRoot);
                 string[] paths = Directory.GetFiles(libraryRoot, "layout-*.json").OrderBy(path => path, StringComparer.Ordinal).ToArray();
                 // The 256-file cap is checked before any archive is read.
                 if (paths.Length > 256) throw new InvalidDataException("Private library count exceeded.");
@@ -280,7 +280,7 @@ namespace PrefabPlacement
                     // The name must match the form created in Capture: "layout-" plus 32 hex
                     // characters.
                     if (!Regex.IsMatch(Path.GetFileName(path), @"^layout-[a-f0-9]{32}\.json$")) throw new InvalidDataException("Malformed archive file identity.");
-                    FileSnapshot file = FileSnapshotReader.A(path, 16777216); Dictionary<string, object> archive = Parse(file.Bytes); Dictionary<string, object> layout = PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(archive, "Body"));
+                    FileSnapshot file = FileSnapshotReader.Read(path, 16777216); Dictionary<string, object> archive = Parse(file.Bytes); Dictionary<string, object> layout = PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(archive, "Body"));
                     // Layouts from another author, platform token, slot or context are skipped
                     // silently, not treated as errors.
                     if (PrefabDtoReader.GetText(layout, "AuthorUID") != owner.Uid || PrefabDtoReader.GetText(layout, "PlatformToken") != owner.PlatformToken || PrefabDtoReader.GetCount(layout, "SaveSlot") != copied.SaveSlot || PrefabDtoReader.GetText(layout, "SourceContext") != copied.ContextName) continue;
@@ -362,7 +362,7 @@ namespace PrefabPlacement
                 if (prepared == null || !prepared.ExactArchivedAppendAndPairVerified || !string.Equals(Path.GetFullPath(prepared.Directory ?? ""), Path.Combine(inspect, "staged"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Private append stage proof missing.");
                 // Both receipt hashes are checked for form, then compared against the staged pair
                 // as re-read from disk.
-                PrefabDtoReader.ValidateHash(prepared.DataHash); PrefabDtoReader.ValidateHash(prepared.MetadataHash); if (FileSnapshotReader.A(Path.Combine(prepared.Directory, target.Name), 67108864).Hash != prepared.DataHash || FileSnapshotReader.A(Path.Combine(prepared.Directory, "mf_" + target.Name), 1048576).Hash != prepared.MetadataHash) throw new InvalidDataException("Private pair differs from receipt.");
+                PrefabDtoReader.ValidateHash(prepared.DataHash); PrefabDtoReader.ValidateHash(prepared.MetadataHash); if (FileSnapshotReader.Read(Path.Combine(prepared.Directory, target.Name), 67108864).Hash != prepared.DataHash || FileSnapshotReader.Read(Path.Combine(prepared.Directory, "mf_" + target.Name), 1048576).Hash != prepared.MetadataHash) throw new InvalidDataException("Private pair differs from receipt.");
                 // The source and stored layout are checked again after the backend ran, so a
                 // change made during staging is caught.
                 Latest(); CheckStored(stored); return prepared;
@@ -398,7 +398,7 @@ namespace PrefabPlacement
         {
             return new PrefabLayoutInfo { Token = value.Token, Name = value.Name, SourceLabel = value.SourceLabel, ContextLabel = value.ContextLabel, IncludedObjects = value.IncludedObjects, ExcludedObjects = value.ExcludedObjects, PayloadAndSourceProvenanceVerified = value.PayloadAndSourceProvenanceVerified };
         }
-        private void CheckStored(LayoutRecord value) { if (FileSnapshotReader.A(value.Path, 16777216).Hash != value.Hash) throw new IOException("Stored layout changed; refresh library."); }
+        private void CheckStored(LayoutRecord value) { if (FileSnapshotReader.Read(value.Path, 16777216).Hash != value.Hash) throw new IOException("Stored layout changed; refresh library."); }
         /// <summary>
         /// This needs target and copied from InspectBases, because Stamp dereferences target.
         /// </summary>
@@ -440,8 +440,8 @@ namespace PrefabPlacement
         {
             Verify(); if (target == null || !SteamThemeIdentityProvider.A(owner, target.Directory)) throw new InvalidDataException("Newest target not routed to attested Steam identity.");
             // The data file is bounded at 64 MiB (67108864) and the metadata at 1 MiB (1048576).
-            FileSnapshotReader.A(target.Data, FileSnapshotReader.A(Path.Combine(target.Directory, target.Name), 67108864));
-            FileSnapshotReader.A(target.Metadata, FileSnapshotReader.A(Path.Combine(target.Directory, "mf_" + target.Name), 1048576));
+            FileSnapshotReader.RequireSame(target.Data, FileSnapshotReader.Read(Path.Combine(target.Directory, target.Name), 67108864));
+            FileSnapshotReader.RequireSame(target.Metadata, FileSnapshotReader.Read(Path.Combine(target.Directory, "mf_" + target.Name), 1048576));
         }
         private string Original(SaveEntry save, string work, bool verify)
         {
@@ -449,16 +449,16 @@ namespace PrefabPlacement
             // copied.
             if (verify) Latest(); string root = Path.Combine(work, "original"); Directory.CreateDirectory(root);
             // Data and metadata are filled in on first use and then kept on the entry.
-            if (save.Data == null) save.Data = FileSnapshotReader.A(Path.Combine(save.Directory, save.Name), 67108864);
-            if (save.Metadata == null) save.Metadata = FileSnapshotReader.A(Path.Combine(save.Directory, "mf_" + save.Name), 1048576);
-            FileSnapshotReader.A(Path.Combine(save.Directory, save.Name), Path.Combine(root, save.Name), save.Data, 67108864);
-            FileSnapshotReader.A(Path.Combine(save.Directory, "mf_" + save.Name), Path.Combine(root, "mf_" + save.Name), save.Metadata, 1048576);
+            if (save.Data == null) save.Data = FileSnapshotReader.Read(Path.Combine(save.Directory, save.Name), 67108864);
+            if (save.Metadata == null) save.Metadata = FileSnapshotReader.Read(Path.Combine(save.Directory, "mf_" + save.Name), 1048576);
+            FileSnapshotReader.Copy(Path.Combine(save.Directory, save.Name), Path.Combine(root, save.Name), save.Data, 67108864);
+            FileSnapshotReader.Copy(Path.Combine(save.Directory, "mf_" + save.Name), Path.Combine(root, "mf_" + save.Name), save.Metadata, 1048576);
             if (verify) Latest(); return root;
         }
         /// <summary>
         /// Every operation gets its own fresh directory under the request root.
         /// </summary>
-        private string Work(string operation) { FileSnapshotReader.A(requestRoot); Directory.CreateDirectory(requestRoot); string path = FileSnapshotReader.A(Path.Combine(requestRoot, operation + "-" + Id()), requestRoot); Directory.CreateDirectory(path); return path; }
+        private string Work(string operation) { FileSnapshotReader.RequireNoReparse(requestRoot); Directory.CreateDirectory(requestRoot); string path = FileSnapshotReader.RequireContained(Path.Combine(requestRoot, operation + "-" + Id()), requestRoot); Directory.CreateDirectory(path); return path; }
         private void RequireCharacter(string discovery, string token) { if (discoveryToken == null || discovery != discoveryToken || !characters.ContainsKey(token ?? "")) throw new InvalidDataException("Fresh complete character selection required."); }
         private void RequireBase(string snapshot, string token) { if (snapshotToken == null || snapshot != snapshotToken || !bases.ContainsKey(token ?? "")) throw new InvalidDataException("Fresh owned base snapshot required."); }
         /// <summary>
@@ -479,7 +479,7 @@ namespace PrefabPlacement
         /// The directory is uppercased to match case-insensitive paths. Any change to either file's
         /// hash or write time produces a different token.
         /// </summary>
-        private static string Stamp(SaveEntry save) { return FileSnapshotReader.A(FileSnapshotReader.a(save.Directory.ToUpperInvariant() + "\n" + save.Name + "\n" + save.Data.Hash + "\n" + save.Metadata.Hash + "\n" + save.Data.WrittenUtc.Ticks + "\n" + save.Metadata.WrittenUtc.Ticks)); }
+        private static string Stamp(SaveEntry save) { return FileSnapshotReader.Sha256(FileSnapshotReader.Utf8(save.Directory.ToUpperInvariant() + "\n" + save.Name + "\n" + save.Data.Hash + "\n" + save.Metadata.Hash + "\n" + save.Data.WrittenUtc.Ticks + "\n" + save.Metadata.WrittenUtc.Ticks)); }
         private static void RejectLive(string path)
         {
             string live = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HelloGames", "NMS")).TrimEnd(Path.DirectorySeparatorChar);
