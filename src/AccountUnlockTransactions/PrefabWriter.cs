@@ -150,12 +150,12 @@ namespace PrefabPlacement {
   /// Reasserts the owner identity and requires a fresh scan to agree with the families captured at
   /// discovery.
   /// </summary>
-  void ClosedAgain(){ CloseGuard(); identity.SetIdentity(owner); SaveScanner.RequireSameSnapshot(raw,SaveScanner.Inspect(saveRoot)); }
+  void ClosedAgain(){ CloseGuard(); identity.RequireIdentity(owner); SaveScanner.RequireSameSnapshot(raw,SaveScanner.Inspect(saveRoot)); }
   /// <summary>
   /// Checks ownership and the family, but not file contents. The content check is left to
   /// RequireOriginalNewest.
   /// </summary>
-  void OwnerAgain(){ CloseGuard(); identity.SetIdentity(owner); if(target==null || !SteamThemeIdentityProvider.BelongsTo(owner,target.Directory)) throw new InvalidDataException("Owned pair identity lost."); SaveScanner.RequireExpectedAfterTransaction(raw,SaveScanner.Inspect(saveRoot),target.Directory,target.Name); }
+  void OwnerAgain(){ CloseGuard(); identity.RequireIdentity(owner); if(target==null || !SteamThemeIdentityProvider.BelongsTo(owner,target.Directory)) throw new InvalidDataException("Owned pair identity lost."); SaveScanner.RequireExpectedAfterTransaction(raw,SaveScanner.Inspect(saveRoot),target.Directory,target.Name); }
   /// <summary>
   /// Rescans families, then requires that the target still belongs to the owner and that both files
   /// still match their recorded snapshots.

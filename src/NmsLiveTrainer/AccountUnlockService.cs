@@ -129,7 +129,7 @@ namespace NmsLiveTrainer
         /// A rescan must match Inspect's scan, and the chosen folder must still belong to the
         /// verified owner.
         /// </summary>
-        void Validate() { ContentKitService.EnsureGameNotRunning(); if (owner == null || characters == null || directory == null) throw new InvalidOperationException("Inspect the active Steam account first."); identity.SetIdentity(owner); Validator(); SaveScanner.RequireSameSnapshot(characters, SaveScanner.Inspect(saveRoot)); if (!SteamThemeIdentityProvider.OwnsSaveFolder(owner, directory)) throw new IOException("The Steam account routing changed."); }
+        void Validate() { ContentKitService.EnsureGameNotRunning(); if (owner == null || characters == null || directory == null) throw new InvalidOperationException("Inspect the active Steam account first."); identity.RequireIdentity(owner); Validator(); SaveScanner.RequireSameSnapshot(characters, SaveScanner.Inspect(saveRoot)); if (!SteamThemeIdentityProvider.OwnsSaveFolder(owner, directory)) throw new IOException("The Steam account routing changed."); }
         void Live() {
             Validate();
             // Any drift from the Inspect snapshots throws here.

@@ -313,7 +313,7 @@ namespace NmsLiveTrainer
         /// </summary>
         private void guard(bool afterWrite)
         {
-            EnsureGameNotRunning(); identity.SetIdentity(owner); VerifyInstalledPackage(); if (!afterWrite) SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot));
+            EnsureGameNotRunning(); identity.RequireIdentity(owner); VerifyInstalledPackage(); if (!afterWrite) SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot));
         }
         /// <summary>
         /// The size caps match those used when the snapshots were first read.

@@ -86,7 +86,7 @@ namespace NmsLiveTrainer
             return new SteamThemeIdentity((SteamId64Base + account).ToString(System.Globalization.CultureInfo.InvariantCulture), "ST", Guid.NewGuid().ToString("N"));
         }
 
-        public void SetIdentity(SteamThemeIdentity expected)
+        public void RequireIdentity(SteamThemeIdentity expected)
         {
             SteamThemeIdentity current = GetIdentity();
             if (expected == null || !String.Equals(expected.Uid, current.Uid, StringComparison.Ordinal) || !String.Equals(expected.PlatformToken, current.PlatformToken, StringComparison.Ordinal))

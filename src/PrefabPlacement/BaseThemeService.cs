@@ -371,7 +371,7 @@ namespace PrefabPlacement {
 
         private void VerifyClosedAndUnchanged() {
             requireClosed();
-            identity.SetIdentity(owner);
+            identity.RequireIdentity(owner);
             // Any difference from the inspection scan anywhere under the save root fails the
             // check.
             SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot));
@@ -394,7 +394,7 @@ namespace PrefabPlacement {
         /// </summary>
         private void VerifyInstallTarget(SaveEntry target) {
             requireClosed();
-            identity.SetIdentity(owner);
+            identity.RequireIdentity(owner);
             if (!NmsLiveTrainer.SteamThemeIdentityProvider.IsActiveAccountSave(owner, target.Directory)) {
                 throw new IOException("Steam's author routing changed during installation.");
             }

@@ -13,6 +13,6 @@ namespace PrefabPlacement
         /// Re-asserts that the active account is still the expected one, e.g. the owner read at
         /// inspection; throws when Steam now names another account or none.
         /// </summary>
-        void SetIdentity(SteamThemeIdentity expected);
+        void RequireIdentity(SteamThemeIdentity expected);
     }
 }

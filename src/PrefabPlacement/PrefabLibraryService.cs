@@ -435,7 +435,7 @@ namespace PrefabPlacement
             RejectLive(saveRoot); RejectLive(requestRoot); RejectLive(libraryRoot);
         }
         private void Guard() { requireClosedAndCurrentGameAndTable(); }
-        private void Verify() { Guard(); identity.SetIdentity(owner); SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot)); }
+        private void Verify() { Guard(); identity.RequireIdentity(owner); SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot)); }
         private void Latest()
         {
             Verify(); if (target == null || !SteamThemeIdentityProvider.A(owner, target.Directory)) throw new InvalidDataException("Newest target not routed to attested Steam identity.");

@@ -212,7 +212,7 @@ namespace NmsLiveTrainer.Tests
             public bool RecoveryRequired { get { return false; } }
             public string AvailabilityStatus { get { return "Ready."; } }
             public SteamThemeIdentity GetIdentity() { return owner; }
-            public void SetIdentity(SteamThemeIdentity expected) { Assert.Same(owner, expected); }
+            public void RequireIdentity(SteamThemeIdentity expected) { Assert.Same(owner, expected); }
             public SaveInspection2 BeginSession(string work, string copied, string name, FileSnapshot data, FileSnapshot metadata)
             {
                 Assert.Equal("stand-in save data", File.ReadAllText(Path.Combine(copied, name)));
