@@ -23,24 +23,23 @@ namespace PrefabPlacement
         private readonly string root;
         private readonly global::AccountUnlockTransactions.PrefabLibraryReader source;
 
-        internal DerivedPayloadVerifier(string h)
+        internal DerivedPayloadVerifier(string helperDirectory)
         {
-            root = Path.Combine(Path.GetFullPath(h), "prefab-library", "derived");
-            source = new global::AccountUnlockTransactions.PrefabLibraryReader(h);
+            root = Path.Combine(Path.GetFullPath(helperDirectory), "prefab-library", "derived");
+            source = new global::AccountUnlockTransactions.PrefabLibraryReader(helperDirectory);
         }
 
         /// <summary>
         /// Returns false only when the argument is not the one supported hash. Every later mismatch
-        /// throws InvalidDataException instead, and j stays null on any failure.
+        /// throws InvalidDataException instead, and record stays null on any failure.
         /// </summary>
-        public bool TryLookup(string h, out global::AccountUnlockTransactions.VerificationRecord j)
+        public bool TryLookup(string archiveFileSha256, out global::AccountUnlockTransactions.VerificationRecord record)
         {
-            j = null;
-            if (h != "677649b339089074ba809e35edc820f49314ef661470aa61dfaf71fff37a8eb9")
+            record = null;
+            if (archiveFileSha256 != "677649b339089074ba809e35edc820f49314ef661470aa61dfaf71fff37a8eb9")
                 return false;
 
-            string archiveJson = source.RawArchiveJson;
-            Dictionary<string, object> archive = global::AccountUnlockTransactions.StrictJson.Parse(archiveJson);
+            Dictionary<string, object> archive = global::AccountUnlockTransactions.StrictJson.Parse(source.RawArchiveJson);
             Dictionary<string, object> body = global::AccountUnlockTransactions.PrefabDtoReader.ExpectDictionary(
                 global::AccountUnlockTransactions.PrefabDtoReader.GetRequiredField(archive, "Body"));
 
@@ -71,7 +70,7 @@ namespace PrefabPlacement
             if (global::AccountUnlockTransactions.PrefabDtoReader.GetText(payload, "Sha256") != LogicalRevision ||
                 global::AccountUnlockTransactions.PrefabDtoReader.GetText(evidence, "Format") != "calrafen-sky-copied-whole-wire-geometry-evidence" ||
                 global::AccountUnlockTransactions.PrefabDtoReader.GetCount(evidence, "Version") != 1 ||
-                global::AccountUnlockTransactions.PrefabDtoReader.GetText(evidence, "SourceArchiveFileSha256") != h ||
+                global::AccountUnlockTransactions.PrefabDtoReader.GetText(evidence, "SourceArchiveFileSha256") != archiveFileSha256 ||
                 global::AccountUnlockTransactions.PrefabDtoReader.GetText(evidence, "SourceBaseRevision") !=
                     global::AccountUnlockTransactions.PrefabDtoReader.GetText(body, "SourceBaseRevision") ||
                 global::AccountUnlockTransactions.PrefabDtoReader.GetText(evidence, "SourceLayoutRevision") !=
@@ -102,10 +101,10 @@ namespace PrefabPlacement
 
             // Counts are hard-coded from the checks above. The native-outcome flags stay false,
             // mirroring the claims the evidence is forbidden to make.
-            j = new global::AccountUnlockTransactions.VerificationRecord
+            record = new global::AccountUnlockTransactions.VerificationRecord
             {
                 Token = DerivedSha,
-                OriginalArchiveFileSha256 = h,
+                OriginalArchiveFileSha256 = archiveFileSha256,
                 ArchiveBodyRevision = global::AccountUnlockTransactions.PrefabDtoReader.GetText(archive, "Sha256"),
                 SourceBaseRevision = global::AccountUnlockTransactions.PrefabDtoReader.GetText(body, "SourceBaseRevision"),
                 DerivedPayloadFileSha256 = DerivedSha,

@@ -47,7 +47,7 @@ namespace PrefabPlacement
         {
             var result = Execute(requestsDirectory, Request("theme-preview", directory, dataName, data, metadata, author, null));
             Author(result, author);
-            var plan = D(result["ExactPlan"]);
+            var plan = Object(result["ExactPlan"]);
             return new ColorOnlyPlan
             {
                 PlanHash = Str(result, "PlanSha256", false), ExactPlan = plan,
@@ -113,7 +113,7 @@ namespace PrefabPlacement
                 var durable = FileSnapshotReader.ReadExistingFile(resultPath, 16 * 1024 * 1024);
                 // Strict UTF-8 decoding throws on invalid bytes instead of substituting
                 // characters.
-                var result = D(json.DeserializeObject(new UTF8Encoding(false, true).GetString(durable.Bytes)));
+                var result = Object(json.DeserializeObject(new UTF8Encoding(false, true).GetString(durable.Bytes)));
                 Pins();
                 if (Str(result, "RequestId", false) != id) throw new InvalidDataException("The helper returned a mismatched request.");
                 // Str rejects an empty or missing Error, so an unexplained failure surfaces as a
@@ -132,7 +132,7 @@ namespace PrefabPlacement
             foreach (var pin in pins) if (FileSnapshotReader.ReadExistingFile(pin.Key, 64 * 1024 * 1024).Hash != pin.Value) throw new InvalidDataException("A bound theme helper/codec resource changed.");
         }
         private static string Quote(string path) { if (path.Contains("\"") || path.Any(char.IsControl)) throw new InvalidDataException("Malformed helper path."); return "\"" + path + "\""; }
-        private static Dictionary<string, object> D(object value)
+        private static Dictionary<string, object> Object(object value)
         {
             var result = value as Dictionary<string, object>;
             if (result == null) throw new InvalidDataException("Malformed helper object.");

@@ -25,7 +25,7 @@ namespace PrefabPlacement
         private readonly object sync = new object();
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 1048576, RecursionLimit = 128 };
         private readonly HashSet<string> pendingRoots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        internal PrefabPairCoordinator(ReleasePolicy h, SaveGate j) { python = h.PythonExecutable; pathPolicy = h; workerRoot = h.WorkerDirectory; pins = h.RuntimePins; sharedGate = j; }
+        internal PrefabPairCoordinator(ReleasePolicy policy, SaveGate gate) { python = policy.PythonExecutable; pathPolicy = policy; workerRoot = policy.WorkerDirectory; pins = policy.RuntimePins; sharedGate = gate; }
         public bool Available { get { return pathPolicy.ReleaseAvailable; } }
         public string AvailabilityStatus { get { return Available ? "Reviewed experimental owned planetary save append; close the game before choosing a destination." : "Final release binding is unavailable; no source query or write is attempted."; } }
         /// <summary>
@@ -40,11 +40,11 @@ namespace PrefabPlacement
         /// </summary>
         public WriteReceipt StartPlacement(AppendPlan request, IStateRecorder guard) { lock (sync) { if (!Available) return Rejected(request, "Live paired-save commit is disabled; no worker/lease/source operation was attempted."); if (uncertain || PendingMarkerExists()) throw new IOException("A prefab pair operation is uncertain. Do not resend it."); return Run("execute", Copy(request), guard); } }
         public WriteReceipt StartPlacementFallback(AppendPlan request, IStateRecorder guard) { lock (sync) { if (!Available) return Rejected(request, "Live recovery diagnostics are not enabled in this fixture candidate."); return Run("recover-read-only", Copy(request), guard); } }
-        private static AppendPlan Copy(AppendPlan h)
+        private static AppendPlan Copy(AppendPlan request)
         {
             // The run uses this copy, so later changes the caller makes to the passed object do
             // not reach it.
-            if (h == null) throw new InvalidDataException("Exact pair specification required."); return new AppendPlan { RequestId = h.RequestId, PreviewToken = h.PreviewToken, RequestJsonPath = h.RequestJsonPath, SpecSha256 = h.SpecSha256, ExistingObjects = h.ExistingObjects, AppendedObjects = h.AppendedObjects, AppendedWires = h.AppendedWires, SourceWires = h.SourceWires, CompleteWiredAssemblyPreparedVerified = h.CompleteWiredAssemblyPreparedVerified, NativeLoaderPoseAuthorityVerified = h.NativeLoaderPoseAuthorityVerified, ExperimentalPilotAcknowledged = h.ExperimentalPilotAcknowledged, NativeSocketGraphVerified = h.NativeSocketGraphVerified, NativeReloadVerified = h.NativeReloadVerified, PoweredGameplayVerified = h.PoweredGameplayVerified };
+            if (request == null) throw new InvalidDataException("Exact pair specification required."); return new AppendPlan { RequestId = request.RequestId, PreviewToken = request.PreviewToken, RequestJsonPath = request.RequestJsonPath, SpecSha256 = request.SpecSha256, ExistingObjects = request.ExistingObjects, AppendedObjects = request.AppendedObjects, AppendedWires = request.AppendedWires, SourceWires = request.SourceWires, CompleteWiredAssemblyPreparedVerified = request.CompleteWiredAssemblyPreparedVerified, NativeLoaderPoseAuthorityVerified = request.NativeLoaderPoseAuthorityVerified, ExperimentalPilotAcknowledged = request.ExperimentalPilotAcknowledged, NativeSocketGraphVerified = request.NativeSocketGraphVerified, NativeReloadVerified = request.NativeReloadVerified, PoweredGameplayVerified = request.PoweredGameplayVerified };
         }
         private WriteReceipt Run(string mode, AppendPlan request, IStateRecorder guard)
         {
@@ -104,8 +104,8 @@ namespace PrefabPlacement
                             // Approved=false with the error cut to 1024 characters.
                             try
                             {
-                                var v = new ChallengeRecord { RequestId = Text(message, "RequestId"), IntentSha256 = Text(message, "IntentSha256"), ChallengeId = Text(message, "ChallengeId"), Phase = Text(message, "Phase"), Path = Text(message, "Path"), Binding = Object(message["Binding"]) };
-                                if (Text(message, "Guard") == "ClosedOwnerFamily") guard.RecordVerified(v); else guard.RecordRestored(v);
+                                var challenge = new ChallengeRecord { RequestId = Text(message, "RequestId"), IntentSha256 = Text(message, "IntentSha256"), ChallengeId = Text(message, "ChallengeId"), Phase = Text(message, "Phase"), Path = Text(message, "Path"), Binding = Object(message["Binding"]) };
+                                if (Text(message, "Guard") == "ClosedOwnerFamily") guard.RecordVerified(challenge); else guard.RecordRestored(challenge);
                                 // Pins and the request file hash are checked again after each
                                 // callback, so a file that changed during the callback turns the
                                 // reply into a refusal.
@@ -154,21 +154,21 @@ namespace PrefabPlacement
                 else if (!approvedGuards.Contains("ExactWiredAppendPair|RecoverySemanticValidation|" + expectedAccount)) throw new InvalidDataException("Applied recovery lacks approved account semantic check.");
             }
         }
-        internal Dictionary<string, object> ValidateRequest(AppendPlan h)
+        internal Dictionary<string, object> ValidateRequest(AppendPlan request)
         {
             // Ids must be 32 lowercase hex characters and the spec hash 64. Null is treated as
             // empty and fails.
-            if (!Regex.IsMatch(h.RequestId ?? "", "^[a-f0-9]{32}$") || !Regex.IsMatch(h.PreviewToken ?? "", "^[a-f0-9]{32}$") || !Regex.IsMatch(h.SpecSha256 ?? "", "^[a-f0-9]{64}$")) throw new InvalidDataException("Exact request/preview/hash required.");
+            if (!Regex.IsMatch(request.RequestId ?? "", "^[a-f0-9]{32}$") || !Regex.IsMatch(request.PreviewToken ?? "", "^[a-f0-9]{32}$") || !Regex.IsMatch(request.SpecSha256 ?? "", "^[a-f0-9]{64}$")) throw new InvalidDataException("Exact request/preview/hash required.");
             // The three preparation proofs must be true and the three native flags false. With 3
             // appended objects, AppendedWires may be 0 to 3 and must equal SourceWires.
-            if (!(h.CompleteWiredAssemblyPreparedVerified && h.NativeLoaderPoseAuthorityVerified && h.ExperimentalPilotAcknowledged) || h.NativeSocketGraphVerified || h.NativeReloadVerified || h.PoweredGameplayVerified || h.AppendedObjects <= 0 || h.ExistingObjects < 0 || h.AppendedWires != h.SourceWires || h.AppendedWires < 0 || h.AppendedWires > h.AppendedObjects) throw new InvalidDataException("Truthful complete experimental wire-pose payload and exact counts required.");
+            if (!(request.CompleteWiredAssemblyPreparedVerified && request.NativeLoaderPoseAuthorityVerified && request.ExperimentalPilotAcknowledged) || request.NativeSocketGraphVerified || request.NativeReloadVerified || request.PoweredGameplayVerified || request.AppendedObjects <= 0 || request.ExistingObjects < 0 || request.AppendedWires != request.SourceWires || request.AppendedWires < 0 || request.AppendedWires > request.AppendedObjects) throw new InvalidDataException("Truthful complete experimental wire-pose payload and exact counts required.");
             // The file is hashed against SpecSha256 before it is parsed. The strict UTF-8 decoder
             // throws on invalid bytes instead of substituting.
-            pathPolicy.ValidateSpecificationFile(h.RequestJsonPath, h.RequestId, false); Hash(h.RequestJsonPath, h.SpecSha256, 1048576);
-            var spec = Object(json.DeserializeObject(new UTF8Encoding(false, true).GetString(Read(h.RequestJsonPath, 1048576)))); pathPolicy.ValidatePairRequest(spec);
-            foreach (string key in new[] { "RequestId", "PreviewToken" }) if (Text(spec, key) != (key == "RequestId" ? h.RequestId : h.PreviewToken)) throw new InvalidDataException("Opaque request token changed.");
+            pathPolicy.ValidateSpecificationFile(request.RequestJsonPath, request.RequestId, false); Hash(request.RequestJsonPath, request.SpecSha256, 1048576);
+            var spec = Object(json.DeserializeObject(new UTF8Encoding(false, true).GetString(Read(request.RequestJsonPath, 1048576)))); pathPolicy.ValidatePairRequest(spec);
+            foreach (string key in new[] { "RequestId", "PreviewToken" }) if (Text(spec, key) != (key == "RequestId" ? request.RequestId : request.PreviewToken)) throw new InvalidDataException("Opaque request token changed.");
             // Int also rejects negative values and values above int.MaxValue.
-            foreach (var pair in new[] { new KeyValuePair<string, int>("ExistingObjects", h.ExistingObjects), new KeyValuePair<string, int>("AppendedObjects", h.AppendedObjects), new KeyValuePair<string, int>("AppendedWires", h.AppendedWires), new KeyValuePair<string, int>("SourceWires", h.SourceWires) }) if (Int(spec, pair.Key) != pair.Value) throw new InvalidDataException("Request count mismatch.");
+            foreach (var pair in new[] { new KeyValuePair<string, int>("ExistingObjects", request.ExistingObjects), new KeyValuePair<string, int>("AppendedObjects", request.AppendedObjects), new KeyValuePair<string, int>("AppendedWires", request.AppendedWires), new KeyValuePair<string, int>("SourceWires", request.SourceWires) }) if (Int(spec, pair.Key) != pair.Value) throw new InvalidDataException("Request count mismatch.");
             foreach (string key in new[] { "CompleteWiredAssemblyPreparedVerified", "NativeLoaderPoseAuthorityVerified", "ExperimentalPilotAcknowledged" }) if (!Bool(spec, key)) throw new InvalidDataException("Required experimental preparation proof missing.");
             foreach (string key in new[] { "NativeSocketGraphVerified", "NativeReloadVerified", "PoweredGameplayVerified" }) if (Bool(spec, key)) throw new InvalidDataException("Unproved native gameplay flags cannot be set.");
             // The lease path in the spec must resolve to the gate's marker path, compared
@@ -179,7 +179,7 @@ namespace PrefabPlacement
             var lease = Object(json.DeserializeObject(new UTF8Encoding(false, true).GetString(Read(sharedGate.MarkerPath, 4096))));
             // A lease held for another request or root throws here, before any worker starts, so
             // the call is only Rejected.
-            if (Text(lease, "Operation") != "prefab-paste" || Text(lease, "RequestId") != h.RequestId || !string.Equals(Path.GetFullPath(Text(lease, "PairRequestRoot")), Path.GetFullPath(Text(spec, "RequestRoot")), StringComparison.OrdinalIgnoreCase)) throw new IOException("Durable shared operation belongs to another request/root; no new client may bypass it.");
+            if (Text(lease, "Operation") != "prefab-paste" || Text(lease, "RequestId") != request.RequestId || !string.Equals(Path.GetFullPath(Text(lease, "PairRequestRoot")), Path.GetFullPath(Text(spec, "RequestRoot")), StringComparison.OrdinalIgnoreCase)) throw new IOException("Durable shared operation belongs to another request/root; no new client may bypass it.");
             return spec;
         }
         private void ValidateChallenge(Dictionary<string, object> message, Dictionary<string, object> specification, AppendPlan request, HashSet<string> seen)
@@ -230,7 +230,7 @@ namespace PrefabPlacement
         /// <summary>
         /// A null request gives a receipt with a null RequestId.
         /// </summary>
-        private static WriteReceipt Rejected(AppendPlan h, string message) { return new WriteReceipt { RequestId = h == null ? null : h.RequestId, Outcome = PairWriteOutcome.RejectedWithoutWriteVerified, NoWriteAttemptedVerified = true, NoPublicationReplay = true, Message = message }; }
+        private static WriteReceipt Rejected(AppendPlan request, string message) { return new WriteReceipt { RequestId = request == null ? null : request.RequestId, Outcome = PairWriteOutcome.RejectedWithoutWriteVerified, NoWriteAttemptedVerified = true, NoPublicationReplay = true, Message = message }; }
         private static void Resolve(string path, string root) { string full = Path.GetFullPath(path); string prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Private fixture path escaped."); SaveGate.ValidatePathChain(full); }
         private static byte[] Read(string path, int max) { SaveGate.ValidatePathChain(path); using (FileStream f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) return SaveGate.ReadBoundedMarker(f, max); }
         /// <summary>
@@ -238,7 +238,7 @@ namespace PrefabPlacement
         /// </summary>
         private static void Hash(string path, string expected, int max) { if (!Regex.IsMatch(expected ?? "", "^[a-f0-9]{64}$") || SaveGate.ComputeSha256(Read(path, max)) != expected) throw new IOException("Pinned transaction file changed."); }
         private static string Quote(string path) { if (path.IndexOf('"') >= 0) throw new InvalidDataException("Quoted paths unsupported."); return "\"" + path + "\""; }
-        private static Dictionary<string, object> Object(object value) { var m = value as Dictionary<string, object>; if (m == null) throw new InvalidDataException("Exact JSON object required."); return m; }
+        private static Dictionary<string, object> Object(object value) { var result = value as Dictionary<string, object>; if (result == null) throw new InvalidDataException("Exact JSON object required."); return result; }
         /// <summary>
         /// An empty string counts as missing.
         /// </summary>
