@@ -43,12 +43,12 @@ namespace PrefabPlacement
         private bool hold;
 
         internal PrefabLibraryService(string save, string request, string library, Action guard, IThemeIdentityStore steam,
-            IThemeKitService prototype, int explicitBudget, bool privateCandidateExplicit)
+            IThemeKitService prototype, int explicitBudget, bool prototypeEnabled)
         {
             saveRoot = Path.GetFullPath(save); requestRoot = Path.GetFullPath(request);
             libraryRoot = Path.GetFullPath(library); requireClosedAndCurrentGameAndTable = guard;
             identity = steam; backend = prototype; budget = explicitBudget;
-            privateCopiedPrototypeEnabled = privateCandidateExplicit;
+            privateCopiedPrototypeEnabled = prototypeEnabled;
             // The budget caps the expected object total accepted in PreviewPlacement.
             if (budget < 1 || budget > 10000)
                 throw new ArgumentException("Explicit private pilot budget required.");
@@ -56,8 +56,8 @@ namespace PrefabPlacement
 
         public bool Available { get { return privateCopiedPrototypeEnabled && backend != null && backend.Available; } }
         public bool SupportsLibraryCapture { get { return Available; } }
-        // Placement remains false through this candidate; through this
-        // identity the live branch always fails closed before any write.
+        // Placement remains false, so the live branch always fails closed before any
+        // write.
         public bool SupportsGuardedPlacement { get { return false; } }
         public bool RecoveryRequired
         {
@@ -91,18 +91,18 @@ namespace PrefabPlacement
                 // Guard, identity and folder state are re-checked after every save has been
                 // inspected, and again once the tokens are issued.
                 Verify(); var result = new List<BaseThemeCharacter>();
-                foreach (IList<SaveEntry> pair in SaveScanner.GroupCharacters(raw))
+                foreach (IList<SaveEntry> group in SaveScanner.GroupCharacters(raw))
                 {
-                    string token = Id(); characters.Add(token, pair); SaveEntry full = null; string reason = null;
-                    try { full = SaveScanner.Newest(pair); } catch (InvalidOperationException exception) { reason = exception.Message; }
+                    string token = Id(); characters.Add(token, group); SaveEntry full = null; string reason = null;
+                    try { full = SaveScanner.Newest(group); } catch (InvalidOperationException exception) { reason = exception.Message; }
                     // When no complete pair can be formed, the newest entry is still shown for its
                     // labels, and the exception text becomes the blocked reason.
-                    SaveEntry target = full ?? pair.OrderByDescending(SavedAt).First();
+                    SaveEntry target = full ?? group.OrderByDescending(SavedAt).First();
                     // A mismatched account overrides any earlier reason.
-                    if (!SteamThemeIdentityProvider.A(owner, target.Directory)) reason = "Different attested Steam account.";
+                    if (!SteamThemeIdentityProvider.IsActiveAccountSave(owner, target.Directory)) reason = "Different attested Steam account.";
                     result.Add(new BaseThemeCharacter
                     {
-                        Token = token, AccountLabel = SteamThemeIdentityProvider.A(owner, target.Directory) ? "Active Steam account" : "Other Steam account", SaveSlot = target.SaveSlot,
+                        Token = token, AccountLabel = SteamThemeIdentityProvider.IsActiveAccountSave(owner, target.Directory) ? "Active Steam account" : "Other Steam account", SaveSlot = target.SaveSlot,
                         Name = target.SaveName ?? "Unnamed save",
                         LatestVersionLabel = target.SaveKind + " · " + target.SavedUtc.ToLocalTime().ToString("g", CultureInfo.CurrentCulture),
                         SupportedLatestVersion = reason == null, BlockedReason = reason
@@ -135,15 +135,15 @@ namespace PrefabPlacement
                 // any earlier snapshot.
                 bases.Clear(); anchors.Clear(); captures.Clear(); placements.Clear(); layouts.Clear(); snapshotToken = Id();
                 var choices = new List<PrefabBaseChoice>();
-                foreach (object raw2 in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(snapshot, "Bases")))
+                foreach (object baseRow in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(snapshot, "Bases")))
                 {
                     // Index and BeforeRevision are checked before the base is registered, so a
                     // malformed row throws before it can be selected.
-                    var value = PrefabDtoReader.ExpectDictionary(raw2); PrefabDtoReader.GetCount(value, "Index"); PrefabDtoReader.ValidateHash(PrefabDtoReader.GetText(value, "BeforeRevision")); string baseToken = Id(); bases.Add(baseToken, value);
+                    var value = PrefabDtoReader.ExpectDictionary(baseRow); PrefabDtoReader.GetCount(value, "Index"); PrefabDtoReader.ValidateHash(PrefabDtoReader.GetText(value, "BeforeRevision")); string baseToken = Id(); bases.Add(baseToken, value);
                     var anchorChoices = new List<PrefabAnchorChoice>();
-                    foreach (object thing in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(value, "Anchors")))
+                    foreach (object anchorRow in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(value, "Anchors")))
                     {
-                        var anchor = PrefabDtoReader.ExpectDictionary(thing); string kind = PrefabDtoReader.GetText(anchor, "Kind");
+                        var anchor = PrefabDtoReader.ExpectDictionary(anchorRow); string kind = PrefabDtoReader.GetText(anchor, "Kind");
                         if (kind != "SavedBaseOrigin" && kind != "StockMarkerPivot") throw new InvalidDataException("Unsupported anchor kind.");
                         // The choice is cloned so the stored anchor does not share objects with
                         // the snapshot dictionary.
@@ -202,7 +202,7 @@ namespace PrefabPlacement
                 try
                 {
                     Ensure(); if (request == null) throw new InvalidDataException("Deliberate capture required.");
-                    Rq(request.RequestId); RequireBase(request.SnapshotToken, request.SourceBaseToken);
+                    ConsumeRequestId(request.RequestId); RequireBase(request.SnapshotToken, request.SourceBaseToken);
                     // Only the latest preview token is kept, and it must refer to the same source
                     // base.
                     if (!captures.TryGetValue(request.PreviewToken ?? "", out CaptureRecord previous) || previous.SourceToken != request.SourceBaseToken)
@@ -330,7 +330,7 @@ namespace PrefabPlacement
                     Ensure(); if (request == null) throw new InvalidDataException("Deliberate placement required.");
                     // Chosen still validates the request and the preview is then discarded, but
                     // the outcome is always RejectedWithoutWrite.
-                    Rq(request.RequestId); Chosen(request); placements.Clear();
+                    ConsumeRequestId(request.RequestId); Chosen(request); placements.Clear();
                     return new PrefabPlacementResult {
                         RequestId = request.RequestId,
                         PreviewToken = request.PreviewToken,
@@ -354,7 +354,7 @@ namespace PrefabPlacement
         {
             lock (sync)
             {
-                Ensure(); Rq(request.RequestId); PlacementRecord chosen = Chosen(request); LayoutRecord stored = layouts[chosen.LayoutToken];
+                Ensure(); ConsumeRequestId(request.RequestId); PlacementRecord chosen = Chosen(request); LayoutRecord stored = layouts[chosen.LayoutToken];
                 Latest(); CheckStored(stored); placements.Clear(); string inspect = Work("append-stage"); string original = Original(target, inspect, true);
                 ArchivedAppendResult prepared = backend.ApplyPayload(inspect, original, target.Name, target.Data, target.Metadata, owner, PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(chosen.Plan, "Envelope")), stored.Archive);
                 // The stage must be exactly the "staged" folder under this operation's work
@@ -438,7 +438,7 @@ namespace PrefabPlacement
         private void Verify() { Guard(); identity.RequireIdentity(owner); SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot)); }
         private void Latest()
         {
-            Verify(); if (target == null || !SteamThemeIdentityProvider.A(owner, target.Directory)) throw new InvalidDataException("Newest target not routed to attested Steam identity.");
+            Verify(); if (target == null || !SteamThemeIdentityProvider.IsActiveAccountSave(owner, target.Directory)) throw new InvalidDataException("Newest target not routed to attested Steam identity.");
             // The data file is bounded at 64 MiB (67108864) and the metadata at 1 MiB (1048576).
             FileSnapshotReader.RequireSame(target.Data, FileSnapshotReader.Read(Path.Combine(target.Directory, target.Name), 67108864));
             FileSnapshotReader.RequireSame(target.Metadata, FileSnapshotReader.Read(Path.Combine(target.Directory, "mf_" + target.Name), 1048576));
@@ -466,7 +466,7 @@ namespace PrefabPlacement
         /// the file names built in Capture. It is consumed before any other check, so a request
         /// that fails later cannot be retried with the same id.
         /// </summary>
-        private void Rq(string value) { if (!Regex.IsMatch(value ?? "", "^[a-f0-9]{32}$") || !consumed.Add(value)) throw new InvalidDataException("One new deliberate request required."); }
+        private void ConsumeRequestId(string value) { if (!Regex.IsMatch(value ?? "", "^[a-f0-9]{32}$") || !consumed.Add(value)) throw new InvalidDataException("One new deliberate request required."); }
         private static string ValidName(string value)
         {
             // The name must not be blank, must have no leading or trailing whitespace and no
