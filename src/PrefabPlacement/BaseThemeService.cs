@@ -188,7 +188,7 @@ namespace PrefabPlacement {
                 ColorOnlyPlan plan = helper.PrepareWithIdentity(directory, original, target.Name, target.Data, target.Metadata, owner);
                 ValidatePlan(plan);
                 VerifyTarget(target);
-                PreviewRecord lease = new PreviewRecord {
+                PreviewRecord preview = new PreviewRecord {
                     CharacterToken = characterToken,
                     Token = Guid.NewGuid().ToString("N"),
                     Target = target,
@@ -196,9 +196,9 @@ namespace PrefabPlacement {
                 };
                 // Only the latest preview stays valid, and earlier preview tokens become stale.
                 previews.Clear();
-                previews.Add(lease.Token, lease);
+                previews.Add(preview.Token, preview);
                 return new NmsLiveTrainer.BaseThemePreview {
-                    Token = lease.Token,
+                    Token = preview.Token,
                     DiscoveryToken = discoveryToken,
                     CharacterToken = characterToken,
                     LatestVersionToken = VersionToken(target),
@@ -225,10 +225,10 @@ namespace PrefabPlacement {
                     throw new InvalidDataException("A deliberate bound theme request is required.");
                 }
                 RequireCurrentSelection(request.DiscoveryToken, request.CharacterToken, request.Palette);
-                PreviewRecord lease;
+                PreviewRecord preview;
                 // The preview must exist and belong to the same character. The caller's version
                 // token must also equal the one computed from the previewed snapshot.
-                if (!previews.TryGetValue(request.PreviewToken ?? "", out lease) || lease.CharacterToken != request.CharacterToken || request.LatestVersionToken != VersionToken(lease.Target)) {
+                if (!previews.TryGetValue(request.PreviewToken ?? "", out preview) || preview.CharacterToken != request.CharacterToken || request.LatestVersionToken != VersionToken(preview.Target)) {
                     throw new InvalidOperationException("This preview is stale. Inspect the character again.");
                 }
 
@@ -247,23 +247,23 @@ namespace PrefabPlacement {
                     // its receipt, re-read the staged files and compare their hashes with the
                     // receipt, then install.
                     Func<NmsLiveTrainer.BaseThemeResult> apply = delegate () {
-                        VerifyTarget(lease.Target);
+                        VerifyTarget(preview.Target);
                         string directory = CreateRequestDirectory("apply");
-                        string original = CopyOriginal(lease.Target, directory);
-                        StagedPairReceipt receipt = helper.ApplyWithIdentity(directory, original, lease.Target.Name, lease.Target.Data, lease.Target.Metadata, owner, lease.Plan);
-                        ValidateReceipt(receipt, directory, lease.Plan);
-                        VerifyTarget(lease.Target);
+                        string original = CopyOriginal(preview.Target, directory);
+                        StagedPairReceipt receipt = helper.ApplyWithIdentity(directory, original, preview.Target.Name, preview.Target.Data, preview.Target.Metadata, owner, preview.Plan);
+                        ValidateReceipt(receipt, directory, preview.Plan);
+                        VerifyTarget(preview.Target);
                         ThemeTransaction installation = new ThemeTransaction {
                             RequestId = request.RequestId,
                             PreviewToken = request.PreviewToken,
-                            LiveDirectory = lease.Target.Directory,
-                            Name = lease.Target.Name,
+                            LiveDirectory = preview.Target.Directory,
+                            Name = preview.Target.Name,
                             BackupDirectory = original,
                             StagedDirectory = receipt.Directory,
-                            OriginalData = lease.Target.Data,
-                            OriginalMetadata = lease.Target.Metadata,
-                            DesiredData = FileSnapshotReader.Read(Path.Combine(receipt.Directory, lease.Target.Name), 67108864),
-                            DesiredMetadata = FileSnapshotReader.Read(Path.Combine(receipt.Directory, "mf_" + lease.Target.Name), 1048576)
+                            OriginalData = preview.Target.Data,
+                            OriginalMetadata = preview.Target.Metadata,
+                            DesiredData = FileSnapshotReader.Read(Path.Combine(receipt.Directory, preview.Target.Name), 67108864),
+                            DesiredMetadata = FileSnapshotReader.Read(Path.Combine(receipt.Directory, "mf_" + preview.Target.Name), 1048576)
                         };
                         if (installation.DesiredData.Hash != receipt.DataHash || installation.DesiredMetadata.Hash != receipt.MetadataHash) {
                             throw new InvalidDataException("The staged pair differs from the reviewed helper receipt.");
@@ -274,9 +274,9 @@ namespace PrefabPlacement {
                         prepared = installation;
                         ThemeRunResult transactionResult = transaction.Commit(
                             installation,
-                            delegate () { VerifyTarget(lease.Target); },
-                            delegate () { VerifyInstallTarget(lease.Target); });
-                        return CreateResult(request, transactionResult.Outcome, transactionResult.Message, transactionResult.Backup, lease.Plan.AffectedBases, lease.Plan.PartsNeedingChange, transactionResult.PairVerified);
+                            delegate () { VerifyTarget(preview.Target); },
+                            delegate () { VerifyInstallTarget(preview.Target); });
+                        return CreateResult(request, transactionResult.Outcome, transactionResult.Message, transactionResult.Backup, preview.Plan.AffectedBases, preview.Plan.PartsNeedingChange, transactionResult.PairVerified);
                     };
                     // Without a shared gate, the apply runs directly, with only the checks inside
                     // the delegate.
@@ -289,7 +289,7 @@ namespace PrefabPlacement {
                         "base-theme",
                         request.RequestId,
                         delegate() {
-                            VerifyTarget(lease.Target);
+                            VerifyTarget(preview.Target);
                             transaction.RequireIdle();
                         },
                         apply,
@@ -298,17 +298,17 @@ namespace PrefabPlacement {
                             // Each outcome is accepted only together with its matching verified
                             // flag. Any other combination throws.
                             if (result.Outcome == NmsLiveTrainer.BaseThemeOutcome.ColorOnlyChanged && result.PairedOutcomeAndColorOnlyDiffVerified && prepared != null) {
-                                VerifyInstallTarget(lease.Target);
+                                VerifyInstallTarget(preview.Target);
                                 // After a color-only change, the live pair must equal the staged
                                 // bytes exactly.
-                                FileSnapshotReader.RequireSame(prepared.DesiredData, FileSnapshotReader.Read(Path.Combine(lease.Target.Directory, lease.Target.Name), 67108864));
-                                FileSnapshotReader.RequireSame(prepared.DesiredMetadata, FileSnapshotReader.Read(Path.Combine(lease.Target.Directory, "mf_" + lease.Target.Name), 1048576));
+                                FileSnapshotReader.RequireSame(prepared.DesiredData, FileSnapshotReader.Read(Path.Combine(preview.Target.Directory, preview.Target.Name), 67108864));
+                                FileSnapshotReader.RequireSame(prepared.DesiredMetadata, FileSnapshotReader.Read(Path.Combine(preview.Target.Directory, "mf_" + preview.Target.Name), 1048576));
                             }
                             else if ((result.Outcome == NmsLiveTrainer.BaseThemeOutcome.OriginalPairRestored && result.OriginalPairRestoredVerified) ||
                                      (result.Outcome == NmsLiveTrainer.BaseThemeOutcome.RejectedWithoutWrite && result.NoWriteVerified)) {
                                 // After a restore or a rejected write, the live pair must still
                                 // equal the snapshot taken at inspection.
-                                VerifyTarget(lease.Target);
+                                VerifyTarget(preview.Target);
                             }
                             else {
                                 throw new IOException("The theme pair outcome is unresolved; retain the shared lease.");
@@ -316,7 +316,7 @@ namespace PrefabPlacement {
                         },
                         delegate() {
                             transaction.RequireIdle();
-                            VerifyTarget(lease.Target);
+                            VerifyTarget(preview.Target);
                         });
                 }
                 catch (Exception failure) {
