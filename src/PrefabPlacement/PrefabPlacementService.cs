@@ -163,7 +163,7 @@ namespace PrefabPlacement
                     // confirmation throws, the outcome falls through to uncertain.
                     if (!attempted && !bound)
                     {
-                        try { Action known = delegate { prepared.RequireOriginalNewest(); prepared.RequireImmutablePayload(); }; lease.ReleaseAfterVerification(known); return Refuse(request, failure.Message + " The original pair is unchanged; refresh before retrying."); }
+                        try { lease.ReleaseAfterVerification(delegate { prepared.RequireOriginalNewest(); prepared.RequireImmutablePayload(); }); return Refuse(request, failure.Message + " The original pair is unchanged; refresh before retrying."); }
                         catch { }
                     }
                     uncertain = true;
@@ -242,7 +242,7 @@ namespace PrefabPlacement
             // file name in ordinal order. A missing or extra file fails.
             var expected = prepared.RawFamily.Rows.Keys.Where(x => string.Equals(Path.GetDirectoryName(x), prepared.Target.Directory, StringComparison.OrdinalIgnoreCase)).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal).ToArray();
             var actual = raw.Select(delegate(object file) { return PrefabDtoReader.GetText(PrefabDtoReader.ExpectDictionary(file), "name"); }).OrderBy(x => x, StringComparer.Ordinal).ToArray();
-            if (!expected.SequenceEqual(actual, (IEqualityComparer<string>)StringComparer.Ordinal)) throw new InvalidDataException("Backup omitted a raw account version.");
+            if (!expected.SequenceEqual(actual, StringComparer.Ordinal)) throw new InvalidDataException("Backup omitted a raw account version.");
             foreach (object value in raw)
             {
                 Dictionary<string, object> item = PrefabDtoReader.ExpectDictionary(value);
