@@ -43,12 +43,12 @@ namespace PrefabPlacement
         private bool hold;
 
         internal PrefabLibraryService(string save, string request, string library, Action guard, IThemeIdentityStore steam,
-            IThemeKitService prototype, int explicitBudget, bool privateCandidateExplicit)
+            IThemeKitService prototype, int explicitBudget, bool prototypeEnabled)
         {
             saveRoot = Path.GetFullPath(save); requestRoot = Path.GetFullPath(request);
             libraryRoot = Path.GetFullPath(library); requireClosedAndCurrentGameAndTable = guard;
             identity = steam; backend = prototype; budget = explicitBudget;
-            privateCopiedPrototypeEnabled = privateCandidateExplicit;
+            privateCopiedPrototypeEnabled = prototypeEnabled;
             // The budget caps the expected object total accepted in PreviewPlacement.
             if (budget < 1 || budget > 10000)
                 throw new ArgumentException("Explicit private pilot budget required.");
@@ -56,15 +56,15 @@ namespace PrefabPlacement
 
         public bool Available { get { return privateCopiedPrototypeEnabled && backend != null && backend.Available; } }
         public bool SupportsLibraryCapture { get { return Available; } }
-        // Placement remains false through this candidate; through this
-        // identity the live branch always fails closed before any write.
+        // Placement remains false, so the live branch always fails closed before any
+        // write.
         public bool SupportsGuardedPlacement { get { return false; } }
         public bool RecoveryRequired
         {
             get
             {
                 // Without a library folder there can be no pending intent.
-                if (hold) return true; if (!Directory.Exists(libraryRoot)) return false; FileSnapshotReader.A(libraryRoot);
+                if (hold) return true; if (!Directory.Exists(libraryRoot)) return false; FileSnapshotReader.RequireNoReparse(libraryRoot);
                 return Directory.GetFiles(libraryRoot, "capture-intent-*.json").Any(Unfinished);
             }
         }
@@ -91,13 +91,13 @@ namespace PrefabPlacement
                 // Guard, identity and folder state are re-checked after every save has been
                 // inspected, and again once the tokens are issued.
                 Verify(); var result = new List<BaseThemeCharacter>();
-                foreach (IList<SaveEntry> pair in SaveScanner.GroupCharacters(raw))
+                foreach (IList<SaveEntry> group in SaveScanner.GroupCharacters(raw))
                 {
-                    string token = Id(); characters.Add(token, pair); SaveEntry full = null; string reason = null;
-                    try { full = SaveScanner.Newest(pair); } catch (InvalidOperationException exception) { reason = exception.Message; }
+                    string token = Id(); characters.Add(token, group); SaveEntry full = null; string reason = null;
+                    try { full = SaveScanner.Newest(group); } catch (InvalidOperationException exception) { reason = exception.Message; }
                     // When no complete pair can be formed, the newest entry is still shown for its
                     // labels, and the exception text becomes the blocked reason.
-                    SaveEntry target = full ?? pair.OrderByDescending(SavedAt).First();
+                    SaveEntry target = full ?? group.OrderByDescending(SavedAt).First();
                     // A mismatched account overrides any earlier reason.
                     if (!SteamThemeIdentityProvider.IsActiveAccountSave(owner, target.Directory)) reason = "Different attested Steam account.";
                     result.Add(new BaseThemeCharacter
@@ -135,15 +135,15 @@ namespace PrefabPlacement
                 // any earlier snapshot.
                 bases.Clear(); anchors.Clear(); captures.Clear(); placements.Clear(); layouts.Clear(); snapshotToken = Id();
                 var choices = new List<PrefabBaseChoice>();
-                foreach (object raw2 in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(snapshot, "Bases")))
+                foreach (object baseRow in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(snapshot, "Bases")))
                 {
                     // Index and BeforeRevision are checked before the base is registered, so a
                     // malformed row throws before it can be selected.
-                    var value = PrefabDtoReader.ExpectDictionary(raw2); PrefabDtoReader.GetCount(value, "Index"); PrefabDtoReader.ValidateHash(PrefabDtoReader.GetText(value, "BeforeRevision")); string baseToken = Id(); bases.Add(baseToken, value);
+                    var value = PrefabDtoReader.ExpectDictionary(baseRow); PrefabDtoReader.GetCount(value, "Index"); PrefabDtoReader.ValidateHash(PrefabDtoReader.GetText(value, "BeforeRevision")); string baseToken = Id(); bases.Add(baseToken, value);
                     var anchorChoices = new List<PrefabAnchorChoice>();
-                    foreach (object thing in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(value, "Anchors")))
+                    foreach (object anchorRow in PrefabDtoReader.ExpectRows(PrefabDtoReader.GetRequiredField(value, "Anchors")))
                     {
-                        var anchor = PrefabDtoReader.ExpectDictionary(thing); string kind = PrefabDtoReader.GetText(anchor, "Kind");
+                        var anchor = PrefabDtoReader.ExpectDictionary(anchorRow); string kind = PrefabDtoReader.GetText(anchor, "Kind");
                         if (kind != "SavedBaseOrigin" && kind != "StockMarkerPivot") throw new InvalidDataException("Unsupported anchor kind.");
                         // The choice is cloned so the stored anchor does not share objects with
                         // the snapshot dictionary.
@@ -202,7 +202,7 @@ namespace PrefabPlacement
                 try
                 {
                     Ensure(); if (request == null) throw new InvalidDataException("Deliberate capture required.");
-                    Rq(request.RequestId); RequireBase(request.SnapshotToken, request.SourceBaseToken);
+                    ConsumeRequestId(request.RequestId); RequireBase(request.SnapshotToken, request.SourceBaseToken);
                     // Only the latest preview token is kept, and it must refer to the same source
                     // base.
                     if (!captures.TryGetValue(request.PreviewToken ?? "", out CaptureRecord previous) || previous.SourceToken != request.SourceBaseToken)
@@ -214,11 +214,11 @@ namespace PrefabPlacement
                     // The preview is consumed here, so even a failed capture requires a new
                     // preview.
                     RequireMembership(plan); Dictionary<string, object> archive = PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(plan, "Archive")); Latest(); captures.Clear();
-                    FileSnapshotReader.A(libraryRoot); Directory.CreateDirectory(libraryRoot);
-                    string archivePath = FileSnapshotReader.A(Path.Combine(libraryRoot, "layout-" + Id() + ".json"), libraryRoot);
+                    FileSnapshotReader.RequireNoReparse(libraryRoot); Directory.CreateDirectory(libraryRoot);
+                    string archivePath = FileSnapshotReader.RequireContained(Path.Combine(libraryRoot, "layout-" + Id() + ".json"), libraryRoot);
                     // The 16777216-byte (16 MiB) bound matches the limit used whenever an archive
                     // is read back, so a file written here can always be read again.
-                    byte[] bytes = FileSnapshotReader.a(PrefabDtoReader.GetOpaqueJson(archive, "_ExactJson")); if (bytes.Length > 16777216) throw new InvalidDataException("Archive exceeds file bound.");
+                    byte[] bytes = FileSnapshotReader.Utf8(PrefabDtoReader.GetOpaqueJson(archive, "_ExactJson")); if (bytes.Length > 16777216) throw new InvalidDataException("Archive exceeds file bound.");
                     string requestPath = Path.Combine(libraryRoot, "capture-intent-" + request.RequestId + ".json");
                     string resultPath = Path.Combine(libraryRoot, "capture-done-" + request.RequestId + ".json");
                     // The consumed set is kept only in memory, so these files are what stop a
@@ -228,9 +228,9 @@ namespace PrefabPlacement
                     // The intent file is written before the archive and the done marker after it.
                     // A crash at any point in between leaves an intent without a done file, which
                     // RecoveryRequired then reports.
-                    FileSnapshotReader.A(requestPath, FileSnapshotReader.a(json.Serialize(new { RequestID = request.RequestId, LayoutPath = archivePath, ExpectedHash = FileSnapshotReader.A(bytes), Hold = false })));
-                    FileSnapshotReader.A(archivePath, bytes); FileSnapshot file = FileSnapshotReader.A(archivePath, 16777216);
-                    if (file.Hash != FileSnapshotReader.A(bytes)) throw new InvalidDataException("Library publication differs.");
+                    FileSnapshotReader.WriteAtomicNew(requestPath, FileSnapshotReader.Utf8(json.Serialize(new { RequestID = request.RequestId, LayoutPath = archivePath, ExpectedHash = FileSnapshotReader.Sha256(bytes), Hold = false })));
+                    FileSnapshotReader.WriteAtomicNew(archivePath, bytes); FileSnapshot file = FileSnapshotReader.Read(archivePath, 16777216);
+                    if (file.Hash != FileSnapshotReader.Sha256(bytes)) throw new InvalidDataException("Library publication differs.");
                     // Validation runs on the bytes re-read from disk, not on the in-memory plan,
                     // so what is checked is what was actually stored.
                     Dictionary<string, object> validation = Run("validate-archive", new Dictionary<string, object>{{"Archive", Parse(file.Bytes)}});
@@ -238,7 +238,7 @@ namespace PrefabPlacement
                     LayoutRecord stored = Publish(archivePath, file.Hash, archive, validation);
                     // The done marker is written only after the archive passed validation and was
                     // registered. This is what clears the matching intent in Unfinished.
-                    FileSnapshotReader.A(resultPath, FileSnapshotReader.a(json.Serialize(new { RequestID = request.RequestId, ArchiveHash = file.Hash, Hold = true })));
+                    FileSnapshotReader.WriteAtomicNew(resultPath, FileSnapshotReader.Utf8(json.Serialize(new { RequestID = request.RequestId, ArchiveHash = file.Hash, Hold = true })));
                     return new PrefabCaptureResult
                     {
                         RequestId = request.RequestId, PreviewToken = request.PreviewToken,
@@ -270,7 +270,7 @@ namespace PrefabPlacement
                 // the result is empty. Clearing layouts and placements invalidates every earlier
                 // layout and placement token.
                 Ensure(); if (copied == null) return new List<PrefabLayoutInfo>(); Latest(); layouts.Clear(); placements.Clear();
-                if (!Directory.Exists(libraryRoot)) return new List<PrefabLayoutInfo>(); FileSnapshotReader.A(libraryRoot);
+                if (!Directory.Exists(libraryRoot)) return new List<PrefabLayoutInfo>(); FileSnapshotReader.RequireNoReparse(libraryRoot);
                 string[] paths = Directory.GetFiles(libraryRoot, "layout-*.json").OrderBy(path => path, StringComparer.Ordinal).ToArray();
                 // The 256-file cap is checked before any archive is read.
                 if (paths.Length > 256) throw new InvalidDataException("Private library count exceeded.");
@@ -280,7 +280,7 @@ namespace PrefabPlacement
                     // The name must match the form created in Capture: "layout-" plus 32 hex
                     // characters.
                     if (!Regex.IsMatch(Path.GetFileName(path), @"^layout-[a-f0-9]{32}\.json$")) throw new InvalidDataException("Malformed archive file identity.");
-                    FileSnapshot file = FileSnapshotReader.A(path, 16777216); Dictionary<string, object> archive = Parse(file.Bytes); Dictionary<string, object> layout = PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(archive, "Body"));
+                    FileSnapshot file = FileSnapshotReader.Read(path, 16777216); Dictionary<string, object> archive = Parse(file.Bytes); Dictionary<string, object> layout = PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(archive, "Body"));
                     // Layouts from another author, platform token, slot or context are skipped
                     // silently, not treated as errors.
                     if (PrefabDtoReader.GetText(layout, "AuthorUID") != owner.Uid || PrefabDtoReader.GetText(layout, "PlatformToken") != owner.PlatformToken || PrefabDtoReader.GetCount(layout, "SaveSlot") != copied.SaveSlot || PrefabDtoReader.GetText(layout, "SourceContext") != copied.ContextName) continue;
@@ -330,7 +330,7 @@ namespace PrefabPlacement
                     Ensure(); if (request == null) throw new InvalidDataException("Deliberate placement required.");
                     // Chosen still validates the request and the preview is then discarded, but
                     // the outcome is always RejectedWithoutWrite.
-                    Rq(request.RequestId); Chosen(request); placements.Clear();
+                    ConsumeRequestId(request.RequestId); Chosen(request); placements.Clear();
                     return new PrefabPlacementResult {
                         RequestId = request.RequestId,
                         PreviewToken = request.PreviewToken,
@@ -354,7 +354,7 @@ namespace PrefabPlacement
         {
             lock (sync)
             {
-                Ensure(); Rq(request.RequestId); PlacementRecord chosen = Chosen(request); LayoutRecord stored = layouts[chosen.LayoutToken];
+                Ensure(); ConsumeRequestId(request.RequestId); PlacementRecord chosen = Chosen(request); LayoutRecord stored = layouts[chosen.LayoutToken];
                 Latest(); CheckStored(stored); placements.Clear(); string inspect = Work("append-stage"); string original = Original(target, inspect, true);
                 ArchivedAppendResult prepared = backend.ApplyPayload(inspect, original, target.Name, target.Data, target.Metadata, owner, PrefabDtoReader.ExpectDictionary(PrefabDtoReader.GetRequiredField(chosen.Plan, "Envelope")), stored.Archive);
                 // The stage must be exactly the "staged" folder under this operation's work
@@ -362,7 +362,7 @@ namespace PrefabPlacement
                 if (prepared == null || !prepared.ExactArchivedAppendAndPairVerified || !string.Equals(Path.GetFullPath(prepared.Directory ?? ""), Path.Combine(inspect, "staged"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Private append stage proof missing.");
                 // Both receipt hashes are checked for form, then compared against the staged pair
                 // as re-read from disk.
-                PrefabDtoReader.ValidateHash(prepared.DataHash); PrefabDtoReader.ValidateHash(prepared.MetadataHash); if (FileSnapshotReader.A(Path.Combine(prepared.Directory, target.Name), 67108864).Hash != prepared.DataHash || FileSnapshotReader.A(Path.Combine(prepared.Directory, "mf_" + target.Name), 1048576).Hash != prepared.MetadataHash) throw new InvalidDataException("Private pair differs from receipt.");
+                PrefabDtoReader.ValidateHash(prepared.DataHash); PrefabDtoReader.ValidateHash(prepared.MetadataHash); if (FileSnapshotReader.Read(Path.Combine(prepared.Directory, target.Name), 67108864).Hash != prepared.DataHash || FileSnapshotReader.Read(Path.Combine(prepared.Directory, "mf_" + target.Name), 1048576).Hash != prepared.MetadataHash) throw new InvalidDataException("Private pair differs from receipt.");
                 // The source and stored layout are checked again after the backend ran, so a
                 // change made during staging is caught.
                 Latest(); CheckStored(stored); return prepared;
@@ -398,7 +398,7 @@ namespace PrefabPlacement
         {
             return new PrefabLayoutInfo { Token = value.Token, Name = value.Name, SourceLabel = value.SourceLabel, ContextLabel = value.ContextLabel, IncludedObjects = value.IncludedObjects, ExcludedObjects = value.ExcludedObjects, PayloadAndSourceProvenanceVerified = value.PayloadAndSourceProvenanceVerified };
         }
-        private void CheckStored(LayoutRecord value) { if (FileSnapshotReader.A(value.Path, 16777216).Hash != value.Hash) throw new IOException("Stored layout changed; refresh library."); }
+        private void CheckStored(LayoutRecord value) { if (FileSnapshotReader.Read(value.Path, 16777216).Hash != value.Hash) throw new IOException("Stored layout changed; refresh library."); }
         /// <summary>
         /// This needs target and copied from InspectBases, because Stamp dereferences target.
         /// </summary>
@@ -435,13 +435,13 @@ namespace PrefabPlacement
             RejectLive(saveRoot); RejectLive(requestRoot); RejectLive(libraryRoot);
         }
         private void Guard() { requireClosedAndCurrentGameAndTable(); }
-        private void Verify() { Guard(); identity.SetIdentity(owner); SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot)); }
+        private void Verify() { Guard(); identity.RequireIdentity(owner); SaveScanner.RequireSameSnapshot(raw, SaveScanner.Inspect(saveRoot)); }
         private void Latest()
         {
             Verify(); if (target == null || !SteamThemeIdentityProvider.IsActiveAccountSave(owner, target.Directory)) throw new InvalidDataException("Newest target not routed to attested Steam identity.");
             // The data file is bounded at 64 MiB (67108864) and the metadata at 1 MiB (1048576).
-            FileSnapshotReader.A(target.Data, FileSnapshotReader.A(Path.Combine(target.Directory, target.Name), 67108864));
-            FileSnapshotReader.A(target.Metadata, FileSnapshotReader.A(Path.Combine(target.Directory, "mf_" + target.Name), 1048576));
+            FileSnapshotReader.RequireSame(target.Data, FileSnapshotReader.Read(Path.Combine(target.Directory, target.Name), 67108864));
+            FileSnapshotReader.RequireSame(target.Metadata, FileSnapshotReader.Read(Path.Combine(target.Directory, "mf_" + target.Name), 1048576));
         }
         private string Original(SaveEntry save, string work, bool verify)
         {
@@ -449,16 +449,16 @@ namespace PrefabPlacement
             // copied.
             if (verify) Latest(); string root = Path.Combine(work, "original"); Directory.CreateDirectory(root);
             // Data and metadata are filled in on first use and then kept on the entry.
-            if (save.Data == null) save.Data = FileSnapshotReader.A(Path.Combine(save.Directory, save.Name), 67108864);
-            if (save.Metadata == null) save.Metadata = FileSnapshotReader.A(Path.Combine(save.Directory, "mf_" + save.Name), 1048576);
-            FileSnapshotReader.A(Path.Combine(save.Directory, save.Name), Path.Combine(root, save.Name), save.Data, 67108864);
-            FileSnapshotReader.A(Path.Combine(save.Directory, "mf_" + save.Name), Path.Combine(root, "mf_" + save.Name), save.Metadata, 1048576);
+            if (save.Data == null) save.Data = FileSnapshotReader.Read(Path.Combine(save.Directory, save.Name), 67108864);
+            if (save.Metadata == null) save.Metadata = FileSnapshotReader.Read(Path.Combine(save.Directory, "mf_" + save.Name), 1048576);
+            FileSnapshotReader.Copy(Path.Combine(save.Directory, save.Name), Path.Combine(root, save.Name), save.Data, 67108864);
+            FileSnapshotReader.Copy(Path.Combine(save.Directory, "mf_" + save.Name), Path.Combine(root, "mf_" + save.Name), save.Metadata, 1048576);
             if (verify) Latest(); return root;
         }
         /// <summary>
         /// Every operation gets its own fresh directory under the request root.
         /// </summary>
-        private string Work(string operation) { FileSnapshotReader.A(requestRoot); Directory.CreateDirectory(requestRoot); string path = FileSnapshotReader.A(Path.Combine(requestRoot, operation + "-" + Id()), requestRoot); Directory.CreateDirectory(path); return path; }
+        private string Work(string operation) { FileSnapshotReader.RequireNoReparse(requestRoot); Directory.CreateDirectory(requestRoot); string path = FileSnapshotReader.RequireContained(Path.Combine(requestRoot, operation + "-" + Id()), requestRoot); Directory.CreateDirectory(path); return path; }
         private void RequireCharacter(string discovery, string token) { if (discoveryToken == null || discovery != discoveryToken || !characters.ContainsKey(token ?? "")) throw new InvalidDataException("Fresh complete character selection required."); }
         private void RequireBase(string snapshot, string token) { if (snapshotToken == null || snapshot != snapshotToken || !bases.ContainsKey(token ?? "")) throw new InvalidDataException("Fresh owned base snapshot required."); }
         /// <summary>
@@ -466,7 +466,7 @@ namespace PrefabPlacement
         /// the file names built in Capture. It is consumed before any other check, so a request
         /// that fails later cannot be retried with the same id.
         /// </summary>
-        private void Rq(string value) { if (!Regex.IsMatch(value ?? "", "^[a-f0-9]{32}$") || !consumed.Add(value)) throw new InvalidDataException("One new deliberate request required."); }
+        private void ConsumeRequestId(string value) { if (!Regex.IsMatch(value ?? "", "^[a-f0-9]{32}$") || !consumed.Add(value)) throw new InvalidDataException("One new deliberate request required."); }
         private static string ValidName(string value)
         {
             // The name must not be blank, must have no leading or trailing whitespace and no
@@ -479,7 +479,7 @@ namespace PrefabPlacement
         /// The directory is uppercased to match case-insensitive paths. Any change to either file's
         /// hash or write time produces a different token.
         /// </summary>
-        private static string Stamp(SaveEntry save) { return FileSnapshotReader.A(FileSnapshotReader.a(save.Directory.ToUpperInvariant() + "\n" + save.Name + "\n" + save.Data.Hash + "\n" + save.Metadata.Hash + "\n" + save.Data.WrittenUtc.Ticks + "\n" + save.Metadata.WrittenUtc.Ticks)); }
+        private static string Stamp(SaveEntry save) { return FileSnapshotReader.Sha256(FileSnapshotReader.Utf8(save.Directory.ToUpperInvariant() + "\n" + save.Name + "\n" + save.Data.Hash + "\n" + save.Metadata.Hash + "\n" + save.Data.WrittenUtc.Ticks + "\n" + save.Metadata.WrittenUtc.Ticks)); }
         private static void RejectLive(string path)
         {
             string live = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HelloGames", "NMS")).TrimEnd(Path.DirectorySeparatorChar);
